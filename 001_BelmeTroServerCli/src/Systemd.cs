@@ -1,9 +1,9 @@
 using System;
 using System.Linq;
 using System.Text;
-using BelmeTro.Server.Desktop.Linux;
-using BelmeTro.Server.Hosting;
-using BelmeTro.Server.Settings.Controllers;
+using belmetro.server.Desktop.Linux;
+using belmetro.server.hosting;
+using belmetro.server.Settings.Controllers;
 
 namespace BelmeTro.Server.Cli;
 

@@ -1,6 +1,7 @@
 using System;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
+using belmetro.avalonia.common.Dialogs;
 using belmetro.avalonia.admintool.ServerConnectScreen;
 using belmetro.avalonia.admintool.ServerManager;
 
@@ -34,11 +35,11 @@ namespace belmetro.avalonia.admintool
                 connectionData.Username,
                 connectionData.Password,
                 connectionData.ServerFingerprint,
-                onServerFingerprintLearned: fingerprint =>
+                serverIdentityFirstSeen: fingerprint =>
                     RememberServerIdentity(connectionData.Id, fingerprint),
                 // First contact: the server's identity is shown and the user confirms it is
                 // the right one - on the UI thread, where the dialog lives.
-                verifyServerFingerprint: fingerprint =>
+                approveNewServerIdentity: fingerprint =>
                     belmetro.avalonia.common.Threading.Ui.AskAndWait(() =>
                         ConfirmDialog.AskAsync(this, "New server",
                             $"This is the first connection to " +
@@ -50,7 +51,7 @@ namespace belmetro.avalonia.admintool
                             "Trust and log in", 420)),
                 // The identity changed - possibly a man in the middle who would get the
                 // administrator's password, so this asks louder.
-                verifyServerFingerprintChange: (was, now) =>
+                approveChangedServerIdentity: (was, now) =>
                     belmetro.avalonia.common.Threading.Ui.AskAndWait(() =>
                         ConfirmDialog.AskAsync(this, "Server identity changed",
                             $"WARNING: the identity of {connectionData.HostName}:{connectionData.Port} has " +

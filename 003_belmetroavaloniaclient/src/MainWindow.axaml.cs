@@ -15,6 +15,7 @@ using belmetro.avalonia.client.Settings;
 using belmetro.avalonia.client.UserAccounts;
 using belmetro.avalonia.client.ViewModels;
 using belmetro.avalonia.common.Columns;
+using belmetro.avalonia.common.Dialogs;
 using belmetro.avalonia.common.Threading;
 using belmetro.client.Forwarding;
 using belmetro.client.Transfers;

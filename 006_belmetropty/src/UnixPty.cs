@@ -71,6 +71,9 @@ internal sealed class UnixPty(
                 if (variable.Value is null) helperInfo.Environment.Remove(variable.Key);
                 else helperInfo.Environment[variable.Key] = variable.Value;
             }
+            // The helper applies the limits with setrlimit and removes these variables before the exec.
+            if (info.MaxProcesses > 0) helperInfo.Environment["BELMETRO_PTY_MAX_PROCESSES"] = info.MaxProcesses.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            if (info.MaxMemoryBytes > 0) helperInfo.Environment["BELMETRO_PTY_MAX_MEMORY"] = info.MaxMemoryBytes.ToString(System.Globalization.CultureInfo.InvariantCulture);
 
             Process helperProcess = Process.Start(helperInfo)
                 ?? throw new IOException("The terminal helper did not start");

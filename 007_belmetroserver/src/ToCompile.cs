@@ -119,7 +119,9 @@ namespace belmetro.server.FileServer
         /// <summary>
         /// New file-server commands continue after 0x27 so existing codes keep their meaning.
         /// </summary>
-        CmdBigScan = 0x27
+        CmdBigScan = 0x27,
+        /// <summary>A request refused with no data: the server-folder picker's answer to a path that is not there.</summary>
+        Refused = 0x28
     }
 }
 
@@ -141,6 +143,16 @@ namespace belmetro.server.Desktop
     {
         bool Available { get; }
         System.IO.Stream Open(out string why);
+    }
+
+    public static partial class DesktopSources
+    {
+        /// <summary>
+        /// Starts the tunnel name a client asks for to reach this server's own desktop rather than a
+        /// named tunnel; the rest is the TunnelKind asked for (Rdp, or Desktop for the built-in one).
+        /// A colon cannot be in a tunnel's name, so no named tunnel is ever taken for it.
+        /// </summary>
+        public const string BuiltInTunnelPrefix = "desktop:";
     }
 }
 
@@ -190,7 +202,7 @@ namespace belmetro.server.Forwarding.CommunicationObjects
 
 namespace belmetro.server.Hosting
 {
-    public enum ServerLogLevel { Debug, Info, Warning, Error }
+    public enum ServerLogLevel { Verbose, Debug, Info, Warning, Error }
 }
 
 namespace belmetro.server.Settings
@@ -254,11 +266,6 @@ namespace belmetro.server.Settings
     public enum PasswordStrength { Weak, Good, Strong }
 
     public enum SpeedUnit { Kbps, Mbps, Gbps }
-}
-
-namespace belmetro.server.Settings.Models
-{
-    public enum TunnelKind { Tcp, Vnc, Rdp, Desktop }
 }
 
 namespace belmetro.server.Terminals.CommunicationObjects

@@ -36,7 +36,7 @@ public sealed class CommandLine
     private static readonly HashSet<string> Flags = new(StringComparer.OrdinalIgnoreCase)
     {
         "help", "verbose", "quiet", "json",
-        "no-admin", "admin", "password-stdin", "no-password", "read-only", "default",
+        "no-admin", "admin", "password-stdin", "no-password", "must-change", "read-only", "default",
         "print", "no-start", "start", "console", "yes",
         // remote-control method overrides
         "vnc", "rdp", "off", "login", "agent",

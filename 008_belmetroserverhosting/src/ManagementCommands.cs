@@ -414,7 +414,7 @@ public static class ManagementCommands
 
                 // The share is created empty and filled in by a second write, so its ShareId
                 // exists before the default is set below.
-                FileShare share = UserController.CreateUserShare(user.UserId).UserShare!;
+                FileShare share = UserController.CreateUserShare(user.UserId, false).UserShare!;
                 share.Name = name;
                 share.Path = path;
                 share.IsReadOnly = line.Has("read-only");
@@ -692,7 +692,16 @@ public static class ManagementCommands
                 if (config.FileServerPort == config.ServerAdminPort)
                     return Fail("The file port and the admin port must differ.", 2);
 
-                FileServerCoreConfigurationController.UpdateFileServerCoreConfiguration(config);
+                // The settings check may still refuse a value the range above let through (a log
+                // folder limit of 1 to 99 MB): a usage error, as for tunnel add.
+                try
+                {
+                    FileServerCoreConfigurationController.UpdateFileServerCoreConfiguration(config);
+                }
+                catch (InvalidOperationException error)
+                {
+                    return Fail(error.Message, 2);
+                }
                 Owner.Fix();
                 // Only these three keys need a server restart, according to this message. All
                 // other keys are described as taking effect at once.

@@ -43,7 +43,7 @@ public static class PasswordDialog
             // An empty box is not scored, and the meter shows a grey dash.
             if (string.IsNullOrEmpty(input.Text)) { strength.Text = "Strength: -"; strength.Foreground = Brushes.Gray; return; }
             var score = PasswordAnalyzer.ScorePassword(input.Text);
-            strength.Text = $"Strength: {score.RequiredStrength}" + (score.MeetsRequirements ? "" : " - does not meet the requirements");
+            strength.Text = $"Strength: {score.PasswordStrength}" + (score.MeetsRequirements ? "" : " - does not meet the requirements");
             strength.Foreground = score.MeetsRequirements ? Brushes.Green : Brushes.DarkOrange;
         }
 

@@ -115,7 +115,7 @@ public static class PictureDialog
         // is unset, so a drawn square is never reset.
         frame.LayoutUpdated += (_, _) =>
         {
-            if (selection.Width <= 0)
+            if (double.IsNaN(selection.Width) || selection.Width <= 0)
                 StartSquare();
         };
 
@@ -253,7 +253,7 @@ public static class PictureDialog
     {
         // Nothing to crop before layout has sized the frame or the square, so the caller gets null
         // rather than an empty image.
-        if (shown.Width <= 0 || selection.Width <= 0)
+        if (shown.Width <= 0 || double.IsNaN(selection.Width) || selection.Width <= 0)
             return null;
         // One factor serves both axes because Uniform keeps the aspect ratio. Example: 1000 pixels
         // shown 532 wide gives about 1.88 source pixels per shown unit.

@@ -69,7 +69,7 @@ public sealed class RemoteSettingsStore : SettingsStore, IMessageReceiver
         // with nobody waiting and be taken for a change announcement.
         _waiting.GetOrAdd((uint)command, _ => new ConcurrentQueue<TaskCompletionSource<byte[]>>()).Enqueue(waiter);
 
-        FileServerCoreConfigurationController.SendMessage(Sender, command: (uint)command, data: data);
+        FileServerCoreConfigurationController.SendMessage(Sender, null, null, (uint)command, data);
 
         // Throws TimeoutException after Patience, or the refusal exception set by ReceiveMessage.
         // A timed-out waiter stays in its queue, so a late reply for the same command id completes
@@ -95,11 +95,10 @@ public sealed class RemoteSettingsStore : SettingsStore, IMessageReceiver
         // ReceiveMessage.
         var reply = await Sender.SendSync(
             FileServerCoreConfigurationController.Serialize(data),
-            command: (uint)command,
-            requireResponse: true);
+            (uint)command);
 
         // A null reply is not a refusal; it falls through and Read turns it into default.
-        if (reply is { CommandId: (uint)AdminCommands.CommandRefusal })
+        if (reply is { CommandId: (uint)AdminCommands.CommandRefused })
             throw Refused(reply.Data);
 
         return Read<T>(reply?.Data);
@@ -155,12 +154,12 @@ public sealed class RemoteSettingsStore : SettingsStore, IMessageReceiver
     {
         // Messages from other services are ignored here, and they neither complete a waiter nor
         // start a refresh.
-        if (msg == null || msg.ServiceId != (uint)ServiceIds.CommandController) return;
+        if (msg == null || msg.ServiceId != belmetro.server.Services.Admin) return;
 
         // A refusal is a reply to whoever is waiting on the refused command id,
         // so deliver it to that waiter. Left unanswered, every denied action
         // would simply hang.
-        if (msg.CommandId == (uint)AdminCommands.CommandRefusal)
+        if (msg.CommandId == (uint)AdminCommands.CommandRefused)
         {
             var refusal = (CommandRefusal?)null;
             try
@@ -230,7 +229,7 @@ public sealed class RemoteSettingsStore : SettingsStore, IMessageReceiver
         await _snapshotLock.WaitAsync();
         try
         {
-            var fresh = await RequestAsync<FileServerSettings>(AdminCommands.GetSettings, string.Empty);
+            var fresh = await RequestAsync<FileServerSettings>(AdminCommands.LoadSettings, string.Empty);
             // An empty settings object stands in for a missing reply, so readers never have to
             // handle a null snapshot.
             _snapshot = fresh ?? new FileServerSettings();
@@ -276,7 +275,7 @@ public sealed class RemoteSettingsStore : SettingsStore, IMessageReceiver
         => CommandAsync(AdminCommands.UpdateUserSpeedSettings, speed);
 
     public override Task UpdateUserPasswordPolicyAsync(UserPasswordPolicy policy)
-        => CommandAsync(AdminCommands.UpdateUserPasswordPolicy, policy);
+        => CommandAsync(AdminCommands.UserPasswordPolicy, policy);
 
     public override async Task<UpdateUserPasswordResponse?> UpdateUserPasswordAsync(Guid userId, string password, bool mustChangeAtNextLogon)
     {
@@ -300,7 +299,7 @@ public sealed class RemoteSettingsStore : SettingsStore, IMessageReceiver
         => CommandAsync(AdminCommands.UpdateUserQuota, quota);
 
     public override Task SetIpFiltersAsync(Guid userId, List<IpFilter> filters)
-        => CommandAsync(AdminCommands.SetUserIpFilters,
+        => CommandAsync(AdminCommands.UpdateUserIpFilters,
             new UserIpFilters { UserId = userId, Filters = filters ?? new List<IpFilter>() });
 
     /// <summary>
@@ -310,30 +309,30 @@ public sealed class RemoteSettingsStore : SettingsStore, IMessageReceiver
         => CommandAsync(AdminCommands.UnlockUser, userId);
 
     public override Task ConnectGroupToUserAsync(Guid userId, Guid groupId)
-        => CommandAsync(AdminCommands.ConnectGroupToUser,
+        => CommandAsync(AdminCommands.ConnectGroupsToUsers,
             new ConnectGroupsToUsers { UserIds = new List<Guid> { userId }, GroupIds = new List<Guid> { groupId } });
 
     public override Task DisconnectGroupFromUserAsync(Guid userId, Guid groupId)
-        => CommandAsync(AdminCommands.DisconnectGroupFromUser,
+        => CommandAsync(AdminCommands.DisconnectUserFromGroup,
             new DisconnectUserFromGroup { UserId = userId, GroupId = groupId });
 
     public override Task<CreateUserShareResponse?> CreateUserShareAsync(Guid userId, bool isPersonalShare)
-        => CommandAsync<CreateUserShareResponse>(AdminCommands.CreateUserFileShare,
+        => CommandAsync<CreateUserShareResponse>(AdminCommands.CreateUserShare,
             new CreateUserShare { UserId = userId, IsPrivateShare = isPersonalShare });
 
     public override Task DeleteUserShareAsync(Guid userId, Guid shareId)
-        => CommandAsync(AdminCommands.DeleteUserFileShare,
+        => CommandAsync(AdminCommands.DeleteUserShare,
             new UserShareReference { UserId = userId, FileShareId = shareId });
 
     public override Task UpdateUserShareAsync(FileShare share)
-        => CommandAsync(AdminCommands.UpdateUserFileShare, share);
+        => CommandAsync(AdminCommands.UpdateUserShare, share);
 
     public override Task SetDefaultUserShareAsync(Guid userId, Guid shareId)
-        => CommandAsync(AdminCommands.SetDefaultUserFileShare,
+        => CommandAsync(AdminCommands.UpdateDefaultUserShare,
             new UserShareReference { UserId = userId, FileShareId = shareId });
 
     public override Task ReorderUserShareAsync(Guid userId, Guid shareId, int fromIndex, int toIndex)
-        => CommandAsync(AdminCommands.ReorderUserFileShare,
+        => CommandAsync(AdminCommands.ReorderUserShare,
             new ReorderUserShare { UserId = userId, ShareId = shareId, FromIndex = fromIndex, ToIndex = toIndex });
 
     public override Task<ShareGroup?> CreateGroupAsync(string groupName)
@@ -354,10 +353,10 @@ public sealed class RemoteSettingsStore : SettingsStore, IMessageReceiver
             new GroupShareRef { GroupId = groupId, GroupFileShareId = shareId });
 
     public override Task UpdateGroupShareAsync(FileShare share)
-        => CommandAsync(AdminCommands.UpdateGroupFileShare, share);
+        => CommandAsync(AdminCommands.UpdateGroupShare, share);
 
     public override Task ReorderGroupShareAsync(Guid groupId, Guid shareId, int fromIndex, int toIndex)
-        => CommandAsync(AdminCommands.ReorderGroupFileShare,
+        => CommandAsync(AdminCommands.ReorderGroupShare,
             new ReorderGroupeShare
             {
                 GroupShareReference = new GroupShareRef { GroupId = groupId, GroupFileShareId = shareId },
@@ -371,7 +370,7 @@ public sealed class RemoteSettingsStore : SettingsStore, IMessageReceiver
         => (await RequestAsync<UserPicture>(AdminCommands.GetUserPicture, userId))?.Picture;
 
     public override Task SetUserPictureAsync(Guid userId, byte[] picture)
-        => CommandAsync(AdminCommands.SetUserPicture, new UserPicture { UserId = userId, Picture = picture });
+        => CommandAsync(AdminCommands.UpdateUserPicture, new UserPicture { UserId = userId, Picture = picture });
 
     public override async Task<byte[]?> GetSharePictureAsync(Guid shareId, bool isGroupShare)
         => (await RequestAsync<PictureModel>(
@@ -380,11 +379,11 @@ public sealed class RemoteSettingsStore : SettingsStore, IMessageReceiver
 
     public override Task SetSharePictureAsync(Guid shareId, byte[] picture, bool isGroupShare)
         => CommandAsync(
-            isGroupShare ? AdminCommands.SetGroupSharePicture : AdminCommands.SetUserSharePicture,
+            isGroupShare ? AdminCommands.UpdateGroupSharePicture : AdminCommands.UpdateUserSharePicture,
             new PictureModel { RefId = shareId, Picture = picture });
 
     public override Task SaveCoreConfigurationAsync(FileServerCoreConfiguration configuration)
-        => CommandAsync(AdminCommands.SetServerCoreConfiguration, configuration);
+        => CommandAsync(AdminCommands.UpdateFileServerCoreSettings, configuration);
 
     // ------------------------------------------------------------- Folder tree
 

@@ -60,6 +60,11 @@ public partial class ServerManagerView : UserControl, IDisposable
             this.btnReconnect.IsEnabled = false;
 
             this._store = new LocalSettingsStore();
+            // A server data folder that could not be secured is said instead.
+            if (((LocalSettingsStore)this._store).Warning is { } warning)
+            {
+                this.lblStatus.Text = warning;
+            }
 
             this.Tabs.Items.Add(new TabItem { Header = "Settings", Content = this.BuildSettings() });
 

@@ -111,8 +111,10 @@ public partial class ServerPerformanceView : UserControl, IMessageReceiver, IDis
 
         FileServerCoreConfigurationController.SendMessage<object>(
             communicator,
-            roundtripId: RoundtripId,
-            commandId: (uint)ClientCommands.SubscribePerformanceNotifications);
+            RoundtripId,
+            null,
+            (uint)PerformanceCommands.SubscribePerformance,
+            null);
     }
 
     public void SendStreamStopped(uint sendId, uint messageId, uint commandId)
@@ -149,7 +151,7 @@ public partial class ServerPerformanceView : UserControl, IMessageReceiver, IDis
     {
         switch (command)
         {
-            case PerformanceCommands.GetSessionList:
+            case PerformanceCommands.ListAllSessions:
             {
                 _sessions.Clear();
                 // A null decoded list counts as empty, so the rows are simply cleared.
@@ -160,10 +162,10 @@ public partial class ServerPerformanceView : UserControl, IMessageReceiver, IDis
 
                 break;
             }
-            case PerformanceCommands.CommandSessionOpened:
+            case PerformanceCommands.SessionAdded:
                 Add(Wire.Decode<ServerSession>(data));
                 break;
-            case PerformanceCommands.CommandSessionClose:
+            case PerformanceCommands.SessionRemoved:
             {
                 var sessionId = Wire.Decode<string>(data);
                 var row = _sessions.FirstOrDefault(s => s.SessionId == sessionId);
@@ -177,16 +179,16 @@ public partial class ServerPerformanceView : UserControl, IMessageReceiver, IDis
                 ShowSession();
                 break;
             }
-            case PerformanceCommands.CommandSessionUpdate:
+            case PerformanceCommands.SessionUpdate:
             {
                 var session = Wire.Decode<ServerSession>(data);
                 var row = _sessions.FirstOrDefault(s => s.SessionId == session?.SessionId);
                 // Updates apply only to sessions already listed. An unknown session is not added,
-                // and the speeds are left unchanged.
+                // and the speeds are left unchanged. The admin flag is kept from the opening
+                // notice: update notices do not carry it.
                 if (session != null && row != null)
                 {
                     row.UserName = session.UserName;
-                    row.IsAdminUser = session.IsAdminUser;
                     row.ClientType = session.Type;
                     row.Connections = session.Connections;
                     ShowSession();
@@ -194,7 +196,7 @@ public partial class ServerPerformanceView : UserControl, IMessageReceiver, IDis
 
                 break;
             }
-            case PerformanceCommands.GetPerformanceReport:
+            case PerformanceCommands.ServerTotals:
             {
                 var report = Wire.Decode<ServerTotals>(data);
                 if (report != null)
@@ -208,7 +210,7 @@ public partial class ServerPerformanceView : UserControl, IMessageReceiver, IDis
 
                 break;
             }
-            case PerformanceCommands.UsersTransferSpeed:
+            case PerformanceCommands.SessionTotals:
             {
                 var speeds = Wire.Decode<List<SessionTransferSpeed>>(data) ?? [];
                 foreach (var speed in speeds)

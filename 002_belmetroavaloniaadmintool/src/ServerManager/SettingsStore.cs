@@ -160,6 +160,28 @@ namespace belmetro.avalonia.admintool.ServerManager
 
         public abstract Task SaveCoreConfigurationAsync(FileServerCoreConfiguration configuration);
 
+        /// <summary>Saves a new tunnel, refusing a name that is already taken.</summary>
+        public virtual async Task AddTunnelAsync(TunnelDefinition tunnel)
+        {
+            FileServerCoreConfiguration conf = await GetCoreConfigurationAsync();
+            // The check ignores case, so "Web" and "web" count as the same tunnel. A duplicate
+            // throws before the add and the save, so the stored configuration stays unchanged.
+            if (conf.Tunnels.Any(t => string.Equals(t.Name, tunnel.Name, StringComparison.OrdinalIgnoreCase)))
+                throw new InvalidOperationException("There is already a tunnel called " + tunnel.Name + ".");
+            conf.Tunnels.Add(tunnel);
+            await SaveCoreConfigurationAsync(conf);
+        }
+
+        /// <summary>Removes every tunnel with the given name.</summary>
+        public virtual async Task RemoveTunnelAsync(string name)
+        {
+            FileServerCoreConfiguration conf = await GetCoreConfigurationAsync();
+            // Every tunnel whose name matches, ignoring case, is removed. When none match, the
+            // unchanged configuration is still saved.
+            conf.Tunnels.RemoveAll(t => string.Equals(t.Name, name, StringComparison.OrdinalIgnoreCase));
+            await SaveCoreConfigurationAsync(conf);
+        }
+
         /// <summary>The root folders of the machine the server runs on.</summary>
         public abstract Task<List<ServerFolder>> GetRootsAsync();
         /// <summary>The folders directly inside <paramref name="path"/> on the machine the server runs on.</summary>

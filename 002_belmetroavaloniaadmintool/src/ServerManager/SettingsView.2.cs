@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Platform.Storage;
+using belmetro.avalonia.common.Dialogs;
 using belmetro.server.Settings.Controllers;
 using belmetro.server.Settings.Models;
 using belmetro.server.Settings.Models.UserModels;

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Interactivity;
+using belmetro.avalonia.common.Dialogs;
 using belmetro.avalonia.common.Threading;
 using belmetro.server.FileServer;
 using belmetro.server.Settings.Models;

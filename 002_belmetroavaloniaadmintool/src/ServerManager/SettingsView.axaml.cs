@@ -10,6 +10,7 @@ using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
+using belmetro.avalonia.common.Dialogs;
 using belmetro.avalonia.common.Threading;
 using belmetro.server.Settings.Models;
 using belmetro.server.Settings.Models.GroupModels;
@@ -298,7 +299,7 @@ public partial class SettingsView : UserControl
         tbGroupShareDescription.Text = row.Share.Description ?? string.Empty;
         cbGroupShareReadOnly.IsChecked = row.Share.IsReadOnly;
         ShowPathProblem(row.Share.Path, lblGroupSharePathError);
-        ShowPicture(imgGroupSharePicture, () => _store.GetSharePictureAsync(row.Share.ShareId, group: true));
+        ShowPicture(imgGroupSharePicture, () => _store.GetSharePictureAsync(row.Share.ShareId, isGroupShare: true));
     }
 
     async void BtnAddGroupShare_Click(object sender, RoutedEventArgs e)
@@ -554,12 +555,12 @@ public partial class SettingsView : UserControl
             return;
         }
 
-        if (!await TryAsync(() => _store.SetSharePictureAsync(row.Share.ShareId, picture, group: false), "Could not save the picture"))
+        if (!await TryAsync(() => _store.SetSharePictureAsync(row.Share.ShareId, picture, isGroupShare: false), "Could not save the picture"))
         {
             return;
         }
 
-        ShowPicture(imgSharePicture, () => _store.GetSharePictureAsync(row.Share.ShareId, group: false));
+        ShowPicture(imgSharePicture, () => _store.GetSharePictureAsync(row.Share.ShareId, isGroupShare: false));
     }
 
     async void BtnClearSharePicture_Click(object sender, RoutedEventArgs e)
@@ -570,7 +571,7 @@ public partial class SettingsView : UserControl
             return;
         }
 
-        if (!await TryAsync(() => _store.SetSharePictureAsync(row.Share.ShareId, [], group: false), "Could not remove the picture"))
+        if (!await TryAsync(() => _store.SetSharePictureAsync(row.Share.ShareId, [], isGroupShare: false), "Could not remove the picture"))
         {
             return;
         }
@@ -592,12 +593,12 @@ public partial class SettingsView : UserControl
             return;
         }
 
-        if (!await TryAsync(() => _store.SetSharePictureAsync(row.Share.ShareId, picture, group: true), "Could not save the picture"))
+        if (!await TryAsync(() => _store.SetSharePictureAsync(row.Share.ShareId, picture, isGroupShare: true), "Could not save the picture"))
         {
             return;
         }
 
-        ShowPicture(imgGroupSharePicture, () => _store.GetSharePictureAsync(row.Share.ShareId, group: true));
+        ShowPicture(imgGroupSharePicture, () => _store.GetSharePictureAsync(row.Share.ShareId, isGroupShare: true));
     }
 
     async void BtnClearGroupSharePicture_Click(object sender, RoutedEventArgs e)
@@ -608,7 +609,7 @@ public partial class SettingsView : UserControl
             return;
         }
 
-        if (!await TryAsync(() => _store.SetSharePictureAsync(row.Share.ShareId, [], group: true), "Could not remove the picture"))
+        if (!await TryAsync(() => _store.SetSharePictureAsync(row.Share.ShareId, [], isGroupShare: true), "Could not remove the picture"))
         {
             return;
         }

@@ -4,7 +4,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
-using belmetro.serverproto.serverrpc;
 
 namespace belmetro.avalonia.admintool.ServerManager
 {

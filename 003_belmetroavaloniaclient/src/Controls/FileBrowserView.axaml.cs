@@ -16,6 +16,7 @@ using Newtonsoft.Json;
 using ProtoBuf;
 using belmetro.core.Common;
 using belmetro.avalonia.common.Columns;
+using belmetro.avalonia.common.Dialogs;
 using belmetro.client;
 using belmetro.client.Transfers;
 using belmetro.server.FileServer.CommunicationObjects;
@@ -534,7 +535,7 @@ public partial class FileBrowserView : UserControl, IMessageReceiver, IColumnSco
         Activity?.Command("List what is inside the folders chosen for download");
         lblBusy.Text = "Reading...";
 
-        communicator.Send(stream, 4, RoundtripId, isOwn: false, isJSON: false, isBlind: true);
+        communicator.Send(stream, 4, RoundtripId);
     }
 
     private static bool IsPlainRowOf(FileItem row, string folder)
@@ -1148,7 +1149,7 @@ public partial class FileBrowserView : UserControl, IMessageReceiver, IColumnSco
         var stream = new MemoryStream();
         Serializer.Serialize(stream, new RemotePath { Path = path!, ShareId = shareId });
         Activity?.Command("Create directory " + OnServer(null, path));
-        Communicator.Send(stream, 21, RoundtripId, isBlind: true);
+        Communicator.Send(stream, 21, RoundtripId);
     }
     #endregion
 }

@@ -12,7 +12,7 @@ namespace belmetro.avalonia.client.Controls;
 
 /// <summary>
 /// A terminal open into a share folder on the server: a native window with the emulator and its status
-/// bar, one per terminal. It asks the server for a shell with <c>TerminalCommands.TerminalOpen</c>,
+/// bar, one per terminal. It asks the server for a shell with <c>TerminalCommands.Open</c>,
 /// with the login user when there is one, and talks to it through the window's own rpc session.
 /// </summary>
 public sealed class RemoteTerminalWindow : Window, IMessageReceiver
@@ -128,7 +128,7 @@ public sealed class RemoteTerminalWindow : Window, IMessageReceiver
         // server has nothing to close.
         if (IsLive)
         {
-            Send(TerminalCommands.TerminalClose, new TerminalClose { Session = _session });
+            Send(TerminalCommands.Close, new TerminalClose { Session = _session });
             _log?.Status("Terminal in " + Where + " closed: " + why);
         }
         // Set even when the session never opened, so a TerminalOpened arriving after close is
@@ -217,9 +217,9 @@ public sealed class RemoteTerminalWindow : Window, IMessageReceiver
                 Path = RemotePath,
                 Cols = View.Cols,
                 Rows = View.Rows,
-                Mode = LoginUser is null ? TerminalMode.Interactive : TerminalMode.Login,
+                Mode = LoginUser is null ? TerminalMode.ServerAccount : TerminalMode.Login,
                 LoginUser = LoginUser,
-            }), (uint)TerminalCommands.TerminalOpen, RoundtripId);
+            }), (uint)TerminalCommands.Open, RoundtripId);
         });
     }
 
@@ -232,14 +232,14 @@ public sealed class RemoteTerminalWindow : Window, IMessageReceiver
     {
         switch ((TerminalCommands)msg.CommandId)
         {
-            case TerminalCommands.TerminalOpened:
+            case TerminalCommands.Opened:
                 {
                     var opened = Wire.Decode<TerminalOpened>(msg);
                     // It comes in on the receive loop: decoding is all it does there.
                     Dispatcher.UIThread.Post(() => OpenedOnServer(opened));
                     break;
                 }
-            case TerminalCommands.TerminalRefused:
+            case TerminalCommands.Refused:
                 {
                     var refused = Wire.Decode<TerminalRefused>(msg);
                     // The window stays open with the reason.
@@ -257,7 +257,7 @@ public sealed class RemoteTerminalWindow : Window, IMessageReceiver
                     });
                     break;
                 }
-            case TerminalCommands.TerminalData:
+            case TerminalCommands.Data:
                 {
                     var data = Wire.Decode<TerminalData>(msg);
                     // The lock covers the reorder buffer because this runs on the receive loop
@@ -301,7 +301,7 @@ public sealed class RemoteTerminalWindow : Window, IMessageReceiver
                     }
                     break;
                 }
-            case TerminalCommands.TerminalExit:
+            case TerminalCommands.Exit:
                 {
                     var exit = Wire.Decode<TerminalExit>(msg);
                     Dispatcher.UIThread.Post(() =>
@@ -349,7 +349,7 @@ public sealed class RemoteTerminalWindow : Window, IMessageReceiver
         if (_taken - _acknowledged >= AckEvery && IsLive)
         {
             _acknowledged = _taken;
-            Send(TerminalCommands.TerminalAck, new TerminalAck { Session = _session, Bytes = _taken });
+            Send(TerminalCommands.Ack, new TerminalAck { Session = _session, Bytes = _taken });
         }
         EndIfDrained();
     }
@@ -396,7 +396,7 @@ public sealed class RemoteTerminalWindow : Window, IMessageReceiver
         // A broken stream still tells the server to close the shell while the session is live.
         if (IsLive)
         {
-            Send(TerminalCommands.TerminalClose, new TerminalClose { Session = _session });
+            Send(TerminalCommands.Close, new TerminalClose { Session = _session });
         }
         _log?.Error("Terminal in " + Where + " closed: the server sent " + why);
         Ended("The terminal was closed: the server sent " + why + ".", error: true);
@@ -424,7 +424,7 @@ public sealed class RemoteTerminalWindow : Window, IMessageReceiver
             // 40,000 bytes go as 16,384, 16,384 and 7,232.
             byte[] Chunk = bytes.Length <= 16384 ? bytes : bytes.AsSpan(At, System.Math.Min(16384, bytes.Length - At)).ToArray();
             // Each piece takes the next sequence number, which restarts at 0 with every new shell.
-            Send(TerminalCommands.TerminalData, new TerminalData { Session = _session, Sequence = _typedSequence++, Data = Chunk });
+            Send(TerminalCommands.Data, new TerminalData { Session = _session, Sequence = _typedSequence++, Data = Chunk });
         }
     }
 
@@ -432,7 +432,7 @@ public sealed class RemoteTerminalWindow : Window, IMessageReceiver
     {
         if (IsLive)
         {
-            Send(TerminalCommands.TerminalResize, new TerminalResize { Session = _session, Cols = View.Cols, Rows = View.Rows });
+            Send(TerminalCommands.Resize, new TerminalResize { Session = _session, Cols = View.Cols, Rows = View.Rows });
         }
     }
 

@@ -102,7 +102,7 @@ public class UserAccountViewModel : AccountTreeItem
     }
 
     /// <summary>The parsed type; an unknown or empty one counts as SOCKS5.</summary>
-    private ProxyTypes ParsedProxyType => SocksClient.Parse(_proxyType) is var type && type != ProxyTypes.Invalid ? type : ProxyTypes.Socks5;
+    private ProxyTypes ParsedProxyType => SocksClient.Parse(_proxyType) is var type && type != ProxyTypes.None ? type : ProxyTypes.Socks5;
 
     // radio buttons: selecting one sets the type
     public bool ProxyIsSocks4

@@ -321,7 +321,7 @@ public class UserAccountsViewModel : ViewModelBase
         }
         ProxyTypes type = SocksClient.Parse(account.ProxyType);
         // An unknown or empty type is tested as SOCKS5, the same way the editor shows it.
-        if (type is ProxyTypes.Invalid)
+        if (type is ProxyTypes.None)
         {
             type = ProxyTypes.Socks5;
         }

@@ -6,12 +6,6 @@ using belmetro.server.FileServer.CommunicationObjects;
 
 namespace belmetro.client.Remote;
 
-/// <summary>A request the server answers with a failure.</summary>
-public sealed class RemoteOperationException : Exception
-{
-    public RemoteOperationException(string message) : base(message) { }
-}
-
 /// <summary>The client end of the file server's protocol. Every method sends a request and waits for the
 /// server's answer; <see cref="IMessageReceiver"/> is how the reply lands here.</summary>
 public sealed class RemoteFileSystem : IMessageReceiver, IDisposable
@@ -70,8 +64,8 @@ public sealed class RemoteFileSystem : IMessageReceiver, IDisposable
             // When expected is zero, as for changes, only a refusal can complete the wait. Any
             // ordinary answer is ignored.
             var isExpected = _expected != 0 && id == _expected;
-            var isRefusal = id is Commands.RequestReturnedWithNoData
-                                or Commands.ChangeRejected;
+            var isRefusal = id is Commands.BadPath
+                                or Commands.NotAllowedShareIsReadOnly;
             // Messages that arrive while nothing is waiting, or that are neither the expected
             // answer nor a refusal, are dropped without a reply.
             if (waiting == null || (!isExpected && !isRefusal)) return;
@@ -95,8 +89,8 @@ public sealed class RemoteFileSystem : IMessageReceiver, IDisposable
     /// <summary>The shares the server offers this client.</summary>
     public async Task<List<ShareRootItem>> GetSharesAsync()
     {
-        var reply = await RequestAsync(Commands.RequestListOfShares, null,
-            Commands.RequestListOfShares, Timeout, 0);
+        var reply = await RequestAsync(Commands.GetDriveList, null,
+            Commands.GetDriveList, Timeout, 0);
         using var stream = new MemoryStream(reply.Data ?? Array.Empty<byte>());
         // An empty or missing payload comes back as an empty list rather than null.
         return Serializer.Deserialize<List<ShareRootItem>>(stream) ?? new();
@@ -106,9 +100,9 @@ public sealed class RemoteFileSystem : IMessageReceiver, IDisposable
     public async Task<FolderItems> ListAsync(string shareId, string path)
     {
         var reference = NextReference();
-        var reply = await RequestAsync(Commands.RequestListOfFilesFolders,
+        var reply = await RequestAsync(Commands.GetFolderItemList,
             Proto(new RemotePath { ShareId = shareId, Path = path, RoundtripReference = reference }),
-            Commands.RequestListOfFilesFolders, Timeout, reference);
+            Commands.GetFolderItemList, Timeout, reference);
         var items = Wire.Decode<FolderItems>(reply);
         // Null collections are replaced with empty ones, so callers can enumerate without
         // checking.
@@ -125,8 +119,8 @@ public sealed class RemoteFileSystem : IMessageReceiver, IDisposable
         // Every object in the selection carries the same reference. The caller's objects are
         // modified in place.
         foreach (var item in wire) item.RoundtripReference = reference;
-        var reply = await RequestAsync(Commands.RequestListOfFilesAndFolders,
-            Proto(wire), Commands.RequestListOfFilesAndFolders, Timeout, reference);
+        var reply = await RequestAsync(Commands.GetRemotePaths,
+            Proto(wire), Commands.GetRemotePaths, Timeout, reference);
         using var stream = new MemoryStream(reply.Data ?? Array.Empty<byte>());
         return Serializer.Deserialize<FileDirectoriesToTransfer>(stream) ?? new FileDirectoriesToTransfer();
     }
@@ -135,7 +129,7 @@ public sealed class RemoteFileSystem : IMessageReceiver, IDisposable
     public Task CreateDirectoryAsync(string shareId, string path)
     {
         var reference = NextReference();
-        return ChangeAsync(Commands.CreateDirectory,
+        return ChangeAsync(Commands.CmdCreateDir,
             Proto(new RemotePath { ShareId = shareId, Path = path, RoundtripReference = reference }),
             reference);
     }
@@ -151,14 +145,14 @@ public sealed class RemoteFileSystem : IMessageReceiver, IDisposable
             DirsToDelete = directories?.ToList() ?? new(),
             RoundtripReference = reference
         };
-        return ChangeAsync(Commands.DeleteSelectedFilesOrDirectories, Proto(request), reference);
+        return ChangeAsync(Commands.CmdDelete, Proto(request), reference);
     }
 
     /// <summary>Renames (or moves) one file or folder inside a share.</summary>
     public Task RenameAsync(string shareId, string from, string to, bool isDirectory)
     {
         var reference = NextReference();
-        return ChangeAsync(isDirectory ? Commands.RenameFolder : Commands.RenameFile,
+        return ChangeAsync(isDirectory ? Commands.CmdRenameDir : Commands.CmdRenameFile,
             Proto(new RenameObject { ShareId = shareId, FromName = from, ToName = to,
                 RoundtripReference = reference }), reference);
     }
@@ -228,9 +222,9 @@ public sealed class RemoteFileSystem : IMessageReceiver, IDisposable
             // A refusal comes back in place of the answer.
             return (Commands)(int)reply.CommandId switch
             {
-                Commands.RequestReturnedWithNoData =>
+                Commands.BadPath =>
                     throw new RemoteOperationException(RefusalOf(reply)?.Reason ?? "The server refused the path."),
-                Commands.ChangeRejected =>
+                Commands.NotAllowedShareIsReadOnly =>
                     throw new RemoteOperationException(RefusalOf(reply)?.Reason ?? "The share is read-only."),
                 _ => reply
             };
@@ -263,14 +257,14 @@ public sealed class RemoteFileSystem : IMessageReceiver, IDisposable
         {
             switch ((Commands)(int)msg.CommandId)
             {
-                case Commands.RequestReturnedWithNoData:
-                case Commands.ChangeRejected:
+                case Commands.BadPath:
+                case Commands.NotAllowedShareIsReadOnly:
                     // A refusal carries its request's reference inside RequestRefusal. ReferenceOf
                     // decodes the payload a second time, apart from the decode done by the caller.
                     return RefusalOf(msg)?.Reference;
-                case Commands.RequestListOfFilesFolders:
+                case Commands.GetFolderItemList:
                     return Wire.Decode<FolderItems>(msg)?.RoundtripReference;
-                case Commands.RequestListOfFilesAndFolders:
+                case Commands.GetRemotePaths:
                     using (var stream = new MemoryStream(msg.Data ?? Array.Empty<byte>()))
                         return Serializer.Deserialize<FileDirectoriesToTransfer>(stream)?.RoundtripReference;
                 default:

@@ -53,14 +53,14 @@ public class ClientManager : IDisposable, IMessageTransport
 
 
 
-    private readonly BandWidthCounter2 _bandwidthCounterUploadTotal = new();
-    private readonly BandWidthCounter2 _bandwidthCounterDownloadTotal = new();
-    private readonly BandWidthCounter2 _bandwidthCounterUploadPayload = new();
-    private readonly BandWidthCounter2 _bandwidthCounterDownloadPayload = new();
-    private readonly BandWidthCounter2 _bandwidthCounterUploadOverhead = new();
-    private readonly BandWidthCounter2 _bandwidthCounterDownloadOverhead = new();
-    private readonly BandWidthCounter2 _bandwidthCounterMessagesIn = new();
-    private readonly BandWidthCounter2 _bandwidthCounterMessagesOut = new();
+    private readonly BandwidthCounter _bandwidthCounterUploadTotal = new();
+    private readonly BandwidthCounter _bandwidthCounterDownloadTotal = new();
+    private readonly BandwidthCounter _bandwidthCounterUploadPayload = new();
+    private readonly BandwidthCounter _bandwidthCounterDownloadPayload = new();
+    private readonly BandwidthCounter _bandwidthCounterUploadOverhead = new();
+    private readonly BandwidthCounter _bandwidthCounterDownloadOverhead = new();
+    private readonly BandwidthCounter _bandwidthCounterMessagesIn = new();
+    private readonly BandwidthCounter _bandwidthCounterMessagesOut = new();
 
     private readonly object _connectionLock = new();
 
@@ -205,16 +205,16 @@ public class ClientManager : IDisposable, IMessageTransport
                     {
                         using IFramedMessageCreator fmc = new FramedMessageCreator(
                             data: null,
-                            command: 2,
-                            toRoundtripId: null,
-                            fromRoundtripId: null,
-                            compressData: false,      // heartbeat contains no data
-                            insertPadding: true,  // have some padding in heartbeat
-                            arrivedThroughTunnel: false,
-                            isMessageMergingRequired: false,
-                            isMessagePartitioningRequired: false, // heartbeat do not require a split
-                            messagePartitionConfirmationRequired: false,
-                            messageKey: _innerCryptoKey,
+                            commandId: 2,
+                            clientRoundtripId: null,
+                            serverRoundtripId: null,
+                            isStream: false,
+                            isSystemMessage: true,
+                            useCompression: false,
+                            useEncryption: false,
+                            confirmMessage: false, // a heartbeat needs no confirmation
+                            confirmWithChecksum: false,
+                            password: _innerCryptoKey,
                             blockSize: _blockSize);
 
                         Log.LogDebug("Sending Heartbeat to {Id}, idle for {Seconds} seconds ago", conn.Id, timeDiff.TotalSeconds);
@@ -501,16 +501,16 @@ public class ClientManager : IDisposable, IMessageTransport
 
             using IFramedMessageCreator fmc = new FramedMessageCreator(
                 data: Wire.Encode(initUnenc),
-                command: 0,
-                toRoundtripId: null,
-                fromRoundtripId: null,
-                compressData: false, // is 99% encrypted data that do not compress anyway
-                insertPadding: true,  // is 99% encrypted data, so compression research will provide you the size of what we have in this packet.
-                arrivedThroughTunnel: true,
-                isMessageMergingRequired: false,
-                isMessagePartitioningRequired: false, // first message should never be sent as partitioned message.
-                messagePartitionConfirmationRequired: false, // is complete (it is the first message)
-                messageKey: null,
+                commandId: 0,
+                clientRoundtripId: null,
+                serverRoundtripId: null,
+                isStream: false,
+                isSystemMessage: true,
+                useCompression: true,
+                useEncryption: false,
+                confirmMessage: false, // the first message is never confirmed.
+                confirmWithChecksum: false, // is complete (it is the first message)
+                password: null,
                 blockSize: _blockSize); // here we go...
 
             // 32767 is the frame size passed for every handshake and control message here; the
@@ -720,16 +720,16 @@ public class ClientManager : IDisposable, IMessageTransport
 
                     using IFramedMessageCreator fmc = new FramedMessageCreator(
                         data: request,
-                        command: 9,
-                        toRoundtripId: null,
-                        fromRoundtripId: null,
-                        compressData: false, // is 99% encrypted data that do not compress anyway
-                        insertPadding: true,  // is 99% encrypted data, so compression research will provide you the size of what we have in this packet.
-                        arrivedThroughTunnel: true,
-                        isMessageMergingRequired: false,
-                        isMessagePartitioningRequired: false,
-                        messagePartitionConfirmationRequired: false,
-                        messageKey: null,
+                        commandId: 9,
+                        clientRoundtripId: null,
+                        serverRoundtripId: null,
+                        isStream: false,
+                        isSystemMessage: true,
+                        useCompression: true,
+                        useEncryption: false,
+                        confirmMessage: false,
+                        confirmWithChecksum: false,
+                        password: null,
                         blockSize: _blockSize);
 
                     connectionToServer.ServerConnection.Send(fmc.GetFirstFramedMessage(32767));
@@ -749,16 +749,16 @@ public class ClientManager : IDisposable, IMessageTransport
 
                     using (IFramedMessageCreator fmc = new FramedMessageCreator(
                                data: request,
-                               command: 16,
-                               toRoundtripId: null,
-                               fromRoundtripId: null,
-                               compressData: false,
-                               insertPadding: true,
-                               arrivedThroughTunnel: true,
-                               isMessageMergingRequired: false,
-                               isMessagePartitioningRequired: false,
-                               messagePartitionConfirmationRequired: false,
-                               messageKey: null,
+                               commandId: 16,
+                               clientRoundtripId: null,
+                               serverRoundtripId: null,
+                               isStream: false,
+                               isSystemMessage: true,
+                               useCompression: true,
+                               useEncryption: false,
+                               confirmMessage: false,
+                               confirmWithChecksum: false,
+                               password: null,
                                blockSize: _blockSize))
                     {
                         connectionToServer.ServerConnection.Send(fmc.GetFirstFramedMessage(32767));
@@ -769,16 +769,16 @@ public class ClientManager : IDisposable, IMessageTransport
                     // transfers secondary streams the primary connection requests.
                     using (IFramedMessageCreator fmc = new FramedMessageCreator(
                                data: null,
-                               command: 5,
-                               toRoundtripId: null,
-                               fromRoundtripId: null,
-                               compressData: false,
-                               insertPadding: true,
-                               arrivedThroughTunnel: true,
-                               isMessageMergingRequired: false,
-                               isMessagePartitioningRequired: false,
-                               messagePartitionConfirmationRequired: false,
-                               messageKey: null,
+                               commandId: 5,
+                               clientRoundtripId: null,
+                               serverRoundtripId: null,
+                               isStream: false,
+                               isSystemMessage: true,
+                               useCompression: true,
+                               useEncryption: false,
+                               confirmMessage: false,
+                               confirmWithChecksum: false,
+                               password: null,
                                blockSize: _blockSize))
                     {
                         CreatedMessage forSend = fmc.GetFirstFramedMessage(32767);
@@ -1436,16 +1436,16 @@ public class ClientManager : IDisposable, IMessageTransport
 
             IFramedMessageCreator fmc = new FramedMessageCreator(
                 data: request,
-                command: 12,
-                toRoundtripId: null,
-                fromRoundtripId: null,
-                compressData: false, // is 99% encrypted data that do not compress anyway
-                insertPadding: true,  // is 99% encrypted data, so compression research will provide you the size of what we have in this packet.
-                arrivedThroughTunnel: false,
-                isMessageMergingRequired: false, // small message
-                isMessagePartitioningRequired: false,
-                messagePartitionConfirmationRequired: false, // is small message and will arrive in one piece only
-                messageKey: _innerCryptoKey,
+                commandId: 12,
+                clientRoundtripId: null,
+                serverRoundtripId: null,
+                isStream: false,
+                isSystemMessage: true,
+                useCompression: false,
+                useEncryption: false,
+                confirmMessage: false,
+                confirmWithChecksum: false, // is small message and will arrive in one piece only
+                password: _innerCryptoKey,
                 blockSize: _blockSize);
 
             sq.Send(fmc);
@@ -1514,16 +1514,16 @@ public class ClientManager : IDisposable, IMessageTransport
 
             IFramedMessageCreator fmc = new FramedMessageCreator(
                 data: request,
-                command: 18,
-                toRoundtripId: null,
-                fromRoundtripId: null,
-                compressData: false,
-                insertPadding: true,
-                arrivedThroughTunnel: false,
-                isMessageMergingRequired: false, // small message
-                isMessagePartitioningRequired: false,
-                messagePartitionConfirmationRequired: false,
-                messageKey: _innerCryptoKey,
+                commandId: 18,
+                clientRoundtripId: null,
+                serverRoundtripId: null,
+                isStream: false,
+                isSystemMessage: true,
+                useCompression: false,
+                useEncryption: false,
+                confirmMessage: false,
+                confirmWithChecksum: false,
+                password: _innerCryptoKey,
                 blockSize: _blockSize);
 
             // straight into the send queue rather than through Send(): the command must get

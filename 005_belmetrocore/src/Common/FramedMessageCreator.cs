@@ -742,11 +742,8 @@ internal class FramedMessageCreator : IFramedMessageCreator
                 dataBytes,
                 _blockSize);
 
-            // Padding up to the block size
-            var remainder = _blockSize - (msgBytes.Length % _blockSize);
-
-            if (remainder == _blockSize)
-                remainder = 0;
+            // Padding up to the block size, as CreateDatagram added it to msgBytes
+            FramedMessageParser.FrameLength(IsMultiPackage, _hasClientRoundtripId, _hasServerRoundtripId, _hasData, _packageNr, _dataSize, _blockSize, out var remainder);
 
             msg.Padding = remainder == 0 ? [] : new byte[remainder];
 

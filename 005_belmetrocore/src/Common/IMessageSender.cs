@@ -7,9 +7,11 @@ public interface IMessageSender
     public void SubscribeMessages(IMessageReceiver imr);
     /// <summary>
     /// Each overload returns the send id, which is the handle for SetSpeedLimit and StopSending.
+    /// Left out, the trailing arguments send a plain message: no stream, compression, encryption or
+    /// confirmation.
     /// </summary>
-    uint Send(byte[] data, uint commandId, uint? clientRoundtripId, uint? serverRoundtripId, bool isStream, bool isCompressed, bool isEncrypted, bool confirmMessage, bool confirmWithChecksum, uint? progressReference = null);
-    uint Send(Stream dataStream, uint commandId, uint? clientRoundtripId, uint? serverRoundtripId, bool isStream, bool isCompressed, bool isEncrypted, bool confirmMessage, bool confirmWithChecksum, uint? progressReference = null);
+    uint Send(byte[] data, uint commandId, uint? clientRoundtripId = null, uint? serverRoundtripId = null, bool isStream = false, bool isCompressed = false, bool isEncrypted = false, bool confirmMessage = false, bool confirmWithChecksum = false, uint? progressReference = null);
+    uint Send(Stream dataStream, uint commandId, uint? clientRoundtripId = null, uint? serverRoundtripId = null, bool isStream = false, bool isCompressed = false, bool isEncrypted = false, bool confirmMessage = false, bool confirmWithChecksum = false, uint? progressReference = null);
     /// <summary>
     /// Offset skips that many bytes of the stream before sending; length further limits how much is
     /// sent.
@@ -19,8 +21,8 @@ public interface IMessageSender
     /// <summary>
     /// Awaits the reply Message instead of returning a send id.
     /// </summary>
-    public Task<Message> SendSync(byte[] data, uint commandId, bool isStream, bool isCompressed, bool isEncrypted, bool confirmMessage, bool confirmWithChecksum);
-    public Task<Message> SendSync(Stream dataStream, uint commandId, bool isStream, bool isCompressed, bool isEncrypted, bool confirmMessage, bool confirmWithChecksum);
+    public Task<Message> SendSync(byte[] data, uint commandId, bool isStream = false, bool isCompressed = false, bool isEncrypted = false, bool confirmMessage = false, bool confirmWithChecksum = false);
+    public Task<Message> SendSync(Stream dataStream, uint commandId, bool isStream = false, bool isCompressed = false, bool isEncrypted = false, bool confirmMessage = false, bool confirmWithChecksum = false);
     /// <summary>
     /// Timeout overloads bound how long the reply is awaited.
     /// </summary>

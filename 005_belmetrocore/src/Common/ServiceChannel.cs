@@ -37,16 +37,16 @@ public sealed class ServiceChannel : IMessageSender
     public void UnSubscribeMessages(IMessageReceiver imr) => _transport.Unsubscribe(imr);
 
     /// <inheritdoc/>
-    public uint Send(byte[] data, uint commandId, uint? clientRoundtripId, uint? serverRoundtripId,
-        bool isStream, bool isCompressed, bool isEncrypted, bool confirmMessage, bool confirmWithChecksum,
+    public uint Send(byte[] data, uint commandId, uint? clientRoundtripId = null, uint? serverRoundtripId = null,
+        bool isStream = false, bool isCompressed = false, bool isEncrypted = false, bool confirmMessage = false, bool confirmWithChecksum = false,
         uint? progressReference = null) =>
         _transport.Send(new FramedMessageCreator(data, commandId, clientRoundtripId, serverRoundtripId,
             isStream, false, isCompressed, isEncrypted, confirmMessage, confirmWithChecksum, _transport.MessageKey,
             _transport.BlockSize) { ServiceId = ServiceId, MessageReference = progressReference });
 
     /// <inheritdoc/>
-    public uint Send(Stream dataStream, uint commandId, uint? clientRoundtripId, uint? serverRoundtripId,
-        bool isStream, bool isCompressed, bool isEncrypted, bool confirmMessage, bool confirmWithChecksum,
+    public uint Send(Stream dataStream, uint commandId, uint? clientRoundtripId = null, uint? serverRoundtripId = null,
+        bool isStream = false, bool isCompressed = false, bool isEncrypted = false, bool confirmMessage = false, bool confirmWithChecksum = false,
         uint? progressReference = null) =>
         Send(dataStream, 0, commandId, clientRoundtripId, serverRoundtripId, isStream, isCompressed,
             isEncrypted, confirmMessage, confirmWithChecksum, progressReference);
@@ -77,14 +77,14 @@ public sealed class ServiceChannel : IMessageSender
     }
 
     /// <inheritdoc/>
-    public Task<Message> SendSync(byte[] data, uint commandId, bool isStream, bool isCompressed, bool isEncrypted,
-        bool confirmMessage, bool confirmWithChecksum) =>
+    public Task<Message> SendSync(byte[] data, uint commandId, bool isStream = false, bool isCompressed = false, bool isEncrypted = false,
+        bool confirmMessage = false, bool confirmWithChecksum = false) =>
         new SyncMessage(this).SendSyncMessage(data, commandId, isStream, isCompressed, isEncrypted,
             confirmMessage, confirmWithChecksum);
 
     /// <inheritdoc/>
-    public Task<Message> SendSync(Stream dataStream, uint commandId, bool isStream, bool isCompressed,
-        bool isEncrypted, bool confirmMessage, bool confirmWithChecksum) =>
+    public Task<Message> SendSync(Stream dataStream, uint commandId, bool isStream = false, bool isCompressed = false,
+        bool isEncrypted = false, bool confirmMessage = false, bool confirmWithChecksum = false) =>
         new SyncMessage(this).SendSyncMessage(dataStream, commandId, isStream, isCompressed, isEncrypted,
             confirmMessage, confirmWithChecksum);
 

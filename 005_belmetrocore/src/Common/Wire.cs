@@ -47,5 +47,5 @@ public static class Wire
 
     /// <summary>Decodes the complete frame of a received message.</summary>
     /// <exception cref="InvalidDataException">The frame holds something other than T.</exception>
-    public static T Decode<T>(Message message) => Decode<T>(message.RequiredData);
+    public static T Decode<T>(this Message message) => Decode<T>(message.RequiredData);
 }

@@ -419,15 +419,15 @@ namespace belmetro.core.Partitioning
                                 messageData = _mergedDataBuffer.GetAllBytes();
                                 totalDataSize = (uint)messageData.Length;
                             }
-                            var message = new Message(_isMultiPackage, false, false,
+                            var mergedMessage = new Message(_isMultiPackage, false, false,
                                 messageToMerge.HasClientRoundTripId,
                                 messageToMerge.HasServerRoundTripId,
                                 messageToMerge.HasData,
                                 true, false, false, true, messageToMerge.DoConfirmMessage, messageToMerge.DoConfirmChecksum,
                                 _commandId, messageToMerge.MessageId, 0, ClientRoundtripId, ServerRoundtripId, _totalDataSize, totalDataSize,
-                                messageData);
-                            message.ServiceId = _serviceId;
-                            OnMessageMerged(message);
+                                messageData, messageToMerge.BlockSize);
+                            mergedMessage.ServiceId = _serviceId;
+                            OnMessageMerged(mergedMessage);
                         }
 
                         // The frame's data is dropped once it is copied, so that only the merged

@@ -57,7 +57,7 @@ namespace belmetro.core.SendQueue
         private object _messageQueueLock = new object();
         private List<CreatedMessage> _messageQueue = new List<CreatedMessage>();
 
-        private BandWidthCounter2 _bandwidth = new BandWidthCounter2();
+        private BandwidthCounter _bandwidth = new BandwidthCounter();
         /// <summary>
         /// Both signals start at count 1, so the first wait returns at once.
         /// </summary>
@@ -115,7 +115,7 @@ namespace belmetro.core.SendQueue
                     {
                         // Switching the limit on starts a fresh counter, so traffic sent before
                         // the call does not count against it. An unknown sendId is ignored.
-                        _sendStreams[sendId].Bandwidth = new BandWidthCounter2();
+                        _sendStreams[sendId].Bandwidth = new BandwidthCounter();
                     }
                 }
             }
@@ -135,7 +135,7 @@ namespace belmetro.core.SendQueue
         {
             var stream = new MemoryStream();
             Serializer.Serialize(stream, messagePartitionConfirmRequest);
-            using var fmc = new FramedMessageCreator(stream, 0, stream.Length, (int)MessageType.MessagePartitionConfirmRequest, password: _password, blockSize: _blockSize);
+            using var fmc = new FramedMessageCreator(stream, 0, stream.Length, (int)SystemMessages.ConfirmMessagePartition, null, null, false, true, false, false, false, false, _password, _blockSize);
             ProtocolStats.ConfirmRequest();
             // Confirm requests and responses go to the front of the message queue.
             Send(fmc.GetFirstFramedMessage(), true);
@@ -150,7 +150,7 @@ namespace belmetro.core.SendQueue
         {
             var stream = new MemoryStream();
             Serializer.Serialize(stream, messagePartitionConfirmResponse);
-            using var fmc = new FramedMessageCreator(stream, 0, stream.Length, (int)MessageType.MessagePartitionConfirmResponse, password: _password, blockSize: _blockSize);
+            using var fmc = new FramedMessageCreator(stream, 0, stream.Length, (int)SystemMessages.ConfirmMessagePartitionResponse, null, null, false, true, false, false, false, false, _password, _blockSize);
             ProtocolStats.ConfirmResponse();
             Send(fmc.GetFirstFramedMessage(), true);
         }
@@ -261,7 +261,7 @@ namespace belmetro.core.SendQueue
             if (messageId > 0)
             {
                 var data = Wire.Encode(new StopTransferObject { MessageId = messageId });
-                using var fmc2 = new FramedMessageCreator(data, (int)MessageType.StopMessageRequest, password: _password, blockSize: _blockSize);
+                using var fmc2 = new FramedMessageCreator(data, (int)SystemMessages.StopSendTransfer, null, null, false, true, false, false, false, false, _password, _blockSize);
                 Send(fmc2.GetFirstFramedMessage(), true);
             }
 
@@ -404,10 +404,9 @@ namespace belmetro.core.SendQueue
                 {
                     if (message.Msg.HasData && message.Msg.DataSize.HasValue)
                     {
-                        // DataSent counts payload without padding, while TotalDataSent counts the
-                        // full frame data. DataSize 1024 with 16 bytes of padding adds 1008 and
-                        // 1024.
-                        dataSize = (int)message.Msg.DataSize.Value - message.Msg.Padding.Length;
+                        // DataSize is the frame's payload; its padding comes after it and is not
+                        // counted, so DataSent ends equal to the bytes the message carries.
+                        dataSize = (int)message.Msg.DataSize.Value;
                         stream.DataSent += (ulong)dataSize;
                         stream.TotalDataSent += message.Msg.DataSize.Value;
                     }
@@ -811,7 +810,7 @@ namespace belmetro.core.SendQueue
         internal ulong DataSent { get; set; }
         internal bool HasSpeedLimit { get; set; }
         internal int SpeedLimit { get; set; }
-        internal BandWidthCounter2 Bandwidth { get; set; }
+        internal BandwidthCounter Bandwidth { get; set; }
         internal object VariableLock { get; } = new object();
     }
 

@@ -596,7 +596,7 @@ namespace belmetro.core.Server
             // until the sweep times it out.
             switch ((SystemMessages)msg.CommandId)
             {
-                case SystemMessages.TunnelInit:
+                case SystemMessages.InitConnection:
                     InitConnection(id, orphan, msg);
                     break;
                 case SystemMessages.AuthenticateCredentials:
@@ -700,7 +700,7 @@ namespace belmetro.core.Server
 
             // Framed without the session key, which does not exist until AddSession runs. It still
             // rides the tunnel ciphers armed in InitConnection.
-            using (IFramedMessageCreator framedMessageCreator = new FramedMessageCreator(responseBytes, (uint)SystemMessages.AuthenticationStatus, null, null, false, true, true, false, false, false, NoMessageKey, _blockSize))
+            using (IFramedMessageCreator framedMessageCreator = new FramedMessageCreator(responseBytes, (uint)SystemMessages.AuthenticationResponse, null, null, false, true, true, false, false, false, NoMessageKey, _blockSize))
             {
                 orphan.Connection.Send(framedMessageCreator.GetFirstFramedMessage(int.MaxValue), false);
             }
@@ -735,7 +735,7 @@ namespace belmetro.core.Server
             var protocol = ProtocolVersion.Choose(msgObject.ProtocolMin, msgObject.ProtocolMax);
             if (protocol == null)
             {
-                var reason = ProtocolVersion.Describe(msgObject.ProtocolMin, msgObject.ProtocolMax, "client", serverIsOlder: true);
+                var reason = ProtocolVersion.Describe(msgObject.ProtocolMin, msgObject.ProtocolMax, "client");
                 Log.LogInformation($"Server - {reason} Connection {connectionId} refused.");
                 SendVersionRejectedAndClose(orphan, reason);
                 return;
@@ -841,7 +841,7 @@ namespace belmetro.core.Server
             var signed = Wire.Encode(responses);
             // The response is RSA-encrypted to the client's key. The 2048 size given here has to
             // match the key the client sent.
-            using (IFramedMessageCreator framedMessageCreator = new FramedMessageCreator(RsaCrypto.EncryptData(signed, 2048, orphan.ClientPublicRsaKey, RSAEncryptionPadding.OaepSHA512), (uint)SystemMessages.TunnelInitResponse, null, null, false, true, true, false, false, false, NoMessageKey, _blockSize))
+            using (IFramedMessageCreator framedMessageCreator = new FramedMessageCreator(RsaCrypto.EncryptData(signed, 2048, orphan.ClientPublicRsaKey, RSAEncryptionPadding.OaepSHA512), (uint)SystemMessages.ConfirmConnection, null, null, false, true, true, false, false, false, NoMessageKey, _blockSize))
             {
                 var createdMessage = framedMessageCreator.GetFirstFramedMessage(int.MaxValue);
                 orphan.Connection.Send(createdMessage, false);
@@ -921,7 +921,7 @@ namespace belmetro.core.Server
         private void SendLostSessionAndClose(OrphanConnection orphan, string reason)
         {
             var connection = orphan.Connection;
-            using (IFramedMessageCreator framedMessageCreator = new FramedMessageCreator(null, (uint)SystemMessages.SessionLost, null, null, false, true, false, false, false, false, NoMessageKey, _blockSize))
+            using (IFramedMessageCreator framedMessageCreator = new FramedMessageCreator(null, (uint)SystemMessages.LostSession, null, null, false, true, false, false, false, false, NoMessageKey, _blockSize))
             {
                 connection.Send(framedMessageCreator.GetFirstFramedMessage(int.MaxValue), false);
             }

@@ -278,7 +278,7 @@ namespace belmetro.core.Server
 
             IFramedMessageCreator fmc = new FramedMessageCreator(
                 data,
-                (uint)SystemMessages.UploadSpeedLimit,
+                (uint)SystemMessages.SetClientSpeedLimit,
                 null,
                 null,
                 false,
@@ -461,12 +461,6 @@ namespace belmetro.core.Server
                 switch (systemMessage)
                 {
                     // Handshake messages need no handling once a connection belongs to a session.
-                    case SystemMessages.HelloMessage:
-                        break;
-                    case SystemMessages.ClientHello:
-                        break;
-                    case SystemMessages.ServerHello:
-                        break;
                     case SystemMessages.AuthenticateCredentials:
                         break;
                     case SystemMessages.AuthenticationResponse:
@@ -488,7 +482,7 @@ namespace belmetro.core.Server
                     case SystemMessages.Heartbeat:
                         using (IFramedMessageCreator fmc = new FramedMessageCreator(
                             null,
-                            (uint)SystemMessages.HeartbeatAck,
+                            (uint)SystemMessages.Heartbeat,
                             null,
                             null,
                             false,
@@ -631,7 +625,7 @@ namespace belmetro.core.Server
 
                 IFramedMessageCreator fmc = new FramedMessageCreator(
                 data,
-                (uint)SystemMessages.StopSendTransfer,
+                (uint)SystemMessages.StopReceiveTransfer,
                 null,
                 null,
                 false,

@@ -16,7 +16,7 @@ namespace belmetro.core.Utils
         /// none is provided: an encrypted message then has nothing to open and is an error here, not data to
         /// silently accept still-encrypted (or worse, still-compressed) as if it were opened.</param>
         /// <param name="maxDecompressed">Ceiling for any inflated payload (defaults to 64 MiB).</param>
-        public static Message ExtractMessage(Message message, string? password, long maxDecompressed = 67108864)
+        public static Message ExtractMessage(Message message, string? password = null, long maxDecompressed = 67108864)
         {
             // Decrypt before decompress: the sender compresses first and then encrypts,
             // so decryption must come first to reverse the order
@@ -31,7 +31,7 @@ namespace belmetro.core.Utils
                 // The salt size, algorithm and padding must match the sender's settings, or
                 // decryption fails.
                 DecryptionBuffer decrypter = new(password, AutoSaltSizes.Salt32, SymmetricCryptoAlgorithm.AES_256_CBC, PaddingMode.PKCS7);
-                decrypter.AddData(message.RequiredData, includeOwnerCheck: true);
+                decrypter.AddData(message.RequiredData, lastData: true);
                 message.Data = decrypter.GetData();
                 // The flag is cleared so a second call does not decrypt again; the same message
                 // instance is changed in place and returned.
@@ -44,7 +44,7 @@ namespace belmetro.core.Utils
                 // The maximum is 64 MiB, which is 64 × 1024 × 1024 = 67108864 bytes, and it bounds
                 // how large a small payload may inflate.
                 DecompressionBuffer decompressor = new(maxDecompressed, false);
-                decompressor.AddData(message.RequiredData, includeOwnerCheck: true);
+                decompressor.AddData(message.RequiredData, lastData: true);
                 message.Data = decompressor.GetData();
                 message.IsCompressed = false;
             }

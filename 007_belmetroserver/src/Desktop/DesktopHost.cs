@@ -16,7 +16,7 @@ public sealed class DesktopHost : IDisposable
 	private readonly Stopwatch _since = new();
 	private static readonly TimeSpan ClipboardInterval = TimeSpan.FromMilliseconds(250);
 	private readonly Stopwatch _clipboardSince = new();
-	private DesktopClipboard? _clipboard;
+	private ClipboardContent? _clipboard;
 	private long _clipboardVersion;
 	private IDesktopAudio? _audio;
 	private readonly object _audioLock = new();
@@ -247,12 +247,12 @@ public sealed class DesktopHost : IDisposable
 	public bool Resize(int width, int height) { lock (_lock) return !_disposed && _source.Resize(width, height); }
 
 	/// <summary>Takes plain text from one viewer to the desktop's clipboard.
-	/// <see cref="Clipboard(DesktopClipboard)"/> sets rich text and images.</summary>
-	public void Clipboard(string text) => Clipboard(new DesktopClipboard(text, null, null, null));
+	/// <see cref="Clipboard(ClipboardContent)"/> sets rich text and images.</summary>
+	public void Clipboard(string text) => Clipboard(new ClipboardContent(text, null, null, null));
 
 	/// <summary>Takes one viewer's clipboard content to the desktop. Content that is the
 	/// same as what the desktop already holds is ignored.</summary>
-	public void Clipboard(DesktopClipboard content)
+	public void Clipboard(ClipboardContent content)
 	{
 		lock (_lock)
 		{
@@ -270,7 +270,7 @@ public sealed class DesktopHost : IDisposable
 	/// holds now either way. Version and content are returned together so one clipboard → one
 	/// number, whoever asks — comparing the number is how each viewer sends it once instead of
 	/// each sending what the others just sent.</summary>
-	public (long Version, DesktopClipboard? Content) ReadClipboard()
+	public (long Version, ClipboardContent? Content) ReadClipboard()
 	{
 		lock (_lock)
 		{

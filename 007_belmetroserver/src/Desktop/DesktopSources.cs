@@ -12,7 +12,7 @@ using belmetro.server.Settings.Controllers;
 namespace belmetro.server.Desktop;
 
 /// <summary>Which desktop this process can show, decided from how it was launched.</summary>
-public static class DesktopSources
+public static partial class DesktopSources
 {
     /// <summary>The desktop this server can show, chosen by platform and by how this process was launched.</summary>
     public static IBuiltInDesktop ForThisMachine()

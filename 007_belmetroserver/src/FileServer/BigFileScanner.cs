@@ -15,7 +15,7 @@ public static class BigFileScanner
     {
         BigScanResult result;
         // UTF-16 text is read in two-byte code units; any other kind is scanned byte by byte.
-        int unit = request.Text is BigTextKind.Utf16 or BigTextKind.Utf16Be ? 2 : 1;
+        int unit = request.Text is BigTextKind.Utf16Le or BigTextKind.Utf16Be ? 2 : 1;
         long start = Math.Max(request.Offset, request.TextStart);
 
         /* A code unit never straddles a window boundary: alignment is a kind
@@ -68,7 +68,7 @@ public static class BigFileScanner
             int length = pattern.Bytes?.Length ?? 0;
             if (length == 0 || length > MaxPatternBytes)
                 return $"A pattern is 1 to {MaxPatternBytes} bytes";
-            if (request.Text is BigTextKind.Utf16 or BigTextKind.Utf16Be && (length & 1) != 0)
+            if (request.Text is BigTextKind.Utf16Le or BigTextKind.Utf16Be && (length & 1) != 0)
                 return "A UTF-16 pattern is whole code units";
         }
 

@@ -115,7 +115,7 @@ namespace belmetro.server.FileServer
             ProtoBuf.Serializer.Serialize(stream, new RequestRefusal { Reference = reference, Reason = reason });
             stream.Position = 0;
 
-            session.Channel(Channels.Control)
+            session.Channel(Services.FileServer)
                 .Send(stream, (uint)refusal, msg.ClientRoundtripId);
         }
 
@@ -207,7 +207,7 @@ namespace belmetro.server.FileServer
                     var stream = new MemoryStream();
                     ProtoBuf.Serializer.Serialize(stream, sendFiles);
 
-                    session.Channel(Channels.Control)
+                    session.Channel(Services.FileServer)
                         .Send(stream, msg.CommandId, msg.ClientRoundtripId);
                     break;
                 }
@@ -380,7 +380,7 @@ namespace belmetro.server.FileServer
                                 ResponseId = msg.ClientRoundtripId,
                                 MaxParallelUploads = MaxParallelDownloadsPerSession
                             };
-                            session.Channel(Channels.Control).SubscribeMessages(fileSendManager);
+                            session.Channel(Services.FileServer).SubscribeMessages(fileSendManager);
                             SessionFileUploadManagers.Add(session.SessionId, fileSendManager);
                             WatchSession(session);
                         }
@@ -428,7 +428,7 @@ namespace belmetro.server.FileServer
                     ErrorText = share is null ? "No such share" : "Destination write protected"
                 };
                 var statusBytes = Wire.Encode(status);
-                session.Channel(Channels.Control)
+                session.Channel(Services.FileServer)
                        .Send(statusBytes, (uint)Commands.FileTransferStatusReply, msg.ClientRoundtripId, null, false, true, true);
                 return;
             }
@@ -447,7 +447,7 @@ namespace belmetro.server.FileServer
                     ErrorText = "Destination is outside the share"
                 };
                 var refusalBytes = Wire.Encode(refusal);
-                session.Channel(Channels.Control)
+                session.Channel(Services.FileServer)
                        .Send(refusalBytes, (uint)Commands.FileTransferStatusReply, msg.ClientRoundtripId, null, false, true, true);
                 return;
             }
@@ -467,7 +467,7 @@ namespace belmetro.server.FileServer
                     WatchSession(session);
                 }
 
-                SessionFileDownloadManagers[session.SessionId].ReceiveFile(roundtripId.Value, fileReceiverInit, session.Channel(Channels.Control));
+                SessionFileDownloadManagers[session.SessionId].ReceiveFile(roundtripId.Value, fileReceiverInit, session.Channel(Services.FileServer));
             }
         }
 
@@ -612,7 +612,7 @@ namespace belmetro.server.FileServer
             }
             catch (Exception ex)
             {
-                SendBadPath(msg, session, reference, SafeError.For(session.Channel(Channels.Control), ex));
+                SendBadPath(msg, session, reference, SafeError.For(session.Channel(Services.FileServer), ex));
             }
         }
 
@@ -673,7 +673,7 @@ namespace belmetro.server.FileServer
                     IsReadOnly = share.IsReadOnly
                 };
 
-                session.Channel(Channels.Control)
+                session.Channel(Services.FileServer)
                     .Send(Wire.Encode(reply), msg.CommandId, msg.ClientRoundtripId, null, false, true);
             });
         }
@@ -707,7 +707,7 @@ namespace belmetro.server.FileServer
             {
                 var reply = WriteEdited(target, content, save.ExpectedVersion, save.RoundtripReference);
 
-                session.Channel(Channels.Control).Send(Wire.Encode(reply), msg.CommandId, msg.ClientRoundtripId);
+                session.Channel(Services.FileServer).Send(Wire.Encode(reply), msg.CommandId, msg.ClientRoundtripId);
             });
         }
 
@@ -788,7 +788,7 @@ namespace belmetro.server.FileServer
                     IsReadOnly = share!.IsReadOnly
                 };
 
-                session.Channel(Channels.Control).Send(Wire.Encode(reply), msg.CommandId, msg.ClientRoundtripId);
+                session.Channel(Services.FileServer).Send(Wire.Encode(reply), msg.CommandId, msg.ClientRoundtripId);
             });
         }
 
@@ -838,7 +838,7 @@ namespace belmetro.server.FileServer
                     Modified = File.GetLastWriteTimeUtc(target).Ticks
                 };
 
-                session.Channel(Channels.Control).Send(Wire.Encode(reply), msg.CommandId, msg.ClientRoundtripId, null, false, true);
+                session.Channel(Services.FileServer).Send(Wire.Encode(reply), msg.CommandId, msg.ClientRoundtripId, null, false, true);
             });
         }
 
@@ -902,14 +902,14 @@ namespace belmetro.server.FileServer
 
                     result.Modified = File.GetLastWriteTimeUtc(target).Ticks;
 
-                    session.Channel(Channels.Control).Send(Wire.Encode(result), msg.CommandId, msg.ClientRoundtripId, null, false, true);
+                    session.Channel(Services.FileServer).Send(Wire.Encode(result), msg.CommandId, msg.ClientRoundtripId, null, false, true);
                 }
                 catch (Exception ex)
                 {
                     // Errors are caught inside the task because nothing awaits it. Without this
                     // catch the client would get no answer and the semaphore slot would still be
                     // released by finally.
-                    SendBadPath(msg, session, request.RoundtripReference, SafeError.For(session.Channel(Channels.Control), ex));
+                    SendBadPath(msg, session, request.RoundtripReference, SafeError.For(session.Channel(Services.FileServer), ex));
                 }
                 finally
                 {
@@ -1071,7 +1071,7 @@ namespace belmetro.server.FileServer
                 // pieces of other saves.
                 var reply = WriteEdited(target, complete.Content, complete.ExpectedVersion, chunk.RoundtripReference);
 
-                session.Channel(Channels.Control).Send(Wire.Encode(reply), msg.CommandId, msg.ClientRoundtripId);
+                session.Channel(Services.FileServer).Send(Wire.Encode(reply), msg.CommandId, msg.ClientRoundtripId);
             });
         }
 
@@ -1079,7 +1079,7 @@ namespace belmetro.server.FileServer
         {
             var stream = new MemoryStream();
             ProtoBuf.Serializer.Serialize(stream, FileManager.GetDriveList(session.Username, session.SessionId));
-            session.Channel(Channels.Control)
+            session.Channel(Services.FileServer)
                 .Send(stream, msg.CommandId, msg.ClientRoundtripId);
         }
 
@@ -1112,7 +1112,7 @@ namespace belmetro.server.FileServer
 
             byte[] data = Wire.Encode(folderItems);
 
-            session.Channel(Channels.Control)
+            session.Channel(Services.FileServer)
                 .Send(data, msg.CommandId, msg.ClientRoundtripId);
         }
 

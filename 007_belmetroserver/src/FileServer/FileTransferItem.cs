@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using belmetro.server.FileServer.CommunicationObjects;
 using belmetro.server.FileServer.Controllers;
+using belmetro.core.Utils;
 
 namespace belmetro.server.FileServer
 {

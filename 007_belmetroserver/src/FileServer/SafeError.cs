@@ -26,7 +26,7 @@ public static class SafeError
     {
         // Only a sender in the client role gets a fixed sentence; a null sender gets the raw
         // message.
-        if (sender is not { Role: ConnectionRole.Client })
+        if (sender is not { Role: SenderRole.Client })
             return ex.Message;
 
         TransferLog.Error("safe-error", 0, $"told the client only: {Describe(ex)}", ex);

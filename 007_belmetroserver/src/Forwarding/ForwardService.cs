@@ -39,7 +39,7 @@ public sealed class ForwardService : IDisposable
     private readonly Func<FileServerCoreConfiguration> _configuration;
     private readonly Func<string, IReadOnlyCollection<string>> _allowed;
     private readonly Func<string, TunnelKind, bool> _mayUseDesktop;
-    private readonly Desktop.IBuiltInDesktop _builtIn;
+    private readonly Desktop.IBuiltInDesktop? _builtIn;
 
     /// <summary>Checks the open connections against the settings every <see cref="RecheckInterval"/>.</summary>
     private readonly Timer _recheck;
@@ -67,7 +67,7 @@ public sealed class ForwardService : IDisposable
         Func<string, TunnelKind, bool>? mayUseDesktop = null,
         Desktop.IBuiltInDesktop? builtInDesktop = null)
     {
-        _builtIn = builtInDesktop ?? Desktop.DesktopSources.ForThisMachine();
+        _builtIn = builtInDesktop;
         _configuration = configuration ?? FileServerCoreConfigurationController.LoadFileServerCoreConfiguration;
         // An account that is missing or disabled is given no tunnels at all.
         _allowed = allowed
@@ -206,40 +206,28 @@ public sealed class ForwardService : IDisposable
             }
         }
 
-        // A connection reached over WebSocket can carry only a plain socket tunnel.
-        if (channel is WebSocketServiceChannel && tunnel.Kind != TunnelKind.Socket)
-        {
-            Refuse($"The tunnel {request.Tunnel} cannot be used in a web browser");
-            return;
-        }
-
         TcpClient target;
+        System.IO.Stream service;
         IDisposable owner;
         if (desktop)
         {
-            var built = _builtIn.Select(tunnel.Kind);
-            owner = built;
-            try
-            {
-                using var timeout = new CancellationTokenSource(ConnectTimeout);
-                target = await built.Connect(timeout.Token).ConfigureAwait(false);
-            }
-            catch (OperationCanceledException)
-            {
-                // The built-in source is let go before refusing, because no connection will own
-                // it.
-                _ = built.DisposeAsync();
-                Refuse($"Connecting to the server's remote desktop ({built.Description}) did not answer");
-                return;
-            }
+            // The built-in desktop gives a stream to itself at once, or says why it cannot; a server
+            // handed no built-in desktop has none to give.
+            var why = "this server has no built-in desktop";
+            System.IO.Stream? built;
+            try { built = _builtIn?.Open(out why); }
             catch (Exception ex)
             {
-                _ = built.DisposeAsync();
-                Refuse($"Could not reach the server's remote desktop ({built.Description})", ex.Message);
+                Refuse($"Could not reach {BuiltInHost}", ex.Message);
                 return;
             }
-            // The connection to the service below counts as the server's desktop server being in use, so that it will not quit at its idle timer while it is in use though no frame is flowing.
-            built.InUse();
+            if (built == null)
+            {
+                Refuse($"Could not reach {BuiltInHost}: {why}");
+                return;
+            }
+            service = built;
+            owner = built;
         }
         else
         {
@@ -262,6 +250,7 @@ public sealed class ForwardService : IDisposable
                 Refuse($"Could not reach {tunnel.Host}:{tunnel.Port}", ex.Message);
                 return;
             }
+            service = target.GetStream();
         }
 
         // The stream id is taken before the limits are checked, so a refused open still uses up an
@@ -270,7 +259,7 @@ public sealed class ForwardService : IDisposable
             d => channel.Send(Wire.Encode(d), (uint)ForwardCommands.Data, roundtripId),
             a => channel.Send(Wire.Encode(a), (uint)ForwardCommands.Ack, roundtripId),
             c => channel.Send(Wire.Encode(c), (uint)ForwardCommands.Close, roundtripId));
-        var connection = new Connection(this, stream, target.GetStream(), owner, session, tunnel, desktop);
+        var connection = new Connection(this, stream, service, owner, session, tunnel, desktop);
         // Counting and adding share one lock, so two opens at once cannot both take the last place
         // under either limit.
         lock (_lock)
@@ -278,7 +267,7 @@ public sealed class ForwardService : IDisposable
             var onUser = _connections.Values.Count(c => string.Equals(c.Username, session.Username, StringComparison.OrdinalIgnoreCase));
             if (_connections.Count >= MaxStreams || onUser >= MaxStreamsPerUser)
             {
-                target.Close();
+                owner.Dispose();
                 Refuse("The server has no room left for another connection through a tunnel");
                 return;
             }

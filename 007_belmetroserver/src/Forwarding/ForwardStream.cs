@@ -46,9 +46,11 @@ public sealed class ForwardStream : System.IO.Stream
 
     private int _closed, _closedHere, _endedRaised;
 
-    public ForwardStream(uint id, Action<ForwardData> sendData, Action<ForwardAck> sendAck, Action<ForwardClose> sendClose)
+    /// <param name="firstSequence">The first piece this side sends: one on the side that opened, whose open carried piece zero.</param>
+    public ForwardStream(uint id, Action<ForwardData> sendData, Action<ForwardAck> sendAck, Action<ForwardClose> sendClose, long firstSequence = 0)
     {
         Id = id;
+        _sequence = firstSequence;
         _sendData = sendData;
         _sendAck = sendAck;
         _sendClose = sendClose;

@@ -573,7 +573,7 @@ internal sealed class UdpFlow : IDisposable
 
     private void SendAck()
     {
-        Span<byte> packet = stackalloc byte[283];
+        Span<byte> packet = stackalloc byte[287];
         Span<long> missing = stackalloc long[32];
         int missingCount;
         long cumulative;

@@ -1,6 +1,6 @@
 using System;
 using System.Text;
-using belmetro.zlib;
+using Ionic.Zlib;
 
 namespace belmetro.core.Utils.Compression
 {
@@ -87,38 +87,43 @@ namespace belmetro.core.Utils.Compression
         private void Compress(byte[] data)
         {
             // The input is fed to zlib in slices of at most COMPRESSIONBUFFERSIZE bytes; the scratch
-            // _compressedBytes holds the output of each slice.
+            // _compressedBytes holds the output of each call.
             int offset = 0;
             _compressingStream.InputBuffer = data;
             int remaining;
             do
             {
-                // With empty input the loop exits at once, so an empty last batch issues no Finish
-                // call here and EndDeflate alone closes the stream.
                 remaining = Math.Min(COMPRESSIONBUFFERSIZE, data.Length - offset);
-                if (remaining == 0)
+                // Last slice of the last batch: finish the stream. An empty last batch still
+                // finishes it, so what deflate holds back comes out.
+                bool lastSlice = _gotLastBatch && remaining + offset == data.Length;
+                if (remaining == 0 && !lastSlice)
                 {
                     break;
                 }
                 _compressingStream.NextIn = offset;
                 _compressingStream.AvailableBytesIn = remaining;
-                _compressingStream.NextOut = 0;
-                _compressingStream.AvailableBytesOut = _compressedBytes!.Length;
 
-                if (_gotLastBatch && remaining + offset == data.Length)
+                // A full output window leaves input behind (and, when finishing, output), so deflate
+                // is called until the slice is consumed and, for the last one, the stream has ended.
+                int result;
+                do
                 {
-                    // Last slice of the last batch: finish the stream.
-                    _compressingStream.Deflate(FlushType.Finish);
-                }
-                else
-                {
-                    // No flush, so the DEFLATE state carries across calls.
-                    _compressingStream.Deflate(FlushType.None);
-                }
+                    _compressingStream.NextOut = 0;
+                    _compressingStream.AvailableBytesOut = _compressedBytes!.Length;
 
-                // Copies only what this call produced; NextOut marks the end of the written
-                // output.
-                _compressedBuffer.AddBytes(_compressedBytes, 0, _compressingStream.NextOut);
+                    // No flush otherwise, so the DEFLATE state carries across calls.
+                    result = _compressingStream.Deflate(lastSlice ? FlushType.Finish : FlushType.None);
+                    if (result < 0)
+                    {
+                        throw new InvalidOperationException($"zlib deflate failed ({result}).");
+                    }
+
+                    // Copies only what this call produced; NextOut marks the end of the written
+                    // output.
+                    _compressedBuffer.AddBytes(_compressedBytes, 0, _compressingStream.NextOut);
+                }
+                while (_compressingStream.AvailableBytesIn > 0 || (lastSlice && result != ZlibConstants.Z_STREAM_END));
                 offset += remaining;
             }
             while (offset != data.Length);

@@ -1,6 +1,6 @@
 using System;
 using System.Text;
-using belmetro.zlib;
+using Ionic.Zlib;
 
 namespace belmetro.core.Utils.Compression
 {

@@ -234,8 +234,10 @@ namespace belmetro.core.Utils.Crypto
 				return;
 			}
 
-			// The next record overwrites _opened, so a sink must copy what it keeps.
-			sink(_opened, OpenRecord(record), adoptable: false);
+			// The next record overwrites _opened, so a sink must copy what it keeps. Opened first:
+			// OpenRecord may replace _opened with a larger buffer.
+			int opened = OpenRecord(record);
+			sink(_opened, opened, adoptable: false);
 		}
 
 		/// <summary>Length of the encrypted record, rejected before it is read so a corrupt header cannot drive a huge decrypt.</summary>

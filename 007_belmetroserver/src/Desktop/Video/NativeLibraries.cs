@@ -37,5 +37,9 @@ internal static class NativeLibraries
         ["belmetro-svtav1"] = OperatingSystem.IsWindows()
             ? ["SvtAv1Enc.dll", "libSvtAv1Enc.dll"]
             : ["libSvtAv1Enc.so.3", "libSvtAv1Enc.so.2", "libSvtAv1Enc.so.1", "libSvtAv1Enc.so"],
+        // FFmpeg 5.1, whose structures Ffmpeg and FfmpegVideoEncoder know (Debian 12's
+        // libavcodec59 and libavutil57).
+        ["belmetro-avcodec"] = OperatingSystem.IsWindows() ? ["avcodec-59.dll"] : ["libavcodec.so.59"],
+        ["belmetro-avutil"] = OperatingSystem.IsWindows() ? ["avutil-57.dll"] : ["libavutil.so.57"],
     };
 }

@@ -150,7 +150,7 @@ namespace belmetro.server.FileServer.ClientProfileManager
             // The file is written to a temp file and flushed to disk, then moved over the real
             // one, so a crash leaves the old file or the new one and never a half-written file.
             var tempPath = FilePath + ".tmp";
-            using (var output = new FileStream(tempPath, FileMode.Create, FileAccess.Write, FileShare.None)) { output.Write(jsonBytesSave, 0, jsonBytesSave.Length); output.Flush(flushToDisk: true); }
+            using (var output = new FileStream(tempPath, FileMode.Create, FileAccess.Write, System.IO.FileShare.None)) { output.Write(jsonBytesSave, 0, jsonBytesSave.Length); output.Flush(flushToDisk: true); }
             File.Move(tempPath, FilePath, overwrite: true);
         }
     }

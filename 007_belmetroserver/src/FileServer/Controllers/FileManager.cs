@@ -13,65 +13,6 @@ using belmetro.server.FileServer.Models.Performance;
 
 namespace belmetro.server.FileServer.Controllers;
 
-/// <summary>
-/// Keeps byte counts for the current and previous wall-clock second in two slots chosen by the
-/// second's parity, so a rate covers at most the last two seconds.
-/// </summary>
-internal sealed class BandwidthCounter
-{
-    private readonly long[] _seconds = new long[2];
-    private readonly object _syncLock = new();
-    private DateTime _lastAddedTime;
-
-    public void AddByteCount(long byteCount)
-    {
-        var nowTime = DateTime.UtcNow;
-        lock (_syncLock)
-        {
-            var elapsedTime = nowTime - _lastAddedTime;
-            _lastAddedTime = nowTime;
-            // Even seconds use slot 0, odd ones slot 1.
-            var index = nowTime.Second % 2;
-            // A gap longer than the milliseconds already gone in this second means the last add
-            // was in an earlier second, so this slot holds stale bytes and is overwritten rather
-            // than added to.
-            if (elapsedTime.TotalMilliseconds > nowTime.Millisecond)
-                _seconds[index] = byteCount;
-            else
-                _seconds[index] += byteCount;
-        }
-    }
-
-    /// <summary>
-    /// Bytes per second over the current second plus the one before it; zero once nothing has been
-    /// added for more than that span.
-    /// </summary>
-    public double GetBandwith()
-    {
-        var nowTime = DateTime.UtcNow;
-        lock (_syncLock)
-        {
-            var elapsedTime = nowTime - _lastAddedTime;
-            var goodIndex = nowTime.Second % 2;
-            var badIndex = goodIndex == 0 ? 1 : 0;
-            // No add so far this second: the slot for this second still holds bytes from two
-            // seconds back.
-            if (elapsedTime.TotalMilliseconds > nowTime.Millisecond)
-                _seconds[goodIndex] = 0;
-            // Nothing added during the previous second either, so both slots are stale.
-            if (elapsedTime.TotalMilliseconds > 1000 + nowTime.Millisecond)
-            {
-                _seconds[badIndex] = 0;
-                return 0;
-            }
-
-            // The window is one full second plus the part of this one gone so far; at 250 ms, 1500
-            // bytes give 1500 / 1.25 = 1200 bytes per second.
-            return (_seconds[goodIndex] + _seconds[badIndex]) / ((1000.0 + nowTime.Millisecond) / 1000.0);
-        }
-    }
-}
-
 public static class FileManager
 {
     /// <summary>

@@ -127,7 +127,7 @@ public static class PerformanceSubscriberController
                     // be an admin session id; a key absent there throws and ends this broadcast,
                     // leaving the error to the timer callback's handler.
                     var session = _adminServerManager.Sessions[sub.Key];
-                    SendMessage(session.Channel(MessageFlags.PERFORMANCE), null, tid, (int)PerformanceCommands.ServerTotals, totals);
+                    SendMessage(session.Channel(Services.Performance), null, tid, (int)PerformanceCommands.ServerTotals, totals);
                 }
             }
         }
@@ -165,8 +165,8 @@ public static class PerformanceSubscriberController
                 foreach (var tid in sub.Value)
                 {
                     var session = _adminServerManager.Sessions[sub.Key];
-                    SendMessage(session.Channel(MessageFlags.PERFORMANCE), null, tid,
-                        (int)PerformanceCommands.SessionTransferSpeeds, perSession);
+                    SendMessage(session.Channel(Services.Performance), null, tid,
+                        (int)PerformanceCommands.SessionTotals, perSession);
                 }
             }
         }
@@ -222,8 +222,8 @@ public static class PerformanceSubscriberController
 
             // The snapshot goes only to the round-trip id that asked, not to the session's other
             // subscriptions, so the caller must be a session held by the admin manager.
-            SendMessage(_adminServerManager.Sessions[sessionId].Channel(MessageFlags.PERFORMANCE), null, roundTripId,
-                (int)PerformanceCommands.SessionList, serverSessions);
+            SendMessage(_adminServerManager.Sessions[sessionId].Channel(Services.Performance), null, roundTripId,
+                (int)PerformanceCommands.ListAllSessions, serverSessions);
         }
     }
 
@@ -260,7 +260,7 @@ public static class PerformanceSubscriberController
                 foreach (var tid in sub.Value)
                 {
                     var session = _adminServerManager.Sessions[sub.Key];
-                    SendMessage(session.Channel(MessageFlags.PERFORMANCE), null, tid, (int)PerformanceCommands.SessionRemoved, sessionId);
+                    SendMessage(session.Channel(Services.Performance), null, tid, (int)PerformanceCommands.SessionRemoved, sessionId);
                 }
             }
         }
@@ -286,7 +286,7 @@ public static class PerformanceSubscriberController
                 foreach (var tid in sub.Value)
                 {
                     var session = _adminServerManager.Sessions[sub.Key];
-                    SendMessage(session.Channel(MessageFlags.PERFORMANCE), null, tid, (int)PerformanceCommands.SessionAdded, u);
+                    SendMessage(session.Channel(Services.Performance), null, tid, (int)PerformanceCommands.SessionAdded, u);
                 }
             }
         }
@@ -311,7 +311,7 @@ public static class PerformanceSubscriberController
                 foreach (var tid in sub.Value)
                 {
                     var session = _adminServerManager.Sessions[sub.Key];
-                    SendMessage(session.Channel(MessageFlags.PERFORMANCE), null, tid, (int)PerformanceCommands.SessionUpdated, u);
+                    SendMessage(session.Channel(Services.Performance), null, tid, (int)PerformanceCommands.SessionUpdate, u);
                 }
             }
         }

@@ -33,6 +33,9 @@ public class ForwardOpen
 
     /// <summary>A DesktopKind value. Zero means a tunnel.</summary>
     [ProtoMember(3)] public int Desktop { get; set; }
+
+    /// <summary>The connection's first bytes, carried in with the open as its piece zero; the data that follows starts at one.</summary>
+    [ProtoMember(4)] public byte[]? Preamble { get; set; }
 }
 
 /// <summary>The stream the connection is on, for both sides. The internal listener

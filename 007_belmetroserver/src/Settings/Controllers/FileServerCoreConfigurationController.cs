@@ -288,9 +288,27 @@ namespace belmetro.server.Settings.Controllers
         }
 
         /// <summary>
-        /// Commands not listed here get no answer and change nothing.
+        /// A command the server refuses (a check throws) is answered at once with
+        /// <see cref="AdminCommands.CommandRefused"/> and the reason, on the asker's roundtrip,
+        /// so the editor does not wait for a change that is not coming.
         /// </summary>
         public void HandleAdmin(Message msg, ServerSessionObject session, ServiceChannel channel)
+        {
+            try
+            {
+                HandleAdminCommand(msg, session, channel);
+            }
+            catch (Exception ex)
+            {
+                SendMessage(channel, null, msg.ClientRoundtripId, (uint)AdminCommands.CommandRefused,
+                    new CommandRefusal { Command = msg.CommandId, Message = ex.Message });
+            }
+        }
+
+        /// <summary>
+        /// Commands not listed here get no answer and change nothing.
+        /// </summary>
+        private void HandleAdminCommand(Message msg, ServerSessionObject session, ServiceChannel channel)
         {
             var command = (AdminCommands)msg.CommandId;
             switch (command)
@@ -670,8 +688,10 @@ namespace belmetro.server.Settings.Controllers
         /// </summary>
         public static RemoteDirectoryInfo GetFolder(string path)
         {
-            // No share id is given, so the item is named by its path alone.
-            return new RemoteDirectoryInfo(new DirectoryInfo(path), string.Empty);
+            // No share id is given, so the item is named by its path alone. The picker's paths
+            // become share paths, so they stay in the server's own form, not the wire form of
+            // paths inside a share.
+            return new RemoteDirectoryInfo(new DirectoryInfo(path), string.Empty, null) { FullName = new DirectoryInfo(path).FullName };
         }
 
         /// <summary>
@@ -687,7 +707,7 @@ namespace belmetro.server.Settings.Controllers
 
             foreach (DirectoryInfo nextDirectory in directories)
             {
-                list.Add(new RemoteDirectoryInfo(nextDirectory, string.Empty));
+                list.Add(new RemoteDirectoryInfo(nextDirectory, string.Empty, null) { FullName = nextDirectory.FullName });
             }
             return list;
         }
@@ -711,6 +731,7 @@ namespace belmetro.server.Settings.Controllers
                         ShareIconBytes = null,
                         IsLocal = false
                     };
+                    share.RootDirectory.FullName = nextDrive.RootDirectory.FullName;
 
                     // The first ready drive in the list is marked as the default; with no ready
                     // drives the list is empty and nothing is default.
@@ -741,7 +762,7 @@ namespace belmetro.server.Settings.Controllers
             // A service client takes the roundtrip id before the response id and every other
             // sender the reverse, so callers always pass them as roundtrip then response and let
             // this method swap them.
-            if (sender.Role == SenderRole.ServiceClient)
+            if (sender.Role == SenderRole.Client)
             {
                 sender.Send(buffer, command, roundtripId, responseId, false, false, false, true, false, null);
             }
@@ -773,7 +794,7 @@ namespace belmetro.server.Settings.Controllers
             // sent the command included.
             foreach (ServerSessionObject session in AdminServer.Sessions.Values)
             {
-                session.Channel((ushort)Ports.EditService).Send(buffer, (uint)command);
+                session.Channel(Services.Admin).Send(buffer, (uint)command);
             }
         }
 

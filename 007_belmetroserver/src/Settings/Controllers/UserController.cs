@@ -5,6 +5,7 @@ using belmetro.server.Settings.DAL;
 using belmetro.server.Settings.Models;
 using belmetro.server.Settings.Models.GroupModels;
 using belmetro.server.Settings.Models.UserModels;
+using FileShare = belmetro.server.Settings.Models.FileShare;
 
 namespace belmetro.server.Settings.Controllers
 {
@@ -671,6 +672,7 @@ namespace belmetro.server.Settings.Controllers
                     user.FileShareList[i].Name = fileShare.Name;
                     user.FileShareList[i].IsReadOnly = fileShare.IsReadOnly;
                     user.FileShareList[i].Path = fileShare.Path;
+                    user.FileShareList[i].IsPathValid = fileShare.IsPathValid;
                     break;
                 }
             }

@@ -8,11 +8,14 @@ public enum TunnelKind
     /// <summary>Ordinary TCP port (the default).</summary>
     Tcp = 0,
 
-    /// <summary>Remote desktop (RDP).</summary>
-    Rdp = 1,
-
     /// <summary>Remote desktop via VNC.</summary>
-    Vnc = 2
+    Vnc = 1,
+
+    /// <summary>Remote desktop (RDP).</summary>
+    Rdp = 2,
+
+    /// <summary>The server's own built-in remote desktop.</summary>
+    Desktop = 3
 }
 
 /// <summary>One named TCP target the client may ask this server to connect.</summary>

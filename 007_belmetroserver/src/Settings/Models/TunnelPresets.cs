@@ -5,23 +5,13 @@ using System.Linq;
 namespace belmetro.server.Settings.Models;
 
 /// <summary>
-/// A tunnel preset — a well-known service with its default port and description.
-/// </summary>
-public sealed record TunnelPreset(
-    string Name,
-    string Description,
-    int DefaultPort,
-    TunnelKind Kind,
-    string? Usage = null);
-
-/// <summary>
 /// Ready-made tunnel service types for the Settings UI's preset picker.
 /// </summary>
 public static class TunnelPresets
 {
     /// <summary>
     /// Listed in the order the picker shows them. Names are lookup keys for Find and must stay
-    /// unique when compared without case. PORT in Usage is a placeholder text.
+    /// unique when compared without case. PORT in Description is a placeholder text.
     /// </summary>
     public static IReadOnlyList<TunnelPreset> All { get; } =
     [

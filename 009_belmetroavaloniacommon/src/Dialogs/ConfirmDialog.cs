@@ -2,7 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
 
-namespace belmetro.avalonia.client.Controls;
+namespace belmetro.avalonia.common.Dialogs;
 
 /// <summary>
 /// A small modal yes/no dialog (two buttons, Esc cancels). Avalonia has no built-in confirm dialog.

@@ -1,0 +1,55 @@
+namespace belmetro.server.Desktop;
+
+/// <summary>
+/// The desktop channel between <see cref="DesktopServer"/> and a viewer (004 DesktopClient).
+/// <para>Every message is one type byte, a 32-bit little-endian payload length and the payload.
+/// Numbers are little-endian; a string is a 32-bit byte count and UTF-8; a colour is B, G, R.</para>
+/// <para>The viewer opens with <see cref="Hello"/> (version, the features it wants, the video codecs
+/// it decodes); the server answers <see cref="Welcome"/> (version, the features both have, size,
+/// name, what its desktop can do, its encoders) and then sends pictures, as lossless ZRLE tiles or
+/// as video once both ends have a codec.</para>
+/// </summary>
+public static class DesktopProtocol
+{
+    public const ushort Version = 1;
+
+    /// <summary>No message is larger: a bigger length is a broken peer, not a picture.</summary>
+    public const int MaxMessage = 64 << 20;
+
+    // Viewer to server.
+    public const byte Hello = 1;
+    public const byte Key = 2;             // u32 keysym, u8 down
+    public const byte KeyScancode = 3;     // u16 scancode (0xE0xx extended), u32 keysym, u8 down
+    public const byte Pointer = 4;         // i32 x, i32 y, i32 buttons
+    public const byte PointerRelative = 5; // i32 dx, i32 dy, i32 buttons
+    public const byte Scroll = 6;          // i32 dx, i32 dy (120 a notch)
+    public const byte Locks = 7;           // u8 caps, u8 num, u8 scroll
+    public const byte Clipboard = 8;       // both ways: u32 sequence, text, html, png, file names
+    public const byte FrameRate = 9;       // u16 frames a second
+    public const byte Resize = 10;         // i32 width, i32 height
+    public const byte ShowMonitor = 11;    // u8 kind (0 primary, 1 all, 2 one), u32 id
+    public const byte Sound = 12;          // u8 on
+    public const byte FileStart = 13;      // u32 id, string name, i64 size
+    public const byte FileData = 14;       // u32 id, bytes
+    public const byte FileEnd = 15;        // u32 id
+    public const byte VideoFailed = 16;    // string why: the viewer gives video up, tiles from now on
+
+    // Server to viewer.
+    public const byte Welcome = 64;
+    public const byte Size = 65;           // i32 width, i32 height
+    public const byte Tiles = 66;          // u32 taken, u32 code µs, u16 bands: (i32 x, y, w, h, u32 length, zlib ZRLE)
+    public const byte Video = 67;          // u32 taken, u32 code µs, u8 keyframe, the unit
+    public const byte Codec = 68;          // string codec, string encoder, string why
+    public const byte Cursor = 69;         // i32 x, i32 y, u8 visible, i64 serial, u8 shape: (i32 w, h, hot x, hot y, BGRA)
+    public const byte Monitors = 70;       // u16 count: (u32 id, i32 x, y, w, h, i32 scale %, u8 primary, string name)
+    public const byte ResizeAnswer = 71;   // u8 status: 0 done, 1 the desktop keeps its size
+    public const byte Audio = 72;          // u32 at, u8 channels, u32 rate, S16LE samples
+    public const byte FileSaved = 73;      // u32 id, u8 saved, string path or reason
+
+    /// <summary>Tiles rather than video: the name both ends show.</summary>
+    public const string LosslessTiles = "Lossless tiles";
+
+    /// <summary>The millisecond clock the server stamps pictures and sound with, so a viewer can
+    /// put the two side by side. It wraps after 49 days; differences stay right across the wrap.</summary>
+    public static uint Now() => (uint)Environment.TickCount64;
+}
