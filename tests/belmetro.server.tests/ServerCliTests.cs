@@ -27,7 +27,8 @@ public sealed class ServerCliTests : IDisposable
     public void Run_ListensOnBothPorts_AndATakenPortExits3()
     {
         var (port, adminPort) = (ServerProgram.FreePort(), ServerProgram.FreePort());
-        using (var server = ServerProgram.Start(null, "run", "--data-dir", _data, "--port", port.ToString(), "--admin-port", adminPort.ToString()))
+        using var server = ServerProgram.Start(null, "run", "--data-dir", _data, "--port", port.ToString(), "--admin-port", adminPort.ToString());
+        try
         {
             ServerProgram.WaitListening(port);
             ServerProgram.WaitListening(adminPort);
@@ -36,7 +37,11 @@ public sealed class ServerCliTests : IDisposable
             var second = ServerProgram.Run(null, "run", "--data-dir", _data, "--port", port.ToString(), "--admin-port", (adminPort + 1).ToString());
             Assert.Equal(3, second.Code);
             Assert.Contains("already in use", second.Out + second.Err);
+        }
+        finally
+        {
             server.Kill(entireProcessTree: true);
+            server.WaitForExit(10000);
         }
     }
 
@@ -55,6 +60,7 @@ public sealed class ServerCliTests : IDisposable
         finally
         {
             if (!server.HasExited) server.Kill(entireProcessTree: true);
+            server.WaitForExit(10000);
         }
     }
 

@@ -16,6 +16,7 @@ public sealed class TransferTests : IDisposable
     private readonly ServerFixture _fixture;
     private readonly string _share = TestClients.TempFolder("share");
     private readonly string _local = TestClients.TempFolder("local");
+    private readonly string _readOnly = TestClients.TempFolder("readonly");
 
     public TransferTests(ServerFixture fixture) => _fixture = fixture;
 
@@ -23,17 +24,20 @@ public sealed class TransferTests : IDisposable
     {
         Directory.Delete(_share, true);
         Directory.Delete(_local, true);
+        Directory.Delete(_readOnly, true);
     }
 
     [Fact]
     public async Task UploadsAndDownloads_ArriveByteForByte_ResumingWhatIsAlreadyThere()
     {
-        var user = TestClients.CreateUser("tx", false, ("Work", _share, false));
+        var user = TestClients.CreateUser("tx", false, ("Work", _share, false), ("Archive", _readOnly, true));
         using var client = await TestClients.ConnectAsync(_fixture, user, false, Services.FileServer);
         var channel = client.Channel(Services.FileServer);
-        var share = Assert.Single(await TestClients.SharesAsync(channel, 1));
+        var shares = await TestClients.SharesAsync(channel, 2);
+        var share = shares.Single(s => s.Name == "Work");
 
-        // Up: a few files, one of them already partly on the server.
+        // Up: a few files, one of them already partly on the server; one more, to the read-only
+        // share, is refused.
         var up = new[] { ("a.bin", 300_000), ("b.bin", 5_000_000), ("empty.bin", 0), ("resumed.bin", 2_000_000) }
             .Select(f => (Name: f.Item1, Bytes: Random(f.Item2))).ToArray();
         foreach (var (name, bytes) in up) File.WriteAllBytes(Path.Combine(_local, name), bytes);
@@ -48,10 +52,15 @@ public sealed class TransferTests : IDisposable
         {
             ShareId = share.Id, FileId = (uint)(1 + i), SrcFilePath = Path.Combine(_local, f.Name),
             DestFilePath = @"\up\" + f.Name, Intent = FileExcistIntent.Resume
+        }).Append(new FileReceiverInit
+        {
+            ShareId = shares.Single(s => s.IsReadOnly).Id, FileId = 5, SrcFilePath = Path.Combine(_local, "a.bin"), DestFilePath = @"\a.bin"
         }).ToArray());
-        await TestClients.Until(() => sent.Count == up.Length, 60);
+        await TestClients.Until(() => sent.Count == up.Length + 1, 60);
 
-        Assert.All(sent.Values, item => Assert.True(item.Landed, item.ErrorText));
+        Assert.All(up.Select((_, i) => sent[(uint)(1 + i)]), item => Assert.True(item.Landed, item.ErrorText));
+        Assert.Equal((false, "Destination write protected"), (sent[5].Landed, sent[5].ErrorText));
+        Assert.Empty(Directory.GetFiles(_readOnly));
         foreach (var (name, bytes) in up) Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(_share, "up", name)));
         Assert.Equal(700_000, sent[4].Offset);
 

@@ -4,7 +4,7 @@ using belmetro.core.Utils;
 namespace belmetro.client.Desktop;
 
 [System.Runtime.Versioning.SupportedOSPlatform("macos")]
-public sealed class VideoToolboxDecoder : IVideoDecoder
+public sealed partial class VideoToolboxDecoder : IVideoDecoder
 {
     const string CoreFoundation = "/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation";
     const string CoreMedia = "/System/Library/Frameworks/CoreMedia.framework/CoreMedia";

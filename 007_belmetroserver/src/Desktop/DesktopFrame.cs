@@ -53,4 +53,26 @@ public sealed record DesktopMonitor(int Id, DesktopRect Bounds, int ScalePercent
 /// its hot spot. <see cref="Serial"/> changes with the shape; <see cref="Pixels"/> is null when the
 /// asker already holds this serial.
 /// </summary>
-public sealed record DesktopCursor(int X, int Y, bool Visible, long Serial, int Width, int Height, int HotX, int HotY, byte[]? Pixels);
+public sealed record DesktopCursor(int X, int Y, bool Visible, long Serial, int Width, int Height, int HotX, int HotY, byte[]? Pixels)
+{
+    /// <summary>Blends the pointer into <paramref name="frame"/>, a picture whose top left is at
+    /// (<paramref name="left"/>, <paramref name="top"/>) of the desktop: for a source that paints it.</summary>
+    public void PaintInto(DesktopFrame frame, int left, int top)
+    {
+        if (Pixels is not { } shape || !Visible) return;
+        for (var row = 0; row < Height; row++)
+        {
+            var y = Y - HotY + row - top;
+            if (y < 0 || y >= frame.Height) continue;
+            for (var column = 0; column < Width; column++)
+            {
+                var x = X - HotX + column - left;
+                if (x < 0 || x >= frame.Width) continue;
+                int from = (row * Width + column) * 4, to = (y * frame.Width + x) * 4, alpha = shape[from + 3];
+                // Premultiplied: the shape's colour plus what it leaves of the picture.
+                for (var c = 0; c < 3; c++)
+                    frame.Pixels[to + c] = (byte)Math.Min(255, shape[from + c] + frame.Pixels[to + c] * (255 - alpha) / 255);
+            }
+        }
+    }
+}

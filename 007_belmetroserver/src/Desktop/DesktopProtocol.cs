@@ -1,3 +1,7 @@
+using System.Buffers.Binary;
+using System.Text;
+using belmetro.core.Desktop;
+
 namespace belmetro.server.Desktop;
 
 /// <summary>
@@ -52,4 +56,72 @@ public static class DesktopProtocol
     /// <summary>The millisecond clock the server stamps pictures and sound with, so a viewer can
     /// put the two side by side. It wraps after 49 days; differences stay right across the wrap.</summary>
     public static uint Now() => (uint)Environment.TickCount64;
+
+    /// <summary>Text, HTML, picture and file names, each a presence byte and its value.</summary>
+    public static void WriteClipboard(Writer message, ClipboardContent content)
+    {
+        message.OptionalString(content.Text);
+        message.OptionalString(content.Html);
+        message.U8((byte)(content.Png is null ? 0 : 1));
+        if (content.Png is not null) message.Blob(content.Png);
+        message.U16((ushort)(content.Files?.Count ?? 0));
+        foreach (var file in content.Files ?? [])
+        {
+            message.String(file.Name);
+            message.I64(file.Size);
+        }
+    }
+
+    public static ClipboardContent ReadClipboard(Reader reader)
+    {
+        var text = reader.OptionalString();
+        var html = reader.OptionalString();
+        var png = reader.U8() != 0 ? reader.Blob() : null;
+        var files = new List<ClipboardFile>();
+        for (int i = 0, count = reader.U16(); i < count; i++) files.Add(new ClipboardFile(reader.String(), reader.I64()));
+        return new ClipboardContent(text, html, png, files.Count > 0 ? files : null);
+    }
+
+    /// <summary>Builds a payload.</summary>
+    public sealed class Writer
+    {
+        private readonly MemoryStream _bytes = new();
+        private readonly byte[] _scratch = new byte[8];
+
+        public void U8(byte value) => _bytes.WriteByte(value);
+        public void U16(ushort value) { BinaryPrimitives.WriteUInt16LittleEndian(_scratch, value); _bytes.Write(_scratch, 0, 2); }
+        public void U32(uint value) { BinaryPrimitives.WriteUInt32LittleEndian(_scratch, value); _bytes.Write(_scratch, 0, 4); }
+        public void I32(int value) { BinaryPrimitives.WriteInt32LittleEndian(_scratch, value); _bytes.Write(_scratch, 0, 4); }
+        public void I64(long value) { BinaryPrimitives.WriteInt64LittleEndian(_scratch, value); _bytes.Write(_scratch, 0, 8); }
+        public void Bytes(byte[] value) => _bytes.Write(value);
+        public void Blob(byte[] value) { I32(value.Length); Bytes(value); }
+        public void String(string value) => Blob(Encoding.UTF8.GetBytes(value));
+        public void OptionalString(string? value) { U8((byte)(value is null ? 0 : 1)); if (value is not null) String(value); }
+        public byte[] ToArray() => _bytes.ToArray();
+    }
+
+    /// <summary>Reads a payload; reading past its end is a broken peer.</summary>
+    public sealed class Reader(byte[] payload)
+    {
+        private int _at;
+
+        private ReadOnlySpan<byte> Take(int count)
+        {
+            if (count < 0 || payload.Length - _at < count) throw new IOException("a desktop channel message ends early");
+            var span = payload.AsSpan(_at, count);
+            _at += count;
+            return span;
+        }
+
+        public byte U8() => Take(1)[0];
+        public ushort U16() => BinaryPrimitives.ReadUInt16LittleEndian(Take(2));
+        public uint U32() => BinaryPrimitives.ReadUInt32LittleEndian(Take(4));
+        public int I32() => BinaryPrimitives.ReadInt32LittleEndian(Take(4));
+        public long I64() => BinaryPrimitives.ReadInt64LittleEndian(Take(8));
+        public byte[] Blob() => Take(I32()).ToArray();
+        public string String() => Encoding.UTF8.GetString(Take(I32()));
+        public string? OptionalString() => U8() != 0 ? String() : null;
+        public byte[] Bytes(int count) => Take(count).ToArray();
+        public ReadOnlyMemory<byte> Rest() { var rest = payload.AsMemory(_at); _at = payload.Length; return rest; }
+    }
 }

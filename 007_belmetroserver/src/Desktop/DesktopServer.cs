@@ -95,7 +95,7 @@ public sealed class DesktopServer : IDisposable
         var (type, payload) = await ReadMessageAsync(timeout.Token).ConfigureAwait(false)
             ?? throw new EndOfStreamException();
         if (type != DesktopProtocol.Hello) throw new IOException("the viewer did not open the desktop channel with Hello");
-        var reader = new Reader(payload);
+        var reader = new DesktopProtocol.Reader(payload);
         var version = reader.U16();
         if (version != DesktopProtocol.Version) throw new IOException($"the viewer speaks desktop channel {version}, this server {DesktopProtocol.Version}");
         var wanted = (DesktopFeatures)reader.U32();
@@ -124,7 +124,7 @@ public sealed class DesktopServer : IDisposable
 
         // What this machine codes, said only to a viewer that decodes video.
         IReadOnlyList<VideoCodecInfo.Capability>? capabilities = decodes.Count > 0 ? VideoEncoders.Capabilities() : null;
-        var welcome = new Writer();
+        var welcome = new DesktopProtocol.Writer();
         welcome.U16(DesktopProtocol.Version);
         welcome.U32((uint)_features);
         welcome.I32(_frame.Width);
@@ -206,7 +206,7 @@ public sealed class DesktopServer : IDisposable
 
             if (resized && sent)
             {
-                var size = new Writer();
+                var size = new DesktopProtocol.Writer();
                 size.I32(_frame.Width);
                 size.I32(_frame.Height);
                 await SendAsync(DesktopProtocol.Size, size, cancellationToken).ConfigureAwait(false);
@@ -233,7 +233,7 @@ public sealed class DesktopServer : IDisposable
                     sent = true;
                     continue;
                 }
-                var video = new Writer();
+                var video = new DesktopProtocol.Writer();
                 video.U32(takenAt);
                 video.U32((uint)(coding.Elapsed.Ticks / 10));
                 video.U32(DesktopProtocol.Now() - takenAt);
@@ -256,7 +256,7 @@ public sealed class DesktopServer : IDisposable
     {
         var bands = ZrleEncoder.Encode(_frame, previous);
         if (bands.Length == 0) return;
-        var tiles = new Writer();
+        var tiles = new DesktopProtocol.Writer();
         tiles.U32(takenAt);
         tiles.U32((uint)(coding.Elapsed.Ticks / 10));
         tiles.U32(DesktopProtocol.Now() - takenAt);
@@ -294,7 +294,7 @@ public sealed class DesktopServer : IDisposable
             _encoder = VideoEncoders.Create(_decodes, _frame.Width, _frame.Height, Math.Clamp(rate, 1, 240), 30, out why);
         }
         _keyframe = true;
-        var codec = new Writer();
+        var codec = new DesktopProtocol.Writer();
         codec.String(_encoder is null ? DesktopProtocol.LosslessTiles : VideoCodecInfo.NameOf(_encoder.Codec));
         codec.String(_encoder?.Name ?? string.Empty);
         codec.String(why ?? string.Empty);
@@ -306,7 +306,7 @@ public sealed class DesktopServer : IDisposable
         _videoGivenUp = true;
         _encoder?.Dispose();
         _encoder = null;
-        var codec = new Writer();
+        var codec = new DesktopProtocol.Writer();
         codec.String(DesktopProtocol.LosslessTiles);
         codec.String(string.Empty);
         codec.String(why);
@@ -325,7 +325,7 @@ public sealed class DesktopServer : IDisposable
 
     private async Task SendMonitorsAsync(CancellationToken cancellationToken)
     {
-        var monitors = new Writer();
+        var monitors = new DesktopProtocol.Writer();
         monitors.U16((ushort)_monitors.Count);
         foreach (var monitor in _monitors)
         {
@@ -350,7 +350,7 @@ public sealed class DesktopServer : IDisposable
         var shape = cursor.Pixels is not null && cursor.Serial != _cursorSerial;
         if (!shape && _cursorAt == (x, y, cursor.Visible)) return;
         _cursorAt = (x, y, cursor.Visible);
-        var message = new Writer();
+        var message = new DesktopProtocol.Writer();
         message.I32(x);
         message.I32(y);
         message.U8((byte)(cursor.Visible ? 1 : 0));
@@ -378,35 +378,10 @@ public sealed class DesktopServer : IDisposable
         _clipboardVersion = version;
         if (!Has(DesktopFeatures.RichClipboard)) content = new ClipboardContent(content.Text);
         if (content.IsEmpty) return;
-        var message = new Writer();
+        var message = new DesktopProtocol.Writer();
         message.U32(++_clipboardSequence);
-        WriteClipboard(message, content);
+        DesktopProtocol.WriteClipboard(message, content);
         await SendAsync(DesktopProtocol.Clipboard, message, cancellationToken).ConfigureAwait(false);
-    }
-
-    /// <summary>Text, HTML, picture and file names, each a presence byte and its value.</summary>
-    internal static void WriteClipboard(Writer message, ClipboardContent content)
-    {
-        message.OptionalString(content.Text);
-        message.OptionalString(content.Html);
-        message.U8((byte)(content.Png is null ? 0 : 1));
-        if (content.Png is not null) message.Blob(content.Png);
-        message.U16((ushort)(content.Files?.Count ?? 0));
-        foreach (var file in content.Files ?? [])
-        {
-            message.String(file.Name);
-            message.I64(file.Size);
-        }
-    }
-
-    internal static ClipboardContent ReadClipboard(Reader reader)
-    {
-        var text = reader.OptionalString();
-        var html = reader.OptionalString();
-        var png = reader.U8() != 0 ? reader.Blob() : null;
-        var files = new List<ClipboardFile>();
-        for (int i = 0, count = reader.U16(); i < count; i++) files.Add(new ClipboardFile(reader.String(), reader.I64()));
-        return new ClipboardContent(text, html, png, files.Count > 0 ? files : null);
     }
 
     /// <summary>The viewer's messages, handed to the desktop as they come.</summary>
@@ -414,7 +389,7 @@ public sealed class DesktopServer : IDisposable
     {
         while (await ReadMessageAsync(cancellationToken).ConfigureAwait(false) is var (type, payload))
         {
-            var reader = new Reader(payload);
+            var reader = new DesktopProtocol.Reader(payload);
             switch (type)
             {
                 case DesktopProtocol.Key:
@@ -444,7 +419,7 @@ public sealed class DesktopServer : IDisposable
                 case DesktopProtocol.Clipboard when Has(DesktopFeatures.Clipboard):
                 {
                     reader.U32();
-                    var content = ReadClipboard(reader);
+                    var content = DesktopProtocol.ReadClipboard(reader);
                     if (!Has(DesktopFeatures.RichClipboard)) content = new ClipboardContent(content.Text);
                     host.Clipboard(content);
                     // What this viewer sent is not sent back to it.
@@ -457,7 +432,7 @@ public sealed class DesktopServer : IDisposable
                 case DesktopProtocol.Resize when Has(DesktopFeatures.Resize):
                 {
                     var done = host.Resize(reader.I32(), reader.I32());
-                    var answer = new Writer();
+                    var answer = new DesktopProtocol.Writer();
                     answer.U8((byte)(done ? 0 : 1));
                     await SendAsync(DesktopProtocol.ResizeAnswer, answer, cancellationToken).ConfigureAwait(false);
                     break;
@@ -534,7 +509,7 @@ public sealed class DesktopServer : IDisposable
 
     private async Task SavedAsync(uint id, bool saved, string text, CancellationToken cancellationToken)
     {
-        var message = new Writer();
+        var message = new DesktopProtocol.Writer();
         message.U32(id);
         message.U8((byte)(saved ? 1 : 0));
         message.String(text);
@@ -555,7 +530,7 @@ public sealed class DesktopServer : IDisposable
 
     private void OnSound(byte[] pcm, int channels, int rate, uint at)
     {
-        var message = new Writer();
+        var message = new DesktopProtocol.Writer();
         message.U32(at);
         message.U8((byte)channels);
         message.U32((uint)rate);
@@ -563,7 +538,7 @@ public sealed class DesktopServer : IDisposable
         _sound.Writer.TryWrite(message.ToArray());
     }
 
-    private Task SendAsync(byte type, Writer payload, CancellationToken cancellationToken) =>
+    private Task SendAsync(byte type, DesktopProtocol.Writer payload, CancellationToken cancellationToken) =>
         SendAsync(type, payload.ToArray(), cancellationToken);
 
     private async Task SendAsync(byte type, byte[] payload, CancellationToken cancellationToken)
@@ -634,47 +609,5 @@ public sealed class DesktopServer : IDisposable
         _stop.Cancel();
         stream.Dispose();
         _stop.Dispose();
-    }
-
-    /// <summary>Builds a payload.</summary>
-    internal sealed class Writer
-    {
-        private readonly MemoryStream _bytes = new();
-        private readonly byte[] _scratch = new byte[8];
-
-        public void U8(byte value) => _bytes.WriteByte(value);
-        public void U16(ushort value) { BinaryPrimitives.WriteUInt16LittleEndian(_scratch, value); _bytes.Write(_scratch, 0, 2); }
-        public void U32(uint value) { BinaryPrimitives.WriteUInt32LittleEndian(_scratch, value); _bytes.Write(_scratch, 0, 4); }
-        public void I32(int value) { BinaryPrimitives.WriteInt32LittleEndian(_scratch, value); _bytes.Write(_scratch, 0, 4); }
-        public void I64(long value) { BinaryPrimitives.WriteInt64LittleEndian(_scratch, value); _bytes.Write(_scratch, 0, 8); }
-        public void Bytes(byte[] value) => _bytes.Write(value);
-        public void Blob(byte[] value) { I32(value.Length); Bytes(value); }
-        public void String(string value) => Blob(Encoding.UTF8.GetBytes(value));
-        public void OptionalString(string? value) { U8((byte)(value is null ? 0 : 1)); if (value is not null) String(value); }
-        public byte[] ToArray() => _bytes.ToArray();
-    }
-
-    /// <summary>Reads a payload; reading past its end is a broken peer.</summary>
-    internal sealed class Reader(byte[] payload)
-    {
-        private int _at;
-
-        private ReadOnlySpan<byte> Take(int count)
-        {
-            if (count < 0 || payload.Length - _at < count) throw new IOException("a desktop channel message ends early");
-            var span = payload.AsSpan(_at, count);
-            _at += count;
-            return span;
-        }
-
-        public byte U8() => Take(1)[0];
-        public ushort U16() => BinaryPrimitives.ReadUInt16LittleEndian(Take(2));
-        public uint U32() => BinaryPrimitives.ReadUInt32LittleEndian(Take(4));
-        public int I32() => BinaryPrimitives.ReadInt32LittleEndian(Take(4));
-        public long I64() => BinaryPrimitives.ReadInt64LittleEndian(Take(8));
-        public byte[] Blob() => Take(I32()).ToArray();
-        public string String() => Encoding.UTF8.GetString(Take(I32()));
-        public string? OptionalString() => U8() != 0 ? String() : null;
-        public ReadOnlyMemory<byte> Rest() { var rest = payload.AsMemory(_at); _at = payload.Length; return rest; }
     }
 }

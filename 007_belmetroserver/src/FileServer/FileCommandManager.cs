@@ -308,7 +308,7 @@ namespace belmetro.server.FileServer
                     }
 
                     ServerFileSystemWatcher2.RemoveWatcherFromSession(
-                        session.SessionId, leaf!, share!, isFileWatcher: true, infoToOtherSessions: false,
+                        session.SessionId, leaf!, share!, isFileWatcher: false, infoToOtherSessions: false,
                         msg.ClientRoundtripId, rpath.ShareId);
                     break;
                 }
@@ -398,7 +398,7 @@ namespace belmetro.server.FileServer
             // The roundtrip id that identifies the transfer depends on which side started it. A
             // message without one cannot be matched to a transfer and is rejected with an
             // exception.
-            uint? roundtripId = session.Role == SenderRole.Server ? msg.ServerRoundtripId : msg.ClientRoundtripId;
+            uint? roundtripId = session.Role == SenderRole.Server ? msg.ClientRoundtripId : msg.ServerRoundtripId;
 
             if (roundtripId is null)
             {

@@ -168,7 +168,8 @@ public sealed class ForwardStream : System.IO.Stream
     {
         if (buffer.Length == 0)
             return 0;
-        if (_current == null || _currentOffset >= _current.Length)
+        // An empty piece (an open without a preamble) is passed over rather than read as the end.
+        while (_current == null || _currentOffset >= _current.Length)
         {
             _current = null;
             try { _current = await _incoming.Reader.ReadAsync(cancellationToken).ConfigureAwait(false); }

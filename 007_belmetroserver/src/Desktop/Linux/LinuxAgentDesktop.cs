@@ -3,9 +3,6 @@ using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using belmetro.core.Utils;
 using Microsoft.Extensions.Logging;
-using belmetro.desktop.Protocol;
-using belmetro.desktop.Capture;
-using belmetro.desktop.Remote;
 using belmetro.pty;
 using belmetro.server.Desktop.Mac;
 

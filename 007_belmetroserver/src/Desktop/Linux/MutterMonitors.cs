@@ -1,5 +1,4 @@
 using System.Runtime.Versioning;
-using belmetro.desktop.Capture;
 
 namespace belmetro.server.Desktop.Linux;
 

@@ -1,7 +1,6 @@
 using System.Buffers;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
-using belmetro.desktop.Capture;
 
 namespace belmetro.server.Desktop.Linux;
 
