@@ -1,0 +1,286 @@
+using System.Buffers.Binary;
+using System.Diagnostics;
+using belmetro.client.Desktop;
+using belmetro.client.RemoteDesktop;
+using belmetro.core.Desktop;
+using belmetro.core.Utils;
+using belmetro.server.Desktop;
+using belmetro.server.Desktop.Linux;
+using belmetro.server.Desktop.Video;
+
+namespace belmetro.server.tests;
+
+/// <summary>
+/// An X display of its own for the desktop tests: Xvfb on a free display number, gone with the
+/// fixture. The tests draw on it with the X tools (xsetroot, xclip, xset, xdotool) and look at it
+/// through the server's own desktop classes.
+/// </summary>
+public sealed class XvfbFixture : IDisposable
+{
+    public const int Width = 640, Height = 480;
+    private readonly Process _server;
+
+    public XvfbFixture()
+    {
+        var number = Enumerable.Range(90, 100).First(n => !File.Exists($"/tmp/.X{n}-lock") && !File.Exists($"/tmp/.X11-unix/X{n}"));
+        Display = ":" + number;
+        _server = Process.Start(new ProcessStartInfo("Xvfb", $"{Display} -screen 0 {Width}x{Height}x24 -nolisten tcp")
+        {
+            RedirectStandardError = true,
+            RedirectStandardOutput = true,
+        })!;
+        _server.BeginErrorReadLine();
+        _server.BeginOutputReadLine();
+        var deadline = Stopwatch.StartNew();
+        while (!File.Exists($"/tmp/.X11-unix/X{number}"))
+        {
+            if (_server.HasExited || deadline.Elapsed > TimeSpan.FromSeconds(10)) throw new InvalidOperationException("Xvfb did not start on " + Display);
+            Thread.Sleep(50);
+        }
+    }
+
+    public string Display { get; }
+
+    /// <summary>Runs an X tool on this display and returns what it printed.</summary>
+    public string Run(string program, string arguments, string? input = null)
+    {
+        var start = new ProcessStartInfo(program, arguments)
+        {
+            RedirectStandardOutput = true,
+            RedirectStandardInput = input is not null,
+            RedirectStandardError = true,
+        };
+        start.Environment["DISPLAY"] = Display;
+        using var process = Process.Start(start)!;
+        if (input is not null)
+        {
+            process.StandardInput.Write(input);
+            process.StandardInput.Close();
+        }
+        var output = process.StandardOutput.ReadToEnd();
+        if (!process.WaitForExit(10_000)) process.Kill(true);
+        return output;
+    }
+
+    public void Dispose()
+    {
+        _server.Kill(true);
+        _server.WaitForExit(5_000);
+        _server.Dispose();
+    }
+}
+
+public sealed class DesktopTests(XvfbFixture x) : IClassFixture<XvfbFixture>
+{
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(20);
+
+    /// <summary>A built-in desktop of the Xvfb display, as the server makes one for this session.</summary>
+    private BuiltInDesktop Desktop(Action? created = null) => new((out string? why) =>
+    {
+        why = null;
+        created?.Invoke();
+        return new X11DesktopSource(x.Display);
+    }, () => true);
+
+    private static async Task<DesktopClient> ViewAsync(BuiltInDesktop desktop)
+    {
+        var stream = desktop.Open(out var why) ?? throw new InvalidOperationException(why);
+        var client = await DesktopClient.ConnectAsync(stream, CancellationToken.None).WaitAsync(Wait);
+        _ = client.RunAsync();
+        return client;
+    }
+
+    /// <summary>The colour at (x, y) of what the viewer holds, as 0xRRGGBB.</summary>
+    private static int ColourAt(DesktopClient client, int px, int py)
+    {
+        lock (client.FrameLock)
+        {
+            var at = (py * client.Width + px) * 4;
+            var pixels = client.Pixels;
+            return pixels[at + 2] << 16 | pixels[at + 1] << 8 | pixels[at];
+        }
+    }
+
+    private static async Task Until(Func<bool> condition, string what)
+    {
+        var deadline = Stopwatch.StartNew();
+        while (!condition())
+        {
+            if (deadline.Elapsed > Wait) throw new TimeoutException("waited in vain for " + what);
+            await Task.Delay(50);
+        }
+    }
+
+    [Fact]
+    public async Task A_viewer_sees_the_screen_and_its_changes_and_a_second_viewer_shares_the_host()
+    {
+        // An 8x8 tile of the root window: the left half red, the right half blue, the bottom row green.
+        var bitmap = Path.Combine(Path.GetTempPath(), $"belmetro-pattern-{Guid.NewGuid():N}.xbm");
+        File.WriteAllText(bitmap, "#define p_width 8\n#define p_height 8\nstatic unsigned char p_bits[] = {\n0x0f,0x0f,0x0f,0x0f,0x0f,0x0f,0x0f,0x0f};\n");
+        try
+        {
+            x.Run("xsetroot", $"-bitmap {bitmap} -fg #ff0000 -bg #0000ff");
+            var sources = 0;
+            using var desktop = Desktop(() => Interlocked.Increment(ref sources));
+            using var first = await ViewAsync(desktop);
+            Assert.Equal((XvfbFixture.Width, XvfbFixture.Height), (first.Width, first.Height));
+            Assert.Equal("X11 display " + x.Display, first.Name);
+            Assert.Equal(DesktopProtocol.LosslessTiles, first.Codec);
+
+            // Every pixel of the pattern, exactly: lossless tiles.
+            await Until(() => first.Frames > 0 && ColourAt(first, 0, 0) == 0xff0000, "the first picture");
+            for (var py = 0; py < 16; py++)
+                for (var px = 0; px < 16; px++)
+                    Assert.Equal(px % 8 < 4 ? 0xff0000 : 0x0000ff, ColourAt(first, px, py));
+            Assert.Equal(0x0000ff, ColourAt(first, XvfbFixture.Width - 1, XvfbFixture.Height - 1));
+
+            // A change reaches the viewer that is watching, and a second viewer gets the same
+            // desktop from the same source.
+            x.Run("xsetroot", "-solid #00ff00");
+            await Until(() => ColourAt(first, 5, 5) == 0x00ff00 && ColourAt(first, 633, 477) == 0x00ff00, "the changed screen");
+            using var second = await ViewAsync(desktop);
+            await Until(() => second.Frames > 0 && ColourAt(second, 320, 240) == 0x00ff00, "the second viewer's picture");
+            Assert.Equal(1, sources);
+            Assert.Equal(2, desktop.Viewers);
+
+            second.Dispose();
+            await Until(() => desktop.Viewers == 1, "the second viewer to leave");
+        }
+        finally { File.Delete(bitmap); }
+    }
+
+    [Fact]
+    public async Task Keys_and_pointer_reach_the_X_server()
+    {
+        using var desktop = Desktop();
+        using var client = await ViewAsync(desktop);
+
+        client.Pointer(123, 234, 0);
+        await Until(() => x.Run("xdotool", "getmouselocation").StartsWith("x:123 y:234", StringComparison.Ordinal), "the pointer to move");
+
+        // Caps Lock's light shows a key went in: once by its symbol, once by its place on the keyboard.
+        client.PhysicalKeys = false;
+        client.Key(new RemoteKey(0xFFE5, 0x3A, false, false), true);
+        client.Key(new RemoteKey(0xFFE5, 0x3A, false, false), false);
+        await Until(() => x.Run("xset", "q").Contains("Caps Lock:   on", StringComparison.Ordinal), "Caps Lock by keysym");
+        client.PhysicalKeys = true;
+        client.Key(new RemoteKey(0, 0x3A, false, false), true);
+        client.Key(new RemoteKey(0, 0x3A, false, false), false);
+        await Until(() => x.Run("xset", "q").Contains("Caps Lock:   off", StringComparison.Ordinal), "Caps Lock by scancode");
+    }
+
+    [Fact]
+    public async Task Clipboard_text_goes_both_ways_and_a_resize_is_answered()
+    {
+        using var desktop = Desktop();
+        using var client = await ViewAsync(desktop);
+        await Until(() => client.Frames > 0, "the first picture");
+
+        client.Clipboard("from the viewer");
+        await Until(() => x.Run("xclip", "-selection clipboard -o") == "from the viewer", "the desktop's clipboard");
+
+        var received = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        client.ClipboardReceived += text => received.TrySetResult(text);
+        x.Run("xclip", "-selection clipboard -i", "from the desktop");
+        Assert.Equal("from the desktop", await received.Task.WaitAsync(Wait));
+
+        // Xvfb keeps the size it started with: the answer says so.
+        var refused = new TaskCompletionSource<int>(TaskCreationOptions.RunContinuationsAsynchronously);
+        client.ResizeRefused += status => refused.TrySetResult(status);
+        Assert.True(client.CanResize);
+        client.RequestSize(800, 600);
+        Assert.Equal(1, await refused.Task.WaitAsync(Wait));
+    }
+
+    [Fact]
+    public async Task Features_and_codecs_are_agreed_and_dropped_files_are_saved()
+    {
+        using var desktop = Desktop();
+        using var client = await ViewAsync(desktop);
+
+        // What both ends do: an X display moves the pointer absolutely, so no relative pointer.
+        var both = DesktopFeatures.Sound | DesktopFeatures.Resize | DesktopFeatures.Stats | DesktopFeatures.Clipboard
+            | DesktopFeatures.RichClipboard | DesktopFeatures.CursorStream | DesktopFeatures.Monitors | DesktopFeatures.FileDrop
+            | DesktopFeatures.PhysicalKeys | DesktopFeatures.LosslessRefine;
+        Assert.Equal(both, client.Features);
+        Assert.False(client.MovesRelative);
+        await Until(() => client.Monitors.Count == 1, "the monitors");
+        Assert.Equal((XvfbFixture.Width, XvfbFixture.Height, true), (client.Monitors[0].Width, client.Monitors[0].Height, client.Monitors[0].Primary));
+
+        // A viewer that decodes video hears what the server codes; with no encoder for it here the
+        // picture stays lossless, and says why.
+        if (client.OfferedCodecs.Count > 0)
+        {
+            Assert.NotNull(client.ServerCapabilities);
+            Assert.Equal(VideoCodecInfo.Codecs, client.ServerCapabilities!.Select(c => c.Codec));
+            await Until(() => client.CodecWhy is not null, "the codec choice");
+            Assert.Equal(VideoEncoders.Create(client.OfferedCodecs, 640, 480, 60, 30, out _) is { } encoder
+                ? VideoCodecInfo.NameOf(encoder.Codec) : DesktopProtocol.LosslessTiles, client.Codec);
+        }
+
+        var file = Path.Combine(Path.GetTempPath(), $"belmetro-drop-{Guid.NewGuid():N}.txt");
+        File.WriteAllText(file, "dropped");
+        string? saved = null;
+        try
+        {
+            var answer = new TaskCompletionSource<(uint, bool, string)>(TaskCreationOptions.RunContinuationsAsynchronously);
+            client.FileSaved += (id, ok, text) => answer.TrySetResult((id, ok, text));
+            var ids = await client.SendFilesAsync([file], new Progress<(long, long)>()).WaitAsync(Wait);
+            var (savedId, ok, path) = await answer.Task.WaitAsync(Wait);
+            saved = path;
+            Assert.Equal((ids[0], true), (savedId, ok));
+            Assert.Equal("dropped", File.ReadAllText(path));
+        }
+        finally
+        {
+            File.Delete(file);
+            if (saved is not null) File.Delete(saved);
+        }
+    }
+
+    [Fact]
+    public async Task A_viewer_of_another_protocol_version_is_refused()
+    {
+        using var desktop = Desktop();
+        using var stream = desktop.Open(out var why) ?? throw new InvalidOperationException(why);
+        var hello = new byte[5 + 7];
+        hello[0] = DesktopProtocol.Hello;
+        BinaryPrimitives.WriteInt32LittleEndian(hello.AsSpan(1), 7);
+        BinaryPrimitives.WriteUInt16LittleEndian(hello.AsSpan(5), DesktopProtocol.Version + 1);
+        await stream.WriteAsync(hello);
+        // The server hangs up without a Welcome.
+        Assert.Equal(0, await stream.ReadAsync(new byte[16]).AsTask().WaitAsync(Wait));
+        await Until(() => desktop.Viewers == 0, "the refused viewer to be let go");
+    }
+
+    [Fact]
+    public void FFmpeg_codes_a_picture_that_dav1d_decodes()
+    {
+        Assert.True(Dav1dDecoder.Available(out var why), why);
+        // FFmpeg's own AV1 encoder, by name, as the server's encoders are made.
+        using var encoder = new FfmpegVideoEncoder("libaom-av1", VideoCodec.Av1, 64, 48, 30);
+        var frame = new DesktopFrame();
+        frame.Resize(64, 48);
+        for (var i = 0; i < 64 * 48; i++)
+        {
+            var left = i % 64 < 32;
+            frame.Pixels[i * 4] = (byte)(left ? 0 : 200);      // B
+            frame.Pixels[i * 4 + 1] = (byte)(left ? 160 : 40);  // G
+            frame.Pixels[i * 4 + 2] = (byte)(left ? 220 : 20);  // R
+        }
+        var unit = encoder.Encode(frame, keyframe: true);
+        Assert.NotEmpty(unit);
+
+        using var decoder = new Dav1dDecoder();
+        var bgra = new byte[64 * 48 * 4];
+        Assert.True(decoder.Decode(unit, bgra, 64, 48));
+        // Lossy, but close: a pixel well inside each half.
+        foreach (var (px, expected) in new[] { (8, (b: 0, g: 160, r: 220)), (56, (b: 200, g: 40, r: 20)) })
+        {
+            var at = (24 * 64 + px) * 4;
+            Assert.InRange(bgra[at], expected.b - 12, expected.b + 12);
+            Assert.InRange(bgra[at + 1], expected.g - 12, expected.g + 12);
+            Assert.InRange(bgra[at + 2], expected.r - 12, expected.r + 12);
+        }
+    }
+}
