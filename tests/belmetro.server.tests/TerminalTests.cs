@@ -133,7 +133,8 @@ public sealed class TerminalTests
     /// <summary>Terminals on, in the server's own account even when it is root, then the given settings.</summary>
     private static void Settings(params (string Key, string Value)[] more)
     {
-        foreach (var (key, value) in new[] { ("terminals-enabled", "yes"), ("terminals-allow-privileged", "yes"), ("max-terminals-per-user", "0") }.Concat(more))
+        // /bin/sh: a login bash would read this machine's root profile, which may wait on locks of its own.
+        foreach (var (key, value) in new[] { ("terminals-enabled", "yes"), ("terminals-allow-privileged", "yes"), ("max-terminals-per-user", "0"), ("terminal-shell", "/bin/sh") }.Concat(more))
             Assert.Equal(0, Cli(null, "config", "set", key, value));
     }
 
