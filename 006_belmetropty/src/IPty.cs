@@ -11,9 +11,6 @@ public interface IPty : IDisposable
     /// <summary>What the program writes to its terminal, read by the host.</summary>
     Stream Output { get; }
 
-    /// <summary>The id of the process started in the terminal.</summary>
-    int ProcessId { get; }
-
     /// <summary>Sets a new window size; the program is told as a terminal tells it.</summary>
     void Resize(int cols, int rows);
 

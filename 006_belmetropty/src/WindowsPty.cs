@@ -16,7 +16,6 @@ namespace belmetro.pty;
 internal sealed class WindowsPty(
     IntPtr console,
     SafeProcessHandle process,
-    int processId,
     FileStream input,
     FileStream output) : IPty
 {
@@ -88,7 +87,7 @@ internal sealed class WindowsPty(
             var inputStream = new FileStream(inputWrite, FileAccess.Write, bufferSize: 0);
             var outputStream = new FileStream(outputRead, FileAccess.Read, bufferSize: 0);
             return new WindowsPty(console, new SafeProcessHandle(created.hProcess, ownsHandle: true),
-                created.dwProcessId, inputStream, outputStream);
+                inputStream, outputStream);
         }
         catch
         {
@@ -162,9 +161,6 @@ internal sealed class WindowsPty(
 
     /// <inheritdoc />
     public Stream Output => _output;
-
-    /// <inheritdoc />
-    public int ProcessId { get; } = processId;
 
     /// <inheritdoc />
     public void Resize(int cols, int rows)

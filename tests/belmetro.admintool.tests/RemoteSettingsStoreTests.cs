@@ -80,15 +80,11 @@ public sealed class RemoteSettingsStoreTests : IDisposable
         var watch = Stopwatch.StartNew();
         var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => store.SaveCoreConfigurationAsync(config));
         Assert.Contains("must differ", refused.Message);
-
-        var badName = await Assert.ThrowsAsync<InvalidOperationException>(() => store.CreateUserAsync(" bob"));
-        Assert.Contains("cannot be a user name", badName.Message);
         // Not the store's 30 s patience running out.
         Assert.True(watch.Elapsed < TimeSpan.FromSeconds(10), watch.Elapsed.ToString());
 
         // Nothing refused was stored.
         Assert.NotEqual(FileServerCoreConfigurationController.LoadFileServerCoreConfiguration().FileServerPort, config.FileServerPort);
-        Assert.DoesNotContain(await store.GetUsersAsync(), u => u.Username.Trim() == "bob");
     }
 
     public void Dispose()

@@ -22,7 +22,7 @@ public sealed class CoreRulesTests
         Assert.True(PasswordHasher.NeedsRehash(hash));
     }
 
-    /// <summary>Incompressible data larger than the 100 KiB output window used to lose its tail.</summary>
+    /// <summary>Incompressible data larger than the 100 KiB output window keeps its tail.</summary>
     [Fact]
     public void Incompressible_data_round_trips_through_compression()
     {

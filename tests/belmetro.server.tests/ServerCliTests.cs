@@ -74,7 +74,7 @@ public sealed class ServerCliTests : IDisposable
         using var client = new ClientManager("127.0.0.1", port, 1, "dora", Password);
         var disconnected = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         client.Disconnected += () => disconnected.TrySetResult();
-        Assert.Null(await ServerProgramTests.LogIn(client, Services.FileServer));
+        Assert.Null(await TestClients.LogIn(client, Services.FileServer));
 
         string Typed(string command, string expect)
         {

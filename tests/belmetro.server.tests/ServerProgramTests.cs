@@ -1,7 +1,6 @@
 using belmetro.core.Client;
 using belmetro.server.FileServer.Controllers;
 using belmetro.server.Hosting;
-using belmetro.server.hosting;
 using belmetro.server.Settings.Controllers;
 
 namespace belmetro.server.tests;
@@ -25,15 +24,15 @@ public sealed class ServerProgramTests
     {
         Assert.True(Server.FilePort > 0 && Server.AdminPort > 0 && Server.FilePort != Server.AdminPort);
         var name = Unique("alice");
-        Assert.Equal(0, Cli(Password, "user", "add", name, "--password-stdin"));
+        Assert.Equal(0, TestClients.Cli(Password, "user", "add", name, "--password-stdin"));
         var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "belmetro-docs-" + name)).FullName;
         try
         {
-            Assert.Equal(0, Cli(null, "share", "add", name, "Docs", folder));
+            Assert.Equal(0, TestClients.Cli(null, "share", "add", name, "Docs", folder));
             UserController.CreateUserShare(UserController.GetUser(name)!.UserId, isPrivateShare: true);
 
             using var client = Client(name, Password);
-            Assert.Null(await LogIn(client, Services.FileServer));
+            Assert.Null(await TestClients.LogIn(client, Services.FileServer));
             var session = await TestClients.Until(() => Server.GetSessions().SingleOrDefault(s => s.UserName == name && FileManager.Shares.GetShares(name, s.SessionId).Count == 2));
             Assert.False(session.IsAdmin);
             var shares = FileManager.Shares.GetShares(name, session.SessionId);
@@ -45,11 +44,11 @@ public sealed class ServerProgramTests
 
             // The admin port takes administrators only, with the admin tool's three services.
             using (var notAdmin = Client(name, Password, admin: true))
-                Assert.NotNull(await LogIn(notAdmin, Services.Admin, Services.Performance, Services.ServerFolders));
-            Assert.Equal(0, Cli(null, "user", "admin", name, "yes"));
+                Assert.NotNull(await TestClients.LogIn(notAdmin, Services.Admin, Services.Performance, Services.ServerFolders));
+            Assert.Equal(0, TestClients.Cli(null, "user", "admin", name, "yes"));
             using (var admin = Client(name, Password, admin: true))
             {
-                Assert.Null(await LogIn(admin, Services.Admin, Services.Performance, Services.ServerFolders));
+                Assert.Null(await TestClients.LogIn(admin, Services.Admin, Services.Performance, Services.ServerFolders));
                 Assert.Contains(Server.GetSessions(), s => s.UserName == name && s.IsAdmin);
             }
 
@@ -64,32 +63,32 @@ public sealed class ServerProgramTests
     public async Task Logins_AreRefused_ForAWrongPassword_OverTheSessionLimit_AndForADisabledAccount()
     {
         var name = Unique("erin");
-        Assert.Equal(0, Cli(Password, "user", "add", name, "--password-stdin"));
+        Assert.Equal(0, TestClients.Cli(Password, "user", "add", name, "--password-stdin"));
         using (var wrong = Client(name, "not-" + Password))
-            Assert.Equal("Username or password is wrong", await LogIn(wrong, Services.FileServer));
+            Assert.Equal("Username or password is wrong", await TestClients.LogIn(wrong, Services.FileServer));
 
-        Assert.Equal(0, Cli(null, "config", "set", "max-sessions-per-user", "1"));
+        Assert.Equal(0, TestClients.Cli(null, "config", "set", "max-sessions-per-user", "1"));
         try
         {
             using var first = Client(name, Password);
-            Assert.Null(await LogIn(first, Services.FileServer));
+            Assert.Null(await TestClients.LogIn(first, Services.FileServer));
             using var second = Client(name, Password);
-            Assert.Contains("the most this server allows", await LogIn(second, Services.FileServer));
+            Assert.Contains("the most this server allows", await TestClients.LogIn(second, Services.FileServer));
         }
-        finally { Assert.Equal(0, Cli(null, "config", "set", "max-sessions-per-user", "3")); }
+        finally { Assert.Equal(0, TestClients.Cli(null, "config", "set", "max-sessions-per-user", "3")); }
 
-        Assert.Equal(0, Cli(null, "user", "disable", name));
+        Assert.Equal(0, TestClients.Cli(null, "user", "disable", name));
         using var disabled = Client(name, Password);
-        Assert.Equal("Username or password is wrong", await LogIn(disabled, Services.FileServer));
+        Assert.Equal("Username or password is wrong", await TestClients.LogIn(disabled, Services.FileServer));
     }
 
     [Fact]
     public async Task AMustChangePassword_IsChangedBeforeAnythingElse()
     {
         var name = Unique("carol");
-        Assert.Equal(0, Cli(Password, "user", "add", name, "--password-stdin", "--must-change"));
+        Assert.Equal(0, TestClients.Cli(Password, "user", "add", name, "--password-stdin", "--must-change"));
         using var client = Client(name, Password);
-        Assert.Null(await LogIn(client, Services.FileServer));
+        Assert.Null(await TestClients.LogIn(client, Services.FileServer));
         Assert.True(client.MustChangePassword);
 
         var weak = await client.ChangePasswordAsync(Password, "abc", TimeSpan.FromSeconds(20));
@@ -99,33 +98,12 @@ public sealed class ServerProgramTests
         Assert.False(UserController.MustChangePassword(name));
 
         using var again = Client(name, "Quiet-Harbor-Lantern-57?");
-        Assert.Null(await LogIn(again, Services.FileServer));
+        Assert.Null(await TestClients.LogIn(again, Services.FileServer));
         Assert.False(again.MustChangePassword);
-    }
-
-    /// <summary>The CLI's management commands, in this process: the data folder is the server's.</summary>
-    private static int Cli(string? stdin, params string[] args)
-    {
-        var saved = Console.In;
-        Console.SetIn(new StringReader(stdin + "\n"));
-        try { return ManagementCommands.TryRun(CommandLine.Parse(args)) ?? -1; }
-        finally { Console.SetIn(saved); }
     }
 
     private static string Unique(string name) => name + Guid.NewGuid().ToString("N")[..6];
 
     private ClientManager Client(string user, string password, bool admin = false) =>
         new("127.0.0.1", admin ? Server.AdminPort : Server.FilePort, 1, user, password) { TrustedServerFingerprint = Server.Fingerprint };
-
-    /// <summary>Null once logged in, else why not.</summary>
-    internal static async Task<string?> LogIn(ClientManager client, params ushort[] services)
-    {
-        foreach (var service in services) client.UseService(service, 1, 1);
-        var done = new TaskCompletionSource<string?>(TaskCreationOptions.RunContinuationsAsynchronously);
-        client.Validated += _ => done.TrySetResult(null);
-        client.ConnectionFailed += (_, why) => done.TrySetResult(why);
-        client.Connect();
-        Assert.Same(done.Task, await Task.WhenAny(done.Task, Task.Delay(20000)));
-        return await done.Task;
-    }
 }

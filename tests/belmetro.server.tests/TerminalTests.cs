@@ -4,7 +4,6 @@ using System.Text.RegularExpressions;
 using belmetro.core.Client;
 using belmetro.core.Common;
 using belmetro.server.Hosting;
-using belmetro.server.hosting;
 using belmetro.server.Terminals;
 using belmetro.server.Terminals.CommunicationObjects;
 
@@ -33,6 +32,8 @@ public sealed class TerminalTests
         var terminal = user.Open("sub", cols: 80, rows: 24);
         var opened = await terminal.Opened.Task.WaitAsync(Wait);
         Assert.NotEqual(0u, opened.Session);
+        // Typed once the shell shows its prompt, so the echo of what is typed does not come before it.
+        await terminal.Shows("[#$] ");
 
         terminal.Type("pwd\r");
         await terminal.Shows(Line(Path.Combine(user.Folder, "sub")));
@@ -121,21 +122,12 @@ public sealed class TerminalTests
     /// <summary>A line of output by itself, as a pattern.</summary>
     private static string Line(string text) => @"[\r\n]" + Regex.Escape(text) + @"\r\n";
 
-    /// <summary>The CLI's management commands, in this process: the data folder is the server's.</summary>
-    private static int Cli(string? stdin, params string[] args)
-    {
-        var saved = Console.In;
-        Console.SetIn(new StringReader(stdin + "\n"));
-        try { return ManagementCommands.TryRun(CommandLine.Parse(args)) ?? -1; }
-        finally { Console.SetIn(saved); }
-    }
-
     /// <summary>Terminals on, in the server's own account even when it is root, then the given settings.</summary>
     private static void Settings(params (string Key, string Value)[] more)
     {
         // /bin/sh: a login bash would read this machine's root profile, which may wait on locks of its own.
         foreach (var (key, value) in new[] { ("terminals-enabled", "yes"), ("terminals-allow-privileged", "yes"), ("max-terminals-per-user", "0"), ("terminal-shell", "/bin/sh") }.Concat(more))
-            Assert.Equal(0, Cli(null, "config", "set", key, value));
+            Assert.Equal(0, TestClients.Cli(null, "config", "set", key, value));
     }
 
     private static bool Alive(int pid)
@@ -156,8 +148,8 @@ public sealed class TerminalTests
             var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "belmetro-term-" + Guid.NewGuid().ToString("N"))).FullName;
             Directory.CreateDirectory(Path.Combine(folder, "sub"));
             var name = TestClients.CreateUser("term", false, ("Work", folder, false));
-            Assert.Equal(0, Cli(null, "user", "terminal", name, terminal ? "yes" : "no"));
-            Assert.Equal(0, Cli(null, "user", "login-terminal", name, login ? "yes" : "no"));
+            Assert.Equal(0, TestClients.Cli(null, "user", "terminal", name, terminal ? "yes" : "no"));
+            Assert.Equal(0, TestClients.Cli(null, "user", "login-terminal", name, login ? "yes" : "no"));
             var client = await TestClients.ConnectAsync(tests._fixture, name, false, Services.FileServer, Services.Terminal);
             var share = (await TestClients.SharesAsync(client.Channel(Services.FileServer), 1)).Single();
             return new User { Client = client, Folder = folder, ShareId = share.Id };

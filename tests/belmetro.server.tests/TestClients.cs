@@ -3,6 +3,7 @@ using belmetro.core.Client;
 using belmetro.core.Common;
 using belmetro.server.FileServer;
 using belmetro.server.FileServer.CommunicationObjects;
+using belmetro.server.hosting;
 using belmetro.server.Settings.Controllers;
 using belmetro.server.Settings.Models.UserModels;
 using SettingsShare = belmetro.server.Settings.Models.FileShare;
@@ -44,14 +45,29 @@ internal static class TestClients
         {
             TrustedServerFingerprint = fixture.Server.Fingerprint
         };
+        Assert.Null(await LogIn(client, services));
+        return client;
+    }
+
+    /// <summary>Connects with the given services; null once logged in, else why not.</summary>
+    public static async Task<string?> LogIn(ClientManager client, params ushort[] services)
+    {
         foreach (var service in services) client.UseService(service, 1, service == Services.FileServer ? Services.FileServerVersion : 1);
         var done = new TaskCompletionSource<string?>(TaskCreationOptions.RunContinuationsAsynchronously);
         client.Validated += _ => done.TrySetResult(null);
         client.ConnectionFailed += (_, why) => done.TrySetResult(why);
         client.Connect();
         Assert.Same(done.Task, await Task.WhenAny(done.Task, Task.Delay(20000)));
-        Assert.Null(await done.Task);
-        return client;
+        return await done.Task;
+    }
+
+    /// <summary>The CLI's management commands, in this process: the data folder is the server's.</summary>
+    public static int Cli(string? stdin, params string[] args)
+    {
+        var saved = Console.In;
+        Console.SetIn(new StringReader(stdin + "\n"));
+        try { return ManagementCommands.TryRun(CommandLine.Parse(args)) ?? -1; }
+        finally { Console.SetIn(saved); }
     }
 
     /// <summary>Sends a request and waits for its one answer.</summary>

@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using belmetro.client.Forwarding;
 using belmetro.core.Client;
 using belmetro.server.Desktop;
-using belmetro.server.hosting;
 
 namespace belmetro.server.tests;
 
@@ -25,9 +24,9 @@ public sealed class TunnelTests
     public async Task AGivenTunnel_IsListed_AndCarriesConnectionsBothWays_UntilTheSessionEnds()
     {
         using var echo = new EchoService();
-        Assert.Equal(0, Cli("tunnel", "add", "web", $"127.0.0.1:{echo.Port}", "--description", "echo"));
+        Assert.Equal(0, TestClients.Cli(null, "tunnel", "add", "web", $"127.0.0.1:{echo.Port}", "--description", "echo"));
         var name = TestClients.CreateUser("tun");
-        Assert.Equal(0, Cli("user", "tunnel", name, "web", "yes"));
+        Assert.Equal(0, TestClients.Cli(null, "user", "tunnel", name, "web", "yes"));
         var client = await Connect(name);
         using var tunnels = new ForwardClient(client.Channel(Services.Forwarding));
         using var forward = new LocalForward(tunnels, "web", 0);
@@ -56,7 +55,7 @@ public sealed class TunnelTests
     public async Task Opens_AreRefusedWithTheReason()
     {
         using var echo = new EchoService();
-        Assert.Equal(0, Cli("tunnel", "add", "secret", $"127.0.0.1:{echo.Port}"));
+        Assert.Equal(0, TestClients.Cli(null, "tunnel", "add", "secret", $"127.0.0.1:{echo.Port}"));
         var client = await Connect(TestClients.CreateUser("tun"));
         using var tunnels = new ForwardClient(client.Channel(Services.Forwarding));
         using var forward = new LocalForward(tunnels, "secret", 0);
@@ -88,12 +87,7 @@ public sealed class TunnelTests
         {
             TrustedServerFingerprint = _fixture.Server.Fingerprint
         };
-        client.UseService(Services.Forwarding, 1, Services.ForwardingVersion);
-        var done = new TaskCompletionSource<string?>(TaskCreationOptions.RunContinuationsAsynchronously);
-        client.Validated += _ => done.TrySetResult(null);
-        client.ConnectionFailed += (_, why) => done.TrySetResult(why);
-        client.Connect();
-        Assert.Null(await done.Task.WaitAsync(Wait));
+        Assert.Null(await TestClients.LogIn(client, Services.Forwarding));
         return client;
     }
 
@@ -114,9 +108,6 @@ public sealed class TunnelTests
         await writing;
         Assert.True(sent.AsSpan().SequenceEqual(back));
     }
-
-    /// <summary>The CLI's management commands, in this process: the data folder is the server's.</summary>
-    private static int Cli(params string[] args) => ManagementCommands.TryRun(CommandLine.Parse(args)) ?? -1;
 
     /// <summary>A TCP service on 127.0.0.1 that sends back what it is sent, counting its connections.</summary>
     private sealed class EchoService : IDisposable

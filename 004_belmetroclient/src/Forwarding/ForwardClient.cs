@@ -52,15 +52,15 @@ public sealed class ForwardClient : IMessageReceiver, IDisposable
     /// <summary>
     /// A connection through the named tunnel, or to the server's own desktop by
     /// <see cref="belmetro.server.Desktop.DesktopSources.BuiltInTunnelPrefix"/>; a refusal throws with the
-    /// server's reason. The preamble, if any, is the connection's first bytes.
+    /// server's reason.
     /// </summary>
-    public async Task<Stream> OpenAsync(string tunnel, CancellationToken cancellationToken = default, byte[]? preamble = null)
+    public async Task<Stream> OpenAsync(string tunnel, CancellationToken cancellationToken = default)
     {
         var (reference, answer) = Ask();
         lock (_lock) _opening++;
         try
         {
-            Send(ForwardCommands.Open, new ForwardOpen { Reference = reference, Tunnel = tunnel, Preamble = preamble });
+            Send(ForwardCommands.Open, new ForwardOpen { Reference = reference, Tunnel = tunnel });
             switch (await Answer(reference, answer, cancellationToken).ConfigureAwait(false))
             {
                 case ForwardRefused refused:

@@ -298,7 +298,6 @@ namespace belmetro.server.Hosting
             // Each waits at most five seconds for its sessions to close.
             files?.Dispose();
             admin?.Dispose();
-            // The terminal and forwarding services stop here.
             Write(ServerLogLevel.Info, "The server has stopped");
         }
 

@@ -7,7 +7,6 @@ using belmetro.pty;
 using belmetro.server.FileServer;
 using belmetro.server.FileServer.Controllers;
 using belmetro.server.Settings.Controllers;
-using belmetro.server.Settings.Models;
 using belmetro.server.Terminals.CommunicationObjects;
 
 namespace belmetro.server.Terminals;
@@ -29,26 +28,11 @@ public sealed class TerminalService : IDisposable
     /// <summary>How long a terminal that is ended is given to finish before it is let go.</summary>
     private static readonly TimeSpan EndWait = TimeSpan.FromSeconds(3);
 
-    private readonly Func<FileServerCoreConfiguration> _configuration;
-    private readonly Func<string, FileServerUser?> _account;
     /// <summary>Keyed by terminal id; every read and change of it happens under _lock.</summary>
     private readonly Dictionary<uint, Terminal> _terminals = new();
-    /// <summary>The sessions whose end is already watched.</summary>
-    private readonly HashSet<string> _watched = new();
     private readonly object _lock = new();
     private uint _nextId;
     private bool _stopped;
-
-    /// <summary>Reads the settings and the accounts from disk unless given other sources.</summary>
-    public TerminalService(
-        Func<FileServerCoreConfiguration>? configuration = null,
-        Func<string, FileServerUser?>? account = null)
-    {
-        _configuration = configuration ?? FileServerCoreConfigurationController.LoadFileServerCoreConfiguration;
-        _account = account ?? UserController.GetUser;
-    }
-
-    public int Count { get { lock (_lock) return _terminals.Count; } }
 
     public void Handle(Message msg, ServerSessionObject session, ServiceChannel channel)
     {
@@ -107,9 +91,9 @@ public sealed class TerminalService : IDisposable
                 (uint)TerminalCommands.Refused, roundtripId);
         }
 
-        var configuration = _configuration();
+        var configuration = FileServerCoreConfigurationController.LoadFileServerCoreConfiguration();
         var login = request.Mode == TerminalMode.Login;
-        var account = _account(session.Username);
+        var account = UserController.GetUser(session.Username);
         if (!configuration.TerminalsEnabled)
         {
             Refuse("Terminals are turned off on this server");
@@ -230,7 +214,6 @@ public sealed class TerminalService : IDisposable
                 (command, data) => channel.Send(data, (uint)command, roundtripId));
             _terminals[terminal.Id] = terminal;
         }
-        Watch(session);
 
         channel.Send(Wire.Encode(new TerminalOpened
         {
@@ -251,28 +234,12 @@ public sealed class TerminalService : IDisposable
             .FirstOrDefault(File.Exists);
     }
 
-    /// <summary>Ends the session's terminals when it ends, whoever else is told of it.</summary>
-    private void Watch(ServerSessionObject session)
-    {
-        bool first;
-        lock (_lock)
-            first = _watched.Add(session.SessionId);
-        if (first)
-            session.Closed += closed => SessionEnded(closed.SessionId);
-        // The session may have closed before the hook was attached.
-        if (session.IsClosed)
-            SessionEnded(session.SessionId);
-    }
-
     /// <summary>Ends a session's terminals when the session ends.</summary>
     public void SessionEnded(string sessionId)
     {
         List<Terminal> ended;
         lock (_lock)
-        {
-            _watched.Remove(sessionId);
             ended = _terminals.Values.Where(t => t.SessionId == sessionId).ToList();
-        }
         foreach (var t in ended)
             _ = Task.Run(() => t.End(null, "the session ended"));
     }

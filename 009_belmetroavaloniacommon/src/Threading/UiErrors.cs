@@ -9,19 +9,11 @@ namespace belmetro.avalonia.common.Threading;
 /// </summary>
 public static class UiErrors
 {
-    private static bool _installed;
-
     /// <summary>
-    /// Called once, when the application has started; a second call changes nothing.
+    /// Called once, when the application has started.
     /// </summary>
     public static void Install()
     {
-        if (_installed)
-        {
-            return;
-        }
-        _installed = true;
-
         Dispatcher.UIThread.UnhandledException += (_, e) =>
         {
             Write("UI", e.Exception);

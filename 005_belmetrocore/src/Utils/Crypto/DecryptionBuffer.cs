@@ -59,21 +59,7 @@ namespace belmetro.core.Utils.Crypto
                 CryptographicOperations.ZeroMemory(material);
             }
 
-            int whole = _input.Length / _blockSize * _blockSize;
-            if (whole > 0)
-            {
-                // With padding the decryptor itself holds back the last block until the final call.
-                byte[] blocks = _input.GetBytes(whole);
-                byte[] decrypted = new byte[whole];
-                int written = _decryptor.TransformBlock(blocks, 0, whole, decrypted, 0);
-                _output.AddBytes(decrypted, 0, written);
-            }
-            if (lastData)
-            {
-                byte[] rest = _input.GetAllBytes();
-                _output.AddBytes(_decryptor.TransformFinalBlock(rest, 0, rest.Length));
-                _decryptor.Dispose();
-            }
+            EncryptionBuffer.Transform(_decryptor, _input, _output, _blockSize, lastData);
         }
 
         /// <summary>Whatever is decrypted so far; possibly empty.</summary>

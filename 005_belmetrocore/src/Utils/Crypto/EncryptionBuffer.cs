@@ -44,20 +44,30 @@ namespace belmetro.core.Utils.Crypto
                 throw new InvalidOperationException("EncryptionBuffer can't add more data after lastbatch is added");
             _gotLastBatch = lastData;
             _input.AddBytes(data);
+            Transform(_encryptor, _input, _output, _blockSize, lastData);
+        }
 
-            int whole = _input.Length / _blockSize * _blockSize;
+        /// <summary>
+        /// Runs the whole blocks held in <paramref name="input"/> through the transform into
+        /// <paramref name="output"/>; with the last batch, the rest too, and the transform is done.
+        /// Shared with <see cref="DecryptionBuffer"/>.
+        /// </summary>
+        internal static void Transform(ICryptoTransform transform, ByteBuffer input, ByteBuffer output, int blockSize, bool lastData)
+        {
+            int whole = input.Length / blockSize * blockSize;
             if (whole > 0)
             {
-                byte[] blocks = _input.GetBytes(whole);
-                byte[] encrypted = new byte[whole];
-                int written = _encryptor.TransformBlock(blocks, 0, whole, encrypted, 0);
-                _output.AddBytes(encrypted, 0, written);
+                // With padding a decryptor itself holds back the last block until the final call.
+                byte[] blocks = input.GetBytes(whole);
+                byte[] transformed = new byte[whole];
+                int written = transform.TransformBlock(blocks, 0, whole, transformed, 0);
+                output.AddBytes(transformed, 0, written);
             }
             if (lastData)
             {
-                byte[] rest = _input.GetAllBytes();
-                _output.AddBytes(_encryptor.TransformFinalBlock(rest, 0, rest.Length));
-                _encryptor.Dispose();
+                byte[] rest = input.GetAllBytes();
+                output.AddBytes(transform.TransformFinalBlock(rest, 0, rest.Length));
+                transform.Dispose();
             }
         }
 
