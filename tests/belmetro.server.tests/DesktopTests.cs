@@ -17,7 +17,7 @@ namespace belmetro.server.tests;
 /// </summary>
 public sealed class XvfbFixture : IDisposable
 {
-    public const int Width = 640, Height = 480;
+    public const uint Width = 640, Height = 480;
     private readonly Process _server;
 
     public XvfbFixture()
@@ -41,14 +41,14 @@ public sealed class XvfbFixture : IDisposable
 
     public string Display { get; }
 
-    /// <summary>Runs an X tool on this display and returns what it printed.</summary>
+    /// <summary>Runs an X tool on this display and returns what it printed; given input, it is
+    /// left to run on (as xclip does, to keep what it was given).</summary>
     public string Run(string program, string arguments, string? input = null)
     {
         var start = new ProcessStartInfo(program, arguments)
         {
-            RedirectStandardOutput = true,
+            RedirectStandardOutput = input is null,
             RedirectStandardInput = input is not null,
-            RedirectStandardError = true,
         };
         start.Environment["DISPLAY"] = Display;
         using var process = Process.Start(start)!;
@@ -56,10 +56,44 @@ public sealed class XvfbFixture : IDisposable
         {
             process.StandardInput.Write(input);
             process.StandardInput.Close();
+            return string.Empty;
         }
-        var output = process.StandardOutput.ReadToEnd();
+        var output = process.StandardOutput.ReadToEndAsync();
         if (!process.WaitForExit(10_000)) process.Kill(true);
-        return output;
+        return output.Result;
+    }
+
+    /// <summary>
+    /// Puts a picture on the screen, the whole of it: an XWD image (TrueColor, 32 bits a pixel,
+    /// least significant byte first) shown by xwud at the top left. Disposing takes it away.
+    /// </summary>
+    public IDisposable Show(Func<int, int, int> colour)
+    {
+        var file = Path.Combine(Path.GetTempPath(), $"belmetro-screen-{Guid.NewGuid():N}.xwd");
+        using (var writer = new BinaryWriter(File.Create(file)))
+        {
+            uint[] header = [102, 7, 2, 24, Width, Height, 0, 0, 32, 0, 32, 32, Width * 4, 4, 0xFF0000, 0xFF00, 0xFF, 8, 256, 0, Width, Height, 0, 0, 0];
+            foreach (var field in header) writer.Write(BinaryPrimitives.ReverseEndianness(field));
+            writer.Write("p\0"u8);
+            for (var y = 0; y < Height; y++)
+                for (var x = 0; x < Width; x++)
+                    writer.Write(colour(x, y));
+        }
+        var start = new ProcessStartInfo("xwud", $"-in {file} -geometry +0+0");
+        start.Environment["DISPLAY"] = Display;
+        var shown = Process.Start(start)!;
+        return new Shown(shown, file);
+    }
+
+    private sealed class Shown(Process process, string file) : IDisposable
+    {
+        public void Dispose()
+        {
+            process.Kill(true);
+            process.WaitForExit(5_000);
+            process.Dispose();
+            File.Delete(file);
+        }
     }
 
     public void Dispose()
@@ -114,39 +148,36 @@ public sealed class DesktopTests(XvfbFixture x) : IClassFixture<XvfbFixture>
     [Fact]
     public async Task A_viewer_sees_the_screen_and_its_changes_and_a_second_viewer_shares_the_host()
     {
-        // An 8x8 tile of the root window: the left half red, the right half blue, the bottom row green.
-        var bitmap = Path.Combine(Path.GetTempPath(), $"belmetro-pattern-{Guid.NewGuid():N}.xbm");
-        File.WriteAllText(bitmap, "#define p_width 8\n#define p_height 8\nstatic unsigned char p_bits[] = {\n0x0f,0x0f,0x0f,0x0f,0x0f,0x0f,0x0f,0x0f};\n");
-        try
+        // Squares of 4 pixels, red and blue, and a green bottom row.
+        static int Pattern(int px, int py) => py == XvfbFixture.Height - 1 ? 0x00ff00 : (px / 4 + py / 4) % 2 == 0 ? 0xff0000 : 0x0000ff;
+        var sources = 0;
+        using var desktop = Desktop(() => Interlocked.Increment(ref sources));
+        using (x.Show(Pattern))
         {
-            x.Run("xsetroot", $"-bitmap {bitmap} -fg #ff0000 -bg #0000ff");
-            var sources = 0;
-            using var desktop = Desktop(() => Interlocked.Increment(ref sources));
             using var first = await ViewAsync(desktop);
-            Assert.Equal((XvfbFixture.Width, XvfbFixture.Height), (first.Width, first.Height));
+            Assert.Equal((XvfbFixture.Width, XvfbFixture.Height), ((uint)first.Width, (uint)first.Height));
             Assert.Equal("X11 display " + x.Display, first.Name);
             Assert.Equal(DesktopProtocol.LosslessTiles, first.Codec);
 
             // Every pixel of the pattern, exactly: lossless tiles.
-            await Until(() => first.Frames > 0 && ColourAt(first, 0, 0) == 0xff0000, "the first picture");
-            for (var py = 0; py < 16; py++)
-                for (var px = 0; px < 16; px++)
-                    Assert.Equal(px % 8 < 4 ? 0xff0000 : 0x0000ff, ColourAt(first, px, py));
-            Assert.Equal(0x0000ff, ColourAt(first, XvfbFixture.Width - 1, XvfbFixture.Height - 1));
+            await Until(() => first.Frames > 0 && ColourAt(first, 639, 479) == 0x00ff00 && ColourAt(first, 4, 0) == 0x0000ff, "the pattern");
+            for (var py = 0; py < XvfbFixture.Height; py++)
+                for (var px = 0; px < XvfbFixture.Width; px++)
+                    Assert.Equal(Pattern(px, py), ColourAt(first, px, py));
 
             // A change reaches the viewer that is watching, and a second viewer gets the same
             // desktop from the same source.
-            x.Run("xsetroot", "-solid #00ff00");
-            await Until(() => ColourAt(first, 5, 5) == 0x00ff00 && ColourAt(first, 633, 477) == 0x00ff00, "the changed screen");
-            using var second = await ViewAsync(desktop);
-            await Until(() => second.Frames > 0 && ColourAt(second, 320, 240) == 0x00ff00, "the second viewer's picture");
-            Assert.Equal(1, sources);
-            Assert.Equal(2, desktop.Viewers);
-
-            second.Dispose();
-            await Until(() => desktop.Viewers == 1, "the second viewer to leave");
+            using (x.Show((_, _) => 0x00ff00))
+            {
+                await Until(() => ColourAt(first, 5, 5) == 0x00ff00 && ColourAt(first, 633, 477) == 0x00ff00, "the changed screen");
+                using var second = await ViewAsync(desktop);
+                await Until(() => second.Frames > 0 && ColourAt(second, 320, 240) == 0x00ff00, "the second viewer's picture");
+                Assert.Equal(1, sources);
+                Assert.Equal(2, desktop.Viewers);
+                second.Dispose();
+                await Until(() => desktop.Viewers == 1, "the second viewer to leave");
+            }
         }
-        finally { File.Delete(bitmap); }
     }
 
     [Fact]
@@ -205,7 +236,7 @@ public sealed class DesktopTests(XvfbFixture x) : IClassFixture<XvfbFixture>
         Assert.Equal(both, client.Features);
         Assert.False(client.MovesRelative);
         await Until(() => client.Monitors.Count == 1, "the monitors");
-        Assert.Equal((XvfbFixture.Width, XvfbFixture.Height, true), (client.Monitors[0].Width, client.Monitors[0].Height, client.Monitors[0].Primary));
+        Assert.Equal((XvfbFixture.Width, XvfbFixture.Height, true), ((uint)client.Monitors[0].Width, (uint)client.Monitors[0].Height, client.Monitors[0].Primary));
 
         // A viewer that decodes video hears what the server codes; with no encoder for it here the
         // picture stays lossless, and says why.
