@@ -27,6 +27,7 @@ internal static class Program
         "                                  the account's always-on desktop\n" +
         "  systemd-unit [--user U] [--name N]\n" +
         "                                  print the unit install writes\n" +
+        "  desktop-agent                   offer this session's desktop to the server (the agent unit runs it)\n" +
         "\n" +
         "Every command: --data-dir DIR (where the users, settings, identity and logs are), -h|--help.\n";
 
@@ -66,7 +67,9 @@ internal static class Program
                     line.Allow("user", "name");
                     Console.Out.Write(Systemd.Unit(line.Get("user") ?? Systemd.DefaultUser, line.Get("name") ?? Systemd.DefaultName));
                     return ExitCodes.Ok;
-                // desktop-agent (LinuxDesktopAgent.Run, the unit's ExecStart) joins with the built-in desktop.
+                case "desktop-agent":
+                    line.Allow();
+                    return DesktopAgent();
                 default:
                     throw new UsageException($"No command '{line.Words[0]}'.");
             }
@@ -88,6 +91,19 @@ internal static class Program
             Console.Error.WriteLine("error: " + e.Message);
             return ExitCodes.Failed;
         }
+    }
+
+    /// <summary>The desktop agent (the agent unit's ExecStart): offers this session's desktop to the
+    /// server until Ctrl+C or SIGTERM. 0, 3 when the session has no desktop, 75 when upgraded.</summary>
+    private static int DesktopAgent()
+    {
+        if (!OperatingSystem.IsLinux() && !OperatingSystem.IsMacOS())
+            throw new UsageException("The desktop agent is for Linux and macOS.");
+        using var stop = new CancellationTokenSource();
+        Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.Cancel(); };
+        using var terminate = System.Runtime.InteropServices.PosixSignalRegistration.Create(
+            System.Runtime.InteropServices.PosixSignal.SIGTERM, context => { context.Cancel = true; stop.Cancel(); });
+        return belmetro.server.Desktop.Linux.LinuxDesktopAgent.Run(null, stop.Token);
     }
 
     /// <summary>This program's part of the host: where the log goes, systemd, the typed commands.</summary>

@@ -137,12 +137,12 @@ namespace belmetro.server.Desktop
     /// Factory reports its reason through why, so callers can show it when it cannot supply a
     /// source.
     /// </summary>
-    public delegate IDesktopSource DesktopSourceFactory(out string why);
+    public delegate IDesktopSource? DesktopSourceFactory(out string? why);
 
     public interface IBuiltInDesktop
     {
         bool Available { get; }
-        System.IO.Stream Open(out string why);
+        System.IO.Stream? Open(out string? why);
     }
 
     public static partial class DesktopSources

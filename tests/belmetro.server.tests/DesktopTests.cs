@@ -1,7 +1,9 @@
 using System.Buffers.Binary;
 using System.Diagnostics;
 using belmetro.client.Desktop;
+using belmetro.client.Forwarding;
 using belmetro.client.RemoteDesktop;
+using belmetro.core.Client;
 using belmetro.core.Desktop;
 using belmetro.core.Utils;
 using belmetro.server.Desktop;
@@ -22,21 +24,16 @@ public sealed class XvfbFixture : IDisposable
 
     public XvfbFixture()
     {
-        var number = Enumerable.Range(90, 100).First(n => !File.Exists($"/tmp/.X{n}-lock") && !File.Exists($"/tmp/.X11-unix/X{n}"));
-        Display = ":" + number;
-        _server = Process.Start(new ProcessStartInfo("Xvfb", $"{Display} -screen 0 {Width}x{Height}x24 -nolisten tcp")
+        // Xvfb takes the first free display itself and says which once it is ready.
+        _server = Process.Start(new ProcessStartInfo("Xvfb", $"-displayfd 1 -screen 0 {Width}x{Height}x24 -nolisten tcp")
         {
             RedirectStandardError = true,
             RedirectStandardOutput = true,
         })!;
         _server.BeginErrorReadLine();
-        _server.BeginOutputReadLine();
-        var deadline = Stopwatch.StartNew();
-        while (!File.Exists($"/tmp/.X11-unix/X{number}"))
-        {
-            if (_server.HasExited || deadline.Elapsed > TimeSpan.FromSeconds(10)) throw new InvalidOperationException("Xvfb did not start on " + Display);
-            Thread.Sleep(50);
-        }
+        var number = _server.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(10)).GetAwaiter().GetResult();
+        if (string.IsNullOrEmpty(number)) throw new InvalidOperationException("Xvfb did not start");
+        Display = ":" + number.Trim();
     }
 
     public string Display { get; }
@@ -64,22 +61,22 @@ public sealed class XvfbFixture : IDisposable
     }
 
     /// <summary>
-    /// Puts a picture on the screen, the whole of it: an XWD image (TrueColor, 32 bits a pixel,
-    /// least significant byte first) shown by xwud at the top left. Disposing takes it away.
+    /// Puts a picture on the screen, the whole of it unless told otherwise: an XWD image (TrueColor,
+    /// 32 bits a pixel, least significant byte first) shown by xwud. Disposing takes it away.
     /// </summary>
-    public IDisposable Show(Func<int, int, int> colour)
+    public IDisposable Show(Func<int, int, int> colour, uint width = Width, uint height = Height, int left = 0, int top = 0)
     {
         var file = Path.Combine(Path.GetTempPath(), $"belmetro-screen-{Guid.NewGuid():N}.xwd");
         using (var writer = new BinaryWriter(File.Create(file)))
         {
-            uint[] header = [102, 7, 2, 24, Width, Height, 0, 0, 32, 0, 32, 32, Width * 4, 4, 0xFF0000, 0xFF00, 0xFF, 8, 256, 0, Width, Height, 0, 0, 0];
+            uint[] header = [102, 7, 2, 24, width, height, 0, 0, 32, 0, 32, 32, width * 4, 4, 0xFF0000, 0xFF00, 0xFF, 8, 256, 0, width, height, 0, 0, 0];
             foreach (var field in header) writer.Write(BinaryPrimitives.ReverseEndianness(field));
             writer.Write("p\0"u8);
-            for (var y = 0; y < Height; y++)
-                for (var x = 0; x < Width; x++)
+            for (var y = 0; y < height; y++)
+                for (var x = 0; x < width; x++)
                     writer.Write(colour(x, y));
         }
-        var start = new ProcessStartInfo("xwud", $"-in {file} -geometry +0+0");
+        var start = new ProcessStartInfo("xwud", $"-in {file} -geometry +{left}+{top}");
         start.Environment["DISPLAY"] = Display;
         var shown = Process.Start(start)!;
         return new Shown(shown, file);
@@ -96,12 +93,16 @@ public sealed class XvfbFixture : IDisposable
         }
     }
 
+    /// <summary>Stopped with SIGTERM, so that Xvfb takes its lock file and socket with it.</summary>
     public void Dispose()
     {
-        _server.Kill(true);
-        _server.WaitForExit(5_000);
+        kill(_server.Id, 15);
+        if (!_server.WaitForExit(5_000)) _server.Kill(true);
         _server.Dispose();
     }
+
+    [System.Runtime.InteropServices.DllImport("libc")]
+    private static extern int kill(int pid, int signal);
 }
 
 public sealed class DesktopTests(XvfbFixture x) : IClassFixture<XvfbFixture>
@@ -165,13 +166,16 @@ public sealed class DesktopTests(XvfbFixture x) : IClassFixture<XvfbFixture>
                 for (var px = 0; px < XvfbFixture.Width; px++)
                     Assert.Equal(Pattern(px, py), ColourAt(first, px, py));
 
-            // A change reaches the viewer that is watching, and a second viewer gets the same
-            // desktop from the same source.
-            using (x.Show((_, _) => 0x00ff00))
+            // A change (a window across some tiles) reaches the viewer that is watching, the rest
+            // left as it was, and a second viewer gets the same desktop from the same source.
+            using (x.Show((_, _) => 0x00ff00, 100, 60, 203, 101))
             {
-                await Until(() => ColourAt(first, 5, 5) == 0x00ff00 && ColourAt(first, 633, 477) == 0x00ff00, "the changed screen");
+                await Until(() => ColourAt(first, 203, 101) == 0x00ff00 && ColourAt(first, 302, 160) == 0x00ff00, "the changed screen");
+                for (var py = 90; py < 170; py++)
+                    for (var px = 190; px < 320; px++)
+                        Assert.Equal(px is >= 203 and < 303 && py is >= 101 and < 161 ? 0x00ff00 : Pattern(px, py), ColourAt(first, px, py));
                 using var second = await ViewAsync(desktop);
-                await Until(() => second.Frames > 0 && ColourAt(second, 320, 240) == 0x00ff00, "the second viewer's picture");
+                await Until(() => second.Frames > 0 && ColourAt(second, 250, 130) == 0x00ff00 && ColourAt(second, 4, 0) == 0x0000ff, "the second viewer's picture");
                 Assert.Equal(1, sources);
                 Assert.Equal(2, desktop.Viewers);
                 second.Dispose();
@@ -245,8 +249,8 @@ public sealed class DesktopTests(XvfbFixture x) : IClassFixture<XvfbFixture>
             Assert.NotNull(client.ServerCapabilities);
             Assert.Equal(VideoCodecInfo.Codecs, client.ServerCapabilities!.Select(c => c.Codec));
             await Until(() => client.CodecWhy is not null, "the codec choice");
-            Assert.Equal(VideoEncoders.Create(client.OfferedCodecs, 640, 480, 60, 30, out _) is { } encoder
-                ? VideoCodecInfo.NameOf(encoder.Codec) : DesktopProtocol.LosslessTiles, client.Codec);
+            using var expected = VideoEncoders.Create(client.OfferedCodecs, 640, 480, 60, 30, out _);
+            Assert.Equal(expected is null ? DesktopProtocol.LosslessTiles : VideoCodecInfo.NameOf(expected.Codec), client.Codec);
         }
 
         var file = Path.Combine(Path.GetTempPath(), $"belmetro-drop-{Guid.NewGuid():N}.txt");
@@ -270,6 +274,62 @@ public sealed class DesktopTests(XvfbFixture x) : IClassFixture<XvfbFixture>
     }
 
     [Fact]
+    public async Task Video_goes_when_both_ends_have_a_codec_and_a_still_picture_is_then_made_exact()
+    {
+        // H.264 in software (FFmpeg's libx264) is the one encoder this machine has; this viewer
+        // says it decodes H.264, and speaks the channel by hand.
+        VideoEncoders.AllowSoftwareH264 = true;
+        try
+        {
+            using var desktop = Desktop();
+            using var shown = x.Show((px, py) => px * 7 ^ py * 13);
+            using var stream = desktop.Open(out var why) ?? throw new InvalidOperationException(why);
+            var hello = new DesktopProtocol.Writer();
+            hello.U16(DesktopProtocol.Version);
+            hello.U32((uint)DesktopFeatures.LosslessRefine);
+            hello.U8(1);
+            hello.U8((byte)VideoCodec.H264);
+            await Send(stream, DesktopProtocol.Hello, hello.ToArray());
+
+            var codec = new DesktopProtocol.Reader(await Next(stream, DesktopProtocol.Codec));
+            Assert.Equal(("H.264", "libx264 (CPU)"), (codec.String(), codec.String()));
+            var video = new DesktopProtocol.Reader(await Next(stream, DesktopProtocol.Video));
+            video.U32(); video.U32(); video.U32();
+            Assert.Equal(1, video.U8());
+            // Annex B, its keyframe led by the sequence parameter set.
+            var unit = video.Rest().ToArray();
+            Assert.Equal([0, 0, 0, 1], unit[..4]);
+            Assert.Equal(7, unit[4] & 0x1F);
+            // Once the picture stands still, tiles make it exact.
+            await Next(stream, DesktopProtocol.Tiles);
+        }
+        finally { VideoEncoders.AllowSoftwareH264 = false; }
+
+        static async Task Send(Stream stream, byte type, byte[] payload)
+        {
+            var header = new byte[5];
+            header[0] = type;
+            BinaryPrimitives.WriteInt32LittleEndian(header.AsSpan(1), payload.Length);
+            await stream.WriteAsync(header);
+            await stream.WriteAsync(payload);
+        }
+
+        // The payload of the next message of this type; others are passed over.
+        static async Task<byte[]> Next(Stream stream, byte type)
+        {
+            using var timeout = new CancellationTokenSource(Wait);
+            while (true)
+            {
+                var header = new byte[5];
+                await stream.ReadExactlyAsync(header, timeout.Token);
+                var payload = new byte[BinaryPrimitives.ReadInt32LittleEndian(header.AsSpan(1))];
+                await stream.ReadExactlyAsync(payload, timeout.Token);
+                if (header[0] == type) return payload;
+            }
+        }
+    }
+
+    [Fact]
     public async Task A_viewer_of_another_protocol_version_is_refused()
     {
         using var desktop = Desktop();
@@ -282,6 +342,43 @@ public sealed class DesktopTests(XvfbFixture x) : IClassFixture<XvfbFixture>
         // The server hangs up without a Welcome.
         Assert.Equal(0, await stream.ReadAsync(new byte[16]).AsTask().WaitAsync(Wait));
         await Until(() => desktop.Viewers == 0, "the refused viewer to be let go");
+    }
+
+    [Fact]
+    public void DBus_calls_properties_errors_and_signals_reach_a_bus_and_come_back()
+    {
+        // A bus of the test's own, as GNOME's session has one.
+        using var daemon = Process.Start(new ProcessStartInfo("dbus-daemon", "--session --nofork --print-address=1") { RedirectStandardOutput = true })!;
+        var address = daemon.StandardOutput.ReadLineAsync().WaitAsync(Wait).GetAwaiter().GetResult();
+        var saved = Environment.GetEnvironmentVariable("DBUS_SESSION_BUS_ADDRESS");
+        Environment.SetEnvironmentVariable("DBUS_SESSION_BUS_ADDRESS", address);
+        try
+        {
+            using var bus = DBusConnection.Session();
+            const string Bus = "org.freedesktop.DBus", Path = "/org/freedesktop/DBus";
+            Assert.Contains(Bus, (List<object>)bus.Call(Bus, Path, Bus, "ListNames", "")[0]);
+            Assert.Equal(true, bus.Call(Bus, Path, Bus, "NameHasOwner", "s", Bus)[0]);
+            Assert.Contains("HeaderFiltering", (List<object>)bus.GetProperty(Bus, Path, Bus, "Features"));
+            bus.Call(Bus, Path, Bus, "UpdateActivationEnvironment", "a{ss}", new Dictionary<string, string> { ["BELMETRO"] = "1" });
+            Assert.Equal("org.freedesktop.DBus.Error.NameHasNoOwner",
+                Assert.Throws<DBusException>(() => bus.Call(Bus, Path, Bus, "GetNameOwner", "s", "no.such.name")).Name);
+
+            // A signal with a dictionary of variants and an array of structs, as Mutter sends them.
+            bus.Call(Bus, Path, Bus, "AddMatch", "s", "type='signal',interface='org.belmetro.Test',member='Said'");
+            var emit = new ProcessStartInfo("gdbus", "emit --session --object-path /org/belmetro --signal org.belmetro.Test.Said \"{'mode': <uint32 2>}\" \"[(1, 2.5)]\"");
+            emit.Environment["DBUS_SESSION_BUS_ADDRESS"] = address;
+            Process.Start(emit)!.WaitForExit(10_000);
+            var said = bus.WaitForSignal("/org/belmetro", "org.belmetro.Test", "Said", Wait);
+            Assert.NotNull(said);
+            Assert.Equal(2u, ((Dictionary<object, object>)said[0])["mode"]);
+            Assert.Equal(new object[] { 1, 2.5 }, (object[])((List<object>)said[1])[0]);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("DBUS_SESSION_BUS_ADDRESS", saved);
+            daemon.Kill();
+            daemon.WaitForExit(5_000);
+        }
     }
 
     [Fact]
@@ -312,6 +409,107 @@ public sealed class DesktopTests(XvfbFixture x) : IClassFixture<XvfbFixture>
             Assert.InRange(bgra[at], expected.b - 12, expected.b + 12);
             Assert.InRange(bgra[at + 1], expected.g - 12, expected.g + 12);
             Assert.InRange(bgra[at + 2], expected.r - 12, expected.r + 12);
+        }
+    }
+}
+
+/// <summary>The built-in desktop through its agent, as a service shows it: the agent protocol on
+/// its own, and the server of the collection (started as the program starts it) showing the desktop
+/// its agent offers through a desktop tunnel (service 6), opened by the client library's
+/// ForwardClient over a real core ClientManager and viewed by a DesktopClient. Each agent runs in
+/// an Xvfb display of its own, named by DISPLAY, so these tests run one at a time with the server's.</summary>
+[Collection(ServerCollection.Name)]
+public sealed class DesktopTunnelTests(ServerFixture fixture)
+{
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(20);
+
+    [Fact]
+    public async Task A_service_shows_the_desktop_its_agent_offers()
+    {
+        using var x = new XvfbFixture();
+        // The server's side: the agents' socket, logind left out.
+        var socket = Path.Combine(Path.GetTempPath(), $"belmetro-agents-{Guid.NewGuid():N}.sock");
+        using var agents = new LinuxAgentDesktop(() => null, socket, sessions: () => null);
+        Assert.Null(agents.Open(out var why));
+        Assert.StartsWith("no desktop agent is running", why);
+
+        // The agent, as desktop-agent runs it in the display's session.
+        var display = Environment.GetEnvironmentVariable("DISPLAY");
+        Environment.SetEnvironmentVariable("DISPLAY", x.Display);
+        Environment.SetEnvironmentVariable("BELMETRO_DESKTOP_NO_LOCK", "1");
+        using var stop = new CancellationTokenSource();
+        var agent = Task.Run(() => LinuxDesktopAgent.Run(socket, stop.Token));
+        try
+        {
+            await TestClients.Until(() => agents.Available);
+            using var shown = x.Show((px, py) => py < 240 ? 0x336699 : 0x996633);
+            var stream = agents.Open(out why) ?? throw new InvalidOperationException(why);
+            using var client = await DesktopClient.ConnectAsync(stream, CancellationToken.None).WaitAsync(Wait);
+            _ = client.RunAsync();
+            Assert.Equal("X11 display " + x.Display, client.Name);
+            await TestClients.Until(() =>
+            {
+                lock (client.FrameLock)
+                    return client.Frames > 0
+                        && BitConverter.ToUInt32(client.Pixels, (100 * client.Width + 100) * 4) == 0xFF336699
+                        && BitConverter.ToUInt32(client.Pixels, (300 * client.Width + 100) * 4) == 0xFF996633;
+            });
+        }
+        finally
+        {
+            stop.Cancel();
+            Assert.Equal(0, await agent.WaitAsync(Wait));
+            Environment.SetEnvironmentVariable("DISPLAY", display);
+            Environment.SetEnvironmentVariable("BELMETRO_DESKTOP_NO_LOCK", null);
+        }
+    }
+
+    [Fact]
+    public async Task A_desktop_tunnel_shows_the_server_display_to_a_user_given_the_desktop()
+    {
+        using var x = new XvfbFixture();
+        using var shown = x.Show((px, _) => px < 320 ? 0x123456 : 0xabcdef);
+        var name = TestClients.CreateUser("desk");
+        Assert.Equal(0, TestClients.Cli(null, "config", "set", "desktop-enabled", "yes"));
+        Assert.Equal(0, TestClients.Cli(null, "user", "desktop", name, "yes"));
+        var display = Environment.GetEnvironmentVariable("DISPLAY");
+        Environment.SetEnvironmentVariable("DISPLAY", x.Display);
+        Environment.SetEnvironmentVariable("BELMETRO_DESKTOP_NO_LOCK", "1");
+        using var stop = new CancellationTokenSource();
+        // The agent dials the server's socket (BELMETRO_DESKTOP_SOCKET), as desktop-agent does.
+        var agent = Task.Run(() => LinuxDesktopAgent.Run(null, stop.Token));
+        var client = new ClientManager("127.0.0.1", fixture.Server.FilePort, 3, name, TestClients.Password) { TrustedServerFingerprint = fixture.Server.Fingerprint };
+        try
+        {
+            Assert.Null(await TestClients.LogIn(client, Services.Forwarding));
+            using var tunnels = new ForwardClient(client.Channel(Services.Forwarding));
+            // Until the agent has come, the tunnel is refused with why.
+            Stream? stream = null;
+            await TestClients.Until(() =>
+            {
+                try { stream = tunnels.OpenAsync(DesktopSources.BuiltInTunnelPrefix + "Desktop").WaitAsync(Wait).GetAwaiter().GetResult(); }
+                catch (IOException) { }
+                return stream is not null;
+            });
+            using var viewer = await DesktopClient.ConnectAsync(stream!, CancellationToken.None).WaitAsync(Wait);
+            _ = viewer.RunAsync();
+            Assert.Equal("X11 display " + x.Display, viewer.Name);
+            await TestClients.Until(() =>
+            {
+                lock (viewer.FrameLock)
+                    return viewer.Frames > 0
+                        && BitConverter.ToUInt32(viewer.Pixels, (10 * viewer.Width + 10) * 4) == 0xFF123456
+                        && BitConverter.ToUInt32(viewer.Pixels, (400 * viewer.Width + 600) * 4) == 0xFFABCDEF;
+            });
+        }
+        finally
+        {
+            client.Dispose();
+            stop.Cancel();
+            Assert.Equal(0, await agent.WaitAsync(Wait));
+            Environment.SetEnvironmentVariable("DISPLAY", display);
+            Environment.SetEnvironmentVariable("BELMETRO_DESKTOP_NO_LOCK", null);
+            TestClients.Cli(null, "config", "set", "desktop-enabled", "no");
         }
     }
 }

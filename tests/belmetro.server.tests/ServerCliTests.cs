@@ -243,6 +243,7 @@ internal static class ServerProgram
         foreach (var arg in args) info.ArgumentList.Add(arg);
         // Each run names its data folder; none comes from this process.
         info.Environment.Remove("BELMETRO_SERVER_DATA");
+        info.Environment.Remove("BELMETRO_DESKTOP_SOCKET");
         foreach (var (key, value) in env ?? []) info.Environment[key] = value;
         return Process.Start(info)!;
     }

@@ -20,6 +20,8 @@ public sealed class ServerFixture : IDisposable
     {
         DataFolder = Path.Combine(Path.GetTempPath(), "belmetro-server-" + Guid.NewGuid().ToString("N"));
         Environment.SetEnvironmentVariable("BELMETRO_SERVER_DATA", DataFolder);
+        // The desktop agents' socket of this server alone (the built-in desktop's tests dial it).
+        Environment.SetEnvironmentVariable("BELMETRO_DESKTOP_SOCKET", Path.Combine(Path.GetTempPath(), $"belmetro-desktop-{Guid.NewGuid():N}.sock"));
         Server = new BelmeTroServer(new ServerOptions { FilePort = 0, AdminPort = 0 });
         Server.Start();
     }
@@ -33,6 +35,7 @@ public sealed class ServerFixture : IDisposable
     {
         Server.Stop();
         Environment.SetEnvironmentVariable("BELMETRO_SERVER_DATA", null);
+        Environment.SetEnvironmentVariable("BELMETRO_DESKTOP_SOCKET", null);
         try { Directory.Delete(DataFolder, true); }
         catch (IOException) { }
     }

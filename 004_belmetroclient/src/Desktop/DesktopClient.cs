@@ -3,6 +3,8 @@ using System.Diagnostics;
 using System.IO.Compression;
 using System.Text;
 using System.Threading.Channels;
+using belmetro.client.Rdp.Audio;
+using belmetro.client.Rdp.Channels;
 using belmetro.client.RemoteDesktop;
 using belmetro.core.Desktop;
 using belmetro.core.Utils;
@@ -52,6 +54,12 @@ public sealed class DesktopClient : IRemoteDesktop, IDesktopStats
     private readonly Stopwatch _window = Stopwatch.StartNew();
     private int _quickest = int.MaxValue, _quickestNext = int.MaxValue;
     private long _lastSoundAt;
+
+    // The sound's player, made with the first sound, and the offset already applied to it.
+    private readonly object _soundLock = new();
+    private IAudioSink? _sink;
+    private int _shiftedMs;
+    private long _skip;
 
     /// <summary>Whether keys go by where they are unless the viewer says otherwise.</summary>
     public static bool PhysicalKeysByDefault => true;
@@ -177,6 +185,12 @@ public sealed class DesktopClient : IRemoteDesktop, IDesktopStats
             if (_sound == value) return;
             _sound = value;
             if (SoundAvailable) Send(DesktopProtocol.Sound, m => m.U8((byte)(value ? 1 : 0)));
+            if (!value)
+                lock (_soundLock)
+                {
+                    _sink?.Dispose();
+                    _sink = null;
+                }
         }
     }
 
@@ -216,8 +230,6 @@ public sealed class DesktopClient : IRemoteDesktop, IDesktopStats
     public event Action? MonitorsChanged;
     public event Action<int>? ResizeRefused;
     public event Action<uint, bool, string>? FileSaved;
-    /// <summary>Sound as it comes: S16LE samples, channels, rate.</summary>
-    public event Action<byte[], int, int>? SoundReceived;
 
     // ---- the conversation ----
 
@@ -439,18 +451,41 @@ public sealed class DesktopClient : IRemoteDesktop, IDesktopStats
         return lag - (double)_quickest;
     }
 
-    /// <summary>Sound: how late it came against the picture; too late to be in step, it is cut.</summary>
+    /// <summary>Sound: how late it came against the picture (too late to be in step, it is cut),
+    /// moved by the offset the user set, and played.</summary>
     private void Heard(uint at, byte[] pcm, int channels, int rate)
     {
         _lastSoundAt = Environment.TickCount64;
-        var delay = Behind(at) + SoundOffsetMs + (SpeakerDelayMs ?? 0);
-        SoundDelayMs = delay;
-        if (delay > 500)
+        channels = Math.Max(1, channels);
+        var frame = 2 * channels;
+        var bytesPerMs = frame * Math.Max(1, rate) / 1000.0;
+        lock (_soundLock)
         {
-            SoundCutMs += pcm.Length / (2.0 * Math.Max(1, channels)) * 1000 / Math.Max(1, rate);
-            return;
+            SpeakerDelayMs = _sink?.DelayMs;
+            var delay = Behind(at) + SoundOffsetMs + (SpeakerDelayMs ?? 0);
+            SoundDelayMs = delay;
+            if (delay > 500 + Math.Max(0, SoundOffsetMs))
+            {
+                SoundCutMs += pcm.Length / bytesPerMs;
+                return;
+            }
+            if (!_sound) return;
+            var sink = _sink ??= AudioSink.Create();
+            if (!sink.CanPlay) return;
+            var format = new AudioFormat((ushort)channels, (uint)rate, 16);
+            // Later is silence ahead of the sound; earlier is sound left out.
+            var shift = SoundOffsetMs - _shiftedMs;
+            _shiftedMs = SoundOffsetMs;
+            if (shift > 0) sink.Play(new AudioBlock(format, new byte[(int)(shift * bytesPerMs) / frame * frame], 0, 0));
+            else if (shift < 0) _skip += (long)(-shift * bytesPerMs) / frame * frame;
+            if (_skip > 0)
+            {
+                var cut = (int)Math.Min(_skip, pcm.Length) / frame * frame;
+                _skip -= cut;
+                pcm = pcm[cut..];
+            }
+            if (pcm.Length > 0) sink.Play(new AudioBlock(format, pcm, 0, 0));
         }
-        SoundReceived?.Invoke(pcm, channels, rate);
     }
 
     /// <summary>While sound plays, a picture waits until its sound would be heard.</summary>
@@ -685,6 +720,11 @@ public sealed class DesktopClient : IRemoteDesktop, IDesktopStats
         {
             _decoder?.Dispose();
             _decoder = null;
+        }
+        lock (_soundLock)
+        {
+            _sink?.Dispose();
+            _sink = null;
         }
     }
 }

@@ -48,18 +48,15 @@ public sealed class DesktopServer : IDisposable
     private bool _listening;
     private bool _disposed;
 
-    private readonly Stream stream;
-    private readonly DesktopHost host;
+    private readonly Stream _stream;
+    private readonly DesktopHost _host;
 
     public DesktopServer(Stream stream, DesktopHost host)
     {
-        this.stream = stream;
-        this.host = host;
+        _stream = stream;
+        _host = host;
         _listener = OnSound;
     }
-
-    /// <summary>The desktop's features this viewer agreed to.</summary>
-    public DesktopFeatures Features => _features;
 
     /// <summary>Runs the conversation until the viewer leaves, the desktop ends or
     /// <paramref name="cancellationToken"/> is cancelled.</summary>
@@ -104,21 +101,21 @@ public sealed class DesktopServer : IDisposable
         _decodes = decodes;
 
         var offered = Offered;
-        if (host.DropFolder is null) offered &= ~DesktopFeatures.FileDrop;
-        if (!host.MovesRelative) offered &= ~DesktopFeatures.RelativePointer;
+        if (_host.DropFolder is null) offered &= ~DesktopFeatures.FileDrop;
+        if (!_host.MovesRelative) offered &= ~DesktopFeatures.RelativePointer;
         _features = wanted & offered;
         // A viewer that draws the pointer itself gets it as a stream; otherwise it is in the picture.
-        host.DrawsCursor = !Has(DesktopFeatures.CursorStream);
-        _monitors = host.Monitors;
+        _host.DrawsCursor = !Has(DesktopFeatures.CursorStream);
+        _monitors = _host.Monitors;
         _area = Area(_shown);
 
         // The first picture says the size.
         var deadline = Stopwatch.StartNew();
         long version_;
-        while ((version_ = host.Read(_frame, _area, out _)) < 0)
+        while ((version_ = _host.Read(_frame, _area, out _)) < 0)
         {
-            if (deadline.Elapsed > FirstFrameTimeout) throw new IOException($"{host.Name} gives no picture");
-            await host.WaitForFrameAsync(TimeSpan.FromMilliseconds(50), cancellationToken).ConfigureAwait(false);
+            if (deadline.Elapsed > FirstFrameTimeout) throw new IOException($"{_host.Name} gives no picture");
+            await _host.WaitForFrameAsync(TimeSpan.FromMilliseconds(50), cancellationToken).ConfigureAwait(false);
         }
         _version = version_;
 
@@ -129,8 +126,8 @@ public sealed class DesktopServer : IDisposable
         welcome.U32((uint)_features);
         welcome.I32(_frame.Width);
         welcome.I32(_frame.Height);
-        welcome.String(host.Name);
-        welcome.U8((byte)(host.MovesRelative ? 1 : 0));
+        welcome.String(_host.Name);
+        welcome.U8((byte)(_host.MovesRelative ? 1 : 0));
         welcome.U8((byte)(capabilities?.Count ?? 255));
         foreach (var capability in capabilities ?? [])
         {
@@ -164,8 +161,8 @@ public sealed class DesktopServer : IDisposable
             {
                 // A source that says when it has a frame is waited for; one read on demand is read
                 // at the pace the fastest viewer asked for.
-                if (host.Versioned) await host.WaitForFrameAsync(TimeSpan.FromMilliseconds(100), cancellationToken).ConfigureAwait(false);
-                else await Task.Delay(host.MinInterval, cancellationToken).ConfigureAwait(false);
+                if (_host.Versioned) await _host.WaitForFrameAsync(TimeSpan.FromMilliseconds(100), cancellationToken).ConfigureAwait(false);
+                else await Task.Delay(_host.MinInterval, cancellationToken).ConfigureAwait(false);
             }
 
             // The viewer gave video up: from now on tiles, starting with a whole picture.
@@ -175,13 +172,13 @@ public sealed class DesktopServer : IDisposable
                 _keyframe = true;
             }
 
-            var version = host.Read(_frame, _area, out var takenAt, _version);
+            var version = _host.Read(_frame, _area, out var takenAt, _version);
             if (Has(DesktopFeatures.CursorStream)) await SendCursorAsync(cancellationToken).ConfigureAwait(false);
             if (Has(DesktopFeatures.Clipboard)) await SendClipboardAsync(cancellationToken).ConfigureAwait(false);
             if (Has(DesktopFeatures.Monitors) && monitorsChecked.Elapsed > TimeSpan.FromSeconds(2))
             {
                 monitorsChecked.Restart();
-                var monitors = host.Monitors;
+                var monitors = _host.Monitors;
                 if (!monitors.SequenceEqual(_monitors))
                 {
                     _monitors = monitors;
@@ -191,7 +188,12 @@ public sealed class DesktopServer : IDisposable
             }
 
             var resized = _frame.Width != _previous.Width || _frame.Height != _previous.Height;
-            if (version < 0 || (version == _version && sent && !resized && !_keyframe))
+            var still = version < 0 || sent && !resized && !_keyframe
+                // A source read on demand gives a new version each read, of the same picture when
+                // nothing moved.
+                && (version == _version || _frame.Pixels.AsSpan().SequenceEqual(_previous.Pixels));
+            if (version >= 0) _version = version;
+            if (still)
             {
                 // A still picture after video is made exact once.
                 if (!refined && _encoder is not null && Has(DesktopFeatures.LosslessRefine) && unchanged.Elapsed > RefineAfter)
@@ -201,7 +203,6 @@ public sealed class DesktopServer : IDisposable
                 }
                 continue;
             }
-            _version = version;
             unchanged.Restart();
 
             if (resized && sent)
@@ -290,7 +291,7 @@ public sealed class DesktopServer : IDisposable
         else if (_frame.Width % 2 != 0 || _frame.Height % 2 != 0) why = $"{_frame.Width} x {_frame.Height} is not an even size";
         else
         {
-            var rate = (int)Math.Round(TimeSpan.FromSeconds(1) / host.MinInterval * 0.75);
+            var rate = (int)Math.Round(TimeSpan.FromSeconds(1) / _host.MinInterval * 0.75);
             _encoder = VideoEncoders.Create(_decodes, _frame.Width, _frame.Height, Math.Clamp(rate, 1, 240), 30, out why);
         }
         _keyframe = true;
@@ -343,7 +344,7 @@ public sealed class DesktopServer : IDisposable
 
     private async Task SendCursorAsync(CancellationToken cancellationToken)
     {
-        if (host.Cursor(_cursorSerial) is not { } cursor) return;
+        if (_host.Cursor(_cursorSerial) is not { } cursor) return;
         // Where the pointer is, in the picture this viewer is shown.
         var x = cursor.X - (_area?.X ?? 0);
         var y = cursor.Y - (_area?.Y ?? 0);
@@ -370,7 +371,7 @@ public sealed class DesktopServer : IDisposable
 
     private async Task SendClipboardAsync(CancellationToken cancellationToken)
     {
-        var (version, content) = host.ReadClipboard();
+        var (version, content) = _host.ReadClipboard();
         // The first read only notes where the desktop is: what was on it before the viewer came is
         // not pushed at it.
         if (_clipboardVersion < 0) { _clipboardVersion = version; return; }
@@ -393,7 +394,7 @@ public sealed class DesktopServer : IDisposable
             switch (type)
             {
                 case DesktopProtocol.Key:
-                    host.Key(reader.U32(), reader.U8() != 0);
+                    _host.Key(reader.U32(), reader.U8() != 0);
                     break;
                 case DesktopProtocol.KeyScancode:
                 {
@@ -401,37 +402,37 @@ public sealed class DesktopServer : IDisposable
                     var keysym = reader.U32();
                     var down = reader.U8() != 0;
                     // A desktop that cannot go by position gets the key's symbol.
-                    if (!(Has(DesktopFeatures.PhysicalKeys) && host.KeyScancode(scancode, down)) && keysym != 0) host.Key(keysym, down);
+                    if (!(Has(DesktopFeatures.PhysicalKeys) && _host.KeyScancode(scancode, down)) && keysym != 0) _host.Key(keysym, down);
                     break;
                 }
                 case DesktopProtocol.Pointer:
-                    host.Pointer(reader.I32() + (_area?.X ?? 0), reader.I32() + (_area?.Y ?? 0), reader.I32());
+                    _host.Pointer(reader.I32() + (_area?.X ?? 0), reader.I32() + (_area?.Y ?? 0), reader.I32());
                     break;
                 case DesktopProtocol.PointerRelative:
-                    host.PointerRelative(reader.I32(), reader.I32(), reader.I32());
+                    _host.PointerRelative(reader.I32(), reader.I32(), reader.I32());
                     break;
                 case DesktopProtocol.Scroll:
-                    host.Scroll(reader.I32(), reader.I32());
+                    _host.Scroll(reader.I32(), reader.I32());
                     break;
                 case DesktopProtocol.Locks:
-                    host.Locks(reader.U8() != 0, reader.U8() != 0, reader.U8() != 0);
+                    _host.Locks(reader.U8() != 0, reader.U8() != 0, reader.U8() != 0);
                     break;
                 case DesktopProtocol.Clipboard when Has(DesktopFeatures.Clipboard):
                 {
                     reader.U32();
                     var content = DesktopProtocol.ReadClipboard(reader);
                     if (!Has(DesktopFeatures.RichClipboard)) content = new ClipboardContent(content.Text);
-                    host.Clipboard(content);
+                    _host.Clipboard(content);
                     // What this viewer sent is not sent back to it.
-                    _clipboardVersion = host.ReadClipboard().Version;
+                    _clipboardVersion = _host.ReadClipboard().Version;
                     break;
                 }
                 case DesktopProtocol.FrameRate:
-                    host.SetFrameRate(this, reader.U16());
+                    _host.SetFrameRate(this, reader.U16());
                     break;
                 case DesktopProtocol.Resize when Has(DesktopFeatures.Resize):
                 {
-                    var done = host.Resize(reader.I32(), reader.I32());
+                    var done = _host.Resize(reader.I32(), reader.I32());
                     var answer = new DesktopProtocol.Writer();
                     answer.U8((byte)(done ? 0 : 1));
                     await SendAsync(DesktopProtocol.ResizeAnswer, answer, cancellationToken).ConfigureAwait(false);
@@ -440,12 +441,19 @@ public sealed class DesktopServer : IDisposable
                 case DesktopProtocol.ShowMonitor when Has(DesktopFeatures.Monitors):
                     _shown = (reader.U8(), reader.U32());
                     _area = Area(_shown);
-                    host.SetArea(this, _area);
+                    _host.SetArea(this, _area);
                     break;
                 case DesktopProtocol.Sound when Has(DesktopFeatures.Sound):
-                    if (reader.U8() != 0 && !_listening) _listening = host.Listen(_listener);
-                    else if (_listening) { host.StopListening(_listener); _listening = false; }
+                {
+                    var on = reader.U8() != 0;
+                    if (on && !_listening) _listening = _host.Listen(_listener);
+                    else if (!on && _listening)
+                    {
+                        _host.StopListening(_listener);
+                        _listening = false;
+                    }
                     break;
+                }
                 case DesktopProtocol.FileStart when Has(DesktopFeatures.FileDrop):
                     await StartFileAsync(reader.U32(), reader.String(), cancellationToken).ConfigureAwait(false);
                     break;
@@ -477,7 +485,7 @@ public sealed class DesktopServer : IDisposable
     /// one like it.</summary>
     private async Task StartFileAsync(uint id, string name, CancellationToken cancellationToken)
     {
-        var folder = host.DropFolder;
+        var folder = _host.DropFolder;
         var leaf = Path.GetFileName(name.Replace('\\', '/'));
         if (folder is null || leaf.Length == 0 || leaf is "." or "..")
         {
@@ -549,14 +557,14 @@ public sealed class DesktopServer : IDisposable
         await _writing.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            await stream.WriteAsync(header, cancellationToken).ConfigureAwait(false);
-            await stream.WriteAsync(payload, cancellationToken).ConfigureAwait(false);
-            await stream.FlushAsync(cancellationToken).ConfigureAwait(false);
+            await _stream.WriteAsync(header, cancellationToken).ConfigureAwait(false);
+            await _stream.WriteAsync(payload, cancellationToken).ConfigureAwait(false);
+            await _stream.FlushAsync(cancellationToken).ConfigureAwait(false);
         }
         finally { _writing.Release(); }
     }
 
-    /// <summary>One message, or null at the end of the stream.</summary>
+    /// <summary>One message, or null at the end of the _stream.</summary>
     private async Task<(byte Type, byte[] Payload)?> ReadMessageAsync(CancellationToken cancellationToken)
     {
         var header = new byte[5];
@@ -573,7 +581,7 @@ public sealed class DesktopServer : IDisposable
         var read = 0;
         while (read < buffer.Length)
         {
-            var got = await stream.ReadAsync(buffer.AsMemory(read), cancellationToken).ConfigureAwait(false);
+            var got = await _stream.ReadAsync(buffer.AsMemory(read), cancellationToken).ConfigureAwait(false);
             if (got == 0)
             {
                 if (read == 0) return false;
@@ -587,10 +595,10 @@ public sealed class DesktopServer : IDisposable
     /// <summary>What this viewer asked of the desktop is withdrawn as it goes.</summary>
     private void Leave()
     {
-        if (_listening) host.StopListening(_listener);
+        if (_listening) _host.StopListening(_listener);
         _listening = false;
-        host.SetFrameRate(this, 0);
-        host.SetArea(this, null);
+        _host.SetFrameRate(this, 0);
+        _host.SetArea(this, null);
         _encoder?.Dispose();
         _encoder = null;
         foreach (var file in _files.Values)
@@ -607,7 +615,7 @@ public sealed class DesktopServer : IDisposable
         if (_disposed) return;
         _disposed = true;
         _stop.Cancel();
-        stream.Dispose();
+        _stream.Dispose();
         _stop.Dispose();
     }
 }

@@ -103,8 +103,8 @@ namespace belmetro.server.Hosting
             var terminals = _terminals = new TerminalService();
             _fileManager.RegisterService(new ServerService(Services.Terminal, 1, Services.TerminalVersion,
                 (msg, session, channel, version) => terminals.Handle(msg, session, channel)));
-            // Desktop tunnels are refused with a reason until the built-in desktop (#7) is handed in.
-            var forward = _forward = new ForwardService();
+            // Desktop tunnels show the built-in desktop.
+            var forward = _forward = new ForwardService(builtInDesktop: _options.Desktop ?? Desktop.DesktopSources.ForThisMachine());
             _fileManager.RegisterService(new ServerService(Services.Forwarding, 1, Services.ForwardingVersion,
                 (msg, session, channel, version) => forward.Handle(msg, session, channel)));
 

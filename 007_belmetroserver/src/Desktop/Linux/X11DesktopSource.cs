@@ -37,21 +37,18 @@ public sealed class X11DesktopSource : IDesktopSource
     private int _scrollX, _scrollY;
     private readonly bool _fixes;
 
-    /// <summary>The X error last reported on this source's connections; X's default handler would
-    /// end the process instead.</summary>
-    private static volatile string? _lastError;
-    private static readonly ErrorHandler OnError = (display, error) =>
-    {
-        _lastError = $"X error {Marshal.ReadByte(error, 32)} (request {Marshal.ReadByte(error, 33)}.{Marshal.ReadByte(error, 34)})";
-        return 0;
-    };
+    // X's default handlers end the process on an error or a lost display. Here a failed request
+    // fails its call (a capture that gives no picture, a key that does not land), and the source goes on.
+    private static readonly ErrorHandler OnError = (display, error) => 0;
     private static readonly ExitHandler OnLost = (display, data) => { };
+    private static readonly IOErrorHandler OnBroken = display => 0;
 
     static X11DesktopSource()
     {
         // Two connections, one on the clipboard's own thread.
         XInitThreads();
         XSetErrorHandler(OnError);
+        XSetIOErrorHandler(OnBroken);
     }
 
     /// <exception cref="InvalidOperationException">The display cannot be opened, or lacks XTest.</exception>
@@ -647,10 +644,12 @@ public sealed class X11DesktopSource : IDesktopSource
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate int ErrorHandler(nint display, nint error);
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate void ExitHandler(nint display, nint data);
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)] private delegate int IOErrorHandler(nint display);
 
     [DllImport(X11)] private static extern int XInitThreads();
     [DllImport(X11)] private static extern nint XSetErrorHandler(ErrorHandler handler);
     [DllImport(X11)] private static extern void XSetIOErrorExitHandler(nint display, ExitHandler handler, nint data);
+    [DllImport(X11)] private static extern nint XSetIOErrorHandler(IOErrorHandler handler);
     [DllImport(X11)] private static extern nint XOpenDisplay([MarshalAs(UnmanagedType.LPUTF8Str)] string name);
     [DllImport(X11)] private static extern int XCloseDisplay(nint display);
     [DllImport(X11)] private static extern int XDefaultScreen(nint display);
