@@ -14,7 +14,7 @@ namespace belmetro.server.tests;
 
 /// <summary>
 /// An X display of its own for the desktop tests: Xvfb on a free display number, gone with the
-/// fixture. The tests draw on it with the X tools (xsetroot, xclip, xset, xdotool) and look at it
+/// fixture. The tests draw on it with the X tools (xwud, xclip, xset, xdotool) and look at it
 /// through the server's own desktop classes.
 /// </summary>
 public sealed class XvfbFixture : IDisposable
@@ -320,11 +320,8 @@ public sealed class DesktopTests(XvfbFixture x) : IClassFixture<XvfbFixture>
             using var timeout = new CancellationTokenSource(Wait);
             while (true)
             {
-                var header = new byte[5];
-                await stream.ReadExactlyAsync(header, timeout.Token);
-                var payload = new byte[BinaryPrimitives.ReadInt32LittleEndian(header.AsSpan(1))];
-                await stream.ReadExactlyAsync(payload, timeout.Token);
-                if (header[0] == type) return payload;
+                var (got, payload) = await DesktopProtocol.ReadMessageAsync(stream, timeout.Token) ?? throw new EndOfStreamException();
+                if (got == type) return payload;
             }
         }
     }
@@ -345,11 +342,11 @@ public sealed class DesktopTests(XvfbFixture x) : IClassFixture<XvfbFixture>
     }
 
     [Fact]
-    public void DBus_calls_properties_errors_and_signals_reach_a_bus_and_come_back()
+    public async Task DBus_calls_properties_errors_and_signals_reach_a_bus_and_come_back()
     {
         // A bus of the test's own, as GNOME's session has one.
         using var daemon = Process.Start(new ProcessStartInfo("dbus-daemon", "--session --nofork --print-address=1") { RedirectStandardOutput = true })!;
-        var address = daemon.StandardOutput.ReadLineAsync().WaitAsync(Wait).GetAwaiter().GetResult();
+        var address = await daemon.StandardOutput.ReadLineAsync().WaitAsync(Wait);
         var saved = Environment.GetEnvironmentVariable("DBUS_SESSION_BUS_ADDRESS");
         Environment.SetEnvironmentVariable("DBUS_SESSION_BUS_ADDRESS", address);
         try
@@ -413,56 +410,15 @@ public sealed class DesktopTests(XvfbFixture x) : IClassFixture<XvfbFixture>
     }
 }
 
-/// <summary>The built-in desktop through its agent, as a service shows it: the agent protocol on
-/// its own, and the server of the collection (started as the program starts it) showing the desktop
-/// its agent offers through a desktop tunnel (service 6), opened by the client library's
-/// ForwardClient over a real core ClientManager and viewed by a DesktopClient. Each agent runs in
-/// an Xvfb display of its own, named by DISPLAY, so these tests run one at a time with the server's.</summary>
+/// <summary>The built-in desktop through its agent, as a service shows it: the server of the
+/// collection (started as the program starts it) showing the desktop its agent offers through a
+/// desktop tunnel (service 6), opened by the client library's ForwardClient over a real core
+/// ClientManager and viewed by a DesktopClient. The agent runs in an Xvfb display of its own, named
+/// by DISPLAY, so this test runs one at a time with the server's.</summary>
 [Collection(ServerCollection.Name)]
 public sealed class DesktopTunnelTests(ServerFixture fixture)
 {
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(20);
-
-    [Fact]
-    public async Task A_service_shows_the_desktop_its_agent_offers()
-    {
-        using var x = new XvfbFixture();
-        // The server's side: the agents' socket, logind left out.
-        var socket = Path.Combine(Path.GetTempPath(), $"belmetro-agents-{Guid.NewGuid():N}.sock");
-        using var agents = new LinuxAgentDesktop(() => null, socket, sessions: () => null);
-        Assert.Null(agents.Open(out var why));
-        Assert.StartsWith("no desktop agent is running", why);
-
-        // The agent, as desktop-agent runs it in the display's session.
-        var display = Environment.GetEnvironmentVariable("DISPLAY");
-        Environment.SetEnvironmentVariable("DISPLAY", x.Display);
-        Environment.SetEnvironmentVariable("BELMETRO_DESKTOP_NO_LOCK", "1");
-        using var stop = new CancellationTokenSource();
-        var agent = Task.Run(() => LinuxDesktopAgent.Run(socket, stop.Token));
-        try
-        {
-            await TestClients.Until(() => agents.Available);
-            using var shown = x.Show((px, py) => py < 240 ? 0x336699 : 0x996633);
-            var stream = agents.Open(out why) ?? throw new InvalidOperationException(why);
-            using var client = await DesktopClient.ConnectAsync(stream, CancellationToken.None).WaitAsync(Wait);
-            _ = client.RunAsync();
-            Assert.Equal("X11 display " + x.Display, client.Name);
-            await TestClients.Until(() =>
-            {
-                lock (client.FrameLock)
-                    return client.Frames > 0
-                        && BitConverter.ToUInt32(client.Pixels, (100 * client.Width + 100) * 4) == 0xFF336699
-                        && BitConverter.ToUInt32(client.Pixels, (300 * client.Width + 100) * 4) == 0xFF996633;
-            });
-        }
-        finally
-        {
-            stop.Cancel();
-            Assert.Equal(0, await agent.WaitAsync(Wait));
-            Environment.SetEnvironmentVariable("DISPLAY", display);
-            Environment.SetEnvironmentVariable("BELMETRO_DESKTOP_NO_LOCK", null);
-        }
-    }
 
     [Fact]
     public async Task A_desktop_tunnel_shows_the_server_display_to_a_user_given_the_desktop()
@@ -476,14 +432,19 @@ public sealed class DesktopTunnelTests(ServerFixture fixture)
         Environment.SetEnvironmentVariable("DISPLAY", x.Display);
         Environment.SetEnvironmentVariable("BELMETRO_DESKTOP_NO_LOCK", "1");
         using var stop = new CancellationTokenSource();
-        // The agent dials the server's socket (BELMETRO_DESKTOP_SOCKET), as desktop-agent does.
-        var agent = Task.Run(() => LinuxDesktopAgent.Run(null, stop.Token));
+        Task<int>? agent = null;
         var client = new ClientManager("127.0.0.1", fixture.Server.FilePort, 3, name, TestClients.Password) { TrustedServerFingerprint = fixture.Server.Fingerprint };
         try
         {
             Assert.Null(await TestClients.LogIn(client, Services.Forwarding));
             using var tunnels = new ForwardClient(client.Channel(Services.Forwarding));
-            // Until the agent has come, the tunnel is refused with why.
+            // With no agent, the tunnel is refused with why.
+            Assert.Contains("no desktop agent is running", (await Assert.ThrowsAsync<IOException>(() =>
+                tunnels.OpenAsync(DesktopSources.BuiltInTunnelPrefix + "Desktop").WaitAsync(Wait))).Message);
+
+            // The agent dials the server's socket (BELMETRO_DESKTOP_SOCKET), as desktop-agent does;
+            // the tunnel opens once it has come.
+            agent = Task.Run(() => LinuxDesktopAgent.Run(null, stop.Token));
             Stream? stream = null;
             await TestClients.Until(() =>
             {
@@ -506,7 +467,7 @@ public sealed class DesktopTunnelTests(ServerFixture fixture)
         {
             client.Dispose();
             stop.Cancel();
-            Assert.Equal(0, await agent.WaitAsync(Wait));
+            if (agent is not null) Assert.Equal(0, await agent.WaitAsync(Wait));
             Environment.SetEnvironmentVariable("DISPLAY", display);
             Environment.SetEnvironmentVariable("BELMETRO_DESKTOP_NO_LOCK", null);
             TestClients.Cli(null, "config", "set", "desktop-enabled", "no");

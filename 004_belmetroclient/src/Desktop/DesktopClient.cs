@@ -1,7 +1,6 @@
 using System.Buffers.Binary;
 using System.Diagnostics;
 using System.IO.Compression;
-using System.Text;
 using System.Threading.Channels;
 using belmetro.client.Rdp.Audio;
 using belmetro.client.Rdp.Channels;
@@ -294,7 +293,7 @@ public sealed class DesktopClient : IRemoteDesktop, IDesktopStats
             {
                 var monitors = new List<RemoteMonitor>();
                 for (int i = 0, count = message.U16(); i < count; i++)
-                    monitors.Add(new RemoteMonitor(message.U32(), message.I32(), message.I32(), message.I32(), message.I32(), message.I32(), message.U8() != 0, message.String()));
+                    monitors.Add(new RemoteMonitor(message.U32(), message.I32(), message.I32(), message.I32(), message.U8() != 0, message.String()));
                 Monitors = monitors;
                 MonitorsChanged?.Invoke();
                 break;
@@ -438,7 +437,7 @@ public sealed class DesktopClient : IRemoteDesktop, IDesktopStats
     /// server arrived; the quickest is kept over the last ten to twenty seconds.</summary>
     private double Behind(uint at)
     {
-        var now = (uint)Environment.TickCount64;
+        var now = DesktopProtocol.Now();
         var lag = unchecked((int)(now - at));
         if (_window.Elapsed > TimeSpan.FromSeconds(10))
         {
@@ -683,30 +682,9 @@ public sealed class DesktopClient : IRemoteDesktop, IDesktopStats
 
     private async Task<(byte Type, byte[] Payload)?> ReadMessageAsync(CancellationToken cancellationToken)
     {
-        var header = new byte[5];
-        if (!await ReadExactlyAsync(header, cancellationToken).ConfigureAwait(false)) return null;
-        var length = BinaryPrimitives.ReadInt32LittleEndian(header.AsSpan(1));
-        if (length < 0 || length > DesktopProtocol.MaxMessage) throw new DesktopProtocolException($"The server's desktop sent a message of {length} bytes");
-        var payload = new byte[length];
-        if (!await ReadExactlyAsync(payload, cancellationToken).ConfigureAwait(false)) throw new EndOfStreamException("the desktop channel ended in a message");
-        Interlocked.Add(ref _bytesReceived, 5 + length);
-        return (header[0], payload);
-    }
-
-    private async Task<bool> ReadExactlyAsync(byte[] buffer, CancellationToken cancellationToken)
-    {
-        var read = 0;
-        while (read < buffer.Length)
-        {
-            var got = await _stream.ReadAsync(buffer.AsMemory(read), cancellationToken).ConfigureAwait(false);
-            if (got == 0)
-            {
-                if (read == 0) return false;
-                throw new EndOfStreamException("the desktop channel ended in a message");
-            }
-            read += got;
-        }
-        return true;
+        var message = await DesktopProtocol.ReadMessageAsync(_stream, cancellationToken).ConfigureAwait(false);
+        if (message is { } read) Interlocked.Add(ref _bytesReceived, 5 + read.Payload.Length);
+        return message;
     }
 
     public void Dispose()

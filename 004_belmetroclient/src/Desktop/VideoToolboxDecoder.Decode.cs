@@ -12,6 +12,7 @@ public sealed partial class VideoToolboxDecoder
         ObjectDisposedException.ThrowIf(_disposed, this);
         var sets = new List<byte[]>();
         using var sample = new MemoryStream();
+        Span<byte> size = stackalloc byte[4];
         foreach (var (offset, length) in Split(unit))
         {
             if (length == 0) continue;
@@ -19,7 +20,6 @@ public sealed partial class VideoToolboxDecoder
             if (IsParameterSet(header)) { sets.Add(unit.AsSpan(offset, length).ToArray()); continue; }
             if (IsDelimiter(header)) continue;
             // VideoToolbox takes units length-prefixed (4 bytes, big-endian), not start-coded.
-            Span<byte> size = stackalloc byte[4];
             System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(size, length);
             sample.Write(size);
             sample.Write(unit, offset, length);

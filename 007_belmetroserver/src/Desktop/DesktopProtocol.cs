@@ -41,11 +41,11 @@ public static class DesktopProtocol
     // Server to viewer.
     public const byte Welcome = 64;
     public const byte Size = 65;           // i32 width, i32 height
-    public const byte Tiles = 66;          // u32 taken, u32 code µs, u16 bands: (i32 x, y, w, h, u32 length, zlib ZRLE)
-    public const byte Video = 67;          // u32 taken, u32 code µs, u8 keyframe, the unit
+    public const byte Tiles = 66;          // u32 taken, u32 code µs, u32 age ms, u16 bands: (u16 rects: (i32 x, y, w, h), u32 length, zlib ZRLE)
+    public const byte Video = 67;          // u32 taken, u32 code µs, u32 age ms, u8 keyframe, the unit
     public const byte Codec = 68;          // string codec, string encoder, string why
     public const byte Cursor = 69;         // i32 x, i32 y, u8 visible, i64 serial, u8 shape: (i32 w, h, hot x, hot y, BGRA)
-    public const byte Monitors = 70;       // u16 count: (u32 id, i32 x, y, w, h, i32 scale %, u8 primary, string name)
+    public const byte Monitors = 70;       // u16 count: (u32 id, i32 w, h, i32 scale %, u8 primary, string name)
     public const byte ResizeAnswer = 71;   // u8 status: 0 done, 1 the desktop keeps its size
     public const byte Audio = 72;          // u32 at, u8 channels, u32 rate, S16LE samples
     public const byte FileSaved = 73;      // u32 id, u8 saved, string path or reason
@@ -56,6 +56,21 @@ public static class DesktopProtocol
     /// <summary>The millisecond clock the server stamps pictures and sound with, so a viewer can
     /// put the two side by side. It wraps after 49 days; differences stay right across the wrap.</summary>
     public static uint Now() => (uint)Environment.TickCount64;
+
+    /// <summary>One message from <paramref name="stream"/>: its type and payload, or null where the
+    /// stream ends between messages.</summary>
+    public static async Task<(byte Type, byte[] Payload)?> ReadMessageAsync(Stream stream, CancellationToken cancellationToken)
+    {
+        var header = new byte[5];
+        var got = await stream.ReadAtLeastAsync(header, header.Length, throwOnEndOfStream: false, cancellationToken).ConfigureAwait(false);
+        if (got == 0) return null;
+        if (got < header.Length) throw new EndOfStreamException("the desktop channel ended in a message");
+        var length = BinaryPrimitives.ReadInt32LittleEndian(header.AsSpan(1));
+        if (length < 0 || length > MaxMessage) throw new IOException($"a desktop channel message of {length} bytes");
+        var payload = new byte[length];
+        await stream.ReadExactlyAsync(payload, cancellationToken).ConfigureAwait(false);
+        return (header[0], payload);
+    }
 
     /// <summary>Text, HTML, picture and file names, each a presence byte and its value.</summary>
     public static void WriteClipboard(Writer message, ClipboardContent content)

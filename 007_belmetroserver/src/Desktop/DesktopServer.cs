@@ -1,6 +1,5 @@
 using System.Buffers.Binary;
 using System.Diagnostics;
-using System.Text;
 using System.Threading.Channels;
 using belmetro.core.Desktop;
 using belmetro.core.Utils;
@@ -89,7 +88,7 @@ public sealed class DesktopServer : IDisposable
     {
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         timeout.CancelAfter(HelloTimeout);
-        var (type, payload) = await ReadMessageAsync(timeout.Token).ConfigureAwait(false)
+        var (type, payload) = await DesktopProtocol.ReadMessageAsync(_stream, timeout.Token).ConfigureAwait(false)
             ?? throw new EndOfStreamException();
         if (type != DesktopProtocol.Hello) throw new IOException("the viewer did not open the desktop channel with Hello");
         var reader = new DesktopProtocol.Reader(payload);
@@ -331,8 +330,6 @@ public sealed class DesktopServer : IDisposable
         foreach (var monitor in _monitors)
         {
             monitors.U32((uint)monitor.Id);
-            monitors.I32(monitor.Bounds.X);
-            monitors.I32(monitor.Bounds.Y);
             monitors.I32(monitor.Bounds.Width);
             monitors.I32(monitor.Bounds.Height);
             monitors.I32(monitor.ScalePercent);
@@ -388,7 +385,7 @@ public sealed class DesktopServer : IDisposable
     /// <summary>The viewer's messages, handed to the desktop as they come.</summary>
     private async Task ReadLoopAsync(CancellationToken cancellationToken)
     {
-        while (await ReadMessageAsync(cancellationToken).ConfigureAwait(false) is var (type, payload))
+        while (await DesktopProtocol.ReadMessageAsync(_stream, cancellationToken).ConfigureAwait(false) is var (type, payload))
         {
             var reader = new DesktopProtocol.Reader(payload);
             switch (type)
@@ -562,34 +559,6 @@ public sealed class DesktopServer : IDisposable
             await _stream.FlushAsync(cancellationToken).ConfigureAwait(false);
         }
         finally { _writing.Release(); }
-    }
-
-    /// <summary>One message, or null at the end of the _stream.</summary>
-    private async Task<(byte Type, byte[] Payload)?> ReadMessageAsync(CancellationToken cancellationToken)
-    {
-        var header = new byte[5];
-        if (!await ReadExactlyAsync(header, cancellationToken).ConfigureAwait(false)) return null;
-        var length = BinaryPrimitives.ReadInt32LittleEndian(header.AsSpan(1));
-        if (length < 0 || length > DesktopProtocol.MaxMessage) throw new IOException($"the viewer sent a message of {length} bytes");
-        var payload = new byte[length];
-        if (!await ReadExactlyAsync(payload, cancellationToken).ConfigureAwait(false)) throw new EndOfStreamException();
-        return (header[0], payload);
-    }
-
-    private async Task<bool> ReadExactlyAsync(byte[] buffer, CancellationToken cancellationToken)
-    {
-        var read = 0;
-        while (read < buffer.Length)
-        {
-            var got = await _stream.ReadAsync(buffer.AsMemory(read), cancellationToken).ConfigureAwait(false);
-            if (got == 0)
-            {
-                if (read == 0) return false;
-                throw new EndOfStreamException();
-            }
-            read += got;
-        }
-        return true;
     }
 
     /// <summary>What this viewer asked of the desktop is withdrawn as it goes.</summary>

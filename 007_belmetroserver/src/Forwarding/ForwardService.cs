@@ -39,7 +39,7 @@ public sealed class ForwardService : IDisposable
     private readonly Func<FileServerCoreConfiguration> _configuration;
     private readonly Func<string, IReadOnlyCollection<string>> _allowed;
     private readonly Func<string, TunnelKind, bool> _mayUseDesktop;
-    private readonly Desktop.IBuiltInDesktop? _builtIn;
+    private readonly Desktop.IBuiltInDesktop _builtIn;
 
     /// <summary>Checks the open connections against the settings every <see cref="RecheckInterval"/>.</summary>
     private readonly Timer _recheck;
@@ -67,7 +67,7 @@ public sealed class ForwardService : IDisposable
         Func<string, TunnelKind, bool>? mayUseDesktop = null,
         Desktop.IBuiltInDesktop? builtInDesktop = null)
     {
-        _builtIn = builtInDesktop;
+        _builtIn = builtInDesktop ?? Desktop.DesktopSources.ForThisMachine();
         _configuration = configuration ?? FileServerCoreConfigurationController.LoadFileServerCoreConfiguration;
         // An account that is missing or disabled is given no tunnels at all.
         _allowed = allowed
@@ -211,11 +211,10 @@ public sealed class ForwardService : IDisposable
         IDisposable owner;
         if (desktop)
         {
-            // The built-in desktop gives a stream to itself at once, or says why it cannot; a server
-            // handed no built-in desktop has none to give.
-            var why = "this server has no built-in desktop";
+            // The built-in desktop gives a stream to itself at once, or says why it cannot.
+            string? why;
             System.IO.Stream? built;
-            try { built = _builtIn?.Open(out why); }
+            try { built = _builtIn.Open(out why); }
             catch (Exception ex)
             {
                 Refuse($"Could not reach {BuiltInHost}", ex.Message);

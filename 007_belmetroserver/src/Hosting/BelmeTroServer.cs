@@ -104,7 +104,7 @@ namespace belmetro.server.Hosting
             _fileManager.RegisterService(new ServerService(Services.Terminal, 1, Services.TerminalVersion,
                 (msg, session, channel, version) => terminals.Handle(msg, session, channel)));
             // Desktop tunnels show the built-in desktop.
-            var forward = _forward = new ForwardService(builtInDesktop: _options.Desktop ?? Desktop.DesktopSources.ForThisMachine());
+            var forward = _forward = new ForwardService();
             _fileManager.RegisterService(new ServerService(Services.Forwarding, 1, Services.ForwardingVersion,
                 (msg, session, channel, version) => forward.Handle(msg, session, channel)));
 

@@ -24,9 +24,5 @@ namespace belmetro.server.Hosting
 
         /// <summary>Idle timeout; null = the default.</summary>
         public TimeSpan? IdleTimeout { get; set; }
-
-        /// <summary>What desktop tunnels show; null = the desktop this machine can show
-        /// (DesktopSources.ForThisMachine). The tunnels let it go when the server stops.</summary>
-        public belmetro.server.Desktop.IBuiltInDesktop? Desktop { get; set; }
     }
 }

@@ -232,7 +232,7 @@ public sealed class DBusConnection : IDisposable
     }
 
     /// <summary>A value with the type it goes on the wire as, for a 'v'.</summary>
-    public sealed record Variant(string Signature, object Value);
+    private sealed record Variant(string Signature, object Value);
 
     private sealed class Writer
     {
@@ -278,12 +278,8 @@ public sealed class DBusConnection : IDisposable
             {
                 case 'y': Byte(global::System.Convert.ToByte(value, CultureInfo.InvariantCulture)); break;
                 case 'b': UInt32((bool)value ? 1u : 0u); break;
-                case 'n': Align(2); _bytes.Write(BitConverter.GetBytes(global::System.Convert.ToInt16(value, CultureInfo.InvariantCulture))); break;
-                case 'q': Align(2); _bytes.Write(BitConverter.GetBytes(global::System.Convert.ToUInt16(value, CultureInfo.InvariantCulture))); break;
                 case 'i': UInt32(unchecked((uint)global::System.Convert.ToInt32(value, CultureInfo.InvariantCulture))); break;
                 case 'u': UInt32(global::System.Convert.ToUInt32(value, CultureInfo.InvariantCulture)); break;
-                case 'x': UInt64(unchecked((ulong)global::System.Convert.ToInt64(value, CultureInfo.InvariantCulture))); break;
-                case 't': UInt64(global::System.Convert.ToUInt64(value, CultureInfo.InvariantCulture)); break;
                 case 'd': UInt64((ulong)BitConverter.DoubleToInt64Bits(global::System.Convert.ToDouble(value, CultureInfo.InvariantCulture))); break;
                 case 's': case 'o': Text((string)value, false); break;
                 case 'g': Text((string)value, true); break;
@@ -319,7 +315,6 @@ public sealed class DBusConnection : IDisposable
                             Write(pair[1], entry.Value!);
                         }
                     }
-                    else if (value is byte[] bytes && element == "y") _bytes.Write(bytes);
                     else
                         foreach (var item in (global::System.Collections.IEnumerable)value) Write(element, item!);
                     var length = (int)_bytes.Length - start;
@@ -457,19 +452,12 @@ public static class DBusSignature
     /// <summary>The type a value goes as inside a variant.</summary>
     public static string Of(object value) => value switch
     {
-        DBusConnection.Variant variant => variant.Signature,
         string => "s",
         bool => "b",
         byte => "y",
-        short => "n",
-        ushort => "q",
         int => "i",
         uint => "u",
-        long => "x",
-        ulong => "t",
         double => "d",
-        byte[] => "ay",
-        IDictionary<string, object> => "a{sv}",
         _ => throw new ArgumentException($"a {value.GetType().Name} has no D-Bus type here"),
     };
 }

@@ -79,7 +79,7 @@ public sealed class GnomeDesktopSource : IDesktopSource
     // The stream is the whole monitor; the host cuts areas itself.
     public bool CaptureArea(DesktopFrame into, DesktopRect area) => false;
 
-    public string? DropFolder => LinuxFolders.Drop;
+    public string? DropFolder => DesktopFolders.Drop;
 
     public IReadOnlyList<DesktopMonitor> Monitors
     {

@@ -100,7 +100,7 @@ public sealed class X11DesktopSource : IDesktopSource
         {
             if (!Copy(_shmImage, into)) return false;
         }
-        else if (!CaptureArea(into, new DesktopRect(0, 0, width, height))) return false;
+        else return CaptureArea(into, new DesktopRect(0, 0, width, height));
         if (DrawsCursor) PaintCursor(into, 0, 0);
         return true;
     }
@@ -189,7 +189,7 @@ public sealed class X11DesktopSource : IDesktopSource
         _shmWidth = _shmHeight = 0;
     }
 
-    public string? DropFolder => LinuxFolders.Drop;
+    public string? DropFolder => DesktopFolders.Drop;
 
     public IReadOnlyList<DesktopMonitor> Monitors
     {

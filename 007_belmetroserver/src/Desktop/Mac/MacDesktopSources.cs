@@ -100,14 +100,7 @@ internal sealed class MacDesktopSource : IDesktopSource
         }
     }
 
-    public string? DropFolder
-    {
-        get
-        {
-            var desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
-            return desktop.Length > 0 && Directory.Exists(desktop) ? desktop : null;
-        }
-    }
+    public string? DropFolder => DesktopFolders.Drop;
 
     public IReadOnlyList<DesktopMonitor> Monitors
     {
@@ -141,7 +134,7 @@ internal sealed class MacDesktopSource : IDesktopSource
         try
         {
             // A character without a key of its own goes as the character itself.
-            if (keycode is null && MacKeys.Character(keysym) is { } text)
+            if (keycode is null && Keysyms.Character(keysym) is { } text)
                 MacNative.CGEventKeyboardSetUnicodeString(ev, (nuint)text.Length, text);
             MacNative.CGEventPost(0, ev);
         }
@@ -243,13 +236,6 @@ internal static class MacKeys
         0xFFC4 => 98, 0xFFC5 => 100, 0xFFC6 => 101, 0xFFC7 => 109, 0xFFC8 => 103, 0xFFC9 => 111,
         _ => null,
     };
-
-    /// <summary>The character a keysym types: Latin-1 as itself, Unicode keysyms (0x01000000 +
-    /// code point) as their code point.</summary>
-    public static string? Character(uint keysym) =>
-        keysym is >= 0x20 and <= 0xFF ? ((char)keysym).ToString()
-        : (keysym & 0xFF000000) == 0x01000000 ? char.ConvertFromUtf32((int)(keysym & 0xFFFFFF))
-        : null;
 }
 
 /// <summary>The few CoreFoundation, CoreGraphics and SystemConfiguration calls the Mac desktop makes.</summary>

@@ -5,8 +5,8 @@ namespace belmetro.server.Desktop.Windows;
 /// <summary>
 /// The built-in desktop of a server running as a Windows service. A service runs in session 0,
 /// which has no desktop of its own; the signed-in user's desktop would be shown by an agent the
-/// service starts in that user's session, and no such agent program is part of this build. Until
-/// one is, this desktop says it is unavailable, and why.
+/// service starts in that user's session. This server has no such agent, so this desktop says it
+/// is unavailable, and why.
 /// </summary>
 [SupportedOSPlatform("windows")]
 public sealed class WindowsAgentDesktop(string? agent) : IBuiltInDesktop

@@ -74,14 +74,7 @@ public sealed class WindowsDesktopSource : IDesktopSource
         if (icon.Colour != 0) DeleteObject(icon.Colour);
     }
 
-    public string? DropFolder
-    {
-        get
-        {
-            var desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
-            return desktop.Length > 0 && Directory.Exists(desktop) ? desktop : null;
-        }
-    }
+    public string? DropFolder => DesktopFolders.Drop;
 
     public IReadOnlyList<DesktopMonitor> Monitors
     {
@@ -106,7 +99,7 @@ public sealed class WindowsDesktopSource : IDesktopSource
     {
         if (WindowsKeys.ForKeysym(keysym) is { } key)
             Send(Keyboard(key.Vk, 0, (key.Extended ? 1u : 0) | (down ? 0 : 2u)));
-        else if (WindowsKeys.Character(keysym) is { } text)
+        else if (Keysyms.Character(keysym) is { } text)
             // A character without a key of its own goes as itself (KEYEVENTF_UNICODE).
             foreach (var unit in text)
                 Send(Keyboard(0, unit, 4u | (down ? 0 : 2u)));
@@ -380,10 +373,4 @@ internal static class WindowsKeys
         >= 0xFFBE and <= 0xFFD5 => ((ushort)(0x70 + keysym - 0xFFBE), false), // F1..F24
         _ => null,
     };
-
-    /// <summary>The text a keysym types: Latin-1 as itself, Unicode keysyms as their code point.</summary>
-    public static string? Character(uint keysym) =>
-        keysym is >= 0x20 and <= 0xFF ? ((char)keysym).ToString()
-        : (keysym & 0xFF000000) == 0x01000000 ? char.ConvertFromUtf32((int)(keysym & 0xFFFFFF))
-        : null;
 }

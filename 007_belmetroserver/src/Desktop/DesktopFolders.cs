@@ -1,7 +1,7 @@
-namespace belmetro.server.Desktop.Linux;
+namespace belmetro.server.Desktop;
 
-/// <summary>Where a Linux desktop's user keeps things.</summary>
-internal static class LinuxFolders
+/// <summary>Where a desktop's user keeps things.</summary>
+internal static class DesktopFolders
 {
     /// <summary>Where files a viewer drops on the desktop land: the desktop folder, or the home
     /// folder when there is none; null without either.</summary>
