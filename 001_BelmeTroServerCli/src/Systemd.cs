@@ -296,7 +296,7 @@ WantedBy=multi-user.target
         {
             agentPath = "/etc/systemd/user/" + AgentUnitName;
             System.IO.Directory.CreateDirectory("/etc/systemd/user");
-            System.IO.File.WriteAllText(agentPath, AgentUnit(Environment.ProcessPath ?? "/usr/bin/belmetro-server"), new UTF8Encoding(false));
+            System.IO.File.WriteAllText(agentPath, AgentUnit(ExecStart()), new UTF8Encoding(false));
             System.Console.Error.WriteLine("Wrote " + agentPath + ".");
         }
 
@@ -418,7 +418,7 @@ WantedBy=multi-user.target
         + "After=graphical-session.target\n"
         + "\n"
         + "[Service]\n"
-        + "ExecStart=" + Quote(exec) + " desktop-agent\n"
+        + "ExecStart=" + exec + " desktop-agent\n"
         + "Restart=on-failure\n"
         + "RestartSec=5\n"
         + "\n"

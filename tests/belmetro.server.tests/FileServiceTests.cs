@@ -77,6 +77,16 @@ public sealed class FileServiceTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task AFailedRename_IsRefusedWithAReasonThatNamesNoServerPath()
+    {
+        var failed = await TestClients.AskAsync(_channel, (uint)Commands.CmdRenameFile,
+            new RenameObject { ShareId = _workShare.Id, FromName = @"\nosuch.txt", ToName = @"\other.txt", RoundtripReference = 4 });
+        Assert.Equal((uint)Commands.BadPath, failed.CommandId);
+        var refusal = Wire.Decode<RequestRefusal>(failed);
+        Assert.Equal("The file was not found on the server.", refusal.Reason);
+    }
+
+    [Fact]
     public async Task AFolderWatcher_ReportsChanges_AndStopsWhenRemoved()
     {
         var files = new Inbox();

@@ -13,20 +13,20 @@ namespace belmetro.server.FileServer;
 public static class SafeError
 {
     /// <summary>
-    /// What to put in a report to this sender.
+    /// What to put in a report sent through this sender.
     ///
-    /// A client gets a fixed description of the failure: the underlying
-    /// message names paths, drive letters and users. Any other sender gets
-    /// the message as-is.
+    /// A report from the server to a client gets a fixed description of the
+    /// failure: the underlying message names paths, drive letters and users.
+    /// Any other report gets the message as-is.
     ///
     /// For a client, the real failure is written to the local log first, so
     /// what a client is denied is still there for the person running this.
     /// </summary>
     public static string For(IMessageSender? sender, Exception ex)
     {
-        // Only a sender in the client role gets a fixed sentence; a null sender gets the raw
-        // message.
-        if (sender is not { Role: SenderRole.Client })
+        // A sender in the server role reports to a client, so only it gets a fixed sentence; a
+        // null sender gets the raw message.
+        if (sender is not { Role: SenderRole.Server })
             return ex.Message;
 
         TransferLog.Error("safe-error", 0, $"told the client only: {Describe(ex)}", ex);
