@@ -357,7 +357,8 @@ public sealed class RdpClient : IRemoteDesktop, IDisposable, IDesktopStats
     {
         var publicKey = certificate.PublicKey.EncodedKeyValue.RawData;
         var spn = "TERMSRV/" + targetHost;
-        this.authenticator = new NegotiateAuthenticator(this.credentials, spn, "Negotiate");
+        // Plain NTLM tokens rather than SPNEGO: Windows takes either, FreeRDP 2 servers only these
+        this.authenticator = new NegotiateAuthenticator(this.credentials, spn, "NTLM");
         await CredSsp.AuthenticateAsync(tls, this.authenticator, this.credentials, publicKey, cancellationToken).ConfigureAwait(false);
 
         // Only with HYBRID_EX does the server send the early user authorization result

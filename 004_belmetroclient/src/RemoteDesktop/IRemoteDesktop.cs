@@ -36,10 +36,10 @@ public interface IRemoteDesktop : IDisposable
     event Action<string>? ClipboardReceived;
 
     /// <summary>Raised when the remote cursor changed</summary>
-    event Action<RemoteCursor>? CursorChanged;
+    event Action<RemoteCursor?>? CursorChanged;
 
     /// <summary>Raised once, when the session ended</summary>
-    event Action<string>? Ended;
+    event Action<string?>? Ended;
 
     /// <summary>Runs the conversation until the server closes it or Dispose</summary>
     Task RunAsync();

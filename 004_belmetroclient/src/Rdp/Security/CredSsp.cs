@@ -1,13 +1,14 @@
 using System.Buffers.Binary;
 using System.Formats.Asn1;
+using System.Net.Security;
 using System.Security.Cryptography;
 using System.Text;
 
 namespace belmetro.client.Rdp.Security;
 
 /// <summary>
-/// CredSSP version 6 (MS-CSSP): the TSRequest messages that carry the SPNEGO tokens the
-/// Negotiate package produces, the hash binding of the server's public key in pubKeyAuth,
+/// CredSSP version 6 (MS-CSSP): the TSRequest messages that carry the tokens the
+/// authentication package produces, the hash binding of the server's public key in pubKeyAuth,
 /// and then the account's name and password
 /// </summary>
 internal static class CredSsp
@@ -38,6 +39,48 @@ internal static class CredSsp
         hash.AppendData(nonce);
         hash.AppendData(key);
         return hash.GetHashAndReset();
+    }
+
+    /// <summary>
+    /// The exchange (MS-CSSP 3.1.5): the package's tokens until it is done; with the last one the
+    /// server's public key bound to a fresh nonce and sealed, which the server has to answer with its
+    /// own binding before the sealed password is sent.
+    /// </summary>
+    public static async Task AuthenticateAsync(SslStream tls, NegotiateAuthenticator auth, RdpCredentials credentials, byte[] subjectPublicKey, CancellationToken cancellationToken)
+    {
+        var nonce = RandomNumberGenerator.GetBytes(32);
+        var token = auth.Step(default, out var done);
+        while (true)
+        {
+            var request = new TsRequest { Version = Version, NegoToken = token };
+            if (done)
+            {
+                request.PubKeyAuth = auth.Wrap(ClientBinding(nonce, subjectPublicKey));
+                request.ClientNonce = nonce;
+            }
+            await WriteAsync(tls, request, cancellationToken).ConfigureAwait(false);
+
+            var answer = await ReadAsync(tls, cancellationToken).ConfigureAwait(false);
+            if (done)
+            {
+                if (answer.PubKeyAuth is null || !CryptographicOperations.FixedTimeEquals(auth.Unwrap(answer.PubKeyAuth), ServerBinding(nonce, subjectPublicKey)))
+                {
+                    throw new RdpException("The server did not prove it holds the key of the certificate it showed: something between here and the server may be answering for it, so the password was not sent");
+                }
+                break;
+            }
+            token = auth.Step(answer.NegoToken ?? throw new RdpException("The server stopped Network Level Authentication before the login was done"), out done);
+        }
+
+        var password = TsRequest.PasswordCredentials(credentials);
+        try
+        {
+            await WriteAsync(tls, new TsRequest { Version = Version, AuthInfo = auth.Wrap(password) }, cancellationToken).ConfigureAwait(false);
+        }
+        finally
+        {
+            CryptographicOperations.ZeroMemory(password);
+        }
     }
 
     private static async Task WriteAsync(Stream stream, TsRequest request, CancellationToken cancellationToken)

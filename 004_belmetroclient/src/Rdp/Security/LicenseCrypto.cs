@@ -212,7 +212,7 @@ internal static class LicenseCrypto
         }
     }
 
-    private static (BigInteger, BigInteger) ReadProprietary(ref PduReader reader)
+    private static (BigInteger Modulus, BigInteger Exponent) ReadProprietary(ref PduReader reader)
     {
         reader.U32();                  // dwSigAlgId
         reader.U32();                  // dwKeyAlgId
@@ -236,7 +236,7 @@ internal static class LicenseCrypto
         return (modulus, exponent);
     }
 
-    private static (BigInteger, BigInteger) ReadX509Chain(ref PduReader reader)
+    private static (BigInteger Modulus, BigInteger Exponent) ReadX509Chain(ref PduReader reader)
     {
         // A count above int.MaxValue becomes negative after the cast, and the same check rejects
         // it.

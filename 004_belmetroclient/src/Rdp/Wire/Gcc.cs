@@ -1,8 +1,6 @@
 using System.Buffers.Binary;
 using System.Formats.Asn1;
 
-using belmetro.core.Messages;
-
 namespace belmetro.client.Rdp.Wire;
 
 /// <summary>

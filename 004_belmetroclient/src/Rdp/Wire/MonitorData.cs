@@ -1,5 +1,3 @@
-using belmetro.core.Messages;
-
 namespace belmetro.client.Rdp.Wire;
 
 /// <summary>

@@ -1,7 +1,5 @@
 using System.Buffers.Binary;
 
-using belmetro.core.Messages;
-
 namespace belmetro.client.Rdp.Wire;
 
 /// <summary>

@@ -62,7 +62,7 @@ internal static class X224
             // Take only the login name out of whatever identifies the user:
             // "DOMAIN\User" and "user@host" give the same token, at most nine
             // printable characters.
-            var login = user.Split('\\', '@')[0];
+            var login = user[(user.LastIndexOf('\\') + 1)..].Split('@')[0];
             // Control characters, spaces and non-ASCII are dropped so the cookie line stays one
             // printable token.
             var token = new string(login.Where(c => c > ' ' && c < 127).Take(9).ToArray());
