@@ -10,8 +10,6 @@ using belmetro.core.Common;
 using belmetro.avalonia.common.Columns;
 using Avalonia.Markup.Xaml.Templates;
 using Avalonia.Controls.Templates;
-using belmetro.client.ServerProbing;
-using belmetro.client.Settings.Models;
 using belmetro.server.Settings;
 using belmetro.server.Settings.Controllers;
 using belmetro.avalonia.common.Dialogs;

@@ -10,8 +10,6 @@ using Avalonia.Input;
 using Avalonia.Threading;
 using belmetro.avalonia.client.Controls;
 using belmetro.avalonia.client.Diagnostics;
-using belmetro.avalonia.client.Forwarding;
-using belmetro.avalonia.client.Settings;
 using belmetro.avalonia.client.UserAccounts;
 using belmetro.avalonia.client.ViewModels;
 using belmetro.avalonia.common.Columns;
@@ -21,7 +19,6 @@ using belmetro.client.Forwarding;
 using belmetro.client.Transfers;
 using belmetro.core.Client;
 using belmetro.core.Common;
-using belmetro.core.Local;
 using belmetro.core.Proxy;
 using belmetro.core.Utils;
 using belmetro.server;
@@ -40,7 +37,7 @@ public partial class MainWindow : Window, IMessageReceiver, IColumnScope, IDispo
 
 	/// <summary>What to do when the browser meets a file that already exists at the destination.</summary>
 	public FileExcistIntent DefaultIntent =>
-		(cbDefaultAction.SelectedItem as FileExistIntentItem)?.Value ?? FileExcistIntent.ASK;
+		(cbDefaultAction.SelectedItem as FileExistIntentItem)?.Value ?? FileExcistIntent.ShowUserOptions;
 
 	private readonly TransferEngine _transfers;
 	private List<object> _visibleTransfers = new();

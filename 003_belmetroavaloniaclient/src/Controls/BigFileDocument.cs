@@ -230,7 +230,7 @@ public sealed class BigFileDocument
                     await WaitToGrowAsync(sizeWas, generation, CancellationToken.None);
                     continue;
                 }
-                var result = await _scanner.ScanAsync(Request(BigScanKind.CountLines, IndexedTo, Math.Min(_indexStep, sizeWas - IndexedTo)), CancellationToken.None);
+                var result = await _scanner.ScanAsync(Request(BigScanKind.Lines, IndexedTo, Math.Min(_indexStep, sizeWas - IndexedTo)), CancellationToken.None);
                 // Close or Restart may have run during the scan; its result is about bytes that
                 // may no longer be there and must not enter the new index.
                 if (generation != _generation) return;
@@ -267,7 +267,7 @@ public sealed class BigFileDocument
         var count = _indexLines[index];
         while (from < offset)
         {
-            var result = await _scanner.ScanAsync(Request(BigScanKind.CountLines, from, offset - from), cancellationToken);
+            var result = await _scanner.ScanAsync(Request(BigScanKind.Lines, from, offset - from), cancellationToken);
             // A turn that did not advance would loop forever, so it gives null like a count that
             // was cut short.
             if (generation != _generation || result.ScannedTo <= from) return null;
@@ -300,7 +300,7 @@ public sealed class BigFileDocument
         var remaining = line - _indexLines[index];
         while (from < limit)
         {
-            var request = Request(BigScanKind.CountLines, from, limit - from);
+            var request = Request(BigScanKind.Lines, from, limit - from);
             // The remaining count is relative to from. It is lowered after each turn, so the
             // worker looks for the nth newline within its own stretch.
             request.FindLine = remaining;
@@ -381,7 +381,7 @@ public sealed class BigFileDocument
                     search.Running = true;
                     continue;
                 }
-                var request = Request(BigScanKind.FindPatterns, at, Math.Min(ScanBytes, sizeWas - at));
+                var request = Request(BigScanKind.Search, at, Math.Min(ScanBytes, sizeWas - at));
                 request.Patterns.Add(new BigScanPattern { Bytes = search.Bytes });
                 request.IgnoreCase = !search.MatchCase;
                 request.MaxResults = 10_000;
@@ -556,7 +556,7 @@ public sealed class BigFileDocument
                     filter.Running = true;
                     continue;
                 }
-                var request = Request(BigScanKind.KeepLines, at, Math.Min(ScanBytes, sizeWas - at));
+                var request = Request(BigScanKind.Filter, at, Math.Min(ScanBytes, sizeWas - at));
                 request.Patterns.AddRange(filter.Patterns);
                 // Filter conditions always ignore case, unlike a search.
                 request.IgnoreCase = true;

@@ -1,5 +1,8 @@
 namespace belmetro.avalonia.client.Controls;
 
+/// <summary>One condition of a filter: lines with the text are kept, or with Exclude left out.</summary>
+public sealed record BigFileCondition(string Text, bool Exclude);
+
 /// <summary>
 /// A filter over a big file: the conditions it was started with and the rows found so far.
 /// </summary>

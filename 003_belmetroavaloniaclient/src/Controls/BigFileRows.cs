@@ -2,6 +2,9 @@ using System;
 
 namespace belmetro.avalonia.client.Controls;
 
+/// <summary>The bytes of a range when they are all at hand, else null.</summary>
+public delegate byte[]? BigFileBytes(long offset, int length);
+
 /// <summary>
 /// Row layout of a large file read in byte ranges. A row ends at a line end
 /// or at a wrap point on a grid of Step bytes, and is found from its start

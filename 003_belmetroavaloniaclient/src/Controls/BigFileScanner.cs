@@ -4,6 +4,12 @@ using belmetro.server.FileServer.CommunicationObjects;
 
 namespace belmetro.avalonia.client.Controls;
 
+/// <summary>Counts lines, searches and filters a big file where it lies, a stretch at a time.</summary>
+public interface IBigFileScanner
+{
+    Task<BigScanResult> ScanAsync(BigScanRequest request, CancellationToken cancellationToken = default);
+}
+
 /// <summary>
 /// Scans a local file with the same code the host uses.
 /// </summary>
@@ -17,7 +23,7 @@ public sealed class LocalBigFileScanner : IBigFileScanner
         {
             // Shares read, write and delete so that a file still being written or rotated can be
             // scanned.
-            using var file = new FileStream(_path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 1024 * 1024, FileOptions.SequentialScan);
+            using var file = new FileStream(_path, FileMode.Open, FileAccess.Read, System.IO.FileShare.ReadWrite | System.IO.FileShare.Delete, 1024 * 1024, FileOptions.SequentialScan);
             var result = await BigFileScanner.ScanAsync(request, file.Length, async (offset, length, token) =>
             {
                 var buffer = new byte[length];

@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Rendering.SceneGraph;
 using Avalonia.Skia;
@@ -643,7 +644,7 @@ public sealed class DesktopView : Control, IDisposable
 
     private void Recentre()
     {
-        var screen = PointToScreen(Middle);
+        var screen = this.PointToScreen(Middle);
         PointerWarp.To(screen.X, screen.Y, TopLevel.GetTopLevel(this)?.RenderScaling ?? 1);
     }
 

@@ -2,6 +2,15 @@ using System;
 
 namespace belmetro.avalonia.client.Controls;
 
+/// <summary>How much of a file the editor takes on, in rising order: the limits compare them.</summary>
+public enum EditorMode
+{
+    Normal,
+    Larger,
+    Reduced,
+    Viewer
+}
+
 public static class EditorLimits
 {
     public const long NormalBytes = 5L * 1024 * 1024;

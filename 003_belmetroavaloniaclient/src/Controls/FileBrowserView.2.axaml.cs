@@ -20,14 +20,10 @@ using Avalonia.Threading;
 using ProtoBuf;
 using belmetro.avalonia.common;
 using belmetro.avalonia.common.Columns;
-using belmetro.avalonia.common.Common;
-using belmetro.avalonia.common.FileTransfer;
-using belmetro.avalonia.common.PtyLoginLauncher;
-using belmetro.avalonia.common.Settings;
 using belmetro.core.Common;
+using belmetro.server.FileServer;
 using belmetro.server.FileServer.CommunicationObjects;
 using Color = Avalonia.Media.Color;
-using MessageBox = belmetro.avalonia.common.MessageBoxWindow;
 using View = Avalonia.Controls.Control;
 
 namespace belmetro.avalonia.client.Controls
@@ -41,7 +37,7 @@ namespace belmetro.avalonia.client.Controls
 
         private static readonly TimeSpan TreeSyncLevelTimeout = TimeSpan.FromSeconds(10);
 
-        public static readonly DataFormat<DraggedRows> RowsFormat = DataFormat.CreateInProcessFormat<DraggedRows>("belmetro/rows");
+        public static readonly Avalonia.Input.DataFormat<DraggedRows> RowsFormat = Avalonia.Input.DataFormat.CreateInProcessFormat<DraggedRows>("belmetro/rows");
 
         /// <summary>
         /// Any click or key press ends a pending tree sync so user input takes precedence.
@@ -105,7 +101,7 @@ namespace belmetro.avalonia.client.Controls
             // The directory flag picks the protocol message; the payload is the same rename object
             // either way.
             Communicator.Send(stream,
-                isDirectory ? (uint)StreamedProtocol.DirectoryRenameRequested : (uint)StreamedProtocol.FileRenameRequested,
+                isDirectory ? (uint)Commands.CmdRenameDir : (uint)Commands.CmdRenameFile,
                 RoundtripId, null, false, false, false, true, false, null);
         }
 
@@ -128,7 +124,7 @@ namespace belmetro.avalonia.client.Controls
             });
 
             Activity?.Command("Delete folder " + OnServer(null, path));
-            Communicator.Send(stream, (uint)StreamedProtocol.DirectoryDeletionRequested, RoundtripId,
+            Communicator.Send(stream, (uint)Commands.CmdDelete, RoundtripId,
                 null, false, false, false, true, false, null);
         }
         

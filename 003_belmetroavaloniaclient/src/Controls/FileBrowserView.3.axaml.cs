@@ -24,7 +24,6 @@ using Avalonia.VisualTree;
 using belmetro.core.Common;
 using belmetro.avalonia.common;
 using belmetro.avalonia.common.Columns;
-using belmetro.avalonia.common.FileDragObjects;
 using belmetro.client;
 using belmetro.server.FileServer.CommunicationObjects;
 using belmetro.avalonia.client.Controls;

@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Media;
+using Avalonia.Styling;
 using Avalonia.Threading;
 
 namespace belmetro.avalonia.client.Controls;
@@ -21,6 +22,29 @@ internal sealed class FullScreenTab : Border
     private Point? _grabbed;
 
     public string Title { get => _title.Text ?? string.Empty; set => _title.Text = value; }
+
+    /// <summary>The handle, the title, then <paramref name="items"/> (the desktop's toggles and buttons) in a row.</summary>
+    public FullScreenTab(params Control[] items)
+    {
+        _title = new TextBlock { VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, Margin = new Thickness(4, 0, 10, 0), Foreground = Brushes.White };
+        _fade = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
+        _fade.Tick += OnTimeout;
+        var grip = new ContentControl { Background = Brushes.Transparent, Cursor = new Cursor(StandardCursorType.SizeAll), Padding = new Thickness(4, 0), VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, Content = DesktopIcons.Make(DesktopIcons.Grip) };
+        ToolTip.SetTip(grip, "Drag to move the tab");
+        // The offset within the tab where it was taken, so it moves with the pointer rather than jumping to it
+        grip.PointerPressed += (_, e) => { _grabbed = e.GetPosition(this); e.Pointer.Capture(this); e.Handled = true; };
+        var row = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Children = { grip, _title } };
+        foreach (var item in items) row.Children.Add(item);
+        // Dark, as the strip is, so the buttons' icons show against it
+        Child = new ThemeVariantScope { RequestedThemeVariant = ThemeVariant.Dark, Child = row };
+        Background = new SolidColorBrush(Color.FromArgb(0xE0, 0x1E, 0x22, 0x29));
+        CornerRadius = new CornerRadius(0, 0, 8, 8);
+        Padding = new Thickness(6, 3);
+        PointerMoved += OnMove;
+        PointerReleased += OnRelease;
+        PointerEntered += OnEnter;
+        PointerExited += OnLeave;
+    }
 
     /// <summary>Show up centered at the top and start the fade timer (unless hovered or dragged).</summary>
     public void Show(Canvas canvas)

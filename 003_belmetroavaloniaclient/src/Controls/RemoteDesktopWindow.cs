@@ -16,6 +16,7 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
+using belmetro.avalonia.common.Dialogs;
 using belmetro.avalonia.common.Threading;
 using belmetro.client.Desktop;
 using belmetro.client.RemoteDesktop;
@@ -860,6 +861,29 @@ public sealed partial class RemoteDesktopWindow : Window, IDisposable
         if (Volatile.Read(ref _latestClipboard) is { } text) await clipboard.SetTextAsync(text.Replace("\n", Environment.NewLine, StringComparison.Ordinal));
     }
 
+    /// <summary>The desktop's rich clipboard onto this one, in the forms it came in: its words, its HTML and its picture. Of files
+    /// only the names come across - the files stay on the desktop - so they are only logged.</summary>
+    private async Task ApplyContentAsync(IClipboard clipboard, uint sequence, ClipboardContent content)
+    {
+        var item = new DataTransferItem();
+        if (content.Text is { } text) item.SetText(text.Replace("\n", Environment.NewLine, StringComparison.Ordinal));
+        // As bytes on every system: X11 hands out no platform format that was given as a string
+        if (content.Html is { } html)
+            item.Set(DataFormat.CreateBytesPlatformFormat(HtmlFormat.Identifier), OperatingSystem.IsWindows() ? [.. CfHtml.Encode(html), 0] : Encoding.UTF8.GetBytes(html));
+        if (content.Png is { } png)
+            try { item.SetBitmap(new Bitmap(new MemoryStream(png))); }
+            catch (Exception) { } // a picture this machine cannot read is left out, the rest still goes
+        if (content.Files is { Count: > 0 } files)
+            _log?.Status($"Remote desktop {_tunnel}: clipboard {sequence} holds {files.Count} file(s) ({string.Join(", ", files.Select(f => f.Name))}); they stay on the desktop");
+        if (item.Formats.Count == 0) return;
+        var transfer = new DataTransfer();
+        transfer.Add(item);
+        // Read back when the window is next activated, this is what the desktop has already: it is not sent back
+        if (content.Png is null) Volatile.Write(ref _sentSignature, content.Text + "\u0001" + content.Html + "\u0001" + 0 + "\u0001");
+        try { await clipboard.SetDataAsync(transfer); }
+        catch (Exception e) when (e is InvalidOperationException or COMException) { } // another application holds the clipboard just now
+    }
+
     /// <summary>The clipboard format HTML is carried in on this system: "HTML Format" bytes on Windows, "public.html" on macOS
     /// and "text/html" elsewhere.</summary>
     private static DataFormat HtmlFormat =>
@@ -960,14 +984,15 @@ public sealed partial class RemoteDesktopWindow : Window, IDisposable
         if (who is null) throw new OperationCanceledException("Cancelled");
         var password = await Ask("Remote Desktop (RDP)", "Password for " + who + ":", string.Empty, secret: true);
         if (password is null) throw new OperationCanceledException("Cancelled");
-        LastUser = who; // the login that worked, remembered for the session
         var credentials = RdpCredentials.Parse(who, password);
-        return await RdpClient.ConnectAsync(stream, credentials, _trustKey, ConfirmCertificateAsync,
+        var client = await RdpClient.ConnectAsync(stream, credentials, _trustKey, ConfirmCertificateAsync,
             null,
             1033,
             LocalMonitors(),
             true,
             _closing.Token, _hostName);
+        LastUser = who; // the login that worked, remembered for the session
+        return client;
     }
 
     /// <summary>The screens of this machine, one rectangle each, in the form the protocol describes them in - none when there is
@@ -1108,3 +1133,6 @@ public sealed partial class RemoteDesktopWindow : Window, IDisposable
         _closing.Dispose();
     }
 }
+
+/// <summary>What a <see cref="RemoteDesktopWindow"/> speaks: belmetro's own desktop protocol, or RDP.</summary>
+public enum RemoteDesktopKind { Desktop, Rdp }

@@ -484,7 +484,7 @@ public sealed class RemoteEditorWindow : Window, IMessageReceiver
             Path = RemotePath
         });
         _log?.Command("Open " + Where + " for editing");
-        communicator.Send(payload, (uint)Commands.EditFileRequest, RoundtripId, null, false, false, false, true, false, null);
+        communicator.Send(payload, (uint)Commands.CmdEditRead, RoundtripId, null, false, false, false, true, false, null);
         // A single read gets 30 seconds before it is given up.
         _answerTimer.Interval = TimeSpan.FromSeconds(30);
         _answerTimer.Start();
@@ -497,7 +497,7 @@ public sealed class RemoteEditorWindow : Window, IMessageReceiver
         var command = (Commands)msg.CommandId;
         switch (command)
         {
-            case Commands.EditFileRequest:
+            case Commands.CmdEditRead:
                 {
                     var content = Wire.Decode<EditFileContent>(msg);
                     // Decoded here, but acted on in the UI thread, where the editor state lives.
@@ -505,33 +505,33 @@ public sealed class RemoteEditorWindow : Window, IMessageReceiver
                     Dispatcher.UIThread.Post(() => ShowFile(content));
                 }
                 break;
-            case Commands.EditFileSave:
-            case Commands.EditFileSaveChunk:
+            case Commands.CmdEditWrite:
+            case Commands.CmdEditWriteChunk:
                 {
                     var saved = Wire.Decode<EditFileSaved>(msg);
                     Dispatcher.UIThread.Post(() => _ = SavedAsync(saved));
                 }
                 break;
-            case Commands.EditFileStat:
+            case Commands.CmdEditInfo:
                 {
                     var info = Wire.Decode<EditFileInfo>(msg);
                     _remoteSource?.Complete(info.RoundtripReference, info);
                 }
                 break;
-            case Commands.EditFileRange:
+            case Commands.CmdEditReadRange:
                 {
                     var range = Wire.Decode<EditFileRange>(msg);
                     _remoteSource?.Complete(range.RoundtripReference, range);
                 }
                 break;
-            case Commands.BigScan:
+            case Commands.CmdBigScan:
                 {
                     var result = Wire.Decode<BigScanResult>(msg);
                     _remoteSource?.Complete(result.RoundtripReference, result);
                 }
                 break;
-            case Commands.Denying:
-            case Commands.DenyingAllCommands:
+            case Commands.BadPath:
+            case Commands.NotAllowedShareIsReadOnly:
                 {
                     RequestRefusal? refusal = null;
                     try
@@ -677,6 +677,10 @@ public sealed class RemoteEditorWindow : Window, IMessageReceiver
         // The handler moves from the old document's undo stack to the new one, so only the shown
         // document drives the title and buttons.
         Editor.Document.UndoStack.PropertyChanged -= UndoStack_PropertyChanged;
+        // Folds belong to the old document: ApplyLanguage installs them again on the new one.
+        if (_folding != null)
+            FoldingManager.Uninstall(_folding);
+        _folding = null;
         Editor.Document = new TextDocument(text.Text);
         Editor.Document.UndoStack.PropertyChanged += UndoStack_PropertyChanged;
         Editor.Document.TextChanged += (_, _) => _foldTimer.Start();
@@ -702,7 +706,7 @@ public sealed class RemoteEditorWindow : Window, IMessageReceiver
         ShowPosition();
         UpdateTitle();
         SetButtons();
-        _log?.Response($"Opened {FileName}: {bytes.Length:N0} bytes, {text.EncodingName}, {_endings.Text}{(_readOnly ? ", read-only" : string.Empty)}{(mode == EditorMode.Full ? string.Empty : ", " + _modeText.Text)}");
+        _log?.Response($"Opened {FileName}: {bytes.Length:N0} bytes, {text.EncodingName}, {_endings.Text}{(_readOnly ? ", read-only" : string.Empty)}{(mode == EditorMode.Normal ? string.Empty : ", " + _modeText.Text)}");
         Say(_readOnly
             ? IsLocal ? "Opened read-only: the file is marked read-only" : "Opened read-only: the share does not allow changes"
             : mode >= EditorMode.Reduced ? "Opened in large-file mode: " + ToolTip.GetTip(_modeText)?.ToString() : "Opened");
@@ -981,7 +985,7 @@ public sealed class RemoteEditorWindow : Window, IMessageReceiver
         {
             // For example, 10 MB goes as pieces at offsets 0, 4 MB and 8 MB, the last one 2 MB.
             // Every piece carries the same reference, total length and expected version. The
-            // answer arrives as EditFileSaveChunk and is handled like a single save.
+            // answer arrives as CmdEditWriteChunk and is handled like a single save.
             for (int offset = 0; offset < bytes.Length; offset += 4 * 1024 * 1024)
             {
                 byte[] piece = bytes.AsSpan(offset, Math.Min(4 * 1024 * 1024, bytes.Length - offset)).ToArray();
@@ -994,7 +998,7 @@ public sealed class RemoteEditorWindow : Window, IMessageReceiver
                     Content = piece,
                     TotalLength = bytes.Length,
                     ExpectedVersion = force ? null : _version
-                }), (uint)Commands.EditFileSaveChunk, RoundtripId, null, false, true, false, true, false, null);
+                }), (uint)Commands.CmdEditWriteChunk, RoundtripId, null, false, true, false, true, false, null);
             }
         }
         else
@@ -1007,7 +1011,7 @@ public sealed class RemoteEditorWindow : Window, IMessageReceiver
                 Content = bytes,
                 ExpectedVersion = force ? null : _version
             });
-            communicator.Send(payload, (uint)Commands.EditFileSave, RoundtripId, null, false, true, false, true, false, null);
+            communicator.Send(payload, (uint)Commands.CmdEditWrite, RoundtripId, null, false, true, false, true, false, null);
         }
         // 30 seconds, and a second more for every 256 KB sent
         _answerTimer.Interval = TimeSpan.FromSeconds(30 + bytes.Length / (256 * 1024));

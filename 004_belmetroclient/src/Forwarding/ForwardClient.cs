@@ -40,12 +40,16 @@ public sealed class ForwardClient : IMessageReceiver, IDisposable
 
     public void SendStreamStopped(uint sendId, uint messageId, uint commandId) { }
 
-    /// <summary>The tunnels the server gives this account.</summary>
+    /// <summary>Whether the server gives this account its own desktop over RDP and as its built-in desktop, as the last list said.</summary>
+    public (bool Rdp, bool Vnc) Desktops { get; private set; }
+
+    /// <summary>The tunnels the server gives this account; <see cref="Desktops"/> takes what it says of its own desktop.</summary>
     public async Task<IReadOnlyList<TunnelInfo>> ListAsync()
     {
         var (reference, answer) = Ask();
         Send(ForwardCommands.List, new ForwardListRequest { Reference = reference });
         var list = (ForwardList)await Answer(reference, answer, CancellationToken.None).ConfigureAwait(false);
+        Desktops = (list.Rdp, list.Vnc);
         return list.Tunnels;
     }
 

@@ -12,14 +12,14 @@ public class TransferItem : NotifyBase
     private double _speedLimit;
 
     /// <summary>
-    /// Both values are stored together and only SpeedLimit is notified, so SpeedLimitMbit bindings
-    /// are not refreshed here.
+    /// Both values are stored together; SpeedLimit and SpeedLimitMbit are notified.
     /// </summary>
     public void SetSpeedLimit(bool hasSpeedLimit, double speedLimit)
     {
         _hasSpeedLimit = hasSpeedLimit;
         _speedLimit = speedLimit;
         OnPropertyChanged(nameof(SpeedLimit));
+        OnPropertyChanged(nameof(SpeedLimitMbit));
     }
 
     public string SpeedLimit

@@ -110,7 +110,8 @@ public class FileReceiver : IMessageReceiver
                 if (exists && _init.Intent == FileExcistIntent.ShowUserOptions)
                 {
                     // Nobody is here to ask: the sender's side asks and starts over with its choice.
-                    throw new IOException("The file already exists");
+                    // The code (ERROR_ALREADY_EXISTS) lets SafeError tell the sender what it was.
+                    throw new IOException("The file already exists", unchecked((int)0x800700B7));
                 }
 
                 string? folder = Path.GetDirectoryName(path);

@@ -209,7 +209,7 @@ public sealed class ForwardService : IDisposable
         TcpClient target;
         System.IO.Stream service;
         IDisposable owner;
-        if (desktop)
+        if (desktop && tunnel.Kind == TunnelKind.Desktop)
         {
             // The built-in desktop gives a stream to itself at once, or says why it cannot.
             string? why;

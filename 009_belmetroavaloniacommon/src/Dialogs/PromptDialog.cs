@@ -3,16 +3,17 @@ using Avalonia.Controls;
 using Avalonia.Layout;
 using System.Threading.Tasks;
 
-namespace belmetro.avalonia.admintool.ServerManager;
+namespace belmetro.avalonia.common.Dialogs;
 
 //
 // One-line prompt: a label, a text box, OK/Cancel. Modal over whatever
-// window opened it.
+// window opened it. A width of null keeps the usual 380; a secret answer
+// (a password) is shown as dots.
 //
 public static class PromptDialog
 {
     public static async Task<string?> AskAsync(Avalonia.Visual owner,
-        string title, string label, string initial)
+        string title, string label, string initial, double? width = null, bool secret = false)
     {
         if (TopLevel.GetTopLevel(owner) is not Window parent)
             return null;
@@ -22,7 +23,7 @@ public static class PromptDialog
         var window = new Window
         {
             Title = title,
-            Width = 380,
+            Width = width ?? 380,
             SizeToContent = SizeToContent.Height,
             CanResize = false,
             ShowInTaskbar = false,
@@ -30,7 +31,7 @@ public static class PromptDialog
         };
 
         // A null initial value shows an empty box instead.
-        var input = new TextBox { Text = initial ?? string.Empty };
+        var input = new TextBox { Text = initial ?? string.Empty, PasswordChar = secret ? '\u2022' : default };
 
         var ok = new Button { Content = "OK", MinWidth = 80, IsDefault = true };
         var cancel = new Button { Content = "Cancel", MinWidth = 80, IsCancel = true };
