@@ -9,8 +9,6 @@ using Avalonia.Input;
 using Avalonia.Input.Platform;
 using Avalonia.Media;
 
-[assembly: InternalsVisibleTo("belmetro.avalonia.client.tests")]
-
 namespace belmetro.avalonia.client.Controls;
 
 /// <summary>

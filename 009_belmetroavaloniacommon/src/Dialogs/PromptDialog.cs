@@ -71,8 +71,7 @@ public static class PromptDialog
         };
 
         // Selects the initial text once the window is open, so typing replaces it.
-        window.Opened += (_, _) => input.SelectAll();
-        input.Focus();
+        window.Opened += (_, _) => { input.SelectAll(); input.Focus(); };
 
         await window.ShowDialog(parent);
         return await answer.Task;
