@@ -33,52 +33,9 @@ public partial class MainWindow
 			request.ShareId, request.ShareName);
 
 	/// <summary>Rows of one browser dropped on the other: they go to the folder dropped on, else the target's own.</summary>
-	private async void Browser_OnRowsDropped(FileBrowserView target, FileBrowserView.DraggedRows rows, string? folder)
+	private void Browser_OnRowsDropped(FileBrowserView target, FileBrowserView.DraggedRows rows, string? folder)
 	{
-		var from = rows.From;
-		if (from == target || rows.Rows.Count == 0) return;
-		string basePath = from.CurrentPath;
-		folder ??= target.CurrentPath;
-		var files = new List<FileItem>();
-
-		if (from.IsLocal)
-		{
-			foreach (var row in rows.Rows)
-			{
-				if (!row.IsDirectory) { files.Add(row); continue; }
-				try
-				{
-					files.AddRange(FileManager.GetFileDirectoryLists(string.Empty, row.FullPath, 2_000_000).Files.Select(f => FileItem.Inside(f.FileName, f.Size)));
-				}
-				catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-				{
-					_activity.Error($"Cannot read {row.FullPath}: {ex.Message}");
-				}
-			}
-			Queue(TransferDirection.Upload, files, basePath, folder);
-			return;
-		}
-
-		// The server lists what the dropped folders hold.
-		files.AddRange(rows.Rows.Where(r => !r.IsDirectory));
-		var folders = rows.Rows.Where(r => r.IsDirectory).Select(r => new RemoteObject
-		{
-			IsDirectory = true, ShareId = from.ShareId, BasePath = RemoteParent(r.FullPath), ObjectName = r.Name,
-		}).ToList();
-		if (folders.Count > 0 && _clientManager is { } client)
-		{
-			try
-			{
-				_activity.Command("List what is inside the folders dropped for download");
-				var listed = Wire.Decode<FileDirectoriesToTransfer>(await client.Channel(1).SendSync(Wire.Encode(folders), (uint)Commands.GetRemotePaths));
-				files.AddRange(listed.Files.Select(f => FileItem.Inside(f.FileName, f.Size)));
-			}
-			catch (Exception ex)
-			{
-				_activity.Error("Cannot list the dropped folders: " + ex.Message);
-			}
-		}
-		Queue(TransferDirection.Download, files, basePath, folder, from.ShareId, from.ShareName);
+		if (rows.From != target) rows.From.TransferDropped(target, rows.Rows, folder ?? target.CurrentPath);
 	}
 
 	/// <summary>

@@ -322,7 +322,7 @@ public partial class MainWindow : Window, IMessageReceiver, IColumnScope, IDispo
 	private void ScheduleReconnect()
 	{
 		// The attempt count picks the delay and is capped at the last entry. Attempt 0 waits 1 s,
-		// attempt 3 waits 10 s, and attempt 7 or later waits 30 s.
+		// attempt 3 waits 10 s, and attempt 5 or later waits 30 s.
 		int[] delays = { 1, 2, 5, 10, 15, 30 };
 		_reconnectIn = delays[Math.Min(_reconnectAttempt, delays.Length - 1)];
 		_reconnectAttempt++;

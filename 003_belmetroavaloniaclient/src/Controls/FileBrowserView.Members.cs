@@ -738,17 +738,27 @@ public partial class FileBrowserView
 
     private IEnumerable<FileItem> CheckedItems => _items.Where(i => i.Selected);
 
-    /// <summary>Hands a transfer to the window; with no folder of its own it goes to the other browser's folder.</summary>
+    /// <summary>Hands a transfer to the window; with no folder of its own it goes to the folder dropped on, else the other browser's folder.</summary>
     private void Deliver(TransferRequest request)
     {
         FilesToTransfer?.Invoke(request.TargetFolder is not null
             ? request
             : new TransferRequest(request.Files, request.BasePath)
             {
-                TargetFolder = TransferTarget?.Invoke(),
+                TargetFolder = _dropFolder ?? TransferTarget?.Invoke(),
                 ShareId = request.ShareId,
                 ShareName = request.ShareName
             });
+    }
+
+    /// <summary>Rows of this browser dropped on <paramref name="target"/>'s <paramref name="folder"/>: transferred there.</summary>
+    internal void TransferDropped(FileBrowserView target, List<FileItem> rows, string folder)
+    {
+        _dropDestination = target;
+        _dropFolder = folder;
+        if (_isLocal) TransferLocal(rows); else TransferRemote(rows);
+        _dropDestination = null;
+        _dropFolder = null;
     }
 
     /// <summary>A path as the activity log shows it: the share's name, a colon and the path.</summary>

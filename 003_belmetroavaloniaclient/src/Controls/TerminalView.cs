@@ -648,7 +648,7 @@ public sealed class TerminalView : Control
     }
 
     /// <summary>What xterm sends for a key that is not plain text; null for the keys that come as text input.</summary>
-    internal static string? KeyText(Key key, KeyModifiers mods, string? symbol, bool applicationCursor)
+    private static string? KeyText(Key key, KeyModifiers mods, string? symbol, bool applicationCursor)
     {
         bool shift = mods.HasFlag(KeyModifiers.Shift), alt = mods.HasFlag(KeyModifiers.Alt), ctrl = mods.HasFlag(KeyModifiers.Control);
         var m = 1 + (shift ? 1 : 0) + (alt ? 2 : 0) + (ctrl ? 4 : 0);
@@ -787,8 +787,10 @@ public sealed class TerminalView : Control
     private FormattedText Shape(string text, CellStyle style, IBrush brush)
     {
         var shaped = new FormattedText(text, CultureInfo.InvariantCulture, FlowDirection.LeftToRight, Face(style), FontSize, brush);
-        if (style.HasFlag(CellStyle.Underline)) shaped.SetTextDecorations(TextDecorations.Underline);
-        if (style.HasFlag(CellStyle.Strike)) shaped.SetTextDecorations(TextDecorations.Strikethrough);
+        var decorations = new TextDecorationCollection();
+        if (style.HasFlag(CellStyle.Underline)) decorations.AddRange(TextDecorations.Underline);
+        if (style.HasFlag(CellStyle.Strike)) decorations.AddRange(TextDecorations.Strikethrough);
+        if (decorations.Count > 0) shaped.SetTextDecorations(decorations);
         return shaped;
     }
 
