@@ -3,7 +3,6 @@ using System.Net;
 using System.Net.Sockets;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using Avalonia.Threading;
 using belmetro.avalonia.client.Controls;
 using belmetro.client.Forwarding;
 using belmetro.core.Client;
@@ -43,7 +42,7 @@ public sealed class DesktopTests(ServerFixture fixture)
                 UserName = user, Password = TestClients.Password, ServerFingerprint = fixture.Server.Fingerprint
             });
             var tab = window.FindControl<TunnelsView>("tunnelsView")!;
-            await Until(() => tab.Tunnels.Count == 1);
+            await TestClients.Until(() => tab.Tunnels.Count == 1);
             Assert.Equal(tunnel, tab.Tunnels[0].Name);
             // the account has no desktop of the server's
             Assert.False(window.FindControl<Button>("btnVnc")!.IsEnabled);
@@ -91,7 +90,7 @@ public sealed class DesktopTests(ServerFixture fixture)
                     "desktop:Desktop", "the server", null);
                 window.Show();
                 // until the agent has come, the tunnel is refused and the window tries again
-                await Until(() => window.IsLive);
+                await TestClients.Until(() => window.IsLive, 30);
                 Assert.Equal("X11 display " + display + " - desktop:Desktop on the server", window.Title);
                 Assert.Equal(640, window.Client!.Width);
                 window.Close();
@@ -107,16 +106,6 @@ public sealed class DesktopTests(ServerFixture fixture)
             TestClients.Cli(null, "config", "set", "desktop-enabled", "no");
             kill(xvfb.Id, 15); // SIGTERM: Xvfb takes its lock file with it
         }
-    }
-
-    private static async Task Until(Func<bool> done)
-    {
-        for (var until = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < until; await Task.Delay(50))
-        {
-            Dispatcher.UIThread.RunJobs();
-            if (done()) return;
-        }
-        throw new TimeoutException("Never happened.");
     }
 
     [System.Runtime.InteropServices.DllImport("libc")]

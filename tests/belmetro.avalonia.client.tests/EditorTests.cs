@@ -1,7 +1,6 @@
 using System.Text;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using Avalonia.Threading;
 using Avalonia.VisualTree;
 using belmetro.avalonia.client.Controls;
 using belmetro.server;
@@ -31,30 +30,30 @@ public sealed class EditorTests(ServerFixture fixture)
         {
             var window = new RemoteEditorWindow(client.Channel(Services.FileServer), shares["Work"], "Work", @"\notes.cs", null, Services.FileServerVersion);
             window.Show();
-            await Until(() => window.IsFileLoaded);
+            await TestClients.Until(() => window.IsFileLoaded);
             Assert.Equal(("class A\n{\n}\n", "C#", 1, false), (window.Editor.Text, window.Language.Name, window.FoldCount, window.Editor.IsReadOnly));
 
             window.Editor.Document.Insert(0, "// mine\n");
             window.Save(false);
-            await Until(() => window.StatusMessage.StartsWith("Saved"));
+            await TestClients.Until(() => window.StatusMessage.StartsWith("Saved"));
             Assert.Equal("// mine\nclass A\n{\n}\n", File.ReadAllText(notes));
 
             // Someone changes the file on the server: the next save is refused, and Reload shows theirs.
             File.WriteAllText(notes, "theirs {\n}");
             window.Editor.Document.Insert(0, "x");
             window.Save(false);
-            await Until(() => window.OwnedWindows.Count == 1);
+            await TestClients.Until(() => window.OwnedWindows.Count == 1);
             Assert.Contains("changed on the server", window.StatusMessage);
             Assert.Equal("theirs {\n}", File.ReadAllText(notes));
             window.OwnedWindows[0].GetVisualDescendants().OfType<Button>().Single(button => button.Content as string == "Reload")
                 .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            await Until(() => window.StatusMessage == "Opened");
+            await TestClients.Until(() => window.StatusMessage == "Opened");
             Assert.Equal(("theirs {\n}", 1), (window.Editor.Text, window.FoldCount));
             window.Close();
 
             var readOnly = new RemoteEditorWindow(client.Channel(Services.FileServer), shares["Archive"], "Archive", @"\old.txt", null, Services.FileServerVersion);
             readOnly.Show();
-            await Until(() => readOnly.IsFileLoaded);
+            await TestClients.Until(() => readOnly.IsFileLoaded);
             Assert.True(readOnly.Editor.IsReadOnly);
             readOnly.Close();
         }, CancellationToken.None);
@@ -81,17 +80,17 @@ public sealed class EditorTests(ServerFixture fixture)
         {
             var window = new RemoteEditorWindow(client.Channel(Services.FileServer), shares["Logs"], "Logs", @"\big.log", null, Services.FileServerVersion);
             window.Show();
-            await Until(() => window.Viewer.Document != null);
+            await TestClients.Until(() => window.Viewer.Document != null);
             var document = window.Viewer.Document!;
             Assert.Equal((EditorMode.Viewer, 400_000L * width), (window.Mode, document.Size));
 
             Assert.Null(document.StartSearch("needle", true));
-            await Until(() => document.Search is { Running: false } search && search.ScannedTo == document.Size);
+            await TestClients.Until(() => document.Search is { Running: false } search && search.ScannedTo == document.Size);
             Assert.Equal([123_456L * width + 9, 345_678L * width + 9], document.Search!.Matches);
 
             // Lines with "error" in any case, but without "net".
             Assert.Null(document.ApplyFilter([new BigFileCondition("error", false), new BigFileCondition("net", true)]));
-            await Until(() => document.Filter is { Running: false } filter && filter.ScannedTo == document.Size);
+            await TestClients.Until(() => document.Filter is { Running: false } filter && filter.ScannedTo == document.Size);
             var filter = document.Filter!;
             Assert.Equal([7L, 100_007, 200_007, 300_007], Enumerable.Range(0, filter.Count).Select(row => filter.Row(row).Line));
             window.Close();
@@ -116,15 +115,5 @@ public sealed class EditorTests(ServerFixture fixture)
         var client = await TestClients.ConnectAsync(fixture, name, false, Services.FileServer);
         var listed = await TestClients.SharesAsync(client.Channel(Services.FileServer), shares.Length);
         return (client, listed.ToDictionary(share => share.Name, share => share.Id));
-    }
-
-    private static async Task Until(Func<bool> done)
-    {
-        for (var until = DateTime.UtcNow.AddSeconds(20); DateTime.UtcNow < until; await Task.Delay(50))
-        {
-            Dispatcher.UIThread.RunJobs();
-            if (done()) return;
-        }
-        throw new TimeoutException("Never happened.");
     }
 }

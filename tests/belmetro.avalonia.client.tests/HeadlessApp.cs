@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Headless;
 using belmetro.avalonia.client;
@@ -11,4 +12,12 @@ public static class HeadlessApp
         AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 
     public static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(HeadlessApp));
+}
+
+/// <summary>The client's own data (its accounts and the key that protects their passwords) in a folder of this run, not the user's.</summary>
+internal static class ClientData
+{
+    [ModuleInitializer]
+    internal static void Isolate() =>
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "belmetro-client-" + Guid.NewGuid().ToString("N")));
 }

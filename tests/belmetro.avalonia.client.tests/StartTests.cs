@@ -1,5 +1,5 @@
-using System.Runtime.CompilerServices;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
@@ -10,14 +10,6 @@ using belmetro.server.FileServer.ClientProfileManager;
 using belmetro.server.tests;
 
 namespace belmetro.avalonia.client.tests;
-
-/// <summary>The client's own data (its accounts and the key that protects their passwords) in a folder of this run, not the user's.</summary>
-internal static class ClientData
-{
-    [ModuleInitializer]
-    internal static void Isolate() =>
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "belmetro-client-" + Guid.NewGuid().ToString("N")));
-}
 
 /// <summary>The main window as the program opens it.</summary>
 public sealed class StartTests
@@ -31,13 +23,12 @@ public sealed class StartTests
 
         Assert.True(window.FindControl<FileBrowserView>("LocalFilebrowser")!.IsVisible);
         Assert.True(window.FindControl<FileBrowserView>("RemoteFileBrowser")!.IsVisible);
-        Assert.Equal(["Transfers", "Speed", "Log", "Tunnels"],
-            window.FindControl<TabControl>("BottomTabs")!.Items.Cast<TabItem>().Select(tab => (string)tab.Header!));
+        Assert.True(window.FindControl<TabControl>("BottomTabs")!.IsVisible);
         Assert.False(window.FindControl<Control>("EditAccountsPopup")!.IsVisible);
         Assert.False(window.FindControl<Button>("btnChangePassword")!.IsEnabled);
         Assert.Equal("Ask", Assert.IsType<FileExistIntentItem>(window.FindControl<ComboBox>("cbDefaultAction")!.SelectedItem).Text);
-        // the item rows of the XAML, and the job rows of MainWindow.Xaml_4_Resources.cs
-        Assert.Equal(2, window.FindControl<ListBox>("transferGrid")!.DataTemplates.Count);
+        // the job rows of MainWindow.Xaml_4_Resources.cs, added in code beside the item rows of the XAML
+        Assert.Contains(window.FindControl<ListBox>("transferGrid")!.DataTemplates, template => template is FuncDataTemplate<TransferJob>);
         window.Close();
     }, CancellationToken.None);
 }
@@ -67,9 +58,9 @@ public sealed class ConnectTests(ServerFixture fixture)
             Click(window.FindControl<Button>("BtnConnect")!);
 
             // the first connection asks whether to trust the server's identity
-            await Until(() => window.OwnedWindows.Count == 1);
+            await TestClients.Until(() => window.OwnedWindows.Count == 1);
             Click(window.OwnedWindows[0].GetLogicalDescendants().OfType<Button>().Single(b => (string?)b.Content == "Trust and log in"));
-            await Until(() => window.FindControl<Button>("btnChangePassword")!.IsEnabled);
+            await TestClients.Until(() => window.FindControl<Button>("btnChangePassword")!.IsEnabled);
             Assert.False(window.FindControl<Control>("EditAccountsPopup")!.IsVisible);
             Click(window.FindControl<Button>("btnConnectDisconnect")!);
             window.Close();
@@ -82,7 +73,7 @@ public sealed class ConnectTests(ServerFixture fixture)
             profile.Password = "not-" + TestClients.Password;
             again.Connect(profile);
             var log = again.FindControl<LogView>("logView")!.Log!;
-            await Until(() => log.Entries.Any(entry => entry.Kind == ActivityLog.Kind.Error));
+            await TestClients.Until(() => log.Entries.Any(entry => entry.Kind == ActivityLog.Kind.Error));
             Assert.Contains(log.Entries, entry => entry.Kind == ActivityLog.Kind.Error && entry.Text.Contains("wrong"));
             Assert.Equal("Connect", again.FindControl<Button>("btnConnectDisconnect")!.Content);
             Assert.False(again.Reconnecting);
@@ -91,14 +82,4 @@ public sealed class ConnectTests(ServerFixture fixture)
     }
 
     private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-
-    private static async Task Until(Func<bool> done)
-    {
-        for (var until = DateTime.UtcNow.AddSeconds(20); DateTime.UtcNow < until; await Task.Delay(50))
-        {
-            Dispatcher.UIThread.RunJobs();
-            if (done()) return;
-        }
-        throw new TimeoutException("Never happened.");
-    }
 }

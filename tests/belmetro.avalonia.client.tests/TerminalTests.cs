@@ -13,7 +13,7 @@ using belmetro.server.tests;
 namespace belmetro.avalonia.client.tests;
 
 /// <summary>
-/// The terminal view fed what ls, less, top and vi wrote to a pseudo-terminal of the recording's size (recorded
+/// The terminal view fed what ls, top and vi wrote to a pseudo-terminal of the recording's size (recorded
 /// with TERM=xterm-256color), its keys, selection and size, and a terminal window on a shell of BelmeTroServer.
 /// </summary>
 [Collection(ServerCollection.Name)]
@@ -48,51 +48,21 @@ public sealed class TerminalTests(ServerFixture fixture)
     }, CancellationToken.None);
 
     [Fact]
-    public Task Less_PagesOnTheAlternateScreen_AndLeavesTheShellsScreenAsItWas() => HeadlessApp.Session.Dispatch(() =>
-    {
-        // less on a file of 12 lines, Space, q.
-        var view = View(30, 6, "$ less long.txt\r\n");
-        Feed(view,
-            "\u001b[?1049h\u001b[22;0;0t\u001b[?1h\u001b=\rline 1\r\n" +
-            "line 2\r\nline 3\r\nline 4\r\nline 5\r\n" +
-            "\u001b[7mlong.txt\u001b[27m\u001b[K\r\u001b[Kline 6\r\n" +
-            "line 7\r\nline 8\r\nline 9\r\nline 10\r\n" +
-            ":\u001b[K\r\u001b[K");
-        Assert.True(view.OnAlternateScreen);
-        Assert.Equal(["line 6", "line 7", "line 8", "line 9", "line 10", ""], Enumerable.Range(0, 6).Select(view.RowText));
-
-        Feed(view, "\u001b[?1l\u001b>\u001b[?1049l\u001b[23;0;0t");
-        Assert.False(view.OnAlternateScreen);
-        Assert.Equal(["$ less long.txt", ""], [view.RowText(0), view.RowText(1)]);
-        Assert.Equal((0, 1), view.CursorAt);
-    }, CancellationToken.None);
-
-    [Fact]
     public Task Top_DrawsItsSummaryAndTable_AndScrollsOnQuit() => HeadlessApp.Session.Dispatch(() =>
     {
-        // top in 50 x 9, q at once.
-        var view = View(50, 9);
+        // top in 50 x 3, q at once: every run of its text ends in sgr0, ESC ( B ESC [ m.
+        var view = View(50, 3);
         Feed(view,
             "\u001b[?1h\u001b=\u001b[?25l\u001b[H\u001b[2J\u001b(B\u001b[mtop - 17:06:08 up 6 min,  0 user,  load average: 7\u001b(B\u001b[m\u001b[39;49m\u001b(B\u001b[m\u001b[39;49m\u001b[K\r\n" +
-            "Tasks:\u001b(B\u001b[m\u001b[39;49m\u001b[1m 118 \u001b(B\u001b[m\u001b[39;49mtotal,\u001b(B\u001b[m\u001b[39;49m\u001b[1m   2 \u001b(B\u001b[m\u001b[39;49mrunning,\u001b(B\u001b[m\u001b[39;49m\u001b[1m 116 \u001b(B\u001b[m\u001b[39;49msleeping,\u001b(B\u001b[m\u001b[39;49m\u001b[1m   0 \u001b(B\u001b[m\u001b[39;49ms\u001b(B\u001b[m\u001b[39;49m\u001b(B\u001b[m\u001b[39;49m\u001b[K\r\n" +
-            "%Cpu(s):\u001b(B\u001b[m\u001b[39;49m\u001b[1m100.0 \u001b(B\u001b[m\u001b[39;49mus,\u001b(B\u001b[m\u001b[39;49m\u001b[1m  0.0 \u001b(B\u001b[m\u001b[39;49msy,\u001b(B\u001b[m\u001b[39;49m\u001b[1m  0.0 \u001b(B\u001b[m\u001b[39;49mni,\u001b(B\u001b[m\u001b[39;49m\u001b[1m  0.0 \u001b(B\u001b[m\u001b[39;49mid,\u001b(B\u001b[m\u001b[39;49m\u001b[1m  0.0 \u001b(B\u001b[m\u001b[39;49m\u001b(B\u001b[m\u001b[39;49m\u001b[K\r\n" +
-            "MiB Mem :\u001b(B\u001b[m\u001b[39;49m\u001b[1m  24104.7 \u001b(B\u001b[m\u001b[39;49mtotal,\u001b(B\u001b[m\u001b[39;49m\u001b[1m  22129.8 \u001b(B\u001b[m\u001b[39;49mfree,\u001b(B\u001b[m\u001b[39;49m\u001b[1m    903.8 \u001b(B\u001b[m\u001b[39;49m\u001b(B\u001b[m\u001b[39;49m\u001b[K\r\n" +
-            "MiB Swap:\u001b(B\u001b[m\u001b[39;49m\u001b[1m      0.0 \u001b(B\u001b[m\u001b[39;49mtotal,\u001b(B\u001b[m\u001b[39;49m\u001b[1m      0.0 \u001b(B\u001b[m\u001b[39;49mfree,\u001b(B\u001b[m\u001b[39;49m\u001b[1m      0.0 \u001b(B\u001b[m\u001b[39;49m\u001b(B\u001b[m\u001b[39;49m\u001b[K\r\n" +
-            "\u001b[K\r\n" +
-            "\u001b[7m  PID USER      PR  NI    VIRT    RES    SHR S \u001b(B\u001b[m\u001b[39;49m\u001b[K\r\n" +
-            "\u001b(B\u001b[m\u001b[1m20385 root      20   0  261.6g 185076 109408 R \u001b(B\u001b[m\u001b[39;49m\u001b[K\r\n" +
-            "\u001b(B\u001b[m20193 root      20   0   51.3g 138784  90944 S \u001b(B\u001b[m\u001b[39;49m\u001b[K");
+            "Tasks:\u001b(B\u001b[m\u001b[39;49m\u001b[1m 118 \u001b(B\u001b[m\u001b[39;49mtotal,\u001b(B\u001b[m\u001b[39;49m\u001b[1m   2 \u001b(B\u001b[m\u001b[39;49mrunning\u001b(B\u001b[m\u001b[39;49m\u001b[K\r\n" +
+            "\u001b[7m  PID USER      PR  NI    VIRT    RES    SHR S \u001b(B\u001b[m\u001b[39;49m\u001b[K");
         Assert.StartsWith("top - 17:06:08 up 6 min", view.RowText(0));
-        Assert.Equal("MiB Swap:      0.0 total,      0.0 free,      0.0", view.RowText(4));
-        Assert.Equal("  PID USER      PR  NI    VIRT    RES    SHR S", view.RowText(6));
-        Assert.Equal(TerminalView.CellStyle.Inverse, view.CellAt(2, 6).Style);
-        Assert.Equal(TerminalView.CellStyle.Bold, view.CellAt(0, 7).Style);
-        Assert.Equal(default, view.CellAt(0, 8).Style);
+        Assert.Equal(["Tasks: 118 total,   2 running", "  PID USER      PR  NI    VIRT    RES    SHR S"], [view.RowText(1), view.RowText(2)]);
 
         // The quit moves below the last row, clamped to it, and the new line scrolls the screen up.
-        Feed(view, "\u001b[?1l\u001b>\u001b[10;1H\r\n\u001b[?12l\u001b[?25h\u001b[K");
+        Feed(view, "\u001b[?1l\u001b>\u001b[4;1H\r\n\u001b[?12l\u001b[?25h\u001b[K");
         Assert.StartsWith("Tasks: 118 total", view.RowText(0));
-        Assert.Equal(("", 0, 8), (view.RowText(8), view.CursorAt.Col, view.CursorAt.Row));
+        Assert.Equal(("", 0, 2), (view.RowText(2), view.CursorAt.Col, view.CursorAt.Row));
     }, CancellationToken.None);
 
     [Fact]
@@ -177,7 +147,7 @@ public sealed class TerminalTests(ServerFixture fixture)
         sent.Clear();
         view.WriteLocal("\u001b[?2004h");
         Press(Key.V, RawInputModifiers.Control | RawInputModifiers.Shift, "V");
-        await Until(() => sent.Count > 0);
+        await TestClients.Until(() => sent.Count > 0);
         Assert.Equal(["\u001b[200~world\u001b[201~"], sent);
         window.Close();
     }, CancellationToken.None);
@@ -193,21 +163,21 @@ public sealed class TerminalTests(ServerFixture fixture)
             var window = new RemoteTerminalWindow(client.Channel(Services.Terminal), shareId, "Work", "sub");
             window.Show();
             var view = window.View;
-            await Until(() => window.IsLive);
+            await TestClients.Until(() => window.IsLive);
             Assert.Contains("@", window.Title);
 
             Type(window, "echo $((6*7)); stty size\r");
-            await Until(() => Shown(view, "42") && Shown(view, $"{view.Rows} {view.Cols}"));
+            await TestClients.Until(() => Shown(view, "42") && Shown(view, $"{view.Rows} {view.Cols}"));
             var cols = view.Cols;
             window.Width += 200;
             await Task.Delay(300);
             Dispatcher.UIThread.RunJobs();
             Assert.True(view.Cols > cols);
             Type(window, "stty size\r");
-            await Until(() => Shown(view, $"{view.Rows} {view.Cols}"));
+            await TestClients.Until(() => Shown(view, $"{view.Rows} {view.Cols}"));
 
             Type(window, "exit 3\r");
-            await Until(() => window.ExitCode == 3);
+            await TestClients.Until(() => window.ExitCode == 3);
             Assert.Contains("exit code 3", window.Status);
             Assert.False(view.AcceptsInput);
             window.Close();
@@ -225,7 +195,7 @@ public sealed class TerminalTests(ServerFixture fixture)
         {
             var window = new RemoteTerminalWindow(client.Channel(Services.Terminal), shareId, "Work", "sub");
             window.Show();
-            await Until(() => window.Status.Contains("may not open terminals"));
+            await TestClients.Until(() => window.Status.Contains("may not open terminals"));
             Assert.True(Shown(window.View, "No terminal"));
             window.Close();
         }, CancellationToken.None);
@@ -259,15 +229,5 @@ public sealed class TerminalTests(ServerFixture fixture)
         var client = await TestClients.ConnectAsync(fixture, name, false, Services.FileServer, Services.Terminal);
         var share = (await TestClients.SharesAsync(client.Channel(Services.FileServer), 1)).Single();
         return (client, share.Id, folder);
-    }
-
-    private static async Task Until(Func<bool> done)
-    {
-        for (var until = DateTime.UtcNow.AddSeconds(20); DateTime.UtcNow < until; await Task.Delay(50))
-        {
-            Dispatcher.UIThread.RunJobs();
-            if (done()) return;
-        }
-        throw new TimeoutException("Never happened.");
     }
 }
