@@ -317,7 +317,7 @@ public partial class FileBrowserView
         }
 
         var folders = answer.Directories ?? [];
-        asked.Node?.SetChildren(folders.Select(d => new DirectoryNode(asked.ShareId, d.FullName, d.Name, RequestTreeChildren)).ToArray());
+        asked.Node?.SetChildren(folders.OrderBy(d => d.Name, StringComparer.OrdinalIgnoreCase).Select(d => new DirectoryNode(asked.ShareId, d.FullName, d.Name, RequestTreeChildren)).ToArray());
 
         // An older navigation that a newer one overtook is not shown.
         if (!asked.IsNavigate || answer.RoundtripReference != _wantedListing)

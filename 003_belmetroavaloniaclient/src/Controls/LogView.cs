@@ -1,6 +1,7 @@
 using System.Collections.Specialized;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
+using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.Threading;
@@ -57,6 +58,14 @@ public sealed class LogView : UserControl
 			if (_log is not null) _log.Entries.CollectionChanged += Added;
 			_list.ItemsSource = _log?.Entries;
 		}
+	}
+
+	protected override void OnLoaded(RoutedEventArgs e)
+	{
+		base.OnLoaded(e);
+		// Lines that came while another tab was in front were not scrolled to: the newest is shown now.
+		if (_log is { Entries.Count: > 0 } log)
+			Dispatcher.UIThread.Post(() => _list.ScrollIntoView(log.Entries[^1]), DispatcherPriority.Background);
 	}
 
 	private void Added(object? sender, NotifyCollectionChangedEventArgs e)
