@@ -420,7 +420,16 @@ public static class ManagementCommands
                 share.IsReadOnly = line.Has("read-only");
                 share.Description = line.Get("description") ?? string.Empty;
                 share.IsPathValid = Directory.Exists(path);
-                UserController.UpdateUserShare(share);
+                try
+                {
+                    UserController.UpdateUserShare(share);
+                }
+                catch (InvalidOperationException error)
+                {
+                    // A refused folder takes the empty share made for it away again.
+                    UserController.DeleteUserShare(user.UserId, share.ShareId);
+                    return Fail(error.Message, 2);
+                }
 
                 // The default is set only after the share is saved, because it refers to the
                 // share's ShareId.

@@ -127,6 +127,9 @@ public sealed class ServerCliTests : IDisposable
             Assert.True((bool)share["IsReadOnly"]!);
             Assert.Equal(0, ServerProgram.Run(null, With("share", "remove", "bob", "Files")).Code);
             Assert.Empty(Json("ServerUserSettings.json").Single(u => (string?)u["Username"] == "bob")["FileShareList"]!);
+            // A refused folder (the server's own data) leaves no share behind.
+            Assert.Equal(2, ServerProgram.Run(null, With("share", "add", "bob", "Data", _data)).Code);
+            Assert.Empty(Json("ServerUserSettings.json").Single(u => (string?)u["Username"] == "bob")["FileShareList"]!);
         }
         finally { Directory.Delete(folder); }
 
