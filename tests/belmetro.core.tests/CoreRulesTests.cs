@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using belmetro.core.Common;
 using belmetro.core.Common.Udp;
+using belmetro.core.Utils;
 using belmetro.core.Utils.Compression;
 using belmetro.core.Utils.Crypto;
 
@@ -83,6 +84,21 @@ public sealed class CoreRulesTests
             msg.HasData, msg.PackageNr, msg.DataSize, 1, out _);
         Assert.NotEqual(0, unpadded % 16);
         Assert.Equal(created.MessageData.Length, unpadded + msg.Padding.Length);
+    }
+
+    /// <summary>
+    /// Bytes added in the first millisecond of a second count at once: the speed limit measures
+    /// with them, or frames waiting for the new second all go out in that millisecond.
+    /// </summary>
+    [Fact]
+    public void Bandwidth_counts_bytes_added_at_the_start_of_a_second()
+    {
+        var counter = new BandwidthCounter();
+        // Into the first 0.2 ms of a second.
+        while (DateTime.UtcNow.Ticks % TimeSpan.TicksPerSecond > 2000) { }
+        counter.AddByteCount(150_000);
+
+        Assert.InRange(counter.GetBandwith(), 100_000, 150_000);
     }
 
     /// <summary>A gap of more than 32 segments gives the fullest ack, 287 bytes, which must still go out.</summary>

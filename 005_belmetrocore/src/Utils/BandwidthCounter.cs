@@ -23,10 +23,11 @@ public sealed class BandwidthCounter
             _lastAddedTime = nowTime;
             // Even seconds use slot 0, odd ones slot 1.
             var index = nowTime.Second % 2;
-            // A gap longer than the milliseconds already gone in this second means the last add
+            // A gap longer than the time already gone in this second (to the tick: whole
+            // milliseconds would call an add in the same millisecond older) means the last add
             // was in an earlier second, so this slot holds stale bytes and is overwritten rather
             // than added to.
-            if (elapsedTime.TotalMilliseconds > nowTime.Millisecond)
+            if (elapsedTime.Ticks > nowTime.Ticks % TimeSpan.TicksPerSecond)
                 _seconds[index] = byteCount;
             else
                 _seconds[index] += byteCount;
@@ -47,10 +48,10 @@ public sealed class BandwidthCounter
             var badIndex = goodIndex == 0 ? 1 : 0;
             // No add so far this second: the slot for this second still holds bytes from two
             // seconds back.
-            if (elapsedTime.TotalMilliseconds > nowTime.Millisecond)
+            if (elapsedTime.Ticks > nowTime.Ticks % TimeSpan.TicksPerSecond)
                 _seconds[goodIndex] = 0;
             // Nothing added during the previous second either, so both slots are stale.
-            if (elapsedTime.TotalMilliseconds > 1000 + nowTime.Millisecond)
+            if (elapsedTime.Ticks > TimeSpan.TicksPerSecond + nowTime.Ticks % TimeSpan.TicksPerSecond)
             {
                 _seconds[badIndex] = 0;
                 return 0;
