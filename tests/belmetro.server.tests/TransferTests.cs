@@ -2,6 +2,8 @@ using System.Collections.Concurrent;
 using belmetro.core.Common;
 using belmetro.server.FileServer;
 using belmetro.server.FileServer.CommunicationObjects;
+using belmetro.server.Settings.Controllers;
+using belmetro.server.Settings.Models.UserModels;
 
 namespace belmetro.server.tests;
 
@@ -98,6 +100,23 @@ public sealed class TransferTests : IDisposable
         foreach (var (name, bytes) in down) Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(_local, name)));
         Assert.Equal(1_200_000, received[11].Offset);
         Assert.Equal(0, received[12].Offset);
+    }
+
+    [Fact]
+    public async Task AUserLimitBelowOneDataFrame_StillLetsDataThrough()
+    {
+        // 1 Mbit/s is 125,000 bytes a second, less than one 153,600-byte data frame.
+        var user = TestClients.CreateUser("slow", false, ("Work", _share, false));
+        UserController.UpdateUserSpeedSettings(new UserSpeedLimitSettings { UserId = UserController.GetUser(user)!.UserId, HasDlSpeedLimit = true, DlSpeedLimit = 1 });
+        using var client = await TestClients.ConnectAsync(_fixture, user, false, Services.FileServer);
+        var channel = client.Channel(Services.FileServer);
+        var share = Assert.Single(await TestClients.SharesAsync(channel, 1));
+        var bytes = Random(300_000);
+        File.WriteAllBytes(Path.Combine(_share, "slow.bin"), bytes);
+
+        var read = Wire.Decode<EditFileContent>(await TestClients.AskAsync(channel, (uint)Commands.CmdEditRead,
+            new EditFileRequest { ShareId = share.Id, Path = @"\slow.bin" }));
+        Assert.Equal(bytes, read.Content);
     }
 
     private static byte[] Random(int length)

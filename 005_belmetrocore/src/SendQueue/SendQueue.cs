@@ -479,8 +479,9 @@ namespace belmetro.core.SendQueue
                     continue;
                 }
                 // The test includes the frame about to go, so a frame that would push the measured
-                // rate over the limit waits.
-                if (_hasSpeedLimit && _bandwidth.GetBandwith() + _message.Length > _speedLimit)
+                // rate over the limit waits - unless nothing was sent recently, or a frame larger
+                // than the limit could never go.
+                if (_hasSpeedLimit && _bandwidth.GetBandwith() > 0 && _bandwidth.GetBandwith() + _message.Length > _speedLimit)
                 {
                     // the global limit is reached — poll it slowly instead of waking on every event
                     Task.Delay(20).Wait();
