@@ -93,6 +93,8 @@ public static class ChangePasswordDialog
         cancel.Click += (_, _) => { answer.TrySetResult(null); dialog.Close(); };
         // Closing by the title bar or Esc is a cancel; a change already answered is kept.
         dialog.Closed += (_, _) => answer.TrySetResult(null);
+        // Activated once open, or the disabled owner may keep the focus and drop the first key.
+        dialog.Opened += (_, _) => dialog.Activate();
 
         dialog.Content = new StackPanel
         {

@@ -38,6 +38,8 @@ public static class ConfirmDialog
         // Closing by the title bar or Esc also answers false; TrySetResult keeps whichever button
         // answered first, since Close raises this event after a click.
         dialog.Closed += (_, _) => answer.TrySetResult(false);
+        // Activated once open, or the disabled owner may keep the focus and drop the first key.
+        dialog.Opened += (_, _) => dialog.Activate();
 
         dialog.Content = new StackPanel
         {

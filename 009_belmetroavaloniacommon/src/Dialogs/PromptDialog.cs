@@ -70,8 +70,10 @@ public static class PromptDialog
             },
         };
 
-        // Selects the initial text once the window is open, so typing replaces it.
-        window.Opened += (_, _) => { input.SelectAll(); input.Focus(); };
+        // Selects the initial text once the window is open, so typing replaces it. The window is
+        // activated too: a window manager may leave the focus on the owner after a mouse click, and
+        // the owner, disabled while the dialog is up, drops the first key it gets.
+        window.Opened += (_, _) => { window.Activate(); input.SelectAll(); input.Focus(); };
 
         await window.ShowDialog(parent);
         return await answer.Task;
