@@ -18,7 +18,6 @@ using belmetro.core.Common;
 using belmetro.core.Utils;
 using belmetro.server.FileServer;
 using belmetro.server.FileServer.CommunicationObjects;
-using belmetro.server.FileServer.Controllers;
 
 namespace belmetro.avalonia.client;
 
@@ -93,6 +92,7 @@ public partial class MainWindow
 		{
 			case TransferStatus.Transferring: _activity.Command($"{what}: {item.SourceFile} \u2192 {item.DestinationFile}"); break;
 			case TransferStatus.Finished: _activity.Response($"{what} finished ({item.Size})"); break;
+			case TransferStatus.Stopped when item.StatusDetail == TransferEngine.Skipped: _activity.Status($"{what} skipped: {item.DestinationFile} is kept as it was"); break;
 			case TransferStatus.Stopped: _activity.Status($"{what} stopped at {item.ProgressText}"); break;
 			case TransferStatus.Pending when item.StatusDetail is { } detail: _activity.Status($"{what}: {detail}"); break;
 			case TransferStatus.Error: _activity.Error($"{what} failed: {item.StatusDetail}"); break;

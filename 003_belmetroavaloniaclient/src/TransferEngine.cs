@@ -33,6 +33,9 @@ public sealed class TransferEngine : IMessageReceiver
 
 	private const int BytesPerMbit = 1000 * 1000 / 8;
 
+	/// <summary>The detail of an item whose destination was there and kept (Skip): nothing was sent.</summary>
+	public const string Skipped = "Skipped: the file there is kept as it was";
+
 	private readonly ObservableCollection<TransferItem> _items;
 	private readonly Action<Action> _post;
 	private readonly Dictionary<TransferItem, Run> _runs = new();
@@ -283,7 +286,16 @@ public sealed class TransferEngine : IMessageReceiver
 		item.StatusDetail = why;
 		item.ActualSpeed = 0;
 		if (run.Offset >= 0) item.Offset = run.Offset;
-		if (status == TransferStatus.Finished)
+		// A skip starts at the end of the file there: it stops with nothing sent, and a resume skips it again.
+		bool skipped = status == TransferStatus.Finished && item.Intent == FileExcistIntent.SkipIfExist && run.Offset > 0;
+		if (skipped)
+		{
+			status = TransferStatus.Stopped;
+			item.StatusDetail = Skipped;
+			item.TransferredBytes = 0;
+			item.Progress = 0;
+		}
+		else if (status == TransferStatus.Finished)
 		{
 			item.TransferredBytes = item.ActualSize;
 			item.Progress = 100;
@@ -291,6 +303,7 @@ public sealed class TransferEngine : IMessageReceiver
 		// What this start wrote is this file's beginning: the next start goes on from it.
 		else if (run.Bytes > 0 && item.Intent != FileExcistIntent.ResumeMd5) item.Intent = FileExcistIntent.Resume;
 		SetStatus(item, status);
+		if (skipped) item.StatusText = "Skipped";
 		Pump();
 	}
 

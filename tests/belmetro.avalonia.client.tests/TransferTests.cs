@@ -129,23 +129,36 @@ public sealed class TransferTests : IDisposable
         File.WriteAllBytes(Path.Combine(_share, "b.bin"), fresh);
         File.WriteAllBytes(Path.Combine(_local, "b.bin"), old);
         File.WriteAllBytes(Path.Combine(_share, "c.bin"), fresh);
+        File.WriteAllBytes(Path.Combine(_local, "d.bin"), fresh);
+        File.WriteAllBytes(Path.Combine(_share, "d.bin"), old);
+        File.WriteAllBytes(Path.Combine(_share, "e.bin"), fresh);
+        File.WriteAllBytes(Path.Combine(_local, "e.bin"), old);
 
         var asked = new List<string>();
-        // The upload is told to overwrite; the download is left alone (no answer stops it); a file
-        // that is not there yet is not asked about.
+        // a.bin goes up over the old one; b.bin is left alone (no answer stops it); d.bin and e.bin
+        // are skipped; a file that is not there yet is not asked about.
         _engine.Ask = item =>
         {
             asked.Add(item.FileName);
-            return Task.FromResult<FileExcistIntent?>(item.SendDirection == TransferDirection.Upload ? FileExcistIntent.Overwrite : null);
+            return Task.FromResult<FileExcistIntent?>(item.FileName switch { "a.bin" => FileExcistIntent.Overwrite, "b.bin" => null, _ => FileExcistIntent.SkipIfExist });
         };
         var upload = Item(shareId, TransferDirection.Upload, Path.Combine(_local, "a.bin"), @"\a.bin", fresh.Length, FileExcistIntent.ShowUserOptions);
         var download = Item(shareId, TransferDirection.Download, @"\b.bin", Path.Combine(_local, "b.bin"), fresh.Length, FileExcistIntent.ShowUserOptions);
         var fresher = Item(shareId, TransferDirection.Download, @"\c.bin", Path.Combine(_local, "c.bin"), fresh.Length, FileExcistIntent.ShowUserOptions);
-        OnUi(() => _engine.Add([upload, download, fresher]));
+        var skips = new[]
+        {
+            Item(shareId, TransferDirection.Upload, Path.Combine(_local, "d.bin"), @"\d.bin", fresh.Length, FileExcistIntent.ShowUserOptions),
+            Item(shareId, TransferDirection.Download, @"\e.bin", Path.Combine(_local, "e.bin"), fresh.Length, FileExcistIntent.ShowUserOptions),
+        };
+        OnUi(() => _engine.Add([upload, download, fresher, .. skips]));
         await TestClients.Until(() => upload.Status == TransferStatus.Finished && download.Status == TransferStatus.Stopped
-            && fresher.Status is TransferStatus.Finished or TransferStatus.Error, 30);
+            && fresher.Status is TransferStatus.Finished or TransferStatus.Error && skips.All(s => s.Status is TransferStatus.Finished or TransferStatus.Stopped or TransferStatus.Error), 30);
 
-        Assert.Equal(new[] { "a.bin", "b.bin" }, asked.Order());
+        Assert.Equal(new[] { "a.bin", "b.bin", "d.bin", "e.bin" }, asked.Order());
+        // A skip is no transfer: stopped, with nothing counted, and the file there as it was.
+        Assert.All(skips, s => Assert.Equal((TransferStatus.Stopped, "Skipped", 0L), (s.Status, s.StatusText, s.TransferredBytes)));
+        Assert.Equal(old, File.ReadAllBytes(Path.Combine(_share, "d.bin")));
+        Assert.Equal(old, File.ReadAllBytes(Path.Combine(_local, "e.bin")));
         Assert.Equal(fresh, File.ReadAllBytes(Path.Combine(_share, "a.bin")));
         Assert.Equal(old, File.ReadAllBytes(Path.Combine(_local, "b.bin")));
         Assert.Equal(fresh, File.ReadAllBytes(Path.Combine(_local, "c.bin")));

@@ -15,6 +15,7 @@ using Avalonia.Input.Platform;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 
 namespace belmetro.avalonia.client.Controls;
 
@@ -224,6 +225,8 @@ public sealed class BigFileViewer : UserControl
             _scroll.Maximum = document.Size;
             _scroll.Value = _shown.Count > 0 ? _shown[0].Row.Start : _top;
             _scroll.ViewportSize = _scroll.LargeChange = Math.Max(1, _shown.Count > 0 ? _shown[^1].Row.End - _shown[0].Row.Start : 0);
+            // The track sizes its thumb again on a new value only, not on a new viewport size.
+            _scroll.GetVisualDescendants().OfType<Track>().FirstOrDefault()?.InvalidateArrange();
             double width = Math.Max(0, _surface.Bounds.Width - _gutter);
             _sideways.Maximum = Math.Max(0, _shown.Select(shown => shown.Text.Text.Length + 2).DefaultIfEmpty().Max() * _charWidth - width);
             _sideways.ViewportSize = width;
@@ -452,6 +455,7 @@ public sealed class BigFileViewer : UserControl
     async Task FindAsync(bool forward)
     {
         if (Document is not { } document) return;
+        _note.Text = null;
         string pattern = _find.Text ?? string.Empty;
         bool matchCase = _matchCase.IsChecked == true;
         if (pattern.Length == 0)
@@ -485,6 +489,7 @@ public sealed class BigFileViewer : UserControl
     void ApplyFilter()
     {
         if (Document is not { } document) return;
+        _note.Text = null;
         var conditions = Regex.Matches(_filter.Text ?? string.Empty, "(-?)(?:\"([^\"]*)\"|(\\S+))")
             .Select(match => new BigFileCondition(match.Groups[2].Success ? match.Groups[2].Value : match.Groups[3].Value, match.Groups[1].Length > 0))
             .ToList();
@@ -494,6 +499,7 @@ public sealed class BigFileViewer : UserControl
     async Task GoToLineAsync()
     {
         if (Document is not { } document) return;
+        _note.Text = null;
         if (!long.TryParse(_line.Text, NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out long line) || line < 1)
         {
             _note.Text = "A line number, from 1";

@@ -711,7 +711,7 @@ public sealed class RemoteEditorWindow : Window, IMessageReceiver
             ? IsLocal ? "Opened read-only: the file is marked read-only" : "Opened read-only: the share does not allow changes"
             : mode >= EditorMode.Reduced ? "Opened in large-file mode: " + ToolTip.GetTip(_modeText)?.ToString() : "Opened");
         Editor.TextArea.Caret.Offset = 0;
-        Editor.Focus();
+        Editor.TextArea.Focus();
     }
 
     /// <summary>
