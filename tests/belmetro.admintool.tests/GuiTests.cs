@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
+using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using belmetro.avalonia.admintool;
@@ -83,6 +84,37 @@ public sealed class GuiTests
             await Until(() => refusedStatus.Text?.StartsWith("Connection failed") == true);
             Assert.Contains("wrong", refusedStatus.Text);
             window.Close();
+        }, CancellationToken.None);
+    }
+
+    [Fact]
+    public async Task AServerTab_ThatChangedAForcedPassword_ReconnectsWithTheNewOne()
+    {
+        using var running = new RunningServer();
+        var admin = UserController.GetAllUsers().Single(u => u.Username == RunningServer.Admin);
+        UserController.UpdateUserPassword(admin.UserId, RunningServer.Password, true);
+        const string fresh = "Quiet-Harbour-Maple-57!";
+        await HeadlessApp.Session.Dispatch(async () =>
+        {
+            var window = new MainWindow();
+            window.Show();
+            var view = Open(window, new ServerManagerView(true, "127.0.0.1", (ushort)running.Server.AdminPort,
+                RunningServer.Admin, RunningServer.Password, running.Server.Fingerprint));
+            var status = view.FindControl<TextBlock>("lblStatus")!;
+            await Until(() => window.OwnedWindows.Count == 1);
+            var boxes = window.OwnedWindows[0].GetLogicalDescendants().OfType<TextBox>().Where(b => b.IsVisible).ToList();
+            boxes[0].Text = boxes[1].Text = fresh;
+            window.OwnedWindows[0].GetLogicalDescendants().OfType<Button>().First(b => b.IsDefault)
+                .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await Until(() => status.Text == "Connected");
+
+            // Reconnect logs in again with the password the server now has.
+            view.FindControl<Button>("btnReconnect")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await Until(() => status.Text != "Connected");
+            await Until(() => status.Text == "Connected" || status.Text?.StartsWith("Connection failed") == true);
+            Assert.Equal("Connected", status.Text);
+            window.Close();
+            return 0;
         }, CancellationToken.None);
     }
 

@@ -17,7 +17,7 @@ public partial class ServerManagerView : UserControl, IDisposable
     private readonly string _hostName;
     private readonly ushort _port;
     private readonly string _username;
-    private readonly string _password;
+    private string _password;
     private readonly DispatcherTimer _updateTimer = new DispatcherTimer();
 
     private SettingsStore _store;
@@ -203,6 +203,7 @@ public partial class ServerManagerView : UserControl, IDisposable
                     return;
                 }
 
+                this._password = result;
                 this.Log("Password changed");
             }
 
