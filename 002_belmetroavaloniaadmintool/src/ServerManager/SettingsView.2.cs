@@ -252,12 +252,12 @@ public partial class SettingsView : UserControl
         // When the wanted user is no longer in the list, nothing is selected here and the first
         // row is picked below.
         listUsers.SelectedItem = wanted is null ? null : rows.FirstOrDefault(r => r.User.UserId == wanted);
-        // Setting SelectedIndex raises SelectionChanged, which already shows the user. Calling
-        // ShowUserAsync only in the other branch avoids showing the same user twice. With an empty
-        // list it clears the page.
+        // Setting SelectedIndex or SelectedItem raises SelectionChanged, which already shows the
+        // user. Calling ShowUserAsync only for an empty list avoids showing the same user twice,
+        // and there it clears the page.
         if (listUsers.SelectedItem is null && rows.Count > 0)
             listUsers.SelectedIndex = 0;
-        else
+        else if (rows.Count is 0)
             await ShowUserAsync();
     }
 
