@@ -70,7 +70,7 @@ public partial class SettingsView : UserControl
         // This tries the operator's culture first and then the invariant culture. With a
         // comma-decimal culture, "1,5" reads as 1.5 and "1.5" still parses. Text that fits neither
         // gives the fallback, which is 0 unless one is passed.
-        return double.TryParse(text, NumberStyles.Any, CultureInfo.CurrentCulture, out double value)
+        return double.TryParse(text, NumberStyles.Float, CultureInfo.CurrentCulture, out double value)
             || double.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out value)
                 ? value
                 : fallback;
