@@ -581,7 +581,8 @@ public sealed class BigFileDocument
                 if (result.ScannedTo <= at) throw new EditSourceException("The filter did not move on");
                 carry = result.Carry;
                 at = result.ScannedTo;
-                filter.ScannedTo = at;
+                // A line still carried is not yet judged, so the filter has passed only up to its start.
+                filter.ScannedTo = carry is { } carried ? Math.Min(at, carried.LineStart) : at;
                 filter.Signal();
                 Updated?.Invoke();
             }
