@@ -60,7 +60,7 @@ public sealed class BigFileFilter
         index = index >= 0 ? index : ~index;
         // No confirmed row reaches the offset, but the open row does, so it is reported at its
         // index after the confirmed rows.
-        if (index >= Starts.Count && Tentative is { } open && open.End >= offset) return Starts.Count;
+        if (index >= Starts.Count) return Tentative is { } open && open.End >= offset ? Starts.Count : Count;
         return index;
     }
 
