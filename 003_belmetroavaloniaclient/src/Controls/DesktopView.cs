@@ -546,6 +546,13 @@ public sealed class DesktopView : Control, IDisposable
         if (RelativeMouse && !_holding)
         {
             StartHolding(e.Pointer);
+            if (_holding && _client is DesktopClient held)
+            {
+                _heldButtons = Buttons(e.GetCurrentPoint(this).Properties);
+                held.PointerRelative(0, 0, _heldButtons);
+                e.Handled = true;
+                return;
+            }
         }
         SendPointer(e);
         e.Handled = true;
