@@ -476,7 +476,6 @@ internal sealed class PulseSimpleSink : IAudioSink
 
 		_stream = stream;
 		_format = format;
-		_failures = 0;
 	}
 
 	private void Close()
@@ -513,6 +512,9 @@ internal sealed class PulseSimpleSink : IAudioSink
 						return;
 					}
 
+				// A write that succeeds ends a run of failures.
+				_failures = 0;
+
 				// ulong.MaxValue is the failure value here, and a failed query leaves the previous
 				// measurement in place.
 				if (pa_simple_get_latency(_stream, out _) is var latency and not ulong.MaxValue)
@@ -523,6 +525,10 @@ internal sealed class PulseSimpleSink : IAudioSink
 
 	public void Dispose()
 	{
+		// The fallback is disposed outside the lock as well: its own Dispose kills a player
+		// whose blocked Write holds this lock.
+		Volatile.Read(in _fallback)?.Dispose();
+
 		lock (_lock)
 		{
 			_disposed = true;
