@@ -46,6 +46,21 @@ public sealed class CodecTests
     }
 
     [Fact]
+    public void Uncompressed24_SkipsEachRowsPadding()
+    {
+        // One rectangle, 3 x 2 at 24 bpp, uncompressed: 9 bytes of pixels a row, padded to 12 on the wire, the
+        // bottom row first.
+        byte[] header = [1, 0, 0, 0, 0, 0, 2, 0, 1, 0, 3, 0, 2, 0, 24, 0, 0, 0, 24, 0];
+        byte[] rows =
+        [
+            0x01, 0x02, 0x03, 0x04, 0x05, 0x06, 0x07, 0x08, 0x09, 0xEE, 0xEE, 0xEE,
+            0x11, 0x12, 0x13, 0x14, 0x15, 0x16, 0x17, 0x18, 0x19, 0xEE, 0xEE, 0xEE,
+        ];
+        var rectangle = Assert.Single(BitmapUpdate.Decode([.. header, .. rows], 64, 64));
+        Assert.Equal(Row(0x131211, 0x161514, 0x191817).Concat(Row(0x030201, 0x060504, 0x090807)), rectangle.Bgra);
+    }
+
+    [Fact]
     public void PointerCache_DecodesMasksAndKeepsSlots()
     {
         var cache = new PointerCache(25);

@@ -212,7 +212,8 @@ internal static class BitmapUpdate
     private static void Uncompressed(ReadOnlySpan<byte> data, int bpp, int width, int height, Span<byte> bgra)
     {
         var bytesPerPixel = bpp == 32 ? 4 : bpp == 24 ? 3 : 2;
-        var rowLength = width * bytesPerPixel;
+        // Each row on the wire is padded to a multiple of four bytes.
+        var rowLength = (width * bytesPerPixel + 3) & ~3;
         var table = bytesPerPixel == 2 ? HighColor.Table(bpp) : null;
         if (data.Length < rowLength * height)
         {
@@ -222,7 +223,7 @@ internal static class BitmapUpdate
         for (var row = 0; row < height; row++)
         {
             // The last source row lands on destination row 0, which flips the picture top-down.
-            var source = data.Slice((height - 1 - row) * rowLength, rowLength);
+            var source = data.Slice((height - 1 - row) * rowLength, width * bytesPerPixel);
             var destination = bgra.Slice(row * width * 4, width * 4);
             if (bpp == 24)
             {
