@@ -84,7 +84,7 @@ internal static class LicenseCrypto
     {
         // Expanded twice: the first pass turns the pre-master into a 48-byte master secret, and
         // the second turns that into the session key blob that both keys are cut from.
-        var master = ExpandTo48(ExpandTo48(premaster, clientRandom, serverRandom), clientRandom, serverRandom);
+        var master = ExpandTo48(ExpandTo48(premaster, clientRandom, serverRandom), serverRandom, clientRandom);
         using var md5 = IncrementalHash.CreateHash(HashAlgorithmName.MD5);
         md5.AppendData(master.AsSpan(16, 16));
         md5.AppendData(clientRandom);
