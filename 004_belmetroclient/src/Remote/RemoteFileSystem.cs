@@ -72,7 +72,7 @@ public sealed class RemoteFileSystem : IMessageReceiver, IDisposable
         }
 
         // An answer or refusal only counts when it carries the number of the request being waited on.
-        if (reference != 0 && ReferenceOf(msg) != reference) return;
+        if ((ReferenceOf(msg) ?? 0) != reference) return;
 
         // Another thread may have cleared or replaced the waiting slot after the first lock was
         // released, so only the caller whose slot is still current finishes it. This stops a stale
