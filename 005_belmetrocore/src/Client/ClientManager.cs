@@ -550,6 +550,14 @@ public class ClientManager : IDisposable, IMessageTransport
                     return;
                 }
                 connectionToServer.ServerConnection.Dispose();
+                lock (_tryConnectLock)
+                {
+                    // This attempt is over, so a later Connect may try again.
+                    if (generation == _generation)
+                    {
+                        _isConnected = false;
+                    }
+                }
                 OnConnectionFailed(null, e.Message);
             }
         }
