@@ -266,6 +266,7 @@ internal class FramedMessageCreator : IFramedMessageCreator
             lock (_ready)
                 _readError = ex;
             _onReady?.Invoke();
+            return;
         }
         finally
         {
@@ -619,6 +620,7 @@ internal class FramedMessageCreator : IFramedMessageCreator
             // This header count ends up as the space left for data; the frame length itself comes
             // from FrameLength.
             headerSize += isFirstPackage ? 4 : 0; // CommandId on first package
+            headerSize += isFirstPackage ? 2 : 0; // ServiceId on first package
             headerSize += _hasClientRoundtripId && isFirstPackage ? 4 : 0; // ClientroundTrip on firstpackage
             headerSize += _hasServerRoundtripId && isFirstPackage ? 4 : 0; // ServerRoundTrip on first package
             headerSize += _restBuffer.Length > 0 ? 4 : 0; // DataLength
