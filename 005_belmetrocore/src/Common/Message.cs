@@ -216,6 +216,7 @@ namespace belmetro.core.Common
             DataSize = msg.HasData ? msg.DataSize : (uint?)null;
 
             Data = msg.Data;
+            DataOffset = msg.DataOffset;
 
             BlockSize = msg.BlockSize;
             Padding = Array.Empty<byte>();
