@@ -17,6 +17,7 @@ internal sealed class UdpFlowListener : IDisposable
     private const int MaxNewFlowsPerAddress = 32;
 
     private readonly Dictionary<string, DateTime> _recent = new();
+    private readonly Dictionary<string, Socket> _replies = new();
 
     private Socket? _socket;
     private Thread? _thread;
@@ -82,7 +83,12 @@ internal sealed class UdpFlowListener : IDisposable
                 Forget();
 
                 if (_recent.ContainsKey(key))
+                {
+                    // A repeat means the answer was lost; it is sent again from the flow's own socket.
+                    if (_replies.TryGetValue(key, out var answered))
+                        Answer(answered, id, from);
                     continue;
+                }
 
                 var address = (from as IPEndPoint)?.Address.ToString() ?? from.ToString()!;
 
@@ -108,6 +114,8 @@ internal sealed class UdpFlowListener : IDisposable
                 reply.Bind(new IPEndPoint(IPAddress.Any, 0));
 
                 var flow = UdpFlow.Accepted(reply, id, from);
+                lock (_recent)
+                    _replies[key] = reply;
                 Accepted?.Invoke(flow);
             }
             catch (Exception)
@@ -130,7 +138,26 @@ internal sealed class UdpFlowListener : IDisposable
             return;
 
         foreach (var key in spent)
+        {
             _recent.Remove(key);
+            _replies.Remove(key);
+        }
+    }
+
+    private static void Answer(Socket reply, uint id, EndPoint to)
+    {
+        Span<byte> answer = stackalloc byte[5];
+        UdpWire.WriteHeader(answer, UdpPacketType.SynAck, id);
+        try
+        {
+            reply.SendTo(answer, to);
+        }
+        catch (SocketException)
+        {
+        }
+        catch (ObjectDisposedException)
+        {
+        }
     }
 
     public void Stop()
@@ -315,7 +342,7 @@ internal sealed class UdpFlow : IDisposable
             socket.SendTo(syn, peer);
             socket.ReceiveTimeout = (int)wait.TotalMilliseconds;
 
-            EndPoint from = new IPEndPoint(IPAddress.Any, 0);
+            EndPoint from = new IPEndPoint(listen, 0);
 
             try
             {
@@ -406,7 +433,7 @@ internal sealed class UdpFlow : IDisposable
         {
             try
             {
-                EndPoint from = new IPEndPoint(IPAddress.Any, 0);
+                EndPoint from = new IPEndPoint(_socket.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any, 0);
                 var received = _socket.ReceiveFrom(packet, ref from);
 
                 if (received > 0)
@@ -425,6 +452,7 @@ internal sealed class UdpFlow : IDisposable
             }
             catch (Exception)
             {
+                Close(false);
                 break;
             }
 
