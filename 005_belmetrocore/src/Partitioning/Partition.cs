@@ -85,7 +85,7 @@ namespace belmetro.core.Partitioning
                         break;
                     }
                     _counter++;
-                    if (msg.DoConfirmChecksum)
+                    if (_messages[index] != null)
                     {
                         _hash.AddData(_messages[index]!, 0, _messages[index]!.Length); //Always make checksum in sequence
                         // The checksum exists only once the last frame of the block has been
