@@ -63,7 +63,10 @@ namespace belmetro.core.Partitioning
         public object GetPartitionLock(long partitionNr)
         {
             // This indexes the dictionary directly and throws if the partition is not present.
-            return _partitions[partitionNr].PublicLock;
+            lock (_partitionsLock)
+            {
+                return _partitions[partitionNr].PublicLock;
+            }
         }
 
         /// <summary>
