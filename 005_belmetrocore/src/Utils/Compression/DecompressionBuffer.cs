@@ -88,7 +88,8 @@ namespace belmetro.core.Utils.Compression
             _decompressingStream.AvailableBytesIn = compressedBytes.Length;
 
             // Walk the whole input with the cursor, emptying the output window after each call.
-            while (_decompressingStream.AvailableBytesIn > 0)
+            bool outputFull = false;
+            while (_decompressingStream.AvailableBytesIn > 0 || (outputFull && !_streamEnded))
             {
                 // Checked at the top of the loop, so leftover input after the end marker throws on
                 // the next pass.
@@ -101,6 +102,7 @@ namespace belmetro.core.Utils.Compression
                 _decompressingStream.AvailableBytesOut = _decompressedBytes!.Length;
                 int result = _decompressingStream.Inflate(FlushType.None);
                 int produced = _decompressingStream.NextOut;
+                outputFull = produced == _decompressedBytes.Length;
 
                 _produced += produced;
                 // The count is checked after each call, so at most one 100 KiB window beyond the
@@ -125,7 +127,7 @@ namespace belmetro.core.Utils.Compression
                 {
                     throw new System.IO.InvalidDataException($"The compressed data is not valid (zlib {result}).");
                 }
-                else if (produced == 0 && _decompressingStream.AvailableBytesIn == inBefore)
+                else if (produced == 0 && inBefore > 0 && _decompressingStream.AvailableBytesIn == inBefore)
                 {
                     // Input remains, none was consumed and nothing came out: refuse rather than loop forever.
                     throw new System.IO.InvalidDataException("The compressed data makes no progress; refused.");
