@@ -43,7 +43,8 @@ public sealed class ServerIdentity
     {
         // The full path is the cache key, case-insensitive, so relative and absolute spellings of
         // one file share one identity.
-        return Loaded.GetOrAdd(Path.GetFullPath(path ?? DefaultPath), Create);
+        lock (Loaded)
+            return Loaded.GetOrAdd(Path.GetFullPath(path ?? DefaultPath), Create);
     }
 
     private static readonly ConcurrentDictionary<string, ServerIdentity> Loaded
