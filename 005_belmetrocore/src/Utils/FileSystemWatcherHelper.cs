@@ -212,12 +212,22 @@ namespace belmetro.core.Utils
                 }
                 foreach (string otherPath in paths)
                 {
-                    // Only strictly longer keys that start with the path are removed here; the
+                    // Only strictly longer keys that lie under the path are removed here; the
                     // path's own entry is removed below.
-                    if (otherPath.Length > path.Length && otherPath.StartsWith(path, StringComparison.Ordinal))
+                    if (otherPath.Length > path.Length && otherPath.StartsWith(path, StringComparison.Ordinal)
+                        && (Path.EndsInDirectorySeparator(path)
+                            || otherPath[path.Length] == Path.DirectorySeparatorChar
+                            || otherPath[path.Length] == Path.AltDirectorySeparatorChar))
                     {
-                        // Passes false because this loop already visits every deeper key.
-                        RemoveWatcher(otherPath, false);
+                        // Removed by key directly, because the keys are already translated.
+                        lock (_watcherListLock)
+                        {
+                            if (FsWatchers.Remove(otherPath, out Watchers? other))
+                            {
+                                other.Watcher.EnableRaisingEvents = false;
+                                other.Watcher.Dispose();
+                            }
+                        }
                     }
                 }
             }
@@ -665,7 +675,16 @@ namespace belmetro.core.Utils
                     {
                         lock (_processLock)
                         {
+                            lock (_eventLock)
+                            {
+                                if (_eventList.Count > 0)
+                                {
+                                    sleepCount = 0;
+                                    continue;
+                                }
+                            }
                             _isProcessing = false;
+                            return;
                         }
                     }
                 }
