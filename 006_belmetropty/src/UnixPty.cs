@@ -80,7 +80,10 @@ internal sealed class UnixPty(
 
             // slaveFd is a duplicate of the master descriptor, not the slave device. Reading and
             // writing each get their own FileStream that owns and closes its own descriptor.
-            slaveFd = Native.Dup(master);
+            // On Linux the duplicate is made close-on-exec, like the master it copies.
+            slaveFd = OperatingSystem.IsLinux()
+                ? Native.Fcntl(master, Native.LinuxF_DUPFD_CLOEXEC, 0)
+                : Native.Dup(master);
             if (slaveFd < 0)
             {
                 int slot = Marshal.GetLastPInvokeError();
@@ -356,6 +359,7 @@ internal sealed class UnixPty(
         public const int LinuxO_NOCTTY = 0x100;
         public const int LinuxO_CLOEXEC = 0x80000;
         public const int MacO_NOCTTY = 0x20000;
+        public const int LinuxF_DUPFD_CLOEXEC = 1030;
 
         public const int SIGHUP = 1;
         public const int SIGKILL = 9;
@@ -377,6 +381,9 @@ internal sealed class UnixPty(
 
         [DllImport("libc", EntryPoint = "dup", SetLastError = true)]
         public static extern int Dup(int fd);
+
+        [DllImport("libc", EntryPoint = "fcntl", SetLastError = true)]
+        public static extern int Fcntl(int fd, int command, int argument);
 
         [DllImport("libc", EntryPoint = "close", SetLastError = true)]
         public static extern int Close(int fd);
