@@ -60,10 +60,16 @@ public static partial class SinkLatency
             using var process = Process.Start(startInfo);
             if (process == null) return null;
 
-            // The output is read before waiting, so a full pipe does not stall the process
-            string output = process.StandardOutput.ReadToEnd();
-            // Output after a timeout or a non-zero exit is dropped.
-            return process.WaitForExit(3000) && process.ExitCode == 0 ? output : null;
+            // The output is read while waiting, so a full pipe does not stall the process
+            var reading = process.StandardOutput.ReadToEndAsync();
+            // Output after a timeout or a non-zero exit is dropped; a process still running is killed.
+            if (!process.WaitForExit(3000))
+            {
+                process.Kill(true);
+                return null;
+            }
+            string output = reading.GetAwaiter().GetResult();
+            return process.ExitCode == 0 ? output : null;
         }
         // A missing or failing pactl means no latency
         catch (Exception exception) when (exception is Win32Exception or InvalidOperationException or System.IO.IOException)
