@@ -1,6 +1,7 @@
 using System.Text;
 using belmetro.core.Client;
 using belmetro.core.Common;
+using belmetro.core.Utils;
 using belmetro.server.FileServer;
 using belmetro.server.FileServer.CommunicationObjects;
 
@@ -74,6 +75,24 @@ public sealed class FileServiceTests : IAsyncLifetime
         var outside = await TestClients.AskAsync(_channel, (uint)Commands.GetFolderItemList,
             new RemotePath { ShareId = _workShare.Id, Path = @"\..\..", RoundtripReference = 11 });
         Assert.Equal((uint)Commands.BadPath, outside.CommandId);
+    }
+
+    [Fact]
+    public async Task AShareAtTheFileSystemRoot_ListsItsRootAndTheFoldersBelow()
+    {
+        File.WriteAllText(Path.Combine(_work, "a.txt"), "hello");
+        var user = TestClients.CreateUser("disk", false, ("Disk", "/", true));
+        using var client = await TestClients.ConnectAsync(_fixture, user, false, Services.FileServer);
+        var channel = client.Channel(Services.FileServer);
+        var disk = Assert.Single(await TestClients.SharesAsync(channel, 1));
+
+        var root = Wire.Decode<FolderItems>(await TestClients.AskAsync(channel, (uint)Commands.GetFolderItemList,
+            new RemotePath { ShareId = disk.Id, Path = @"\", RoundtripReference = 1 }));
+        Assert.Contains(@"\tmp", root.Directories.Select(d => d.FullName));
+        var work = @"\" + WirePath.ToWire(Path.GetRelativePath("/", _work));
+        var listing = Wire.Decode<FolderItems>(await TestClients.AskAsync(channel, (uint)Commands.GetFolderItemList,
+            new RemotePath { ShareId = disk.Id, Path = work, RoundtripReference = 2 }));
+        Assert.Equal(work + @"\a.txt", Assert.Single(listing.Files).FullName);
     }
 
     [Fact]

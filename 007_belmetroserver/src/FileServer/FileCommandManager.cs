@@ -1159,7 +1159,7 @@ namespace belmetro.server.FileServer
                     var fileInfo = new FileInfo(objectFullPath);
                     var file = new FileToDownload
                     {
-                        FileName = WirePath.ToWire(fileInfo.FullName.Remove(0, root!.Length)),
+                        FileName = WirePath.ToWire(fileInfo.FullName.Remove(0, root!.TrimEnd('\\', '/').Length)),
                         Size = fileInfo.Length
                     };
                     tmpFile.Files.Add(file);

@@ -67,7 +67,7 @@ public static class ShareBoundary
             return false;
         if (!LinksStayInside(root, full))
             return false;
-        if (ShareRootPolicy.IsFenced(root, full))
+        if (ShareRootPolicy.IsFenced(RootDirectory(root), RootDirectory(full)))
             return false;
         // a bare drive ("C:") gets its separator back so it names the drive's root
         resolved = full.Length is 0 || full is [_, ':'] ? full + Path.DirectorySeparatorChar : full;
@@ -86,8 +86,8 @@ public static class ShareBoundary
             return true;
         try
         {
-            var rootReal = RealPath(root);
-            var current = root;
+            var rootReal = RealPath(RootDirectory(root));
+            var current = RootDirectory(root);
             // Each step down is checked, since a link partway would carry every later part
             // outside.
             foreach (var part in full[root.Length..].Split(Path.DirectorySeparatorChar, StringSplitOptions.RemoveEmptyEntries))
@@ -106,7 +106,7 @@ public static class ShareBoundary
                 if (target is null || !IsUnder(rootReal, target.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)))
                     return false;
                 // nor onto the server's own data
-                if (ShareRootPolicy.IsFenced(root, target))
+                if (ShareRootPolicy.IsFenced(RootDirectory(root), target))
                     return false;
             }
             return true;
@@ -145,6 +145,10 @@ public static class ShareBoundary
         return path.Equals(root, comparison) || path.StartsWith(root + Path.DirectorySeparatorChar, comparison);
     }
 
+    /// <summary>The compared root as a directory path: an empty root or a bare drive gets its separator back so it names the root.</summary>
+    private static string RootDirectory(string root)
+        => root.Length is 0 || root is [_, ':'] ? root + Path.DirectorySeparatorChar : root;
+
     /// <summary>
     /// Whether the client path resolves inside the share, by the same rules as TryResolve.
     /// </summary>
@@ -176,7 +180,7 @@ public static class ShareBoundary
         if (root is null)
             return false;
         // Relative to the root; "." means the root itself, sent as "\".
-        var relative = Path.GetRelativePath(root, Path.GetFullPath(resolved));
+        var relative = Path.GetRelativePath(RootDirectory(root), Path.GetFullPath(resolved));
         canonical = relative == "." ? @"\" : @"\" + WirePath.ToWire(relative).TrimStart('\\');
         return true;
     }
@@ -199,7 +203,7 @@ public static class ShareBoundary
         {
             root = null;
         }
-        var full = Path.TrimEndingDirectorySeparator(Path.GetFullPath(resolved));
+        var full = Path.GetFullPath(resolved).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
         // Compares with ordinal case on Linux and ignoring case elsewhere, matching the file
         // systems' usual case rules.
         if (root is null || string.Equals(full, root,

@@ -35,7 +35,7 @@ namespace belmetro.server.FileServer.CommunicationObjects
                 // treats as the root entry.
                 this.FullName =
                     FullName.StartsWith(rootPath, StringComparison.OrdinalIgnoreCase)
-                        ? FullName.Substring(rootPath.Length)
+                        ? FullName.Substring(rootPath.TrimEnd('\\', '/').Length)
                         : string.Empty;
 
                 // Relative paths keep their leading separator. For example, root "C:\\data" and
@@ -156,7 +156,7 @@ namespace belmetro.server.FileServer.CommunicationObjects
                 return string.Empty;
             }
 
-            return path.Substring(rootPath.Length);
+            return path.Substring(rootPath.TrimEnd('\\', '/').Length);
         }
 
         public RemoteFileInfo(FileInfo fileInfo, string rootPath)

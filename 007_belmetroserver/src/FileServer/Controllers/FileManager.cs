@@ -330,7 +330,7 @@ public static class FileManager
                     var filePath = Path.Combine(newDirectory, file.Name);
                     // Names are cut to be relative to the root by length; with an empty root they
                     // stay whole.
-                    filePath = filePath.Remove(0, rootPath.Length);
+                    filePath = filePath.Remove(0, rootPath.TrimEnd('\\', '/').Length);
                     filesAndDirectories.Files.Add(new FileToDownload
                     {
                         FileName = sharing ? WirePath.ToWire(filePath) : filePath,
@@ -343,7 +343,7 @@ public static class FileManager
             if (files.Length == 0)
             {
                 Count(ref entries, maxEntries, path);
-                var name = directory.FullName.Remove(0, rootPath.Length);
+                var name = directory.FullName.Remove(0, rootPath.TrimEnd('\\', '/').Length);
                 filesAndDirectories.Directories.Add(sharing ? WirePath.ToWire(name) : name);
             }
 
