@@ -221,7 +221,12 @@ public sealed class ForwardStream : System.IO.Stream
         // Pieces arriving after this are neither kept nor reported.
         Volatile.Write(ref _closedHere, 1);
         if (Interlocked.Exchange(ref _closed, 1) != 0)
+        {
+            // The other side may have closed first with pieces still due; reading ends here.
+            _incoming.Writer.TryComplete();
+            RaiseEnded();
             return;
+        }
         CloseReason ??= reason;
         // Sequences is the number of pieces sent so far, so the other side knows the last one to
         // wait for.
