@@ -2,6 +2,7 @@ using belmetro.core.Common;
 using belmetro.server.FileServer;
 using belmetro.server.FileServer.Models.Performance;
 using belmetro.server.Settings;
+using belmetro.server.Settings.Controllers;
 using belmetro.server.Settings.Models;
 using belmetro.server.Settings.Models.UserModels;
 using Newtonsoft.Json.Linq;
@@ -75,6 +76,22 @@ public sealed class AdminTests
         // The totals come every two seconds, each session's speeds among them.
         var totals = Wire.Decode<List<SessionTransferSpeed>>(Assert.IsType<Message>(feed.Next((uint)PerformanceCommands.SessionTotals, 6000)));
         Assert.Contains(totals, t => t.SessionId == own.SessionId);
+    }
+
+    [Fact]
+    public async Task AGroupShareSentAsPrivate_IsStillRefusedTheServersDataFolder()
+    {
+        var admin = TestClients.CreateUser("groups", admin: true);
+        using var client = await TestClients.ConnectAsync(_fixture, admin, true, Services.Admin);
+        var group = GroupController.CreateGroup("staff" + Guid.NewGuid().ToString("N")[..6]);
+        SettingsShare share = GroupController.CreateGroupShare(group.GroupId, "Data");
+        // Group shares are never private; the flag as a client may send it must not pass the policy.
+        share.Path = _fixture.DataFolder;
+        share.IsPrivateShare = true;
+
+        var answer = await TestClients.AskAsync(client.Channel(Services.Admin), (uint)AdminCommands.UpdateGroupShare, share);
+        Assert.Equal((uint)AdminCommands.CommandRefused, answer.CommandId);
+        Assert.Equal("", GroupController.GetGroups().Single(g => g.GroupId == group.GroupId).GroupShares.Single().Path);
     }
 
     private JArray Users() => (JArray)JToken.Parse(File.ReadAllText(Path.Combine(_fixture.DataFolder, "ServerUserSettings.json")));

@@ -261,7 +261,8 @@ namespace belmetro.server.Settings.Controllers
         }
 
         /// <summary>
-        /// Runs the root policy first, so a refused path throws before anything is loaded or saved.
+        /// Runs the root policy first, so a refused path throws before anything is loaded or saved,
+        /// and again on the stored share with the new values, whose private flag is the one that counts.
         /// Returns null, saving nothing, when the group or share is not found.
         /// </summary>
         public static FileShare UpdateGroupShare(FileShare groupFileShare)
@@ -283,6 +284,8 @@ namespace belmetro.server.Settings.Controllers
                 // The client-sent IsPathValid assigned above is overwritten by this file-system
                 // check.
                 targetShare.IsPathValid = Directory.Exists(targetShare.Path);
+
+                ShareRootGuard.Check(targetShare);
 
                 FileDal.SaveGroupsSettings(groupList);
             }
