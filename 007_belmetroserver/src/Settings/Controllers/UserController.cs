@@ -472,7 +472,7 @@ namespace belmetro.server.Settings.Controllers
             var user = userList.FirstOrDefault(u => string.Equals(u.Username, username, StringComparison.OrdinalIgnoreCase));
             // An unknown user costs about as much time as a real one, so the response time does
             // not give away which names exist.
-            if (user == null)
+            if (user == null || !user.IsEnabled || user.IsLocked || (user.HasValidToDate && user.ValidToDate <= DateTime.Now))
             {
                 //same cost as an identified user, so that the answer's time says nothing
                 PasswordHasher.SpendVerificationTime(password);
