@@ -77,7 +77,11 @@ public sealed class FileLoggerProvider : ILoggerProvider
     public string? CurrentFile { get; private set; }
 
     /// <summary>Never blocks the caller: a slow disk must not stall a connection.</summary>
-    internal void Enqueue(string line) => _queue.TryAdd(line);
+    internal void Enqueue(string line)
+    {
+        try { _queue.TryAdd(line); }
+        catch (InvalidOperationException) { }
+    }
 
     /// <summary>Blocks until every record queued before it has been written, or <paramref name="timeout"/> passes.</summary>
     public void Flush(TimeSpan timeout)
@@ -103,7 +107,13 @@ public sealed class FileLoggerProvider : ILoggerProvider
             {
                 if (line.StartsWith(FlushMarker, StringComparison.Ordinal))
                 {
-                    writer?.Flush();
+                    try { writer?.Flush(); }
+                    catch (Exception)
+                    {
+                        try { writer?.Dispose(); } catch (Exception) { }
+                        writer = null;
+                        day = null;
+                    }
                     if (_flushWaiters.TryDequeue(out var waiting)) waiting.Set();
                     continue;
                 }
@@ -135,7 +145,7 @@ public sealed class FileLoggerProvider : ILoggerProvider
                 {
                     // The failing record is lost; clearing day forces a fresh Open for the next
                     // one.
-                    writer?.Dispose();
+                    try { writer?.Dispose(); } catch (Exception) { }
                     writer = null;
                     day = null;
                 }
