@@ -48,7 +48,7 @@ internal sealed class UnixPty(
 
         int master = OpenMaster(out string slave);
 
-        int slaveFd;
+        int inputFd;
         try
         {
             var helperInfo = new ProcessStartInfo(helper) { UseShellExecute = false };
@@ -78,28 +78,28 @@ internal sealed class UnixPty(
             Process helperProcess = Process.Start(helperInfo)
                 ?? throw new IOException("The terminal helper did not start");
 
-            // slaveFd is a duplicate of the master descriptor, not the slave device. Reading and
+            // inputFd is a duplicate of the master descriptor, used to write the shell's input. Reading and
             // writing each get their own FileStream that owns and closes its own descriptor.
             // On Linux the duplicate is made close-on-exec, like the master it copies.
-            slaveFd = OperatingSystem.IsLinux()
+            inputFd = OperatingSystem.IsLinux()
                 ? Native.Fcntl(master, Native.LinuxF_DUPFD_CLOEXEC, 0)
                 : Native.Dup(master);
-            if (slaveFd < 0)
+            if (inputFd < 0)
             {
-                int slot = Marshal.GetLastPInvokeError();
+                int error = Marshal.GetLastPInvokeError();
                 // The started helper's group is killed so that no shell outlives a failed start.
                 KillGroup(helperProcess.Id, Native.SIGKILL);
-                throw new IOException($"dup failed: {slot}");
+                throw new IOException($"dup failed: {error}");
             }
 
-            var masterStream = new FileStream(
+            var outputStream = new FileStream(
                 new SafeFileHandle(master, ownsHandle: true), FileAccess.Read, bufferSize: 0);
-            var slaveStream = new FileStream(
-                new SafeFileHandle(slaveFd, ownsHandle: true), FileAccess.Write, bufferSize: 0);
+            var inputStream = new FileStream(
+                new SafeFileHandle(inputFd, ownsHandle: true), FileAccess.Write, bufferSize: 0);
 
             // The write stream is Input, for what the host sends to the shell. The read stream is
             // Output.
-            return new UnixPty(helperProcess, slave, helper, slaveStream, masterStream);
+            return new UnixPty(helperProcess, slave, helper, inputStream, outputStream);
         }
         catch
         {

@@ -115,7 +115,7 @@ public class ClientManager : IDisposable, IMessageTransport
         // Caps the parallel connections at 1 to 10; 0 or a negative count still gives one
         // connection, 25 gives ten. A server may lower it further in its login answer, never raise
         // it.
-        _maxConnections = Math.Clamp(connections, 1, 10);
+        _maxConnections = Math.Clamp(connections, 1, Globals.MaxConnectionsPerSession);
         _username = username;
         _password = password;
 
@@ -205,7 +205,7 @@ public class ClientManager : IDisposable, IMessageTransport
                     {
                         using IFramedMessageCreator fmc = new FramedMessageCreator(
                             data: null,
-                            commandId: 2,
+                            commandId: (uint)SystemMessages.Heartbeat,
                             clientRoundtripId: null,
                             serverRoundtripId: null,
                             isStream: false,
@@ -219,9 +219,8 @@ public class ClientManager : IDisposable, IMessageTransport
 
                         Log.LogDebug("Sending Heartbeat to {Id}, idle for {Seconds} seconds ago", conn.Id, timeDiff.TotalSeconds);
 
-                        CreatedMessage fr = fmc.GetFirstFramedMessage(int.MaxValue);
-                        conn.Send(fr);
-                        // Stored so the heartbeat reply (command 2) can log the round-trip time
+                        conn.Send(fmc.GetFirstFramedMessage(int.MaxValue));
+                        // Stored so the heartbeat reply (SystemMessages.Heartbeat) can log the round-trip time
                         // from this moment.
                         connection.Value.HeartbeatSent = DateTime.Now;
                     }
@@ -293,7 +292,7 @@ public class ClientManager : IDisposable, IMessageTransport
     /// <summary>
     /// The data version granted for a service this session, or null if it was not offered on
     /// this link. Use it to pick the right code path or wire layout — see
-    /// <c>belmetro-core-protocol.md</c>, and the port plan it belongs to.
+    /// <c>belmetro-core-protocol.md</c>.
     /// </summary>
     public uint? GrantedVersion(ushort serviceId)
     {
@@ -493,7 +492,7 @@ public class ClientManager : IDisposable, IMessageTransport
                 Join = !string.IsNullOrEmpty(_sessionId), // this connection joins an existing session
                 ProtocolMin = ProtocolVersion.Offered.Item1,
                 ProtocolMax = ProtocolVersion.Offered.Item2,
-                ClientNonce = RandomNumberGenerator.GetBytes(32),
+                ClientNonce = RandomNumberGenerator.GetBytes(TunnelInitObject.ClientNonceLength),
                 Services = new(_offers),
             };
 
@@ -501,7 +500,7 @@ public class ClientManager : IDisposable, IMessageTransport
 
             using IFramedMessageCreator fmc = new FramedMessageCreator(
                 data: Wire.Encode(initUnenc),
-                commandId: 0,
+                commandId: (uint)SystemMessages.InitConnection,
                 clientRoundtripId: null,
                 serverRoundtripId: null,
                 isStream: false,
@@ -515,9 +514,7 @@ public class ClientManager : IDisposable, IMessageTransport
 
             // 32767 is the frame size passed for every handshake and control message here; the
             // heartbeat uses int.MaxValue.
-            CreatedMessage forSend = fmc.GetFirstFramedMessage(32767);
-
-            conn.Send(forSend);
+            conn.Send(fmc.GetFirstFramedMessage(32767));
         }
         catch (Exception e)
         {
@@ -614,7 +611,7 @@ public class ClientManager : IDisposable, IMessageTransport
             // 1 as address stickiness saying nothing admitted — the refusal never wrote
             // the address pin, so a redial on the fallback draws this one back — and 17
             // as the protocol-version rejection carrying the server's version range
-            if (!(msg.IsSystemMessage && (msg.CommandId is 1 or 17)))
+            if (!(msg.IsSystemMessage && (msg.CommandId is (uint)SystemMessages.ConfirmConnection or (uint)SystemMessages.VersionRejected)))
                 return;
         }
 
@@ -633,7 +630,7 @@ public class ClientManager : IDisposable, IMessageTransport
                 connectionToServer = _connectedConnections[id];
             }
 
-            if (msg.CommandId == 1)
+            if (msg.CommandId == (uint)SystemMessages.ConfirmConnection)
             {
                 // tunnel-init reply, arriving in response to the cleartext tunnel-init
                 // this connection sent. Both branches below pin the connection into
@@ -728,7 +725,7 @@ public class ClientManager : IDisposable, IMessageTransport
 
                     using IFramedMessageCreator fmc = new FramedMessageCreator(
                         data: request,
-                        commandId: 9,
+                        commandId: (uint)SystemMessages.AuthenticateCredentials,
                         clientRoundtripId: null,
                         serverRoundtripId: null,
                         isStream: false,
@@ -757,7 +754,7 @@ public class ClientManager : IDisposable, IMessageTransport
 
                     using (IFramedMessageCreator fmc = new FramedMessageCreator(
                                data: request,
-                               commandId: 16,
+                               commandId: (uint)SystemMessages.JoinSession,
                                clientRoundtripId: null,
                                serverRoundtripId: null,
                                isStream: false,
@@ -777,7 +774,7 @@ public class ClientManager : IDisposable, IMessageTransport
                     // transfers secondary streams the primary connection requests.
                     using (IFramedMessageCreator fmc = new FramedMessageCreator(
                                data: null,
-                               commandId: 5,
+                               commandId: (uint)SystemMessages.ConnectionReady,
                                clientRoundtripId: null,
                                serverRoundtripId: null,
                                isStream: false,
@@ -789,8 +786,7 @@ public class ClientManager : IDisposable, IMessageTransport
                                password: null,
                                blockSize: _blockSize))
                     {
-                        CreatedMessage forSend = fmc.GetFirstFramedMessage(32767);
-                        connectionToServer.ServerConnection.Send(forSend);
+                        connectionToServer.ServerConnection.Send(fmc.GetFirstFramedMessage(32767));
                     }
 
                     // A joining connection is validated here, without waiting for an answer. The
@@ -815,7 +811,7 @@ public class ClientManager : IDisposable, IMessageTransport
                     }
                 }
             }
-            else if (msg.CommandId == 17)
+            else if (msg.CommandId == (uint)SystemMessages.VersionRejected)
             {
                 // BelmeTro refusal: this build's data wire version is not one the
                 // other end speaks. This tells the same thing the protocol version
@@ -854,7 +850,7 @@ public class ClientManager : IDisposable, IMessageTransport
                 Disconnect();
             }
             // authentication response
-            else if (msg.CommandId == 10)
+            else if (msg.CommandId == (uint)SystemMessages.AuthenticationResponse)
             {
                 // may happen after an invalidated session (second connection happened before we
                 // received Validated, and ended up being disconnected and then re-connected).
@@ -931,7 +927,7 @@ public class ClientManager : IDisposable, IMessageTransport
                 }
 
             }
-            else if (msg.CommandId == 11)
+            else if (msg.CommandId == (uint)SystemMessages.StopSendTransfer)
             {
                 StopTransferObject sto = Wire.Decode<StopTransferObject>(MessageHelper.ExtractMessage(msg, _innerCryptoKey)!);
 
@@ -950,7 +946,7 @@ public class ClientManager : IDisposable, IMessageTransport
                         smro.ClientRoundtripId, smro.ServerRoundtripId, sendData?.SendId ?? 0, smro.MessageId, smro.CommandId);
                 }
             }
-            else if (msg.CommandId == 12)
+            else if (msg.CommandId == (uint)SystemMessages.StopReceiveTransfer)
             {
                 // stop sending
                 StopTransferObject sto = Wire.Decode<StopTransferObject>(MessageHelper.ExtractMessage(msg, _innerCryptoKey)!);
@@ -963,21 +959,21 @@ public class ClientManager : IDisposable, IMessageTransport
                     StopSending(sendId);
                 }
             }
-            else if (msg.CommandId == 2)
+            else if (msg.CommandId == (uint)SystemMessages.Heartbeat)
             {
                 // HeartbeatSent keeps its default until a heartbeat has gone out, so a reply
                 // before that logs a meaningless time.
                 TimeSpan roundTripTime = DateTime.Now - connectionToServer.HeartbeatSent;
                 Log.LogDebug("Heartbeat responded from connection {ConnectionId}, Roundtrip {Ms} ms", connectionToServer.ServerConnection.Id, roundTripTime.TotalMilliseconds);
             }
-            else if (msg.CommandId == 13)
+            else if (msg.CommandId == (uint)SystemMessages.LostSession)
             {
                 // The server is shutting this connection down: disconnecting silently,
                 // or (worse) with a disconnect only it initiated, would be
                 // indistinguishable from the thousand ways a socket dies on its own.
                 EndSession();
             }
-            else if (msg.CommandId == 7)
+            else if (msg.CommandId == (uint)SystemMessages.ConfirmMessagePartition)
             {
                 BusinessObjectMessagePartitionConfirmRequest? confReq;
                 using (MemoryStream ms = new(MessageHelper.ExtractMessage(msg, _innerCryptoKey)!.RequiredData))
@@ -985,15 +981,15 @@ public class ClientManager : IDisposable, IMessageTransport
                     confReq = ProtoBuf.Serializer.Deserialize<BusinessObjectMessagePartitionConfirmRequest>(ms);
                 }
 
-                BusinessObjectMessagePartitionConfirmResponse? bopcrp;
+                BusinessObjectMessagePartitionConfirmResponse? confirmResponse;
                 // Without a session merger there is nothing to confirm, and no response is sent.
-                bopcrp = _sessionMessageMerger?.ConfirmMessagePartition(confReq);
-                if (bopcrp != null)
+                confirmResponse = _sessionMessageMerger?.ConfirmMessagePartition(confReq);
+                if (confirmResponse != null)
                 {
-                    Queue.SendMessagePartitionConfirmResponse(bopcrp);
+                    Queue.SendMessagePartitionConfirmResponse(confirmResponse);
                 }
             }
-            else if (msg.CommandId == 8)
+            else if (msg.CommandId == (uint)SystemMessages.ConfirmMessagePartitionResponse)
             {
                 BusinessObjectMessagePartitionConfirmResponse crsp;
                 using (MemoryStream ms = new(MessageHelper.ExtractMessage(msg, _innerCryptoKey)!.RequiredData))
@@ -1002,14 +998,14 @@ public class ClientManager : IDisposable, IMessageTransport
                 }
                 Queue.GetMessagePartitionConfirmResponse(crsp);
             }
-            else if (msg.CommandId == 19)
+            else if (msg.CommandId == (uint)SystemMessages.ChangePasswordResponse)
             {
                 // the answer to ChangePasswordAsync — complete whoever asked under the
                 // number it asked with
                 ChangePasswordResponseObject response = Wire.Decode<ChangePasswordResponseObject>(MessageHelper.ExtractMessage(msg, _innerCryptoKey)!);
                 PasswordChangeAnswered(response);
             }
-            else if (msg.CommandId == 14)
+            else if (msg.CommandId == (uint)SystemMessages.SetClientSpeedLimit)
             {
                 SpeedLimitObject speedLimit = Wire.Decode<SpeedLimitObject>(MessageHelper.ExtractMessage(msg, _innerCryptoKey)!);
 
@@ -1444,7 +1440,7 @@ public class ClientManager : IDisposable, IMessageTransport
 
             IFramedMessageCreator fmc = new FramedMessageCreator(
                 data: request,
-                commandId: 12,
+                commandId: (uint)SystemMessages.StopReceiveTransfer,
                 clientRoundtripId: null,
                 serverRoundtripId: null,
                 isStream: false,
@@ -1466,7 +1462,7 @@ public class ClientManager : IDisposable, IMessageTransport
         SendProgress?.Invoke(messageReference, totalBytes, sentBytes, lastMessageDataSize, isDone);
     }
     #endregion
-    #region Implementing IMessageSoutgoingSender
+    #region Implementing IMessageTransport.Send
     /// <summary>Sends fmc to the server.
     /// Note that this can be competed to ALL connections!! IF the framed message creator is configured so.</summary>
     uint IMessageTransport.Send(IFramedMessageCreator fmc)
@@ -1522,7 +1518,7 @@ public class ClientManager : IDisposable, IMessageTransport
 
             IFramedMessageCreator fmc = new FramedMessageCreator(
                 data: request,
-                commandId: 18,
+                commandId: (uint)SystemMessages.ChangePassword,
                 clientRoundtripId: null,
                 serverRoundtripId: null,
                 isStream: false,

@@ -336,7 +336,7 @@ namespace belmetro.core.Common
                 // A chunk always takes at least one frame, so an oversized frame still goes out
                 // alone. The size is checked before each frame is added, so a chunk can overshoot
                 // by one frame: frames of 200 KB and 100 KB make a 300 KB chunk.
-                while (next < batch.Count && (chunk.Count == 0 || bytes < 256 * 1024))
+                while (next < batch.Count && (chunk.Count == 0 || bytes < MaxBatchBytes))
                 {
                     // Tunnels are compared by reference, and two frames queued with no tunnel
                     // share a chunk.

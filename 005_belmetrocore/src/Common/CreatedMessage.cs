@@ -64,8 +64,7 @@ public class CreatedMessage
         // Only the caller that takes the count to zero returns the buffer, so it is returned once.
         if (Interlocked.Decrement(ref _leaseRefs) == 0)
         {
-            byte[] lease = Lease!;
-            ArrayPool<byte>.Shared.Return(lease);
+            ArrayPool<byte>.Shared.Return(Lease!);
             Interlocked.Decrement(ref _leasesOutstanding);
         }
     }

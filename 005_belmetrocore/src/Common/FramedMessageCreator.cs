@@ -817,7 +817,7 @@ internal class FramedMessageCreator : IFramedMessageCreator
         }
 
         // At least one byte, and never more than the file has left.
-        var dataLength = (int)Math.Min((long)Math.Max(1, socketBufferSize - headerSize), remainingFileLength);
+        var dataLength = (int)Math.Min(Math.Max(1, socketBufferSize - headerSize), remainingFileLength);
         _dataSize = (uint)dataLength;
 
         var isLastMessage = _readStreamReadCount + dataLength == _length;

@@ -22,7 +22,7 @@ internal class FramedMessageParser
     /// <summary>
     /// The maximum accepted data size of a single message.
     /// </summary>
-    public uint MaxDataSize { get; set; } = 10485760u;
+    public uint MaxDataSize { get; set; } = Message.DefaultMaxDataSize;
 
     internal FramedMessageParser(int blockSize)
     {
@@ -137,9 +137,9 @@ internal class FramedMessageParser
                 {
                     // Continue with the padding.
 
-                    var mctrResult = msg.ReadPadding(combinedData, position, combinedLength);
+                    var paddingResult = msg.ReadPadding(combinedData, position, combinedLength);
 
-                    position += mctrResult;
+                    position += paddingResult;
                 }
 
                 // A message is delivered only after its data and its padding are both read, so the
@@ -177,9 +177,9 @@ internal class FramedMessageParser
                 {
                     // Continue with the padding.
 
-                    var mctrResult = msg.ReadPadding(combinedData, position, combinedLength);
+                    var paddingResult = msg.ReadPadding(combinedData, position, combinedLength);
 
-                    position += mctrResult;
+                    position += paddingResult;
                 }
 
                 if (fillResult && msg.IsPaddingRead)

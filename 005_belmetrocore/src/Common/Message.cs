@@ -210,10 +210,10 @@ namespace belmetro.core.Common
             PackageNr = msg.PackageNr;
             // A value whose flag is off is dropped, so the flags and the nullable fields stay in
             // step.
-            ClientRoundtripId = msg.HasClientRoundTripId ? msg.ClientRoundtripId : (uint?)null;
-            ServerRoundtripId = msg.HasServerRoundTripId ? msg.ServerRoundtripId : (uint?)null;
-            TotalDataSize = msg.IsMultiPackage ? msg.TotalDataSize : (ulong?)null;
-            DataSize = msg.HasData ? msg.DataSize : (uint?)null;
+            ClientRoundtripId = msg.HasClientRoundTripId ? msg.ClientRoundtripId : null;
+            ServerRoundtripId = msg.HasServerRoundTripId ? msg.ServerRoundtripId : null;
+            TotalDataSize = msg.IsMultiPackage ? msg.TotalDataSize : null;
+            DataSize = msg.HasData ? msg.DataSize : null;
 
             Data = msg.Data;
             DataOffset = msg.DataOffset;
@@ -251,10 +251,10 @@ namespace belmetro.core.Common
             CommandId = commandId;
             MessageId = messageId;
             PackageNr = packageNr;
-            ClientRoundtripId = hasClientRoundTripId ? clientRoundtripId : (uint?)null;
-            ServerRoundtripId = hasServerRoundTripId ? serverRoundtripId : (uint?)null;
-            TotalDataSize = isMultiPackage ? totalDataSize : (ulong?)null;
-            DataSize = hasData ? dataSize : (uint?)null;
+            ClientRoundtripId = hasClientRoundTripId ? clientRoundtripId : null;
+            ServerRoundtripId = hasServerRoundTripId ? serverRoundtripId : null;
+            TotalDataSize = isMultiPackage ? totalDataSize : null;
+            DataSize = hasData ? dataSize : null;
 
             Data = data;
             BlockSize = blockSize;
@@ -289,10 +289,10 @@ namespace belmetro.core.Common
             CommandId = commandId;
             MessageId = messageId;
             PackageNr = packageNr;
-            ClientRoundtripId = hasClientRoundTripId ? clientRoundtripId : (uint?)null;
-            ServerRoundtripId = hasServerRoundTripId ? serverRoundtripId : (uint?)null;
-            TotalDataSize = isMultiPackage ? totalDataSize : (ulong?)null;
-            DataSize = hasData ? dataSize : (uint?)null;
+            ClientRoundtripId = hasClientRoundTripId ? clientRoundtripId : null;
+            ServerRoundtripId = hasServerRoundTripId ? serverRoundtripId : null;
+            TotalDataSize = isMultiPackage ? totalDataSize : null;
+            DataSize = hasData ? dataSize : null;
 
             Data = data;
             BlockSize = blockSize;
@@ -442,7 +442,7 @@ namespace belmetro.core.Common
                 // buffers. Smaller ones, and payloads that are encrypted, compressed or
                 // checksummed, get a fresh array of exactly DataSize.
                 if (IsStream && !IsEncrypted && !IsCompressed && !DoConfirmChecksum &&
-                    DataSize >= 16384)
+                    DataSize >= FramePool.MinLength)
                 {
                     // The cast to long keeps the comparison from narrowing the uint size. Adoption
                     // happens only when every payload byte is already inside length.

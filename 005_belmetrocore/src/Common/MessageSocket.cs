@@ -164,9 +164,9 @@ namespace belmetro.core.Common
             {
                 IncomingData?.Invoke(data.AsSpan(0, length).ToArray(), Id);
             }
-            catch (Exception e2)
+            catch (Exception e)
             {
-                Log.LogError("Error while trying to trigger incomingData Event! Error message: " + e2.Message + "\n ---");
+                Log.LogError("Error while trying to trigger incomingData Event! Error message: " + e.Message + "\n ---");
             }
 
             // Tells the base socket whether the parser kept the record, in which case the record

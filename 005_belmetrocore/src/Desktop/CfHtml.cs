@@ -33,7 +33,6 @@ public static class CfHtml
         var endFragment = startFragment + Encoding.UTF8.GetByteCount(fragment);
         var endHtml = endFragment + Encoding.UTF8.GetByteCount(suffix);
 
-        Encoding headerEncoding = Encoding.UTF8;
         var header = string.Format(
             CultureInfo.InvariantCulture,
             headerTemplate,
@@ -42,7 +41,7 @@ public static class CfHtml
             startFragment,
             endFragment);
 
-        return headerEncoding.GetBytes(header + prefix + fragment + suffix);
+        return utf8.GetBytes(header + prefix + fragment + suffix);
     }
 
     /// <summary>

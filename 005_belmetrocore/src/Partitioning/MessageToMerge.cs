@@ -273,7 +273,7 @@ namespace belmetro.core.Partitioning
                 }
                 // This is the same grouping of 200 frames that PartitionHandler uses, so partition
                 // numbers match the keys here.
-                long group = message.PackageNr / 200;
+                long group = message.PackageNr / Globals.PARTITION_SIZE;
                 _heldForChecksum[group] = _heldForChecksum.GetValueOrDefault(group) + count;
                 return true;
             }

@@ -18,12 +18,12 @@ namespace belmetro.core.Partitioning
 
         public bool Contains(uint packetNr)
         {
-            var partitionNr = packetNr / 200;
+            var partitionNr = packetNr / Globals.PARTITION_SIZE;
             lock (_partitionsLock)
             {
-                if (_partitions.TryGetValue(partitionNr, out var partition1))
+                if (_partitions.TryGetValue(partitionNr, out var partition))
                 {
-                    return partition1.Contains(packetNr);
+                    return partition.Contains(packetNr);
                 }
             }
             return false;
@@ -32,7 +32,7 @@ namespace belmetro.core.Partitioning
         public void AddMessage(Message msg)
         {
             var packageNr = msg.PackageNr;
-            long partitionNr = packageNr / 200;
+            long partitionNr = packageNr / Globals.PARTITION_SIZE;
             lock (_partitionsLock)
             {
                 if (!_partitions.ContainsKey(partitionNr))
@@ -42,9 +42,9 @@ namespace belmetro.core.Partitioning
                     _validateChecksum = msg.DoConfirmChecksum;
                     var partition = new Partition
                     {
-                        StartPacketNumber = partitionNr * 200,
-                        EndPacketNumber = partitionNr * 200 + 200 - 1,
-                        Size = 200
+                        StartPacketNumber = partitionNr * Globals.PARTITION_SIZE,
+                        EndPacketNumber = partitionNr * Globals.PARTITION_SIZE + Globals.PARTITION_SIZE - 1,
+                        Size = Globals.PARTITION_SIZE
                     };
                     _partitions.Add(partitionNr, partition);
                 }
@@ -53,7 +53,7 @@ namespace belmetro.core.Partitioning
                     _lastPartitionNr = partitionNr;
                     // The last frame makes its partition shorter. For example, last frame 450
                     // gives Size 51 and End 450.
-                    _partitions[partitionNr].Size = packageNr - (200 * partitionNr) + 1;
+                    _partitions[partitionNr].Size = packageNr - (Globals.PARTITION_SIZE * partitionNr) + 1;
                     _partitions[partitionNr].EndPacketNumber = packageNr;
                 }
                 _partitions[partitionNr].AddMessage(msg);
@@ -79,15 +79,15 @@ namespace belmetro.core.Partitioning
         public List<uint> GetMissingPackages(long partitionNr, uint fromPacket, uint toPacket)
         {
             // Only partitions that a 32-bit frame number can reach, with 200 frames per partition, are valid.
-            if (partitionNr < 0 || partitionNr > (long)uint.MaxValue / 200)
+            if (partitionNr < 0 || partitionNr > (long)uint.MaxValue / Globals.PARTITION_SIZE)
             {
                 return new List<uint>();
             }
 
             // This makes confirm thread keep to within it's partition if it's very confused in its
             // math for some reason
-            var partitionBeginningPackageNr = partitionNr * 200;
-            var partitionEndingPackageNr = partitionBeginningPackageNr + 200 - 1;
+            var partitionBeginningPackageNr = partitionNr * Globals.PARTITION_SIZE;
+            var partitionEndingPackageNr = partitionBeginningPackageNr + Globals.PARTITION_SIZE - 1;
             fromPacket = (uint)Math.Max(fromPacket, partitionBeginningPackageNr);
             toPacket = (uint)Math.Min(toPacket, partitionEndingPackageNr);
             // If the new range isen't in this partition return nothing.

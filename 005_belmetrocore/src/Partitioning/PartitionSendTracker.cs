@@ -157,7 +157,7 @@ internal class PartitionSendTracker : IDisposable
     /// the message starts at 400, packets below 400 + 3 * 200 = 1000 are allowed. A message with no
     /// tracked partition is always allowed.
     /// </summary>
-    public bool PartitionCount(uint messageId, uint packetNr)
+    public bool MaySend(uint messageId, uint packetNr)
     {
         uint? smallestForMessage = null;
 
@@ -175,25 +175,25 @@ internal class PartitionSendTracker : IDisposable
 
         // Window: MaxOutstandingPartitions partitions of 200 headers.
         return smallestForMessage == null ||
-               (packetNr < smallestForMessage + (MaxOutstandingPartitions * 200ul));
+               (packetNr < smallestForMessage + (MaxOutstandingPartitions * (ulong)Globals.PARTITION_SIZE));
     }
 
     public void AddPendingMessage(Message msg)
     {
         var packetNr = msg.PackageNr;
         // Packet 450 falls in partition 2, which covers packets 400 to 599.
-        var partitionNr = (long)(packetNr / 200u);
+        var partitionNr = (long)(packetNr / Globals.PARTITION_SIZE);
         var key = (partitionNr << 32) | msg.MessageId;
 
         lock (_partitionsLock)
         {
             // A partition is created only by its first packet. Dictionary.Add throws if that
             // packet number is tracked twice for the same message.
-            if (packetNr % 200u == 0u)
+            if (packetNr % Globals.PARTITION_SIZE == 0u)
             {
-                _partitions.Add(key, new SendTrackerPartition(200u));
+                _partitions.Add(key, new SendTrackerPartition(Globals.PARTITION_SIZE));
                 _partitions[key].StartPacketNumber = packetNr;
-                _partitions[key].EndPacketNumber = packetNr + 200 - 1;
+                _partitions[key].EndPacketNumber = packetNr + Globals.PARTITION_SIZE - 1;
                 _partitions[key].MessageId = msg.MessageId;
                 _partitions[key].PartitionNr = partitionNr;
                 _partitions[key].DoConfirmChecksum = msg.DoConfirmChecksum;
@@ -210,7 +210,7 @@ internal class PartitionSendTracker : IDisposable
                 return;
             }
 
-            var sendResList = new SendTrackerPartitionMessage { Msg = msg, IsSent = false };
+            var entry = new SendTrackerPartitionMessage { Msg = msg, IsSent = false };
 
             // With checksum confirmation the tracked message keeps its data, which the checksum
             // is computed from. Otherwise the tracked copy keeps no data, only its position in
@@ -229,9 +229,9 @@ internal class PartitionSendTracker : IDisposable
                 // The tracked copy drops its Data; resends rebuild it from SourceOffset and
                 // Length.
                 var tracked = new Message(msg) { Data = null };
-                sendResList.Msg = tracked;
-                sendResList.SourceOffset = msg.SourceOffset;
-                sendResList.Length = (int)msg.DataSize!.Value;
+                entry.Msg = tracked;
+                entry.SourceOffset = msg.SourceOffset;
+                entry.Length = (int)msg.DataSize!.Value;
 
                 if (msg.IsLastMessage)
                 {
@@ -239,7 +239,7 @@ internal class PartitionSendTracker : IDisposable
                 }
             }
 
-            _partitions[key].Messages.Add(packetNr, sendResList);
+            _partitions[key].Messages.Add(packetNr, entry);
             ProtocolStats.TrackedFrame();
 
             // The last packet shortens the partition. For example, a last packet of 450 in
@@ -247,7 +247,7 @@ internal class PartitionSendTracker : IDisposable
             // packets.
             if (msg.IsLastMessage)
             {
-                _partitions[key].Size = packetNr - ((long)200 * partitionNr) + 1;
+                _partitions[key].Size = packetNr - (Globals.PARTITION_SIZE * partitionNr) + 1;
                 _partitions[key].EndPacketNumber = packetNr;
             }
         }
@@ -255,7 +255,7 @@ internal class PartitionSendTracker : IDisposable
 
     public void AddSentId(uint messageId, uint packetNr, bool isResend)
     {
-        var partitionNr = (long)(packetNr / 200u);
+        var partitionNr = (long)(packetNr / Globals.PARTITION_SIZE);
         var key = (partitionNr << 32) | messageId;
         var doCheckConfirm = false;
 

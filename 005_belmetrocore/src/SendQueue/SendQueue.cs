@@ -261,8 +261,8 @@ namespace belmetro.core.SendQueue
             if (messageId > 0)
             {
                 var data = Wire.Encode(new StopTransferObject { MessageId = messageId });
-                using var fmc2 = new FramedMessageCreator(data, (int)SystemMessages.StopSendTransfer, null, null, false, true, false, false, false, false, _password, _blockSize);
-                Send(fmc2.GetFirstFramedMessage(), true);
+                using var fmc = new FramedMessageCreator(data, (int)SystemMessages.StopSendTransfer, null, null, false, true, false, false, false, false, _password, _blockSize);
+                Send(fmc.GetFirstFramedMessage(), true);
             }
 
         }
@@ -430,12 +430,12 @@ namespace belmetro.core.SendQueue
                         }
                     }
                 }
-                var progressUpdate = message.MessageReference;
-                if (progressUpdate != null)
+                var progressReference = message.MessageReference;
+                if (progressReference != null)
                 {
                     // Progress goes through _eventQueueSendProgress rather than raising
                     // SendProgressUpdate here.
-                    OnSendProgressUpdate(progressUpdate.Value, totalDataSize, dataSent, dataSize, isDone);
+                    OnSendProgressUpdate(progressReference.Value, totalDataSize, dataSent, dataSize, isDone);
                 }
             }
         }
@@ -702,7 +702,7 @@ namespace belmetro.core.SendQueue
                         bandWidth = stream.Bandwidth.GetBandwith();
                     }
                     if (bandWidth > stream.SpeedLimit
-                     || (stream.MessageCreator.IsMultiPackage && !_partitionTracker.PartitionCount(stream.MessageCreator.MessageId, stream.MessageCreator.PeakNextPackageNr())))
+                     || (stream.MessageCreator.IsMultiPackage && !_partitionTracker.MaySend(stream.MessageCreator.MessageId, stream.MessageCreator.PeakNextPackageNr())))
                     {
                         // it wants to send however speedLimit is reached or no free Ids
                         stream = null;

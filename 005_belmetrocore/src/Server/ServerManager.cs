@@ -67,11 +67,11 @@ namespace belmetro.core.Server
         private ServerIdentity _identity;
         private RsaCrypto.RsaKeys _serverRsa;
         public bool StreamPayloadsInPlace { get; set; } = false;
-        private int _maxConnectionsPerSession = 10;
+        private int _maxConnectionsPerSession = Globals.MaxConnectionsPerSession;
         /// <summary>
         /// Anything outside 1..10 falls back to 10, so setting 0 or 50 both give 10.
         /// </summary>
-        public int MaxConnectionsPerSession { get { return _maxConnectionsPerSession; } set { _maxConnectionsPerSession = ((value <= 0) || (value > 10)) ? 10 : value; } }
+        public int MaxConnectionsPerSession { get { return _maxConnectionsPerSession; } set { _maxConnectionsPerSession = ((value <= 0) || (value > Globals.MaxConnectionsPerSession)) ? Globals.MaxConnectionsPerSession : value; } }
 
         private readonly List<PortListener> _listeners = new List<PortListener>();
         public bool IsAdminServerManager { get; }
@@ -336,13 +336,13 @@ namespace belmetro.core.Server
             }
 
             if (result.CurrentPasswordWrong)
-                Log.LogWarning($"Server - password change for '{LogText.Safe(session.Username, 64)}' from {session.RemoteAddress}: current password wrong");
+                Log.LogWarning($"Server - password change for '{LogText.Safe(session.Username, LogText.DefaultMaxLength)}' from {session.RemoteAddress}: current password wrong");
 
             if (result.Changed)
             {
                 // The user has chosen a password of their own now.
                 session.MustChangePassword = false;
-                Log.LogInformation($"Server - '{LogText.Safe(session.Username, 64)}' changed their password (session {session.SessionId})");
+                Log.LogInformation($"Server - '{LogText.Safe(session.Username, LogText.DefaultMaxLength)}' changed their password (session {session.SessionId})");
                 try { PasswordChanged?.Invoke(session); }
                 catch (Exception ex) { Log.LogError(ex, "An event handler failed"); }
             }
@@ -686,7 +686,7 @@ namespace belmetro.core.Server
             // throttled, and throttled comes before the generic wrong-credentials text.
             var message = accepted ? "Success" : refusal ?? (busy ? "The server is busy; try again shortly" : throttled ? "Too many failed logins; try again later" : "Username or password is wrong");
             if (!accepted)
-                Log.LogWarning($"Server - login {(refusal != null ? "refused (" + refusal + ")" : busy ? "turned away, busy" : throttled ? "throttled" : "failed")} for '{LogText.Safe(username, 64)}' from {orphan.RemoteAddress}");
+                Log.LogWarning($"Server - login {(refusal != null ? "refused (" + refusal + ")" : busy ? "turned away, busy" : throttled ? "throttled" : "failed")} for '{LogText.Safe(username, LogText.DefaultMaxLength)}' from {orphan.RemoteAddress}");
 
             // The client keys its own input to this, generated here for the same reason the other
             // two keys are: the client must not be the party that picks what protects it from the
@@ -710,7 +710,7 @@ namespace belmetro.core.Server
                 var connection = orphan.Connection;
                 // The 1-second delay lets the refusal leave before the socket closes. Meanwhile
                 // the entry stays an orphan, and CredentialsTried blocks a second guess.
-                var ignored = Task.Delay(1_000).ContinueWith(_ => connection.Disconnect("Login failed"));
+                _ = Task.Delay(1_000).ContinueWith(_ => connection.Disconnect("Login failed"));
                 return;
             }
 
@@ -742,7 +742,7 @@ namespace belmetro.core.Server
             }
             // A missing or short nonce is refused here rather than failing later inside the read
             // callback.
-            if (msgObject.ClientNonce == null || msgObject.ClientNonce.Length != MaxOrphanConnectionsPerAddress)
+            if (msgObject.ClientNonce == null || msgObject.ClientNonce.Length != TunnelInitObject.ClientNonceLength)
             {
                 orphan.Connection.Disconnect("Handshake without a client nonce");
                 return;
@@ -813,7 +813,7 @@ namespace belmetro.core.Server
                 provider.GetBytes(sendNonce);
             }
 
-            var responses = new TunnelResponseObject
+            var response = new TunnelResponseObject
             {
                 TunnelClientSendKey = sendKey,
                 TunnelClientSendNonce = sendNonce,
@@ -829,22 +829,21 @@ namespace belmetro.core.Server
             };
             // The grant is stored on the orphan as a ServiceId-to-version map and copied into the
             // session by AddSession, so the session speaks exactly what the client was told.
-            orphan.Services = responses.Services.ToDictionary(g => (ushort)g.ServiceId, g => g.Version);
-            responses.Protocol = protocol.Value;
-            responses.ServerIdentityKey = Identity.PublicKey;
+            orphan.Services = response.Services.ToDictionary(g => (ushort)g.ServiceId, g => g.Version);
+            response.Protocol = protocol.Value;
+            response.ServerIdentityKey = Identity.PublicKey;
             // Signed with the long-term identity over the client's request and this response, so
             // the client can check both the key material and the service grant against the
             // fingerprint it knows.
-            responses.ServerSignature = Identity.Sign(HandshakeTranscript.Build(msgObject, responses));
+            response.ServerSignature = Identity.Sign(HandshakeTranscript.Build(msgObject, response));
             // The response travels encrypted to the client's RSA key; the tunnel ciphers are armed
             // only once it has been sent.
-            var signed = Wire.Encode(responses);
+            var signed = Wire.Encode(response);
             // The response is RSA-encrypted to the client's key. The 2048 size given here has to
             // match the key the client sent.
             using (IFramedMessageCreator framedMessageCreator = new FramedMessageCreator(RsaCrypto.EncryptData(signed, 2048, orphan.ClientPublicRsaKey, RSAEncryptionPadding.OaepSHA512), (uint)SystemMessages.ConfirmConnection, null, null, false, true, true, false, false, false, NoMessageKey, _blockSize))
             {
-                var createdMessage = framedMessageCreator.GetFirstFramedMessage(int.MaxValue);
-                orphan.Connection.Send(createdMessage, false);
+                orphan.Connection.Send(framedMessageCreator.GetFirstFramedMessage(int.MaxValue), false);
                 // Ciphers are armed only after Send, so this response leaves unencrypted by the
                 // tunnel and every later frame in either direction is encrypted.
                 orphan.Connection.SetTunnelCiphers(receiveKey, receiveNonce, sendKey, sendNonce);
@@ -905,14 +904,14 @@ namespace belmetro.core.Server
             var connection = orphan.Connection;
             // The advertised range is fixed at 1..1. It must move together with the range
             // ProtocolVersion.Choose accepts.
-            var bytes = Wire.Encode(new VersionRejectedObject { ServerProtocolMin = 1, ServerProtocolMax = 1, Reason = reason });
+            var bytes = Wire.Encode(new VersionRejectedObject { ServerProtocolMin = ProtocolVersion.OldestMajor, ServerProtocolMax = ProtocolVersion.Major, Reason = reason });
             using (IFramedMessageCreator framedMessageCreator = new FramedMessageCreator(bytes, (uint)SystemMessages.VersionRejected, null, null, false, true, false, false, false, false, NoMessageKey, _blockSize))
             {
                 connection.Send(framedMessageCreator.GetFirstFramedMessage(int.MaxValue), false);
             }
             // Let it leave before the socket goes; disconnecting straight away can cut off the
             // very message explaining the disconnection.
-            var ignored = Task.Delay(2_000).ContinueWith(_ => connection.Disconnect("Protocol version not supported"));
+            _ = Task.Delay(2_000).ContinueWith(_ => connection.Disconnect("Protocol version not supported"));
         }
 
         /// <summary>
@@ -927,7 +926,7 @@ namespace belmetro.core.Server
             }
             // Let it leave before the socket goes; disconnecting straight away can cut off the
             // very message explaining the disconnection.
-            var ignored = Task.Delay(2_000).ContinueWith(_ => connection.Disconnect(reason));
+            _ = Task.Delay(2_000).ContinueWith(_ => connection.Disconnect(reason));
         }
 
         private void AddSession(string id, OrphanConnection orphan, string innerCryptoKey, string sessionName)
@@ -964,8 +963,8 @@ namespace belmetro.core.Server
             // The authenticated connection becomes the session, limits lifted to what it carries.
             // innerCryptoKey was fixed before auth: the client keyed its input to it already, and
             // this connection is the door the client is talking through.
-            orphan.Connection.MaxFrameDataSize = 10 * 1_024 * 1_024;
-            orphan.Connection.ReadChunkSize = 1_024 * 1_024;
+            orphan.Connection.MaxFrameDataSize = Message.DefaultMaxDataSize;
+            orphan.Connection.ReadChunkSize = ByteSocket.DefaultReadChunkSize;
             // The first connection is added with the limit int.MaxValue, so it cannot be refused.
             // Joins use MaxConnectionsPerSession.
             session.AddConnection(orphan.Connection, orphan.RsaKeys, orphan.ClientPublicRsaKey, true, int.MaxValue);
@@ -1023,8 +1022,8 @@ namespace belmetro.core.Server
                 return;
             }
 
-            orphan.Connection.MaxFrameDataSize = 10 * 1_024 * 1_024;
-            orphan.Connection.ReadChunkSize = 1_024 * 1_024;
+            orphan.Connection.MaxFrameDataSize = Message.DefaultMaxDataSize;
+            orphan.Connection.ReadChunkSize = ByteSocket.DefaultReadChunkSize;
             OnSessionChanged(sessionId);
             RemoveOrphanConnection(id);
         }

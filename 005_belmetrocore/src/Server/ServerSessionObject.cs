@@ -456,9 +456,7 @@ namespace belmetro.core.Server
         {
             if (msg.IsSystemMessage)
             {
-                SystemMessages systemMessage = (SystemMessages)msg.CommandId;
-
-                switch (systemMessage)
+                switch ((SystemMessages)msg.CommandId)
                 {
                     // Handshake messages need no handling once a connection belongs to a session.
                     case SystemMessages.AuthenticateCredentials:
@@ -513,29 +511,29 @@ namespace belmetro.core.Server
 
                         break;
                     case SystemMessages.ConfirmMessagePartition:
-                        BusinessObjectMessagePartitionConfirmRequest? boMpcr;
+                        BusinessObjectMessagePartitionConfirmRequest? confirmRequest;
                         using (MemoryStream ms = new MemoryStream(MessageHelper.ExtractMessage(msg, Password).RequiredData))
                         {
-                            boMpcr = Serializer.Deserialize<BusinessObjectMessagePartitionConfirmRequest>(ms);
+                            confirmRequest = Serializer.Deserialize<BusinessObjectMessagePartitionConfirmRequest>(ms);
                         }
 
                         // A null result means no response is due, and nothing is sent.
-                        BusinessObjectMessagePartitionConfirmResponse? boMpp = this._messageMerger.ConfirmMessagePartition(boMpcr);
+                        BusinessObjectMessagePartitionConfirmResponse? confirmResponse = this._messageMerger.ConfirmMessagePartition(confirmRequest);
 
-                        if (boMpp != null)
+                        if (confirmResponse != null)
                         {
-                            _serverSendQueue.SendMessagePartitionConfirmResponse(boMpp);
+                            _serverSendQueue.SendMessagePartitionConfirmResponse(confirmResponse);
                         }
 
                         break;
                     case SystemMessages.ConfirmMessagePartitionResponse:
-                        BusinessObjectMessagePartitionConfirmResponse boMpcr_;
+                        BusinessObjectMessagePartitionConfirmResponse receivedConfirmResponse;
                         using (MemoryStream ms = new MemoryStream(MessageHelper.ExtractMessage(msg, Password).RequiredData))
                         {
-                            boMpcr_ = Serializer.Deserialize<BusinessObjectMessagePartitionConfirmResponse>(ms);
+                            receivedConfirmResponse = Serializer.Deserialize<BusinessObjectMessagePartitionConfirmResponse>(ms);
                         }
 
-                        _serverSendQueue.GetMessagePartitionConfirmResponse(boMpcr_);
+                        _serverSendQueue.GetMessagePartitionConfirmResponse(receivedConfirmResponse);
                         break;
                     case SystemMessages.ChangePassword:
                         ChangePasswordRequested(
@@ -543,26 +541,26 @@ namespace belmetro.core.Server
                         break;
                     case SystemMessages.StopSendTransfer:
 
-                        StopTransferObject sto = Wire.Decode<StopTransferObject>(MessageHelper.ExtractMessage(msg, Password));
-                        MessageMerger.StopReturnObject? smro = this._messageMerger.SenderStop(sto.MessageId);
+                        StopTransferObject sendStop = Wire.Decode<StopTransferObject>(MessageHelper.ExtractMessage(msg, Password));
+                        MessageMerger.StopReturnObject? stoppedMerge = this._messageMerger.SenderStop(sendStop.MessageId);
 
                         // Only stream transfers are reported to the proxy. A send id of 0 is
                         // passed because this side is the receiver.
-                        if (smro is not null && smro!.IsStream)
+                        if (stoppedMerge is not null && stoppedMerge!.IsStream)
                         {
-                            this._messageProxy.PushStopMessage(smro.ClientRoundtripId, smro.ServerRoundtripId, 0, smro.MessageId, smro.CommandId);
+                            this._messageProxy.PushStopMessage(stoppedMerge.ClientRoundtripId, stoppedMerge.ServerRoundtripId, 0, stoppedMerge.MessageId, stoppedMerge.CommandId);
                         }
                         break;
                     case SystemMessages.StopReceiveTransfer:
 
-                        StopTransferObject sto_ = Wire.Decode<StopTransferObject>(MessageHelper.ExtractMessage(msg, Password));
-                        SendQueue.StreamReference? smro_ = _serverSendQueue.GetSendDataFromMessageId(sto_.MessageId);
+                        StopTransferObject receiveStop = Wire.Decode<StopTransferObject>(MessageHelper.ExtractMessage(msg, Password));
+                        SendQueue.StreamReference? sendData = _serverSendQueue.GetSendDataFromMessageId(receiveStop.MessageId);
 
                         // A SendId of 0 is treated as having no active send to stop.
-                        if (smro_ is not null && smro_.SendId > 0)
+                        if (sendData is not null && sendData.SendId > 0)
                         {
-                            this.StopSending(smro_.SendId);
-                            this._messageProxy.PushStopMessage(smro_.ClientRoundTripId, smro_.ServerRoundTripId, smro_.SendId, smro_.MessageId, smro_.CommandId);
+                            this.StopSending(sendData.SendId);
+                            this._messageProxy.PushStopMessage(sendData.ClientRoundTripId, sendData.ServerRoundTripId, sendData.SendId, sendData.MessageId, sendData.CommandId);
                         }
                         break;
                 }

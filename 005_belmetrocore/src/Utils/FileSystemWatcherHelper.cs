@@ -839,10 +839,10 @@ namespace belmetro.core.Utils
         {
             // Paths are passed through ReportPath here, at delivery time, not when the event is
             // queued.
-            List<CreatedFileSystemObject> X = [];
+            List<CreatedFileSystemObject> created = [];
             foreach (FileSystemEventData e in files)
             {
-                X.Add(new CreatedFileSystemObject
+                created.Add(new CreatedFileSystemObject
                 {
                     FullPath = ReportPath.Invoke(e.FullPath),
                     Name = e.Name,
@@ -850,7 +850,7 @@ namespace belmetro.core.Utils
                 });
             }
 
-            try { FilesCreated?.Invoke(X); }
+            try { FilesCreated?.Invoke(created); }
             catch
             {
                 // A failing subscriber must not take the watcher callback down with it
@@ -861,10 +861,10 @@ namespace belmetro.core.Utils
         /// <param name="directories">List of newly created directories.</param>
         private void OnDirectoriesCreated(List<FileSystemEventData> directories)
         {
-            List<CreatedFileSystemObject> X = [];
+            List<CreatedFileSystemObject> created = [];
             foreach (FileSystemEventData e in directories)
             {
-                X.Add(new CreatedFileSystemObject
+                created.Add(new CreatedFileSystemObject
                 {
                     FullPath = ReportPath.Invoke(e.FullPath),
                     Name = e.Name,
@@ -872,7 +872,7 @@ namespace belmetro.core.Utils
                 });
             }
 
-            try { DirectoriesCreated?.Invoke(X); }
+            try { DirectoriesCreated?.Invoke(created); }
             catch
             {
                 // A failing subscriber must not take the watcher callback down with it
@@ -883,10 +883,10 @@ namespace belmetro.core.Utils
         /// <param name="changedFiles">List of changed files.</param>
         private void OnFilesChanged(List<FileSystemEventData> changedFiles)
         {
-            List<ChangeFileSystemObject> X = [];
+            List<ChangeFileSystemObject> changed = [];
             foreach (FileSystemEventData e in changedFiles)
             {
-                X.Add(new ChangeFileSystemObject
+                changed.Add(new ChangeFileSystemObject
                 {
                     FullPath = ReportPath.Invoke(e.FullPath),
                     Name = e.Name,
@@ -895,7 +895,7 @@ namespace belmetro.core.Utils
                 });
             }
 
-            try { FilesChanged?.Invoke(X); }
+            try { FilesChanged?.Invoke(changed); }
             catch
             {
                 // A failing subscriber must not take the watcher callback down with it
@@ -906,10 +906,10 @@ namespace belmetro.core.Utils
         /// <param name="changedDirectories">List of changed directories.</param>
         private void OnDirectoriesChanged(List<FileSystemEventData> changedDirectories)
         {
-            List<ChangeFileSystemObject> X = [];
+            List<ChangeFileSystemObject> changed = [];
             foreach (FileSystemEventData e in changedDirectories)
             {
-                X.Add(new ChangeFileSystemObject
+                changed.Add(new ChangeFileSystemObject
                 {
                     FullPath = ReportPath.Invoke(e.FullPath),
                     Name = e.Name,
@@ -918,7 +918,7 @@ namespace belmetro.core.Utils
                 });
             }
 
-            try { DirectoriesChanged?.Invoke(X); }
+            try { DirectoriesChanged?.Invoke(changed); }
             catch
             {
                 // A failing subscriber must not take the watcher callback down with it
@@ -929,10 +929,10 @@ namespace belmetro.core.Utils
         /// <param name="renamedFiles">List of renamed files.</param>
         private void OnFilesRenamed(List<FileSystemEventData> renamedFiles)
         {
-            List<RenameObject> X = [];
+            List<RenameObject> renamed = [];
             foreach (FileSystemEventData e in renamedFiles)
             {
-                X.Add(new RenameObject
+                renamed.Add(new RenameObject
                 {
                     FullPath = ReportPath.Invoke(e.FullPath),
                     Name = e.Name,
@@ -942,7 +942,7 @@ namespace belmetro.core.Utils
                 });
             }
 
-            try { FilesRenamed?.Invoke(X); }
+            try { FilesRenamed?.Invoke(renamed); }
             catch
             {
                 // A failing subscriber must not take the watcher callback down with it
@@ -953,10 +953,10 @@ namespace belmetro.core.Utils
         /// <param name="renamedDirectories">List of renamed directories.</param>
         private void OnDirectoriesRenamed(List<FileSystemEventData> renamedDirectories)
         {
-            List<RenameObject> X = [];
+            List<RenameObject> renamed = [];
             foreach (FileSystemEventData e in renamedDirectories)
             {
-                X.Add(new RenameObject
+                renamed.Add(new RenameObject
                 {
                     FullPath = ReportPath.Invoke(e.FullPath),
                     Name = e.Name,
@@ -966,7 +966,7 @@ namespace belmetro.core.Utils
                 });
             }
 
-            try { DirectoriesRenamed?.Invoke(X); }
+            try { DirectoriesRenamed?.Invoke(renamed); }
             catch
             {
                 // A failing subscriber must not take the watcher callback down with it
@@ -977,10 +977,10 @@ namespace belmetro.core.Utils
         /// <param name="deletedDirectories">List of deleted directories.</param>
         private void OnDirectoriesDeleted(List<FileSystemEventData> deletedDirectories)
         {
-            List<DeletedObject> X = [];
+            List<DeletedObject> deleted = [];
             foreach (FileSystemEventData e in deletedDirectories)
             {
-                X.Add(new DeletedObject
+                deleted.Add(new DeletedObject
                 {
                     FullPath = ReportPath.Invoke(e.FullPath),
                     Name = e.Name,
@@ -988,7 +988,7 @@ namespace belmetro.core.Utils
                 });
             }
 
-            try { DirectoriesDeleted?.Invoke(X); }
+            try { DirectoriesDeleted?.Invoke(deleted); }
             catch
             {
                 // A failing subscriber must not take the watcher callback down with it
@@ -999,10 +999,10 @@ namespace belmetro.core.Utils
         /// <param name="deletedFiles">List of deleted files.</param>
         private void OnFilesDeleted(List<FileSystemEventData> deletedFiles)
         {
-            List<DeletedObject> X = [];
+            List<DeletedObject> deleted = [];
             foreach (FileSystemEventData e in deletedFiles)
             {
-                X.Add(new DeletedObject
+                deleted.Add(new DeletedObject
                 {
                     FullPath = ReportPath.Invoke(e.FullPath),
                     Name = e.Name,
@@ -1010,7 +1010,7 @@ namespace belmetro.core.Utils
                 });
             }
 
-            try { FilesDeleted?.Invoke(X); }
+            try { FilesDeleted?.Invoke(deleted); }
             catch
             {
                 // A failing subscriber must not take the watcher callback down with it

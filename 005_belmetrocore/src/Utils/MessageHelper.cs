@@ -16,7 +16,7 @@ namespace belmetro.core.Utils
         /// none is provided: an encrypted message then has nothing to open and is an error here, not data to
         /// silently accept still-encrypted (or worse, still-compressed) as if it were opened.</param>
         /// <param name="maxDecompressed">Ceiling for any inflated payload (defaults to 64 MiB).</param>
-        public static Message ExtractMessage(Message message, string? password = null, long maxDecompressed = 67108864)
+        public static Message ExtractMessage(Message message, string? password = null, long maxDecompressed = DecompressionBuffer.DefaultMaxOutput)
         {
             // Decrypt before decompress: the sender compresses first and then encrypts,
             // so decryption must come first to reverse the order

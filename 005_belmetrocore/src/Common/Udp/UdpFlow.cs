@@ -146,7 +146,7 @@ internal sealed class UdpFlowListener : IDisposable
 
     private static void Answer(Socket reply, uint id, EndPoint to)
     {
-        Span<byte> answer = stackalloc byte[5];
+        Span<byte> answer = stackalloc byte[UdpWire.HeaderSize];
         UdpWire.WriteHeader(answer, UdpPacketType.SynAck, id);
         try
         {
@@ -233,7 +233,7 @@ internal sealed class UdpFlow : IDisposable
     /// <summary>
     /// Before any acknowledgement, the peer is assumed to accept ten segments.
     /// </summary>
-    private int _peerWindow = InitialWindow * 1185;
+    private int _peerWindow = InitialWindow * UdpWire.MaxPayload;
 
     private readonly Dictionary<long, byte[]> _reorder = new();
     private readonly Queue<byte[]> _ready = new();
@@ -252,7 +252,7 @@ internal sealed class UdpFlow : IDisposable
 
     private int _inFlightBytes;
 
-    private readonly CongestionControl _congestion = new(1185);
+    private readonly CongestionControl _congestion = new(UdpWire.MaxPayload);
 
     private DateTime _nextSendAt = DateTime.MinValue;
 
@@ -296,7 +296,7 @@ internal sealed class UdpFlow : IDisposable
     /// <summary>
     /// Never less than one segment, even when the congestion window is below one segment's size.
     /// </summary>
-    public int WindowSegments => Math.Max(1, _congestion.WindowBytes / 1185);
+    public int WindowSegments => Math.Max(1, _congestion.WindowBytes / UdpWire.MaxPayload);
 
     public double MinRttMs => _congestion.MinRttMs;
 
@@ -305,7 +305,7 @@ internal sealed class UdpFlow : IDisposable
     public string CongestionSummary =>
         $"acks {_congestion.Acks} delay {_congestion.DelayBackoffs} loss {_congestion.LossBackoffs}" +
         $" ignored {_congestion.IgnoredLosses} rate {_congestion.LossRate:P0} timeout {_congestion.Timeouts}" +
-        $" peak {_congestion.PeakWindowBytes / 1185d:N0}seg" +
+        $" peak {_congestion.PeakWindowBytes / UdpWire.MaxPayload:N0}seg" +
         $" srtt {_congestion.SmoothedRttMs:N1}ms min {_congestion.MinRttMs:N1}ms" +
         Environment.NewLine +
         $"        sent {_sent} held-by window {_heldByWindow} peer {_heldByPeer}" +
@@ -330,7 +330,7 @@ internal sealed class UdpFlow : IDisposable
         var connection = new UdpFlow(socket, id, peer);
 
         // UDP has no retransmission, so the initiating exchange keeps asking until it hears back.
-        Span<byte> syn = stackalloc byte[5];
+        Span<byte> syn = stackalloc byte[UdpWire.HeaderSize];
         UdpWire.WriteHeader(syn, UdpPacketType.Syn, id);
 
         var packet = new byte[2048];
@@ -381,7 +381,7 @@ internal sealed class UdpFlow : IDisposable
     {
         var flow = new UdpFlow(socket, connectionId, peer);
 
-        Span<byte> reply = stackalloc byte[5];
+        Span<byte> reply = stackalloc byte[UdpWire.HeaderSize];
         UdpWire.WriteHeader(reply, UdpPacketType.SynAck, connectionId);
         socket.SendTo(reply, peer);
 
@@ -505,7 +505,7 @@ internal sealed class UdpFlow : IDisposable
 
             case UdpPacketType.Syn:
                 // Another start for the same connection: our answer did not reach the peer.
-                Span<byte> answer = stackalloc byte[5];
+                Span<byte> answer = stackalloc byte[UdpWire.HeaderSize];
                 UdpWire.WriteHeader(answer, UdpPacketType.SynAck, _connectionId);
                 _socket.SendTo(answer, from);
                 break;
@@ -527,7 +527,7 @@ internal sealed class UdpFlow : IDisposable
             return;
 
         var acknowledgeInTime = false;
-        var readyFor = false;
+        var anyDelivered = false;
 
         lock (_gate)
         {
@@ -542,7 +542,7 @@ internal sealed class UdpFlow : IDisposable
             // sender repeats it.
             if (offset >= _expected &&
                 !_reorder.ContainsKey(offset) &&
-                _readyBytes + _reorder.Count * 1185 < ReceiveBufferLimit)
+                _readyBytes + _reorder.Count * UdpWire.MaxPayload < ReceiveBufferLimit)
                 _reorder[offset] = load.ToArray();
 
             // Delivers every contiguous datagram from _expected onward; an empty payload still
@@ -556,7 +556,7 @@ internal sealed class UdpFlow : IDisposable
                 {
                     _ready.Enqueue(chunk);
                     _readyBytes += chunk.Length;
-                    readyFor = true;
+                    anyDelivered = true;
                 }
             }
 
@@ -580,7 +580,7 @@ internal sealed class UdpFlow : IDisposable
         if (acknowledgeInTime)
             SendAck();
 
-        if (readyFor)
+        if (anyDelivered)
             _dataReady.Release();
     }
 
@@ -602,7 +602,7 @@ internal sealed class UdpFlow : IDisposable
     private void SendAck()
     {
         Span<byte> packet = stackalloc byte[287];
-        Span<long> missing = stackalloc long[32];
+        Span<long> missing = stackalloc long[UdpWire.MaxMissingPerAck];
         int missingCount;
         long cumulative;
         long windowTop;
@@ -737,11 +737,11 @@ internal sealed class UdpFlow : IDisposable
                 if (_closed)
                     throw new InvalidOperationException("The UDP flow is closed");
 
-                // Data is cut into chunks of at most 1185 bytes; the queue may exceed
+                // Data is cut into chunks of at most UdpWire.MaxPayload bytes; the queue may exceed
                 // SendBufferLimit by at most one chunk.
                 while (sent < data.Length && _outgoingBytes < SendBufferLimit)
                 {
-                    var take = Math.Min(1185, data.Length - sent);
+                    var take = Math.Min(UdpWire.MaxPayload, data.Length - sent);
                     var chunk = new byte[take];
                     Array.Copy(data, sent, chunk, 0, take);
 
@@ -816,7 +816,7 @@ internal sealed class UdpFlow : IDisposable
                 _outgoingBytes -= payload.Length;
 
                 var sequence = _nextSequence++;
-                datagram = new byte[15 + payload.Length];
+                datagram = new byte[UdpWire.DataHeaderSize + payload.Length];
                 UdpWire.WriteData(datagram, _connectionId, sequence, payload);
 
                 _unacked[sequence] = new Segment { Packet = datagram, SentAt = now, Attempts = 1, Timed = true };
@@ -838,7 +838,7 @@ internal sealed class UdpFlow : IDisposable
 
     private void Acknowledged(ReadOnlySpan<byte> packet)
     {
-        var missing = new long[32];
+        var missing = new long[UdpWire.MaxMissingPerAck];
 
         if (!UdpWire.ReadAck(packet, out var cumulativeAck, out var windowTop, out var arrivalDelay, out var windowSpace, missing, out var missingCount))
             return;
@@ -1003,7 +1003,7 @@ internal sealed class UdpFlow : IDisposable
         if (DateTime.UtcNow - LastSent < IdlePing)
             return;
 
-        Span<byte> ping = stackalloc byte[5];
+        Span<byte> ping = stackalloc byte[UdpWire.HeaderSize];
         UdpWire.WriteHeader(ping, UdpPacketType.Ping, _connectionId);
         SendRaw(ping);
     }
@@ -1039,7 +1039,7 @@ internal sealed class UdpFlow : IDisposable
 
         if (tellPeer)
         {
-            Span<byte> fin = stackalloc byte[5];
+            Span<byte> fin = stackalloc byte[UdpWire.HeaderSize];
             UdpWire.WriteHeader(fin, UdpPacketType.Fin, _connectionId);
             SendRaw(fin);
         }

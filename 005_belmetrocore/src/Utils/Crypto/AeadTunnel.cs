@@ -216,7 +216,7 @@ namespace belmetro.core.Utils.Crypto
 		private void Deliver(ReadOnlySpan<byte> record, FrameSink sink)
 		{
 			int length = record.Length - HeaderSize - TagSize;
-			if (length >= 16384)
+			if (length >= Common.FramePool.MinLength)
 			{
 				byte[] pooled = Common.FramePool.Rent(length);
 				bool adopted = false;

@@ -16,10 +16,9 @@ internal static class SaltedKey
     /// </summary>
     public static byte[] Derive(byte[] keyBytes, string keyString, byte[] salt, int length)
     {
-        HashAlgorithmName hash = HashAlgorithmName.SHA256;
         // Raw key bytes win over the string; with neither, HKDF runs over an empty input.
         byte[] input = keyBytes ?? Encoding.UTF8.GetBytes(keyString ?? string.Empty);
         // Both ends must pass the same salt, length and Info label to derive the same key.
-        return HKDF.DeriveKey(hash, input, length, salt: salt, info: Info);
+        return HKDF.DeriveKey(HashAlgorithmName.SHA256, input, length, salt: salt, info: Info);
     }
 }

@@ -79,11 +79,11 @@ public sealed class ServerIdentity
         if (OperatingSystem.IsWindows())
         {
             // Sealed to this machine: a copy of the file cannot be loaded on another one.
-            byte[]? sealedForUser = DpApi.Protect(pkcs8, System.Security.Cryptography.DataProtectionScope.LocalMachine);
+            byte[]? sealedForMachine = DpApi.Protect(pkcs8, System.Security.Cryptography.DataProtectionScope.LocalMachine);
             CryptographicOperations.ZeroMemory(pkcs8);
-            if (sealedForUser == null)
+            if (sealedForMachine == null)
                 throw new CryptographicException("The new server identity could not be protected for storage.");
-            File.WriteAllBytes(path, sealedForUser);
+            File.WriteAllBytes(path, sealedForMachine);
         }
         else
         {
