@@ -172,14 +172,14 @@ WantedBy=multi-user.target
         System.Console.Error.WriteLine("  sudo " + Self(name) + " share add NAME Files /srv/files");
         System.Console.Error.WriteLine("  sudo " + Self(name) + " identity                   the fingerprint clients will see");
         System.Console.Error.WriteLine("  journalctl -u " + name + " -f                                 the log");
-        return 0;
+        return ExitCodes.Ok;
     }
 
     /// <summary>
     /// The default name uses the default data directory; any other name needs --data-dir pointing
     /// at its own /var/lib directory.
     /// </summary>
-    private static string Self(string name) => name == "belmetro" ? "belmetro-server" : "belmetro-server --data-dir /var/lib/" + name;
+    private static string Self(string name) => name == DefaultName ? "belmetro-server" : "belmetro-server --data-dir /var/lib/" + name;
 
     /// <summary>
     /// <c>uninstall</c>: stop and remove the service only - the account stays,
@@ -206,7 +206,7 @@ WantedBy=multi-user.target
         Exec("systemctl", "daemon-reload");
         System.Console.Error.WriteLine($"{name} is stopped and removed. Its data is still in /var/lib/" + name + ", and the account still exists;");
         System.Console.Error.WriteLine("delete them yourself if the server is gone for good - the data holds its identity, which clients remember.");
-        return 0;
+        return ExitCodes.Ok;
     }
 
     // -- desktop-setup -------------------------------------------------------
@@ -264,7 +264,7 @@ WantedBy=multi-user.target
             }
 
             System.Console.Error.WriteLine("The agent still offers the desktop whenever they log in at the machine.");
-            return 0;
+            return ExitCodes.Ok;
         }
 
         var passwd = Output("getent", "passwd", user)?.Split(':');
@@ -335,7 +335,7 @@ WantedBy=multi-user.target
         System.Console.Error.WriteLine(start ? $"{user}'s always-on desktop is running, and starts at boot. It is locked: a viewer unlocks it with {user}'s password." : $"{user}'s always-on desktop starts at boot, or with: systemctl start {session}");
         System.Console.Error.WriteLine("Its size is 1920x1080; for another, set BELMETRO_DESKTOP_SIZE (e.g. 2560x1440) for the agent:");
         System.Console.Error.WriteLine("  sudo -u " + user + " systemctl --user edit " + AgentUnitName);
-        return 0;
+        return ExitCodes.Ok;
     }
 
     /// <summary>
@@ -371,7 +371,7 @@ WantedBy=multi-user.target
         System.Console.Error.WriteLine("A viewer shows it from the start, and unlocks it with " + user + "'s password; so can someone at the machine.");
         System.Console.Error.WriteLine("Lock the session rather than logging out: GNOME shares no login screen.");
         System.Console.Error.WriteLine("To try it now: sudo systemctl reboot");
-        return 0;
+        return ExitCodes.Ok;
     }
 
     /// <summary>
@@ -502,6 +502,6 @@ WantedBy=multi-user.target
     private static int Fail(string message)
     {
         System.Console.Error.WriteLine("error: " + message);
-        return 1;
+        return ExitCodes.Failed;
     }
 }

@@ -1,4 +1,5 @@
 using Newtonsoft.Json;
+using belmetro.core.Common;
 using belmetro.core.Utils;
 using belmetro.core.Utils.Crypto;
 using belmetro.server.Settings.Controllers;
@@ -93,7 +94,7 @@ public static class ManagementCommands
             {
                 Console.Error.WriteLine("error: " + servedElsewhere);
                 // Exit code 4 is used only for this wrong-directory case.
-                return 4;
+                return ExitCodes.NotPrivileged;
             }
         }
 
@@ -151,7 +152,7 @@ public static class ManagementCommands
                             hasPassword = u.HasPassword,
                             shares = u.FileShareList == null ? 0 : u.FileShareList.Count
                         }, Formatting.Indented));
-                    return 0;
+                    return ExitCodes.Ok;
                 }
 
                 if (users.Count == 0)
@@ -159,7 +160,7 @@ public static class ManagementCommands
                     // The hint goes to standard error, so an empty list leaves standard output
                     // empty and still exits with 0.
                     Console.Error.WriteLine("No users yet. Add one with: user add NAME --admin");
-                    return 0;
+                    return ExitCodes.Ok;
                 }
 
                 Console.Out.WriteLine($"{"NAME",-24} {"ADMIN",-6} {"STATE",-10} SHARES");
@@ -170,7 +171,7 @@ public static class ManagementCommands
                     string state = !user.IsEnabled ? "disabled" : user.IsLocked ? "locked" : !user.HasPassword ? "no-pass" : "ok";
                     Console.Out.WriteLine($"{user.Username,-24} {(user.IsAdmin ? "yes" : "no"),-6} {state,-10} {user.FileShareList?.Count ?? 0}");
                 }
-                return 0;
+                return ExitCodes.Ok;
 
             case "add":
             {
@@ -183,7 +184,7 @@ public static class ManagementCommands
                 // The duplicate check runs before the password prompt, so nobody types a password
                 // for a name that cannot be added.
                 if (UserController.GetUser(name) != null)
-                    return Fail($"There is already a user called {name}.", 1);
+                    return Fail($"There is already a user called {name}.", ExitCodes.Failed);
 
                 // The password is read before the user is created, so a failed or aborted read
                 // leaves no half-made account. --no-password wins over --password-stdin.
@@ -212,12 +213,12 @@ public static class ManagementCommands
                     (password == null ? " It has no password, so it cannot log in until it gets one (user passwd)." : string.Empty));
                 // Administrators get no share hint.
                 if (line.Has("admin"))
-                    return 0;
+                    return ExitCodes.Ok;
                 // The user is reloaded rather than reusing the object created above, so the count
                 // reflects the stored state after the later writes.
                 if ((UserController.GetUser(name).FileShareList?.Count ?? 0) == 0)
                     Console.Error.WriteLine($"It has no shares yet: share add {name} NAME PATH");
-                return 0;
+                return ExitCodes.Ok;
             }
 
             case "passwd":
@@ -230,10 +231,10 @@ public static class ManagementCommands
                 // Unlike "add", a failed password change here is an error with exit code 1.
                 UpdateUserPasswordResponse? set = UserController.UpdateUserPassword(user.UserId, password, line.Has("must-change"));
                 if (set is { IsSuccess: false })
-                    return Fail($"The password was not changed: {set.Message}.", 1);
+                    return Fail($"The password was not changed: {set.Message}.", ExitCodes.Failed);
                 Owner.Fix();
                 Console.Error.WriteLine($"Password changed for {user.Username}." + (line.Has("must-change") ? " They have to choose a new one at their next login." : string.Empty));
-                return 0;
+                return ExitCodes.Ok;
             }
 
             case "remove":
@@ -245,10 +246,10 @@ public static class ManagementCommands
                 // ended.
                 UserResponse deleted = UserController.DeleteUser(user.UserId);
                 if (deleted.HasError)
-                    return Fail(deleted.Error, 1);
+                    return Fail(deleted.Error, ExitCodes.Failed);
                 Owner.Fix();
                 Console.Error.WriteLine($"Removed {user.Username}. Anyone logged in as it stays connected until they log out.");
-                return 0;
+                return ExitCodes.Ok;
             }
 
             case "admin":
@@ -261,7 +262,7 @@ public static class ManagementCommands
                 SetDetails(user.UserId, d => d.IsAdmin = admin);
                 Owner.Fix();
                 Console.Error.WriteLine($"{user.Username} is {(admin ? "now" : "no longer")} an administrator.");
-                return 0;
+                return ExitCodes.Ok;
             }
             case "tunnel":
             {
@@ -272,7 +273,7 @@ public static class ManagementCommands
                 // The tunnel must exist only when granting access. Revoking works for any name, so
                 // access to a tunnel that was already removed can still be cleared.
                 if (allowed && !FileServerCoreConfigurationController.LoadFileServerCoreConfiguration().Tunnels.Any(t => string.Equals(t.Name, tunnel, StringComparison.OrdinalIgnoreCase)))
-                    return Fail($"No tunnel called {tunnel}: tunnel list shows them.", 1);
+                    return Fail($"No tunnel called {tunnel}: tunnel list shows them.", ExitCodes.Failed);
 
                 // Every case variant of the name is dropped first, and the name is then added once
                 // as typed. Granting twice therefore never duplicates it. For example, ["SSH"]
@@ -283,7 +284,7 @@ public static class ManagementCommands
                 SetDetails(user.UserId, d => d.AllowedTunnels = given);
                 Owner.Fix();
                 Console.Error.WriteLine($"{user.Username} {(allowed ? "may now" : "may no longer")} use tunnel {tunnel}.");
-                return 0;
+                return ExitCodes.Ok;
             }
             case "rdp":
             case "vnc":
@@ -303,7 +304,7 @@ public static class ManagementCommands
                 Console.Error.WriteLine(
                     $"{user.Username} {(allowed ? "may now" : "may no longer")} see this server's desktop{(rdp ? " over RDP" : string.Empty)}"
                     + (allowed && !serverOn ? ", once it is turned on (config set " + (rdp ? "rdp" : "desktop") + "-enabled yes)." : "."));
-                return 0;
+                return ExitCodes.Ok;
             }
 
             case "login-terminal":
@@ -315,7 +316,7 @@ public static class ManagementCommands
                 Owner.Fix();
                 Console.Error.WriteLine($"{user.Username} {(allowed ? "may now" : "may no longer")} open login terminals"
                     + (allowed && !FileServerCoreConfigurationController.LoadFileServerCoreConfiguration().LoginTerminalsEnabled ? ", once login terminals are turned on (config set login-terminals-enabled yes)." : "."));
-                return 0;
+                return ExitCodes.Ok;
             }
 
             case "terminal":
@@ -327,7 +328,7 @@ public static class ManagementCommands
                 Owner.Fix();
                 Console.Error.WriteLine($"{user.Username} {(allowed ? "may now" : "may no longer")} open terminals"
                     + (allowed && !FileServerCoreConfigurationController.LoadFileServerCoreConfiguration().TerminalsEnabled ? ", once terminals are turned on (config set terminals-enabled yes)." : "."));
-                return 0;
+                return ExitCodes.Ok;
             }
 
             case "enable":
@@ -339,7 +340,7 @@ public static class ManagementCommands
                 SetDetails(user.UserId, d => d.IsEnabled = enable);
                 Owner.Fix();
                 Console.Error.WriteLine($"{user.Username} is {(enable ? "enabled" : "disabled")}.");
-                return 0;
+                return ExitCodes.Ok;
             }
 
             case "unlock":
@@ -349,7 +350,7 @@ public static class ManagementCommands
                 UserController.UnlockUser(user.UserId);
                 Owner.Fix();
                 Console.Error.WriteLine($"{user.Username} is unlocked.");
-                return 0;
+                return ExitCodes.Ok;
             }
 
             default:
@@ -375,12 +376,12 @@ public static class ManagementCommands
                         from s in shares
                         select new { name = s.Name, path = s.Path, readOnly = s.IsReadOnly, isDefault = s.IsDefault, isPrivate = s.IsPrivateShare, fromGroup = s.GroupId != Guid.Empty, description = s.Description },
                         Formatting.Indented));
-                    return 0;
+                    return ExitCodes.Ok;
                 }
                 if (shares.Count == 0)
                 {
                     Console.Error.WriteLine($"{user.Username} has no shares. Add one with: share add {user.Username} NAME PATH");
-                    return 0;
+                    return ExitCodes.Ok;
                 }
                 // Shares print in DisplayOrder, not in stored or alphabetical order.
                 foreach (FileShare share in shares.OrderBy(s => s.DisplayOrder))
@@ -392,7 +393,7 @@ public static class ManagementCommands
                     if (share.GroupId != Guid.Empty) flags.Add("from a group");
                     Console.Out.WriteLine($"{share.Name,-24} {share.Path}{(flags.Count > 0 ? "  (" + string.Join(", ", flags) + ")" : string.Empty)}");
                 }
-                return 0;
+                return ExitCodes.Ok;
             }
 
             case "add":
@@ -406,7 +407,7 @@ public static class ManagementCommands
 
                 // Share names are unique per user, compared case-insensitively.
                 if ((user.FileShareList ?? []).Any(s => string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase)))
-                    return Fail($"{user.Username} already has a share called {name}.", 1);
+                    return Fail($"{user.Username} already has a share called {name}.", ExitCodes.Failed);
                 // A missing folder only produces a warning. The share is still added, and
                 // IsPathValid records whether the folder existed at this moment.
                 if (!Directory.Exists(path))
@@ -428,7 +429,7 @@ public static class ManagementCommands
                 {
                     // A refused folder takes the empty share made for it away again.
                     UserController.DeleteUserShare(user.UserId, share.ShareId);
-                    return Fail(error.Message, 2);
+                    return Fail(error.Message, ExitCodes.Usage);
                 }
 
                 // The default is set only after the share is saved, because it refers to the
@@ -439,7 +440,7 @@ public static class ManagementCommands
                 Owner.Fix();
                 Console.Error.WriteLine($"{user.Username} can now reach {path} as /{name}{(share.IsReadOnly ? ", read-only" : string.Empty)}." +
                     " Sessions already logged in see it at their next login.");
-                return 0;
+                return ExitCodes.Ok;
             }
 
             case "remove":
@@ -450,16 +451,16 @@ public static class ManagementCommands
                 string name = line.Word(3, "share name");
                 FileShare? share = (user.FileShareList ?? []).FirstOrDefault(s => string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase));
                 if (share == null)
-                    return Fail($"{user.Username} has no share called {name}.", 5);
+                    return Fail($"{user.Username} has no share called {name}.", ExitCodes.NotFound);
                 // Shares inherited from a group cannot be removed per user here.
                 if (share.GroupId != Guid.Empty)
-                    return Fail($"{name} comes from a group; change the group in the admin tool.", 1);
+                    return Fail($"{name} comes from a group; change the group in the admin tool.", ExitCodes.Failed);
 
                 UserController.DeleteUserShare(user.UserId, share.ShareId);
                 Owner.Fix();
                 // Only the share entry is deleted. The folder on disk is not touched.
                 Console.Error.WriteLine($"Removed /{share.Name} from {user.Username}. The folder itself is untouched.");
-                return 0;
+                return ExitCodes.Ok;
             }
 
             default:
@@ -485,7 +486,7 @@ public static class ManagementCommands
                 line.Allow();
                 foreach (TunnelPreset preset in TunnelPresets.All)
                     Console.Out.WriteLine($"{preset.Name,-10} localhost:{preset.Port,-6} {Kind(preset.Kind),-4} {preset.Title}");
-                return 0;
+                return ExitCodes.Ok;
 
             case "list":
                 line.Allow("json");
@@ -500,7 +501,7 @@ public static class ManagementCommands
                         Console.Out.WriteLine($"{tunnel.Name,-20} {tunnel.Host + ":" + tunnel.Port,-28} {Kind(tunnel.Kind),-4} {tunnel.Description}");
                 // Owner.Fix runs after listing as well, not only after writes.
                 Owner.Fix();
-                return 0;
+                return ExitCodes.Ok;
 
             case "add":
             {
@@ -542,10 +543,10 @@ public static class ManagementCommands
                 // This check comes after parsing, so an invalid target is reported first. --vnc is
                 // still accepted by Allow so that it can get this message and exit code 2.
                 if (line.Has("vnc"))
-                    return Fail("--vnc is gone: the client shows only RDP tunnels itself. Add it without --vnc, as a TCP tunnel, for a VNC viewer of your own.", 2);
+                    return Fail("--vnc is gone: the client shows only RDP tunnels itself. Add it without --vnc, as a TCP tunnel, for a VNC viewer of your own.", ExitCodes.Usage);
                 // Tunnel names are unique, compared case-insensitively.
                 if (core.Tunnels.Any(t => string.Equals(t.Name, name, StringComparison.OrdinalIgnoreCase)))
-                    return Fail($"There is already a tunnel called {name}.", 1);
+                    return Fail($"There is already a tunnel called {name}.", ExitCodes.Failed);
 
                 core.Tunnels.Add(new TunnelDefinition
                 {
@@ -563,11 +564,11 @@ public static class ManagementCommands
                 }
                 catch (InvalidOperationException error)
                 {
-                    return Fail(error.Message, 2);
+                    return Fail(error.Message, ExitCodes.Usage);
                 }
                 Owner.Fix();
                 Console.Error.WriteLine($"Added tunnel {name} to {host}:{port}. Nobody can use it yet: user tunnel USER {name} yes.");
-                return 0;
+                return ExitCodes.Ok;
             }
 
             case "remove":
@@ -578,12 +579,12 @@ public static class ManagementCommands
                 // RemoveAll matches case-insensitively and returns the count, so zero means no
                 // such tunnel.
                 if (core.Tunnels.RemoveAll(t => string.Equals(t.Name, name, StringComparison.OrdinalIgnoreCase)) == 0)
-                    return Fail($"No tunnel called {name}.", 1);
+                    return Fail($"No tunnel called {name}.", ExitCodes.Failed);
                 // Users' AllowedTunnels entries for this name are left as they are.
                 FileServerCoreConfigurationController.UpdateFileServerCoreConfiguration(core);
                 Owner.Fix();
                 Console.Error.WriteLine($"Removed tunnel {name}. Connections through it end within 15 seconds.");
-                return 0;
+                return ExitCodes.Ok;
             }
 
             default:
@@ -609,9 +610,9 @@ public static class ManagementCommands
                         ? AppPaths.InServerData("UserShares") + " (default)"
                         : config.DefaultPrivateSharePath,
                     ["max-sessions-per-user"] = config.MaxSessionsPerUser,
-                    ["max-connections-per-session"] = config.MaxConnectionsPerSession <= 0 || config.MaxConnectionsPerSession > 10
-                        ? 10 + " (the maximum)" : (int?)config.MaxConnectionsPerSession,
-                    ["log-folder-limit-mb"] = config.LogFolderLimitMb <= 0 ? 1024 + " (the default)" : config.LogFolderLimitMb,
+                    ["max-connections-per-session"] = config.MaxConnectionsPerSession <= 0 || config.MaxConnectionsPerSession > Globals.MaxConnectionsPerSession
+                        ? Globals.MaxConnectionsPerSession + " (the maximum)" : (int?)config.MaxConnectionsPerSession,
+                    ["log-folder-limit-mb"] = config.LogFolderLimitMb <= 0 ? FileServerCoreConfiguration.DefaultLogFolderLimitMb + " (the default)" : config.LogFolderLimitMb,
                     ["terminals-enabled"] = config.TerminalsEnabled ? "yes" : "no",
                     ["terminals-allow-privileged"] = config.TerminalsAllowPrivileged ? "yes" : "no",
                     ["login-terminals-enabled"] = config.LoginTerminalsEnabled ? "yes" : "no",
@@ -635,7 +636,7 @@ public static class ManagementCommands
                     foreach (var pair in settings)
                         Console.Out.WriteLine($"{pair.Key,-28} {pair.Value}");
                 Owner.Fix();
-                return 0;
+                return ExitCodes.Ok;
 
             case "set":
             {
@@ -654,7 +655,7 @@ public static class ManagementCommands
                     // Any other value is made absolute against the current directory.
                     case "private-share-path": config.DefaultPrivateSharePath = value.Length == 0 ? string.Empty : Path.GetFullPath(value); break;
                     case "max-sessions-per-user": config.MaxSessionsPerUser = Number(key, value, 0, 1000); break;
-                    case "max-connections-per-session": config.MaxConnectionsPerSession = Number(key, value, 0, 10); break;
+                    case "max-connections-per-session": config.MaxConnectionsPerSession = Number(key, value, 0, Globals.MaxConnectionsPerSession); break;
                     case "log-folder-limit-mb": config.LogFolderLimitMb = Number(key, value, 0, 10_000_000); break;
                     case "terminals-enabled": config.TerminalsEnabled = YesNo(value); break;
                     case "terminals-allow-privileged": config.TerminalsAllowPrivileged = YesNo(value); break;
@@ -699,7 +700,7 @@ public static class ManagementCommands
                 // This check runs after any key is set, because either port may have just changed
                 // to match the other. It runs before the save.
                 if (config.FileServerPort == config.ServerAdminPort)
-                    return Fail("The file port and the admin port must differ.", 2);
+                    return Fail("The file port and the admin port must differ.", ExitCodes.Usage);
 
                 // The settings check may still refuse a value the range above let through (a log
                 // folder limit of 1 to 99 MB): a usage error, as for tunnel add.
@@ -709,7 +710,7 @@ public static class ManagementCommands
                 }
                 catch (InvalidOperationException error)
                 {
-                    return Fail(error.Message, 2);
+                    return Fail(error.Message, ExitCodes.Usage);
                 }
                 Owner.Fix();
                 // Only these three keys need a server restart, according to this message. All
@@ -717,7 +718,7 @@ public static class ManagementCommands
                 Console.Error.WriteLine(key is "file-port" or "admin-port" or "max-connections-per-session"
                     ? $"{key} set. A running server applies it at its next start: sudo systemctl restart belmetro."
                     : $"{key} set. A running server uses it from now on; no restart needed.");
-                return 0;
+                return ExitCodes.Ok;
             }
 
             default:
@@ -762,7 +763,7 @@ public static class ManagementCommands
         Console.Out.WriteLine(identity.Fingerprint);
         Console.Error.WriteLine($"Clients see this when they first connect. Compare it before trusting the server,");
         Console.Error.WriteLine("or give it to them ahead: belmetro profile trust NAME FINGERPRINT.");
-        return 0;
+        return ExitCodes.Ok;
     }
 
     /// <summary>
@@ -776,7 +777,7 @@ public static class ManagementCommands
         Console.Out.WriteLine($"settings   {AppPaths.InServerData("ServerCoreSettings.json")}");
         Console.Out.WriteLine($"identity   {ServerIdentity.DefaultPath}");
         Console.Out.WriteLine($"logs       {AppPaths.InServerData("logs")}");
-        return 0;
+        return ExitCodes.Ok;
     }
 
     private static FileServerUser Find(string name) =>

@@ -113,19 +113,19 @@ public sealed class DesktopHost : IDisposable
 		{
 			ObjectDisposedException.ThrowIf(_disposed, this);
 			// One capture per interval for every viewer; a different wanted area needs a new one.
-			var area_ = WantedArea();
+			var wanted = WantedArea();
 			// A read is skipped only when the interval has not passed and the wanted area is
 			// unchanged. A new union of areas forces a capture even inside the interval.
-			if (!(_since.IsRunning && _since.Elapsed < MinInterval && area_ == _wantedRead))
+			if (!(_since.IsRunning && _since.Elapsed < MinInterval && wanted == _wantedRead))
 			{
-				var source = _source.FrameVersion;
+				var sourceVersion = _source.FrameVersion;
 				// A versioned source that has delivered nothing new is not captured again.
-				if (source < 0 || source != _sourceVersion || area_ != _wantedRead)
+				if (sourceVersion < 0 || sourceVersion != _sourceVersion || wanted != _wantedRead)
 				{
 					// Ask for the area first: a source that can't will say so and the whole
 					// screen is captured instead.
 					bool captured;
-					if (area_ is { } a && _source.CaptureArea(_latest, a))
+					if (wanted is { } a && _source.CaptureArea(_latest, a))
 					{
 						captured = true;
 						_readArea = a;
@@ -137,14 +137,14 @@ public sealed class DesktopHost : IDisposable
 					}
 					// This is recorded even when capture fails, so the next read inside the
 					// interval does not retry for the same area.
-					_wantedRead = area_;
+					_wantedRead = wanted;
 					if (captured)
 					{
 						_version++;
 						_takenAt = DesktopProtocol.Now();
 						// The version, timestamp and source count move only on a successful
 						// capture. A failed capture leaves every viewer on the last good frame.
-						_sourceVersion = source;
+						_sourceVersion = sourceVersion;
 					}
 				}
 				_since.Restart();
@@ -212,7 +212,7 @@ public sealed class DesktopHost : IDisposable
 	{
 		DesktopRect? total = null;
 		foreach (var area in _areas.Values)
-			total = total is { } total_ ? DesktopRect.Union(total_, area) : area;
+			total = total is { } soFar ? DesktopRect.Union(soFar, area) : area;
 		return total;
 	}
 
@@ -337,8 +337,8 @@ public sealed class DesktopHost : IDisposable
 		// The buffer's length in milliseconds: it was captured that long before now.
 		var ms = (uint)(pcm.Length / (2 * Math.Max(1, channels)) * 1000L / Math.Max(1, rate));
 		// The play-back latency reported by the stream, where the backend has one.
-		var out_ = (uint)Math.Clamp(Volatile.Read(ref _audio)?.OutputDelayMs ?? 0, 0, 1_000);
-		var at = DesktopProtocol.Now() - ms + out_;
+		var outputDelay = (uint)Math.Clamp(Volatile.Read(ref _audio)?.OutputDelayMs ?? 0, 0, 1_000);
+		var at = DesktopProtocol.Now() - ms + outputDelay;
 		// The array is read once and never changed in place, so listeners added or removed
 		// meanwhile do not disturb this loop.
 		foreach (var listener in Volatile.Read(ref _listeners)) listener(pcm, channels, rate, at);

@@ -110,13 +110,13 @@ public sealed class DesktopServer : IDisposable
 
         // The first picture says the size.
         var deadline = Stopwatch.StartNew();
-        long version_;
-        while ((version_ = _host.Read(_frame, _area, out _)) < 0)
+        long frameVersion;
+        while ((frameVersion = _host.Read(_frame, _area, out _)) < 0)
         {
             if (deadline.Elapsed > FirstFrameTimeout) throw new IOException($"{_host.Name} gives no picture");
             await _host.WaitForFrameAsync(TimeSpan.FromMilliseconds(50), cancellationToken).ConfigureAwait(false);
         }
-        _version = version_;
+        _version = frameVersion;
 
         // What this machine codes, said only to a viewer that decodes video.
         IReadOnlyList<VideoCodecInfo.Capability>? capabilities = decodes.Count > 0 ? VideoEncoders.Capabilities() : null;

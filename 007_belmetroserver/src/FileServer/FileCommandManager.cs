@@ -229,7 +229,7 @@ namespace belmetro.server.FileServer
                         break;
                     }
 
-                    string? hint = ServerFileSystemWatcher2.AddWatcherToSession(
+                    string? hint = ServerFileSystemWatcher.AddWatcherToSession(
                                        leaf!, share!, rpath.ShareId, session, msg.ClientRoundtripId,
                                        isFileWatcher: true, initialWatcher: true);
 
@@ -258,7 +258,7 @@ namespace belmetro.server.FileServer
                         break;
                     }
 
-                    ServerFileSystemWatcher2.RemoveWatcherFromSession(
+                    ServerFileSystemWatcher.RemoveWatcherFromSession(
                         session.SessionId, leaf!, share!, isFileWatcher: true, infoToOtherSessions: true,
                         msg.ClientRoundtripId, rpath.ShareId);
                     break;
@@ -280,7 +280,7 @@ namespace belmetro.server.FileServer
                         break;
                     }
 
-                    string? hint = ServerFileSystemWatcher2.AddWatcherToSession(
+                    string? hint = ServerFileSystemWatcher.AddWatcherToSession(
                                        leaf!, share!, rpath.ShareId, session, msg.ClientRoundtripId,
                                        isFileWatcher: false, initialWatcher: true);
 
@@ -307,7 +307,7 @@ namespace belmetro.server.FileServer
                         break;
                     }
 
-                    ServerFileSystemWatcher2.RemoveWatcherFromSession(
+                    ServerFileSystemWatcher.RemoveWatcherFromSession(
                         session.SessionId, leaf!, share!, isFileWatcher: false, infoToOtherSessions: false,
                         msg.ClientRoundtripId, rpath.ShareId);
                     break;
@@ -1116,20 +1116,20 @@ namespace belmetro.server.FileServer
                 .Send(data, msg.CommandId, msg.ClientRoundtripId);
         }
 
-        private static FileDirectoriesToTransfer GetRecursiveFilePaths(List<RemoteObject> rObjList, ServerSessionObject session)
+        private static FileDirectoriesToTransfer GetRecursiveFilePaths(List<RemoteObject> remoteObjects, ServerSessionObject session)
         {
-            var rObj = new FileDirectoriesToTransfer();
+            var result = new FileDirectoriesToTransfer();
             // A single reference is returned for the whole selection: the first object's
             // reference, or 0 when the list is empty.
-            rObj.RoundtripReference = rObjList.Count > 0 ? rObjList[0].RoundtripReference : 0;
-            FileDirectoriesToTransfer? tmpFile = null;
+            result.RoundtripReference = remoteObjects.Count > 0 ? remoteObjects[0].RoundtripReference : 0;
+            FileDirectoriesToTransfer? directFiles = null;
 
-            foreach (var selectedObject in rObjList)
+            foreach (var selectedObject in remoteObjects)
             {
                 string? root = ShareFor(session, selectedObject.ShareId)?.RootPath?.TrimEnd('\\');
 
-                if (rObj.SenderPath == null)
-                    rObj.SenderPath = selectedObject.BasePath;
+                if (result.SenderPath == null)
+                    result.SenderPath = selectedObject.BasePath;
 
                 // Objects whose path leaves the share, or whose share is unknown, are skipped
                 // without notice. The rest of the selection is still returned.
@@ -1144,16 +1144,16 @@ namespace belmetro.server.FileServer
                     // been collected, and never less than 1. For example, after 1999990 entries
                     // the next folder may add 10. Once the limit is reached, each further folder
                     // can still add at least one entry.
-                    var fileDirList = FileManager.GetFileDirectoryLists(root!, objectFullPath, Math.Max(1, 2000000 - rObj.Files.Count - rObj.Directories.Count));
-                    rObj.Directories.AddRange(fileDirList.Directories);
-                    rObj.Files.AddRange(fileDirList.Files);
+                    var fileDirList = FileManager.GetFileDirectoryLists(root!, objectFullPath, Math.Max(1, FileManager.MaxListedEntries - result.Files.Count - result.Directories.Count));
+                    result.Directories.AddRange(fileDirList.Directories);
+                    result.Files.AddRange(fileDirList.Files);
                 }
                 else
                 {
-                    if (tmpFile == null)
+                    if (directFiles == null)
                     {
-                        tmpFile = new FileDirectoriesToTransfer();
-                        tmpFile.SenderPath = selectedObject.BasePath;
+                        directFiles = new FileDirectoriesToTransfer();
+                        directFiles.SenderPath = selectedObject.BasePath;
                     }
 
                     var fileInfo = new FileInfo(objectFullPath);
@@ -1162,18 +1162,18 @@ namespace belmetro.server.FileServer
                         FileName = WirePath.ToWire(fileInfo.FullName.Remove(0, root!.TrimEnd('\\', '/').Length)),
                         Size = fileInfo.Length
                     };
-                    tmpFile.Files.Add(file);
+                    directFiles.Files.Add(file);
                 }
             }
 
             /* Die direkt als Objekte angeforderten Dateien kommen nach denen
                aus Verzeichnissen. */
-            if (tmpFile != null)
+            if (directFiles != null)
             {
-                rObj.Files.AddRange(tmpFile.Files);
+                result.Files.AddRange(directFiles.Files);
             }
 
-            return rObj;
+            return result;
         }
     }
 }

@@ -387,7 +387,7 @@ public sealed class ForwardService : IDisposable
 
         private static async Task Pump(System.IO.Stream from, System.IO.Stream to)
         {
-            var buffer = new byte[32 * 1024];
+            var buffer = new byte[ForwardStream.Piece];
             try
             {
                 int read;

@@ -25,8 +25,7 @@ namespace belmetro.server.Settings
         {
             var stats = ScorePassword(password);
 
-            (string, bool) r = ("Strength: " + stats.PasswordStrength.ToString() + (stats.MeetsRequirements ? "" : " - not accepted yet"), stats.MeetsRequirements);
-            return r;
+            return ("Strength: " + stats.PasswordStrength.ToString() + (stats.MeetsRequirements ? "" : " - not accepted yet"), stats.MeetsRequirements);
         }
 
         /// <summary>
@@ -133,10 +132,10 @@ namespace belmetro.server.Settings
             // often it appears. The runs include the non-ASCII tail, such as "zü".
             for (int i = 0; i < PASSWORD_CHARS_LCASE.Length - 2; i++)
             {
-                string s1 = PASSWORD_CHARS_LCASE.Substring(i, 3);
-                string s2 = new string(s1.Reverse().ToArray());
-                if (lowerPass.IndexOf(s1, StringComparison.Ordinal) != -1 ||
-                    lowerPass.IndexOf(s2, StringComparison.Ordinal) != -1)
+                string run = PASSWORD_CHARS_LCASE.Substring(i, 3);
+                string reversedRun = new string(run.Reverse().ToArray());
+                if (lowerPass.IndexOf(run, StringComparison.Ordinal) != -1 ||
+                    lowerPass.IndexOf(reversedRun, StringComparison.Ordinal) != -1)
                 {
                     passwordStats.SequentialLetters++;
                 }
@@ -145,22 +144,22 @@ namespace belmetro.server.Settings
             // Both layouts must stay the same length, because one index slices both strings.
             // Windows cross row ends, as in "påa". A run such as "jkl" is also counted by the
             // alphabet loop.
-            var seqqey1 = "qwertyuiopåasdfghjklöäzxcvbnm";
-            var seqqey2 = "qwertzuiopüasdfghjklöäyxcvbnm"; 
+            var qwertyKeys = "qwertyuiopåasdfghjklöäzxcvbnm";
+            var qwertzKeys = "qwertzuiopüasdfghjklöäyxcvbnm"; 
 
-            for (int i = 0; i < seqqey1.Length - 2; i++)
+            for (int i = 0; i < qwertyKeys.Length - 2; i++)
             {
 
-                string s11 = seqqey1.Substring(i, 3);
-                string s21 = new string(s11.Reverse().ToArray());
-                string s12 = seqqey2.Substring(i, 3);
-                string s22 = new string(s12.Reverse().ToArray());
+                string qwertyRun = qwertyKeys.Substring(i, 3);
+                string qwertyReversed = new string(qwertyRun.Reverse().ToArray());
+                string qwertzRun = qwertzKeys.Substring(i, 3);
+                string qwertzReversed = new string(qwertzRun.Reverse().ToArray());
 
 
-                if (lowerPass.IndexOf(s11, StringComparison.Ordinal) != -1 ||
-                    lowerPass.IndexOf(s21, StringComparison.Ordinal) != -1 ||
-                    lowerPass.IndexOf(s12, StringComparison.Ordinal) != -1 ||
-                    lowerPass.IndexOf(s22, StringComparison.Ordinal) != -1
+                if (lowerPass.IndexOf(qwertyRun, StringComparison.Ordinal) != -1 ||
+                    lowerPass.IndexOf(qwertyReversed, StringComparison.Ordinal) != -1 ||
+                    lowerPass.IndexOf(qwertzRun, StringComparison.Ordinal) != -1 ||
+                    lowerPass.IndexOf(qwertzReversed, StringComparison.Ordinal) != -1
                     )
                 {
                     passwordStats.SequentialLetters++;

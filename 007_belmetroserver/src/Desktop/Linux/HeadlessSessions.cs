@@ -54,12 +54,12 @@ public static class HeadlessSessions
         using var bus = DBusConnection.System();
         var count = 0;
         var locked = 0;
-        foreach (var (id, locked_) in Sessions(bus))
+        foreach (var (id, alreadyLocked) in Sessions(bus))
         {
             count++;
             // Sessions already locked are counted, not locked again; the Lock calls made here are
             // only confirmed by LockedHint on a later try.
-            if (locked_) { locked++; continue; }
+            if (alreadyLocked) { locked++; continue; }
             bus.Call(Login, id, $"{Login}.Session", "Lock", "", System.Array.Empty<object>());
         }
         return (count, locked);

@@ -138,8 +138,8 @@ public sealed partial class LinuxAgentDesktop : IBuiltInDesktop, IDisposable
             for (int i = agents.Count - 1; i >= 0; i--)
             {
                 // The agent at the screen; with desktop-user set only the login screen's.
-                if (sessions.TryGetValue(agents[i], out DesktopSessions greeter) && greeter.AtScreen
-                    && (desktopUser is null || greeter.Greeter)) return i;
+                if (sessions.TryGetValue(agents[i], out DesktopSessions session) && session.AtScreen
+                    && (desktopUser is null || session.Greeter)) return i;
             }
         }
         else if (desktopUser is null && agents.Count > 0)

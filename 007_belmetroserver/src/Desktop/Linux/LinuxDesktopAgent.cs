@@ -40,13 +40,13 @@ public static class LinuxDesktopAgent
         // The log is redirected before anything is written, so that the startup line and any error
         // below land in the file under launchd.
         if (OperatingSystem.IsMacOS()) LogToFile();
-        string? portal = null;
+        string? why = null;
         var kind = OperatingSystem.IsLinux()
-            ? LinuxDesktopSources.Describe(out portal)
+            ? LinuxDesktopSources.Describe(out why)
             : "macOS";
-        // Exit code 3 means this session has no desktop; on Linux portal holds the reason Describe
+        // Exit code 3 means this session has no desktop; on Linux why holds the reason Describe
         // gave.
-        if (kind is null) { Console.Error.WriteLine("error: " + portal); return 3; } // as the terminal agent
+        if (kind is null) { Console.Error.WriteLine("error: " + why); return 3; } // as the terminal agent
         using var desktop = ThisSession();
         TextWriter log = Console.Error;
         log.WriteLine($"Offering this session's desktop ({kind}) to the BelmeTro server at {socketPath ?? DesktopAgentProtocol.SocketPath()}.");
@@ -175,7 +175,7 @@ public static class LinuxDesktopAgent
     {
         using var control = await ConnectAsync(path, cancellationToken).ConfigureAwait(false);
         await DesktopAgentProtocol.WriteLineAsync(control,
-            "BELMETRO-DESKTOP 1 control " + Environment.MachineName.Replace(' ', '_'), cancellationToken).ConfigureAwait(false);
+            DesktopAgentProtocol.Hello + " control " + Environment.MachineName.Replace(' ', '_'), cancellationToken).ConfigureAwait(false);
         // Anything but "OK", including a closed connection (null), is treated as a refusal and
         // throws an IOException, so Run tries again after 5 seconds.
         var accepted = await DesktopAgentProtocol.ReadLineAsync(control, cancellationToken).ConfigureAwait(false);
@@ -225,7 +225,7 @@ public static class LinuxDesktopAgent
                     using (viewer)
                     using (var stream = await ConnectAsync(path, cancellationToken).ConfigureAwait(false))
                     {
-                        await DesktopAgentProtocol.WriteLineAsync(stream, "BELMETRO-DESKTOP 1 stream " + token, cancellationToken).ConfigureAwait(false);
+                        await DesktopAgentProtocol.WriteLineAsync(stream, DesktopAgentProtocol.Hello + " stream " + token, cancellationToken).ConfigureAwait(false);
                         // If the server does not accept the stream, the viewer and stream are
                         // disposed without relaying anything.
                         if (await DesktopAgentProtocol.ReadLineAsync(stream, cancellationToken).ConfigureAwait(false) != "OK") return;

@@ -37,7 +37,7 @@ internal static class MutterMonitors
             }
         }
         // {'layout-mode': 1}: the logical size is the mode size divided by the scale
-        bool substrate = state.Length > 3 && state[3] is Dictionary<object, object> options && options.TryGetValue("layout-mode", out object? layout) && layout is 1u;
+        bool logicalLayout = state.Length > 3 && state[3] is Dictionary<object, object> options && options.TryGetValue("layout-mode", out object? layout) && layout is 1u;
         var monitors = new List<DesktopMonitor>();
         foreach (object[] logical in (List<object>)state[2])
         {
@@ -61,7 +61,7 @@ internal static class MutterMonitors
             int width = size.Width, height = size.Height;
             // Example: a 3840x2160 mode at scale 2 in layout-mode 1 gives 1920x1080; without it
             // the size stays 3840x2160.
-            if (substrate && scale > 0)
+            if (logicalLayout && scale > 0)
             {
                 width = (int)Math.Round(width / scale);
                 height = (int)Math.Round(height / scale);

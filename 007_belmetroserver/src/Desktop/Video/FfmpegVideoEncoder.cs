@@ -59,10 +59,10 @@ public sealed partial class FfmpegVideoEncoder : IVideoEncoder
         _framesPerSecond = Math.Clamp(framesPerSecond, 1, 240);
         // Only HEVC on an encoder whose name lacks "nvenc" uses the 0..255 scale with 16 per step;
         // everything else uses 0..51 with 4 per step.
-        var matroska = codec == VideoCodec.Hevc && !encoder.Contains("nvenc", StringComparison.Ordinal);
+        var wideQualityScale = codec == VideoCodec.Hevc && !encoder.Contains("nvenc", StringComparison.Ordinal);
 
         // clamped above, the step floored at 0
-        _quality = Math.Min(matroska ? 255 : 51, quality + Math.Max(0, qualityStep) * (matroska ? 16 : 4));
+        _quality = Math.Min(wideQualityScale ? 255 : 51, quality + Math.Max(0, qualityStep) * (wideQualityScale ? 16 : 4));
         _y = new byte[width * height];
         _u = new byte[(width / 2) * (height / 2)];
         _v = new byte[(width / 2) * (height / 2)];

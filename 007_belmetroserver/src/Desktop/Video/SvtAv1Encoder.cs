@@ -316,9 +316,9 @@ public sealed class SvtAv1Encoder : IVideoEncoder
         Marshal.WriteInt32(_input, 0, HeaderSize);
         Marshal.WriteIntPtr(_input, 8, _io);
         // The whole 4:2:0 picture: 1280x720 gives 921600 + 2 x 230400 = 1382400 bytes.
-        var chroma = Width * Height * 3 / 2;
-        Marshal.WriteInt32(_input, 16, chroma);
-        Marshal.WriteInt32(_input, 20, chroma);
+        var pictureBytes = Width * Height * 3 / 2;
+        Marshal.WriteInt32(_input, 16, pictureBytes);
+        Marshal.WriteInt32(_input, 20, pictureBytes);
         Marshal.WriteInt64(_input, 56, _frame++);      // pts
         Marshal.WriteInt32(_input, 76, AnyPicture);    // pic_type: the encoder picks the frame type
 

@@ -96,8 +96,8 @@ public static partial class VideoEncoders
             skipped.Add("no FFmpeg (libavcodec) for a graphics card's encoders");
         if (Contains(viewerTakes, VideoCodec.Av1) && SvtAv1Encoder.Version == null)
             skipped.Add("no SVT-AV1 2.0 or later");
-        var tried2 = tried.Count > 0 ? "tried " + string.Join(", ", tried) + ": none started" : string.Empty;
-        why = string.Join("; ", new[] { tried2 }.Concat(skipped).Where(part => part.Length > 0));
+        var triedText = tried.Count > 0 ? "tried " + string.Join(", ", tried) + ": none started" : string.Empty;
+        why = string.Join("; ", new[] { triedText }.Concat(skipped).Where(part => part.Length > 0));
         // Reached when the viewer takes no codec this machine has any encoder for.
         if (why.Length == 0) why = "no encoder here for what the viewer decodes";
         return null;

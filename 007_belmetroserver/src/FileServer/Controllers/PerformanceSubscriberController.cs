@@ -121,13 +121,13 @@ public static class PerformanceSubscriberController
         {
             foreach (var sub in Subscribers)
             {
-                foreach (var tid in sub.Value)
+                foreach (var roundtripId in sub.Value)
                 {
                     // Subscriber keys are looked up only in the admin manager, so every key must
                     // be an admin session id; a key absent there throws and ends this broadcast,
                     // leaving the error to the timer callback's handler.
                     var session = _adminServerManager.Sessions[sub.Key];
-                    SendMessage(session.Channel(Services.Performance), null, tid, (int)PerformanceCommands.ServerTotals, totals);
+                    SendMessage(session.Channel(Services.Performance), null, roundtripId, (int)PerformanceCommands.ServerTotals, totals);
                 }
             }
         }
@@ -162,10 +162,10 @@ public static class PerformanceSubscriberController
         {
             foreach (var sub in Subscribers)
             {
-                foreach (var tid in sub.Value)
+                foreach (var roundtripId in sub.Value)
                 {
                     var session = _adminServerManager.Sessions[sub.Key];
-                    SendMessage(session.Channel(Services.Performance), null, tid,
+                    SendMessage(session.Channel(Services.Performance), null, roundtripId,
                         (int)PerformanceCommands.SessionTotals, perSession);
                 }
             }
@@ -257,10 +257,10 @@ public static class PerformanceSubscriberController
 
             foreach (var sub in Subscribers)
             {
-                foreach (var tid in sub.Value)
+                foreach (var roundtripId in sub.Value)
                 {
                     var session = _adminServerManager.Sessions[sub.Key];
-                    SendMessage(session.Channel(Services.Performance), null, tid, (int)PerformanceCommands.SessionRemoved, sessionId);
+                    SendMessage(session.Channel(Services.Performance), null, roundtripId, (int)PerformanceCommands.SessionRemoved, sessionId);
                 }
             }
         }
@@ -283,10 +283,10 @@ public static class PerformanceSubscriberController
 
             foreach (var sub in Subscribers)
             {
-                foreach (var tid in sub.Value)
+                foreach (var roundtripId in sub.Value)
                 {
                     var session = _adminServerManager.Sessions[sub.Key];
-                    SendMessage(session.Channel(Services.Performance), null, tid, (int)PerformanceCommands.SessionAdded, u);
+                    SendMessage(session.Channel(Services.Performance), null, roundtripId, (int)PerformanceCommands.SessionAdded, u);
                 }
             }
         }
@@ -308,10 +308,10 @@ public static class PerformanceSubscriberController
 
             foreach (var sub in Subscribers)
             {
-                foreach (var tid in sub.Value)
+                foreach (var roundtripId in sub.Value)
                 {
                     var session = _adminServerManager.Sessions[sub.Key];
-                    SendMessage(session.Channel(Services.Performance), null, tid, (int)PerformanceCommands.SessionUpdate, u);
+                    SendMessage(session.Channel(Services.Performance), null, roundtripId, (int)PerformanceCommands.SessionUpdate, u);
                 }
             }
         }

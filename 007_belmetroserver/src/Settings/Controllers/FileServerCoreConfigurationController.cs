@@ -75,12 +75,12 @@ namespace belmetro.server.Settings.Controllers
             {
                 return "sessions per user must be between 0 (no limit) and 1000";
             }
-            if (c.MaxConnectionsPerSession < 0 || c.MaxConnectionsPerSession > 10)
+            if (c.MaxConnectionsPerSession < 0 || c.MaxConnectionsPerSession > Globals.MaxConnectionsPerSession)
             {
                 return "connections per session must be between 0 (the most) and 10";
             }
             // 0 means "the default".
-            if (c.LogFolderLimitMb != 0 && (c.LogFolderLimitMb < 100
+            if (c.LogFolderLimitMb != 0 && (c.LogFolderLimitMb < FileServerCoreConfiguration.MinLogFolderLimitMb
                 || c.LogFolderLimitMb > 10000000))
             {
                 return "the log folder limit must be 0 (the default, 1024 MB) or between 100 MB and 10,000,000 MB";
@@ -278,7 +278,7 @@ namespace belmetro.server.Settings.Controllers
                     DefaultUlSpeedLimit = 10,
                     MaxSessionsPerUser = 3,
                     MaxConnectionsPerSession = 0,
-                    LogFolderLimitMb = 1024
+                    LogFolderLimitMb = FileServerCoreConfiguration.DefaultLogFolderLimitMb
                 };
 
                 FileDal.SaveFileServerCoreConfiguration(configuration);
@@ -497,9 +497,9 @@ namespace belmetro.server.Settings.Controllers
                     break;
                 case AdminCommands.DeleteUserShare:
                     {
-                        UserShareReference request2 = Deserialize<UserShareReference>(msg.Data);
-                        UserController.DeleteUserShare(request2.UserId, request2.FileShareId);
-                        Broadcast(AdminCommands.DeleteUserShare, request2);
+                        UserShareReference request = Deserialize<UserShareReference>(msg.Data);
+                        UserController.DeleteUserShare(request.UserId, request.FileShareId);
+                        Broadcast(AdminCommands.DeleteUserShare, request);
                     }
                     break;
                 case AdminCommands.UpdateUserShare:
@@ -511,23 +511,23 @@ namespace belmetro.server.Settings.Controllers
                     break;
                 case AdminCommands.UpdateDefaultUserShare:
                     {
-                        UserShareReference request3 = Deserialize<UserShareReference>(msg.Data);
-                        UserController.UpdateDefaultUserShare(request3.UserId, request3.FileShareId);
-                        Broadcast(AdminCommands.UpdateDefaultUserShare, request3);
+                        UserShareReference request = Deserialize<UserShareReference>(msg.Data);
+                        UserController.UpdateDefaultUserShare(request.UserId, request.FileShareId);
+                        Broadcast(AdminCommands.UpdateDefaultUserShare, request);
                     }
                     break;
                 case AdminCommands.UpdateUserQuota:
                     {
-                        UserQuotaSettings request4 = Deserialize<UserQuotaSettings>(msg.Data);
-                        UserController.UpdateUserQuotaSettings(request4);
-                        Broadcast(AdminCommands.UpdateUserQuota, request4);
+                        UserQuotaSettings request = Deserialize<UserQuotaSettings>(msg.Data);
+                        UserController.UpdateUserQuotaSettings(request);
+                        Broadcast(AdminCommands.UpdateUserQuota, request);
                     }
                     break;
                 case AdminCommands.UpdateUserSpeedSettings:
                     {
-                        UserSpeedLimitSettings request5 = Deserialize<UserSpeedLimitSettings>(msg.Data);
-                        UserController.UpdateUserSpeedSettings(request5);
-                        Broadcast(AdminCommands.UpdateUserSpeedSettings, request5);
+                        UserSpeedLimitSettings request = Deserialize<UserSpeedLimitSettings>(msg.Data);
+                        UserController.UpdateUserSpeedSettings(request);
+                        Broadcast(AdminCommands.UpdateUserSpeedSettings, request);
                     }
                     break;
                 case AdminCommands.UpdateUserPicture:
@@ -540,12 +540,12 @@ namespace belmetro.server.Settings.Controllers
                 case AdminCommands.GetUserPicture:
                     {
                         var userId = Deserialize<Guid>(msg.Data);
-                        UserPicture user = new UserPicture
+                        UserPicture picture = new UserPicture
                         {
                             UserId = userId,
                             Picture = UserController.LoadPicture(userId)
                         };
-                        SendMessage(channel, null, msg.ClientRoundtripId, (uint)AdminCommands.GetUserPicture, user);
+                        SendMessage(channel, null, msg.ClientRoundtripId, (uint)AdminCommands.GetUserPicture, picture);
                     }
                     break;
                 case AdminCommands.UpdateUserSharePicture:
@@ -568,9 +568,9 @@ namespace belmetro.server.Settings.Controllers
                     break;
                 case AdminCommands.UpdateUserIpFilters:
                     {
-                        UserIpFilters request6 = Deserialize<UserIpFilters>(msg.Data);
-                        UserController.UpdateUserIpFilters(request6.UserId, request6.Filters);
-                        Broadcast(AdminCommands.UpdateUserIpFilters, request6);
+                        UserIpFilters request = Deserialize<UserIpFilters>(msg.Data);
+                        UserController.UpdateUserIpFilters(request.UserId, request.Filters);
+                        Broadcast(AdminCommands.UpdateUserIpFilters, request);
                     }
                     break;
                 case AdminCommands.UnlockUser:
@@ -598,22 +598,22 @@ namespace belmetro.server.Settings.Controllers
                         // ones, then the desktop user, then the plain ranges inside
                         // UpdateFileServerCoreConfiguration; any of them throws and nothing is
                         // written or broadcast.
-                        FileServerCoreConfiguration settings1 = Deserialize<FileServerCoreConfiguration>(msg.Data);
+                        FileServerCoreConfiguration incoming = Deserialize<FileServerCoreConfiguration>(msg.Data);
                         // Settings that are only set on the server itself may not change here.
-                        string localOnly = LocalOnlyRefusal(settings1, LoadFileServerCoreConfiguration());
+                        string localOnly = LocalOnlyRefusal(incoming, LoadFileServerCoreConfiguration());
                         if (localOnly is not null)
                         {
                             throw new InvalidOperationException(localOnly);
                         }
-                        string desktopUserProblem = DesktopUserProblem(settings1.DesktopUser);
+                        string desktopUserProblem = DesktopUserProblem(incoming.DesktopUser);
                         if (desktopUserProblem is not null)
                         {
                             throw new InvalidOperationException(desktopUserProblem);
                         }
-                        UpdateFileServerCoreConfiguration(settings1);
+                        UpdateFileServerCoreConfiguration(incoming);
                         // Only settings that passed every check are broadcast, so editors never
                         // see a refused configuration.
-                        Broadcast(AdminCommands.UpdateFileServerCoreSettings, settings1);
+                        Broadcast(AdminCommands.UpdateFileServerCoreSettings, incoming);
                     }
                     break;
                 case AdminCommands.UpdateFileServerPrivateShareRootPath:

@@ -50,7 +50,7 @@ namespace belmetro.server.Settings.Controllers
             var coreConfig = FileServerCoreConfigurationController.LoadFileServerCoreConfiguration();
             var now = DateTime.Now;
 
-            var fs = new FileServerUser
+            var user = new FileServerUser
             {
                  Username = userName,
                  UserId = Guid.NewGuid(),
@@ -98,22 +98,22 @@ namespace belmetro.server.Settings.Controllers
 
             // The private share path is relative to the data root placeholder, so a user "bob"
             // gets "[UserShares]\bob".
-            if (fs.HasUserShare)
+            if (user.HasUserShare)
             {
                 FileShare privateShare = new FileShare();
-                privateShare.Name = $"Share {fs.FileShareList.Count}";
+                privateShare.Name = $"Share {user.FileShareList.Count}";
                 privateShare.IsPrivateShare = false;
-                privateShare.UserId = fs.UserId;
+                privateShare.UserId = user.UserId;
                 privateShare.ShareId = Guid.NewGuid();
                 privateShare.CreatedDate = now;
                 privateShare.UpdateDate = now;
                 privateShare.IsPathValid = true;
                 privateShare.IsPrivateShare = true;
-                privateShare.Name = $"{fs.Username}'s share";
-                privateShare.Path = $@"[UserShares]\{fs.Username}";
+                privateShare.Name = $"{user.Username}'s share";
+                privateShare.Path = $@"[UserShares]\{user.Username}";
 
                 //This needs to be relative to the Data Root
-                fs.FileShareList.Add(privateShare);
+                user.FileShareList.Add(privateShare);
             }
 
             var userList = FileDal.LoadUserSettings();
@@ -123,9 +123,9 @@ namespace belmetro.server.Settings.Controllers
             if (userList.Any(u => u.Username?.ToLower() == userName.ToLower()))
                 throw new Exception("A user with the name " + userName + " already exists");
 
-            userList.Add(fs);
+            userList.Add(user);
             FileDal.SaveUserSettings(userList);
-            return fs;
+            return user;
         }
 
         public static UserResponse RenameUser(Guid userId, string newUserName)
@@ -307,7 +307,7 @@ namespace belmetro.server.Settings.Controllers
                 return response;
             }
 
-            StoreHash(user, PasswordHasher.HashPassword(password, 600000, 32));
+            StoreHash(user, PasswordHasher.HashPassword(password, PasswordHasher.CurrentIterations, 32));
             user.HasPassword = true;
             user.PasswordUpdatedDate = DateTime.Now;
             // An administrator setting a password chooses whether the user must change it.
@@ -383,7 +383,7 @@ namespace belmetro.server.Settings.Controllers
             if (string.Equals(newPassword, username, StringComparison.OrdinalIgnoreCase))
                 return PasswordChange.Refused("The new password cannot be your user name");
 
-            StoreHash(user, PasswordHasher.HashPassword(newPassword, 600000, 32));
+            StoreHash(user, PasswordHasher.HashPassword(newPassword, PasswordHasher.CurrentIterations, 32));
             user.HasPassword = true;
             user.PasswordUpdatedDate = DateTime.Now;
             user.MustChangePassword = false;
@@ -430,7 +430,7 @@ namespace belmetro.server.Settings.Controllers
                 // The rehash reuses the plain password of this login, which is the only moment it
                 // is at hand. It is saved in the same list that was loaded, so other users'
                 // records are written back as they were read.
-                StoreHash(user!, PasswordHasher.HashPassword(password, 600000, 32));
+                StoreHash(user!, PasswordHasher.HashPassword(password, PasswordHasher.CurrentIterations, 32));
                 FileDal.SaveUserSettings(userList);
             }
             return true;
@@ -865,8 +865,8 @@ namespace belmetro.server.Settings.Controllers
                     }
                 }
 
-                for (int i1 = 0; i1 < user.FileShareList.Count; i1++)
-                    user.FileShareList[i1].DisplayOrder = i1 + 1;
+                for (int i = 0; i < user.FileShareList.Count; i++)
+                    user.FileShareList[i].DisplayOrder = i + 1;
             }
 
             FileDal.SaveUserSettings(userList);

@@ -347,9 +347,7 @@ namespace belmetro.server.Settings.DAL
                 string jsonString = Encoding.UTF8.GetString(data);
                 try
                 {
-                    Models.FileServerCoreConfiguration? settings = JsonConvert.DeserializeObject<Settings.Models.FileServerCoreConfiguration>(jsonString);
-
-                    return settings;
+                    return JsonConvert.DeserializeObject<Settings.Models.FileServerCoreConfiguration>(jsonString);
                 }
                 catch
                 {

@@ -15,7 +15,7 @@ namespace belmetro.server.FileServer;
 /// tree) of folders only. Folders holding the server's own data are never reported.
 /// </para>
 /// </summary>
-public static class ServerFileSystemWatcher2
+public static class ServerFileSystemWatcher
 {
     private sealed class Subscription
     {
