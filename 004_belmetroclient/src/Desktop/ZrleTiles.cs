@@ -60,10 +60,10 @@ public sealed class ZrleTiles
     {
         int Subencoding = Byte();
         int Count = tw * th;
-        // Views the byte framebuffer as 32 bit pixels, so Crumbs is the stride in pixels rather
+        // Views the byte framebuffer as 32 bit pixels, so PixelStride is the stride in pixels rather
         // than bytes.
         Span<uint> Screen = MemoryMarshal.Cast<byte, uint>(_screen.AsSpan());
-        int Crumbs = _stride / 4;
+        int PixelStride = _stride / 4;
 
         if (Subencoding == 0)
         {
@@ -72,13 +72,13 @@ public sealed class ZrleTiles
 
             for (int Row = 0; Row < th; Row++)
             {
-                Span<uint> Into = Screen.Slice((ty + Row) * Crumbs + tx, tw);
-                int Crumb = 0;
+                Span<uint> RowPixels = Screen.Slice((ty + Row) * PixelStride + tx, tw);
+                int Column = 0;
 
-                while (Crumb < tw)
+                while (Column < tw)
                 {
-                    Into[Crumb] = Pixel(_at);
-                    Crumb++;
+                    RowPixels[Column] = Pixel(_at);
+                    Column++;
                     _at += 3;
                 }
             }
@@ -90,36 +90,36 @@ public sealed class ZrleTiles
             _at += 3;
 
             for (int Row = 0; Row < th; Row++)
-                Screen.Slice((ty + Row) * Crumbs + tx, tw).Fill(Colour);
+                Screen.Slice((ty + Row) * PixelStride + tx, tw).Fill(Colour);
         }
         else if (Subencoding <= 16)
         {
             ReadPalette(Subencoding);
             // 2 colours take 1 bit, 3 or 4 take 2 bits, and 5 to 16 take 4 bits.
-            int Width = Subencoding == 2 ? 1 : Subencoding <= 4 ? 2 : 4;
-            int Mask = (1 << Width) - 1;
+            int BitsPerIndex = Subencoding == 2 ? 1 : Subencoding <= 4 ? 2 : 4;
+            int Mask = (1 << BitsPerIndex) - 1;
             // Each row is padded to a whole byte: tw = 10 at 2 bits is 20 bits, so 3 bytes.
-            int RowLength = (tw * Width + 7) / 8;
+            int RowLength = (tw * BitsPerIndex + 7) / 8;
             Need(RowLength * th);
 
             for (int Row = 0; Row < th; Row++)
             {
                 int At = _at + Row * RowLength;
-                Span<uint> Across = Screen.Slice((ty + Row) * Crumbs + tx, tw);
+                Span<uint> RowPixels = Screen.Slice((ty + Row) * PixelStride + tx, tw);
 
                 for (int Column = 0; Column < tw; Column++)
                 {
-                    int Crumb = Column * Width;
-                    // Indices are packed from the high bit down: with 2 bits and Crumb % 8 = 2,
+                    int Bit = Column * BitsPerIndex;
+                    // Indices are packed from the high bit down: with 2 bits and Bit % 8 = 2,
                     // the shift is 4.
-                    int Index = (_data[At + Crumb / 8] >> (8 - Width - (Crumb % 8))) & Mask;
+                    int Index = (_data[At + Bit / 8] >> (8 - BitsPerIndex - (Bit % 8))) & Mask;
 
                     // A 3 colour palette still allows index 3 in its 2 bits, and an index past the
                     // palette would otherwise paint a colour left from an earlier tile.
                     if (Index >= Subencoding)
                         throw new DesktopProtocolException("The server's desktop sent a colour its palette does not have");
 
-                    Across[Column] = _palette[Index];
+                    RowPixels[Column] = _palette[Index];
                 }
             }
 
@@ -138,7 +138,7 @@ public sealed class ZrleTiles
                 _at += 3;
                 int Length = Run(Count - At);
 
-                Fill(Screen, Crumbs, tx, ty, tw, At, Length, Colour);
+                Fill(Screen, PixelStride, tx, ty, tw, At, Length, Colour);
                 At += Length;
             }
         }
@@ -151,20 +151,20 @@ public sealed class ZrleTiles
 
             while (At < Count)
             {
-                int What = Byte();
+                int Index = Byte();
                 int Length = 1;
 
                 // A set high bit marks a run; without it the index paints a single pixel.
-                if ((What & 0x80) != 0)
+                if ((Index & 0x80) != 0)
                 {
-                    What &= 0x7F;
+                    Index &= 0x7F;
                     Length = Run(Count - At);
                 }
 
-                if (What >= Size)
+                if (Index >= Size)
                     throw new DesktopProtocolException("The server's desktop sent a colour its palette does not have");
 
-                Fill(Screen, Crumbs, tx, ty, tw, At, Length, _palette[What]);
+                Fill(Screen, PixelStride, tx, ty, tw, At, Length, _palette[Index]);
                 At += Length;
             }
         }
@@ -200,18 +200,18 @@ public sealed class ZrleTiles
     {
         // Lengths are stored less one: bytes 255 then 4 make 1 + 255 + 4 = 260.
         int Run = 1;
-        int What;
+        int LengthByte;
 
         do
         {
-            What = Byte();
-            Run += What;
+            LengthByte = Byte();
+            Run += LengthByte;
 
             // Checked inside the loop, so a long chain of 255s stops once it passes the tile.
             if (Run > left)
                 throw new DesktopProtocolException("The server's desktop sent a run longer than its tile");
         }
-        while (What == 255);
+        while (LengthByte == 255);
 
         return Run;
     }

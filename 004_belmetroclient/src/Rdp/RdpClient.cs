@@ -40,9 +40,9 @@ public sealed class RdpClient : IRemoteDesktop, IDisposable, IDesktopStats
     /// <summary>
     /// TLS, CredSSP, and CredSSP with early user authorization
     /// </summary>
-    private const uint RequestedProtocols = 1 | 2 | 8;
+    private const uint RequestedProtocols = X224.ProtocolSsl | X224.ProtocolHybrid | X224.ProtocolHybridEx;
     private const string RedirectRefusal = "The server redirected the connection to another host (a connection broker), which this client does not follow: connect to that host directly";
-    private const int ChannelChunk = 1600;
+    private const int ChannelChunk = Capabilities.ChannelChunkLength;
     private const uint ChannelFlagFirst = 1u;
     private const uint ChannelFlagLast = 2u;
     private const int BatchSize = 16384;
@@ -53,7 +53,7 @@ public sealed class RdpClient : IRemoteDesktop, IDisposable, IDesktopStats
 
     private static readonly byte[] MoveMarker = new byte[0];
     /// <summary>The local button bit and the fast-path flag for it: left, middle, right.</summary>
-    private static readonly (int Bit, int Flag)[] PointerButtons = { (1, 0x1000), (2, 0x4000), (4, 0x2000) };
+    private static readonly (int Bit, int Flag)[] PointerButtons = { (1, FastPath.PointerLeft), (2, FastPath.PointerMiddle), (4, FastPath.PointerRight) };
     private static readonly bool Tracing = Environment.GetEnvironmentVariable("BELMETRO_RDP_TRACE") == "1";
 
     private readonly Stream transport;
@@ -93,10 +93,10 @@ public sealed class RdpClient : IRemoteDesktop, IDisposable, IDesktopStats
     private readonly Channel<byte[]> outgoing = Channel.CreateUnbounded<byte[]>(new UnboundedChannelOptions { SingleReader = true });
     private readonly CancellationTokenSource stop = new();
     private readonly FastPath.Reassembler reassembly = new();
-    private readonly PointerCache pointers = new(25);
+    private readonly PointerCache pointers = new(Capabilities.PointerCacheSize);
     private readonly SemaphoreSlim writeLock = new(1, 1);
     private string serverName = string.Empty;
-    private ushort ioChannel = 1003;
+    private ushort ioChannel = Mcs.DefaultIoChannel;
     private byte[] pixels = Array.Empty<byte>();
     private byte[] clipIn = Array.Empty<byte>();
     private readonly object clipboardLock = new();
@@ -231,7 +231,7 @@ public sealed class RdpClient : IRemoteDesktop, IDisposable, IDesktopStats
         {
             // Only selected protocol 8 (HYBRID_EX) is followed by the 4-byte early user
             // authorization result.
-            await AuthenticateNlaAsync(tls, certificate, targetHost, selected == 8, cancellationToken).ConfigureAwait(false);
+            await AuthenticateNlaAsync(tls, certificate, targetHost, selected == X224.ProtocolHybridEx, cancellationToken).ConfigureAwait(false);
 
             // The identity is remembered only once NLA has succeeded with it
             if (accepted is not null)
@@ -267,13 +267,13 @@ public sealed class RdpClient : IRemoteDesktop, IDisposable, IDesktopStats
         if (!negotiation.IsEmpty) { throw new RdpException("The server sent data before TLS started"); }
 
         var selected = X224.ConnectionConfirm(frame.Body.Span);
-        if (selected != 1 && selected != 2 && selected != 8) // TLS, CredSSP, CredSSP with early user authorization
+        if (selected != X224.ProtocolSsl && selected != X224.ProtocolHybrid && selected != X224.ProtocolHybridEx) // TLS, CredSSP, CredSSP with early user authorization
         {
-            throw new RdpException(selected == 0
+            throw new RdpException(selected == X224.ProtocolRdp
                 ? "The server only speaks the old standard RDP security, without TLS. Turn on TLS or NLA on the server."
                 : $"The server chose a security protocol this client did not offer ({selected})");
         }
-        var nla = selected is 2 or 8;
+        var nla = selected is X224.ProtocolHybrid or X224.ProtocolHybridEx;
         Trace($"selected protocol {selected}, nla={nla}");
 
         // An identity remembered from a server that used NLA is not given up because this one does not
@@ -532,15 +532,15 @@ public sealed class RdpClient : IRemoteDesktop, IDisposable, IDesktopStats
             {
                 var flags = SecurityHeader.Read(data.Span, out var payload);
                 Trace($"activation: channel {channel}, {data.Length} bytes, flags=0x{flags:X4}");
-                if ((flags & 0x0080) != 0) // licensing PDU
+                if ((flags & SecurityHeader.LicensePkt) != 0) // licensing PDU
                 {
                     this.licensing ??= new Licensing(this.credentials.User, Environment.MachineName);
                     this.licensingDone = this.licensing.Handle(payload, out var reply);
 
                     if (reply is not null)
                     {
-                        var writer = new PduWriter(reply.Length + 4);
-                        SecurityHeader.Write(writer, 0x0080);
+                        var writer = new PduWriter(reply.Length + SecurityHeader.Length);
+                        SecurityHeader.Write(writer, SecurityHeader.LicensePkt);
                         writer.Bytes(reply);
                         await SendChannelAsync(this.ioChannel, writer.Written, cancellationToken).ConfigureAwait(false);
                     }
@@ -583,8 +583,8 @@ public sealed class RdpClient : IRemoteDesktop, IDisposable, IDesktopStats
         var confirm = Capabilities.ConfirmActive(this.shareId, caps.Width, caps.Height, this.keyboardLayout);
         await SendChannelAsync(this.ioChannel, ShareControl.Control(PduType.ConfirmActive, this.userChannel, confirm), cancellationToken).ConfigureAwait(false);
         await SendDataAsync(DataPduType.Synchronize, ClientInfo.Synchronize(this.ioChannel), cancellationToken).ConfigureAwait(false);
-        await SendDataAsync(DataPduType.Control, ClientInfo.Control(4), cancellationToken).ConfigureAwait(false); // cooperate
-        await SendDataAsync(DataPduType.Control, ClientInfo.Control(1), cancellationToken).ConfigureAwait(false); // request control
+        await SendDataAsync(DataPduType.Control, ClientInfo.Control(ClientInfo.ControlCooperate), cancellationToken).ConfigureAwait(false); // cooperate
+        await SendDataAsync(DataPduType.Control, ClientInfo.Control(ClientInfo.ControlRequest), cancellationToken).ConfigureAwait(false); // request control
         await SendDataAsync(DataPduType.FontList, ClientInfo.FontList(), cancellationToken).ConfigureAwait(false);
         await SendDataAsync(DataPduType.SuppressOutput, SuppressOutput(caps.Width, caps.Height), cancellationToken).ConfigureAwait(false);
         await SendDataAsync(DataPduType.RefreshRect, RefreshRect(caps.Width, caps.Height), cancellationToken).ConfigureAwait(false);
@@ -628,8 +628,7 @@ public sealed class RdpClient : IRemoteDesktop, IDisposable, IDesktopStats
                 var frame = await this.reader!.ReadAsync(this.stop.Token).ConfigureAwait(false);
                 if (frame.FastPath)
                 {
-                    var body = frame.Body;
-                    HandleFastPath(body.Span);
+                    HandleFastPath(frame.Body.Span);
                 }
                 else
                 {
@@ -682,7 +681,7 @@ public sealed class RdpClient : IRemoteDesktop, IDisposable, IDesktopStats
     {
         switch (update.Code)
         {
-            case 1: // bitmap
+            case FastPath.UpdateBitmap: // bitmap
                 {
                     var r = new PduReader(update.Body, "a bitmap update");
                     if (r.U16() != 1)
@@ -693,34 +692,34 @@ public sealed class RdpClient : IRemoteDesktop, IDisposable, IDesktopStats
                     ApplyBitmap(r.Rest);
                 }
                 break;
-            case 12: // large pointer
+            case FastPath.UpdateLargePointer: // large pointer
                 {
                     var r = new PduReader(update.Body, "a large pointer");
                     CursorChanged?.Invoke(this.pointers.Large(ref r));
                 }
                 break;
-            case 9: // colour pointer
+            case FastPath.UpdatePointerColor: // colour pointer
                 {
                     var r = new PduReader(update.Body, "a colour pointer");
                     CursorChanged?.Invoke(this.pointers.Color(ref r));
                 }
                 break;
-            case 11: // new pointer
+            case FastPath.UpdatePointerNew: // new pointer
                 {
                     var r = new PduReader(update.Body, "a pointer");
                     CursorChanged?.Invoke(this.pointers.New(ref r));
                 }
                 break;
-            case 10: // cached pointer
+            case FastPath.UpdatePointerCached: // cached pointer
                 {
                     var r = new PduReader(update.Body, "a cached pointer");
                     CursorChanged?.Invoke(this.pointers.Cached(r.U16()));
                 }
                 break;
-            case 5: // hidden pointer
+            case FastPath.UpdatePointerHidden: // hidden pointer
                 CursorChanged?.Invoke(null);
                 break;
-            case 6: // default pointer
+            case FastPath.UpdatePointerDefault: // default pointer
                 CursorChanged?.Invoke(RemoteCursor.DefaultArrow);
                 break;
         }
@@ -737,14 +736,14 @@ public sealed class RdpClient : IRemoteDesktop, IDisposable, IDesktopStats
         var pdu = data.Span;
         if (this.headerOnShare)
         {
-            if (pdu.Length < 4)
+            if (pdu.Length < SecurityHeader.Length)
             {
                 // A PDU too short to hold the security header is skipped instead of throwing, and
                 // the session carries on.
                 return; // too short to hold a security header
             }
 
-            pdu = pdu[4..];
+            pdu = pdu[SecurityHeader.Length..];
         }
         if (!ShareControl.TryRead(pdu, out var controlPdu))
         {
@@ -934,7 +933,7 @@ public sealed class RdpClient : IRemoteDesktop, IDisposable, IDesktopStats
         Interlocked.Exchange(ref this.move, ((long)x << 32) | (uint)y);
         var events = new PduWriter(16);
         byte count = 0;
-        FastPath.Mouse(events, 0x0800, x, y); // move
+        FastPath.Mouse(events, FastPath.PointerMove, x, y); // move
         count++;
         foreach (var (bit, flag) in PointerButtons)
         {
@@ -942,7 +941,7 @@ public sealed class RdpClient : IRemoteDesktop, IDisposable, IDesktopStats
             {
                 // Each button event carries the move position, and the move event comes first, so
                 // a press lands where the pointer now is.
-                FastPath.Mouse(events, flag | ((buttons & bit) != 0 ? 0x8000 : 0), x, y); // 0x8000: pressed
+                FastPath.Mouse(events, flag | ((buttons & bit) != 0 ? FastPath.PointerDown : 0), x, y); // 0x8000: pressed
                 count++;
             }
         }
@@ -957,7 +956,7 @@ public sealed class RdpClient : IRemoteDesktop, IDisposable, IDesktopStats
         // 0x100, which makes 0x188.
         var flags = up ? 0x0078 : 0x0188; // 120, or -120 with the negative bit
         var events = new PduWriter(8);
-        FastPath.Mouse(events, 0x0200 | flags, x, y); // wheel
+        FastPath.Mouse(events, FastPath.PointerWheel | flags, x, y); // wheel
         SendInput(events, 1);
     }
 
@@ -1139,7 +1138,7 @@ public sealed class RdpClient : IRemoteDesktop, IDisposable, IDesktopStats
     private void HandleAudioChannel(ReadOnlySpan<byte> payload)
     {
         // Sound PDUs are limited to a little over 4 MB.
-        if (!Reassemble(payload, ref this.audioIn, ref this.audioInLength, ref this.audioDiscarding, 4 * 1024 * 1024 + 64, out var complete) || !complete)
+        if (!Reassemble(payload, ref this.audioIn, ref this.audioInLength, ref this.audioDiscarding, Rdpsnd.MaxMessageBytes, out var complete) || !complete)
         {
             return;
         }
@@ -1318,7 +1317,7 @@ public sealed class RdpClient : IRemoteDesktop, IDisposable, IDesktopStats
 
         this.moveSent = position;
         var events = new PduWriter(8);
-        FastPath.Mouse(events, 0x0800, (int)(position >> 32), (int)position); // move
+        FastPath.Mouse(events, FastPath.PointerMove, (int)(position >> 32), (int)position); // move
         return FastPath.InputPdu(events.Written, 1);
     }
 
@@ -1429,8 +1428,8 @@ public sealed class RdpClient : IRemoteDesktop, IDisposable, IDesktopStats
     {
         // The offset of the MCS payload is worked out as the frame length minus the length of the
         // X.224 payload.
-        var mcsLength = frame.Body.Length - X224.DataPayload(frame.Body.Span).Length; // the bytes in front of the MCS payload
-        return Mcs.SendDataIndication(frame.Body, mcsLength);
+        var mcsOffset = frame.Body.Length - X224.DataPayload(frame.Body.Span).Length; // the bytes in front of the MCS payload
+        return Mcs.SendDataIndication(frame.Body, mcsOffset);
     }
 
     #endregion

@@ -54,7 +54,7 @@ public sealed class RemoteFileSystem : IMessageReceiver, IDisposable
 
     public void ReceiveMessage(Message msg)
     {
-        var id = (Commands)(int)msg.CommandId;
+        var id = (Commands)msg.CommandId;
         TaskCompletionSource<Message>? waiting;
         long reference;
         lock (_lock)
@@ -220,7 +220,7 @@ public sealed class RemoteFileSystem : IMessageReceiver, IDisposable
             var reply = await waiting.Task;
 
             // A refusal comes back in place of the answer.
-            return (Commands)(int)reply.CommandId switch
+            return (Commands)reply.CommandId switch
             {
                 Commands.BadPath =>
                     throw new RemoteOperationException(RefusalOf(reply)?.Reason ?? "The server refused the path."),
@@ -255,7 +255,7 @@ public sealed class RemoteFileSystem : IMessageReceiver, IDisposable
     {
         try
         {
-            switch ((Commands)(int)msg.CommandId)
+            switch ((Commands)msg.CommandId)
             {
                 case Commands.BadPath:
                 case Commands.NotAllowedShareIsReadOnly:

@@ -238,7 +238,7 @@ internal sealed class PlayerProcessSink : IAudioSink
 		// A delay budget, in the two shapes these players understand: milliseconds for
 		// pacat, and microseconds of buffer for aplay.
 		string[] latency = _latencyMs is { } ms ? ["--latency-msec", ms.ToString(System.Globalization.CultureInfo.InvariantCulture)] : [];
-		string[] buffer = _latencyMs is { } ms2 ? ["--buffer-time", (ms2 * 1000).ToString(System.Globalization.CultureInfo.InvariantCulture)] : [];
+		string[] buffer = _latencyMs is { } bufferMs ? ["--buffer-time", (bufferMs * 1000).ToString(System.Globalization.CultureInfo.InvariantCulture)] : [];
 
 		_player = TryStart("pacat",
 				       ["--playback", "--format", format.BitsPerSample == 8 ? "u8" : "s16le",
@@ -518,7 +518,7 @@ internal sealed class PulseSimpleSink : IAudioSink
 				// ulong.MaxValue is the failure value here, and a failed query leaves the previous
 				// measurement in place.
 				if (pa_simple_get_latency(_stream, out _) is var latency and not ulong.MaxValue)
-					Volatile.Write(ref _delay, Tuple.Create((double)latency, (long)Environment.TickCount64));
+					Volatile.Write(ref _delay, Tuple.Create((double)latency, Environment.TickCount64));
 			}
 		}
 	}

@@ -175,11 +175,11 @@ internal sealed class Rdpsnd
 
 			// The only formats this client plays are uncompressed 8- or 16-bit PCM, mono or
 			// stereo, at a rate it can output.
-			bool pcm16 = tag == WaveFormatPcm
+			bool playable = tag == WaveFormatPcm
 				&& channels is >= 1 and <= 2
 				&& bits is 8 or 16
 				&& sampleRate is >= 8000 and <= 192_000;
-			if (pcm16)
+			if (playable)
 			{
 				formats.Add(new AudioFormat(channels, sampleRate, bits));
 				// The raw bytes are echoed back unchanged, so the reply's format numbers line up

@@ -170,20 +170,20 @@ internal sealed class Licensing
         answer.U16(0x0003);
         answer.U16(decrypted.Length);
         answer.Bytes(decrypted);
-        var encryptedChallenge = answer.ToArray();
+        var responseData = answer.ToArray();
 
         // Built once and reused, so every response in a session sends the same 20-byte id.
         _hardwareId ??= HardwareId(_machine);
-        var toSign = new byte[encryptedChallenge.Length + _hardwareId.Length];
-        encryptedChallenge.CopyTo(toSign, 0);
-        _hardwareId.CopyTo(toSign, encryptedChallenge.Length);
+        var toSign = new byte[responseData.Length + _hardwareId.Length];
+        responseData.CopyTo(toSign, 0);
+        _hardwareId.CopyTo(toSign, responseData.Length);
         // The MAC is taken over the plaintext, challenge wrapper followed by hardware id, before
         // either part is RC4-encrypted.
         var mac = LicenseCrypto.MacData(_macSaltKey, toSign);
 
         // Each blob gets its own fresh RC4 stream under the same licence key, because Rc4 starts
         // over on every call.
-        var response = LicenseCrypto.Rc4(_licenseKey, encryptedChallenge);
+        var response = LicenseCrypto.Rc4(_licenseKey, responseData);
         var hardwareReply = LicenseCrypto.Rc4(_licenseKey, _hardwareId);
 
         var writer = new PduWriter(256);

@@ -208,7 +208,7 @@ internal static class Capabilities
         Set(OffscreenCache, w => w.U32(0).U16(0).U16(0));
         // MS-RDPBCGR 2.2.7.1.10: no channel compression, and the chunk size
         // this client takes.
-        Set(VirtualChannel, w => w.U32(0).U32((uint)ChannelChunkLength));
+        Set(VirtualChannel, w => w.U32(0).U32(ChannelChunkLength));
 
         // soundFlags: none.
         Set(Sound, w => w.U16(0).U16(0));

@@ -44,17 +44,17 @@ internal static class ClientInfo
 
         // The password is left empty unless asked for, and auto logon is claimed only when one is
         // actually sent.
-        string text = includePassword ? credentials.Password : string.Empty;
-        if (text.Length > 0)
+        string password = includePassword ? credentials.Password : string.Empty;
+        if (password.Length > 0)
         {
             flags |= InfoAutoLogon;
         }
         var domainBytes = ToUtf16(credentials.Domain, 255);
         var userBytes = ToUtf16(credentials.User, 255);
-        var passwordBytes = ToUtf16(text, 255);
+        var passwordBytes = ToUtf16(password, 255);
 
         var body = new PduWriter(1024);
-        SecurityHeader.Write(body, 0x0040); // SEC_INFO_PKT
+        SecurityHeader.Write(body, SecurityHeader.InfoPkt);
         body.U32(0); // CodePage
         body.U32(flags);
         // The lengths are byte counts without the terminator, whose two zero bytes are written

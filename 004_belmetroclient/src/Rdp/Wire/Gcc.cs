@@ -172,9 +172,9 @@ static class Gcc
 
         // The length byte read here is taken as four less than the span the "McDn" key is checked
         // in.
-        var gcc = outer.U8() + 4;
+        var keyLength = outer.U8() + 4;
 
-        if (!outer.Bytes(gcc).StartsWith("McDn"u8))
+        if (!outer.Bytes(keyLength).StartsWith("McDn"u8))
         {
             throw new RdpException("The server's conference response is not from an RDP server");
         }

@@ -163,9 +163,7 @@ static class Mcs
             response.ReadSequence();                      // the parameters the domain works to
             // The calls must stay in this order: the connect id and the domain parameters are read
             // only to get past them to the octet string.
-            var userData = response.ReadOctetString();    // what followed the domain: the GCC
-
-            return userData;
+            return response.ReadOctetString();            // what followed the domain: the GCC
         }
         catch (Exception ex) when (ex is AsnContentException or ArgumentException)
         {
@@ -332,7 +330,7 @@ static class Mcs
     };
 
     /// <summary>A result's name for a message, or its number when it does not name one</summary>
-    private static string ResultName(int result) => result <= ChannelJoinConfirmType
+    private static string ResultName(int result) => result <= (int)ConnectResult.RtUserRejected
         ? ((ConnectResult)result).ToString()
         : result.ToString(System.Globalization.CultureInfo.InvariantCulture);
 }

@@ -96,7 +96,7 @@ public static class MonitorData
         }
 
         // Sixteen bytes of header and twenty per display, so three displays fill 76 bytes.
-        var block = new PduWriter(MaxMonitors + 20 * monitors.Count);
+        var block = new PduWriter(16 + 20 * monitors.Count);
 
         block.U16(CsMonitor).U16(0);
 
