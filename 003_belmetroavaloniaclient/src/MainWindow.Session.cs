@@ -149,13 +149,13 @@ public partial class MainWindow
 	/// The share list after a reconnect: a share that now has another id (found by its name) takes
 	/// its open editors, terminals and waiting transfers along.
 	/// </summary>
-	private void SharesMoved(IReadOnlyList<(string SharePath, string FolderName)> shares)
+	private void SharesMoved(IReadOnlyList<(string Id, string Name)> shares)
 	{
 		string? Moved(string? shareId)
 		{
 			var name = _lostShares.FirstOrDefault(share => share.Id == shareId).Name;
 			if (name == null) return null;
-			var now = shares.FirstOrDefault(share => share.FolderName == name).SharePath;
+			var now = shares.FirstOrDefault(share => share.Name == name).Id;
 			return now != null && now != shareId ? now : null;
 		}
 

@@ -123,7 +123,7 @@ public partial class MainWindow
 		if (!transferGrid.DataTemplates.Any(t => t is FuncDataTemplate<TransferJob>))
 		{
 			var root = new WindowRoot(this);
-			transferGrid.DataTemplates.Add(new FuncDataTemplate<TransferJob>((_, _) => (Control)XamlClosure_2.Build_4(root)));
+			transferGrid.DataTemplates.Add(new FuncDataTemplate<TransferJob>((_, _) => (Control)JobRowTemplate.BuildJobRow(root)));
 			_transfers.Ask = AskExistingAsync;
 		}
 
@@ -160,7 +160,7 @@ public partial class MainWindow
 		foreach (var row in selected) transferGrid.SelectedItems?.Add(row);
 	}
 
-	/// <summary>The root object the job row's builder (Build_4) asks for: this window.</summary>
+	/// <summary>The root object the job row's builder (BuildJobRow) asks for: this window.</summary>
 	private sealed class WindowRoot(MainWindow window) : IServiceProvider, IRootObjectProvider
 	{
 		public object RootObject => window;

@@ -41,7 +41,7 @@ public partial class MainWindow : Window, IMessageReceiver, IColumnScope, IDispo
 
 	private readonly TransferEngine _transfers;
 	private List<object> _visibleTransfers = new();
-	private readonly DispatcherTimer _dispatcherTimer = new();
+	private readonly DispatcherTimer _bandwidthTimer = new();
 	private readonly SpeedHistory _speedHistory = new();
 	private readonly Stopwatch _speedClock = Stopwatch.StartNew();
 	private readonly DispatcherTimer _speedTimer = new() { Interval = TimeSpan.FromMilliseconds(500) };
@@ -57,7 +57,7 @@ public partial class MainWindow : Window, IMessageReceiver, IColumnScope, IDispo
 	private int _reconnectIn;
 	private (string Share, string Path, string Intent)? _lostLocation;
 	private readonly DispatcherTimer _reconnectTimer = new() { Interval = TimeSpan.FromSeconds(1) };
-	private List<(string Sub, int Port)> _lostTunnels = new();
+	private List<(string Tunnel, int Port)> _lostTunnels = new();
 	private IReadOnlyList<(string Id, string Name)> _lostShares = Array.Empty<(string, string)>();
 	private ClientProfile? _profile;
 	private readonly DispatcherTimer _filterTimer = new() { Interval = FilterCoalescing };
@@ -165,7 +165,7 @@ public partial class MainWindow : Window, IMessageReceiver, IColumnScope, IDispo
 		return bitsPerSecond > 1000000 ? $"{bitsPerSecond / 1000 / 1000:### ### ### ##0.0}Mbps" : $"{bitsPerSecond / 1000:### ### ### ##0.0}Kbps";
 	}
 
-	private void DispatcherTimer_Tick(object? sender, EventArgs e)
+	private void BandwidthTimer_Tick(object? sender, EventArgs e)
 	{
 		if (_clientManager == null) return;
 
@@ -199,8 +199,8 @@ public partial class MainWindow : Window, IMessageReceiver, IColumnScope, IDispo
 		Interlocked.Exchange(ref _clientManager, null)?.Dispose();
 		_clientManager = new ClientManager(
 			profile.HostName,
-			(int)profile.Port,
-			(int)profile.Connections,
+			profile.Port,
+			profile.Connections,
 			profile.UserName,
 			profile.Password);
 
@@ -216,7 +216,7 @@ public partial class MainWindow : Window, IMessageReceiver, IColumnScope, IDispo
 		if (profile.UseProxy)
 		{
 			var proxyType = SocksClient.Parse(profile.ProxyType);
-			_clientManager.SetupProxy(profile.ProxyServer, (int)profile.ProxyPort, proxyType, profile.ProxyUser, profile.ProxyPassword);
+			_clientManager.SetupProxy(profile.ProxyServer, profile.ProxyPort, proxyType, profile.ProxyUser, profile.ProxyPassword);
 		}
 
 		// identity: pin the server, warn on change
@@ -246,13 +246,13 @@ public partial class MainWindow : Window, IMessageReceiver, IColumnScope, IDispo
 		_clientManager.Validated += _clientManager_Validated;
 		_clientManager.ConnectionFailed += _clientManager_ConnectionFailed;
 		_clientManager.Disconnected += _clientManager_Disconnected;
-		_clientManager.SetDefaultMessageReceiver(1, this);
+		_clientManager.SetDefaultMessageReceiver(Services.FileServer, this);
 		_clientManager.Connect();
 
 		// This is paired with the removal in TearDown, so each session adds the handler once.
-		_dispatcherTimer.Tick += DispatcherTimer_Tick;
-		_dispatcherTimer.Interval = TimeSpan.FromMilliseconds(500);
-		_dispatcherTimer.Start();
+		_bandwidthTimer.Tick += BandwidthTimer_Tick;
+		_bandwidthTimer.Interval = TimeSpan.FromMilliseconds(500);
+		_bandwidthTimer.Start();
 
 		_connected = true;
 		UpdateDesktopButtons();
@@ -373,8 +373,8 @@ public partial class MainWindow : Window, IMessageReceiver, IColumnScope, IDispo
 
 			try
 			{
-				manager.Channel(1).UnSubscribeMessages(RemoteFileBrowser);
-				manager.Channel(1).UnSubscribeMessages(_transfers);
+				manager.Channel(Services.FileServer).UnSubscribeMessages(RemoteFileBrowser);
+				manager.Channel(Services.FileServer).UnSubscribeMessages(_transfers);
 			}
 			catch (Exception)
 			{
@@ -403,8 +403,8 @@ public partial class MainWindow : Window, IMessageReceiver, IColumnScope, IDispo
 			manager.Dispose();
 		}
 
-		_dispatcherTimer.Stop();
-		_dispatcherTimer.Tick -= DispatcherTimer_Tick;
+		_bandwidthTimer.Stop();
+		_bandwidthTimer.Tick -= BandwidthTimer_Tick;
 		_connected = false;
 	}
 

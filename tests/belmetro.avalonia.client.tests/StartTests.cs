@@ -27,7 +27,7 @@ public sealed class StartTests
         Assert.False(window.FindControl<Control>("EditAccountsPopup")!.IsVisible);
         Assert.False(window.FindControl<Button>("btnChangePassword")!.IsEnabled);
         Assert.Equal("Ask", Assert.IsType<FileExistIntentItem>(window.FindControl<ComboBox>("cbDefaultAction")!.SelectedItem).Text);
-        // the job rows of MainWindow.Xaml_4_Resources.cs, added in code beside the item rows of the XAML
+        // the job rows of MainWindow.JobRow.cs, added in code beside the item rows of the XAML
         Assert.Contains(window.FindControl<ListBox>("transferGrid")!.DataTemplates, template => template is FuncDataTemplate<TransferJob>);
         window.Close();
     }, CancellationToken.None);

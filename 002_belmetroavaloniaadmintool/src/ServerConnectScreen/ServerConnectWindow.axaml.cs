@@ -54,8 +54,7 @@ public partial class ServerConnectWindow : Window
         
         // With no account selected, a blank model stands in, so ConnectionData is never null after
         // Connect.
-        var data = _viewModel.SelectedServerAccount == null ? new ServerAccountModel(){IsServerSettings = false} : new ServerAccountModel(_viewModel.SelectedServerAccount);
-        ConnectionData = data;
+        ConnectionData = _viewModel.SelectedServerAccount == null ? new ServerAccountModel(){IsServerSettings = false} : new ServerAccountModel(_viewModel.SelectedServerAccount);
         ConnectionData.IsServerSettings = _viewModel.IsServerConnection;
         // Local connections always get this fixed name.
         ConnectionData.Name = _viewModel.IsServerConnection ? ConnectionData.Name : "Local Configuration";

@@ -161,7 +161,7 @@ public sealed class RemoteSettingsStore : SettingsStore, IMessageReceiver
         // would simply hang.
         if (msg.CommandId == (uint)AdminCommands.CommandRefused)
         {
-            var refusal = (CommandRefusal?)null;
+            CommandRefusal? refusal = null;
             try
             {
                 refusal = Read<CommandRefusal>(msg.Data);
@@ -393,7 +393,7 @@ public sealed class RemoteSettingsStore : SettingsStore, IMessageReceiver
     public override async Task<List<ServerFolder>> GetRootsAsync()
     {
         // Folder command 1 takes an empty body and returns the roots.
-        var reply = await Folders.SendSync([], 1u);
+        var reply = await Folders.SendSync([], (uint)belmetro.server.FileServer.Commands.GetDriveList);
         if (reply?.Data == null) return new List<ServerFolder>();
 
         using var stream = new MemoryStream(reply.Data);
@@ -418,11 +418,11 @@ public sealed class RemoteSettingsStore : SettingsStore, IMessageReceiver
         request.Position = 0;
 
         // Folder command 2 asks for the subfolders under the given path.
-        var reply = await Folders.SendSync(request, 2u);
+        var reply = await Folders.SendSync(request, (uint)belmetro.server.FileServer.Commands.GetFolderItemList);
 
         // Command 3 marks a refusal - a position the file explorer could not reach
         // - and says so by carrying no listing at all.
-        if (reply is not { CommandId: not 3u } || reply.Data == null)
+        if (reply is not { CommandId: not (uint)belmetro.server.FileServer.Commands.BadPath } || reply.Data == null)
         {
             return new List<ServerFolder>();
         }

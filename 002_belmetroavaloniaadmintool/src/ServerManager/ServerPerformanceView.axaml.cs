@@ -6,6 +6,7 @@ using Avalonia.Controls;
 using belmetro.avalonia.common.Threading;
 using belmetro.core.Client;
 using belmetro.core.Common;
+using belmetro.server;
 using belmetro.server.FileServer;
 using belmetro.server.FileServer.Models.Performance;
 using belmetro.server.Settings.Controllers;
@@ -18,7 +19,7 @@ public partial class ServerPerformanceView : UserControl, IMessageReceiver, IDis
     /// Watch and Unwatch must use the same channel number, or the unsubscribe will not undo the
     /// subscribe.
     /// </summary>
-    private const ushort PerformanceChannel = 3;
+    private const ushort PerformanceChannel = Services.Performance;
 
     private ClientManager? _connection;
     private bool _disposed;

@@ -18,12 +18,12 @@ using belmetro.server.Settings.Models.GroupModels;
 namespace belmetro.avalonia.admintool.ServerManager;
 
 /// <summary>
-/// The server Settings tab. Section 15.1 - users and their private
-/// shares; section 15.3 - the groups, each with its own shares.
+/// The server Settings tab - users and their private
+/// shares; the groups, each with its own shares.
 ///
 /// The same screen runs against a belmetro server over RPC and against a running
-/// belmetro-file-server's own files (section 15.2.2), so it talks only to
-/// <see cref="ISettingsStore"/>, never to the server or to a database.
+/// belmetro-file-server's own files, so it talks only to
+/// <see cref="SettingsStore"/>, never to the server or to a database.
 ///
 /// Every action here works against the server the operator is looking at right now.
 /// So after each change the whole screen is read again, in one place
@@ -105,8 +105,8 @@ public partial class SettingsView : UserControl
     }
 
     // ---------------------------------------------------------------------
-    // Groups (section 15.3) - read each time, never cached, because belmetro-admintool
-    // can change them at any moment (section 15.3.10).
+    // Groups - read each time, never cached, because belmetro-admintool
+    // can change them at any moment.
     // ---------------------------------------------------------------------
 
     ShareGroup SelectedGroup => listGroups.SelectedItem as ShareGroup;
@@ -248,11 +248,11 @@ public partial class SettingsView : UserControl
         // id. The reload will then pick the first group.
         listGroups.SelectedItem = null;
         await LoadGroupsAsync();
-        await LoadUsersAsync(); // a deleted group takes its file shares off every user (15.3.1.5).
+        await LoadUsersAsync(); // a deleted group takes its file shares off every user.
     }
 
     // ---------------------------------------------------------------------
-    // Group file shares (section 15.3.3)
+    // Group file shares
     // ---------------------------------------------------------------------
 
     ShareRow SelectedGroupShareRow => listGroupShares.SelectedItem as ShareRow;
@@ -399,7 +399,7 @@ public partial class SettingsView : UserControl
         }
     }
 
-    // "Promote" and "Demote" (section 15.3.3.6).
+    // "Promote" and "Demote".
     async void BtnGroupShareUp_Click(object sender, RoutedEventArgs e) => await MoveGroupShareAsync(-1);
 
     async void BtnGroupShareDown_Click(object sender, RoutedEventArgs e) => await MoveGroupShareAsync(1);
@@ -434,7 +434,7 @@ public partial class SettingsView : UserControl
     }
 
     // ---------------------------------------------------------------------
-    // Pictures (section 15.3.4) - for a user, for one of their shares, and for a
+    // Pictures - for a user, for one of their shares, and for a
     // group share.
     // ---------------------------------------------------------------------
 
@@ -618,7 +618,7 @@ public partial class SettingsView : UserControl
     }
 
     // ---------------------------------------------------------------------
-    // Server settings (section 15.4)
+    // Server settings
     // ---------------------------------------------------------------------
 
     async Task LoadServerSettingsAsync()

@@ -60,7 +60,7 @@ public sealed class BigFileDocument
     /// end too; the file is refused when any of them looks binary.
     /// </summary>
     public static async Task<(BigFileDocument? Document, string? Why)> OpenAsync(
-        IEditFileSource source, IBigFileScanner scanner, EditFileStat stat, int maxRowChars = 8000, CancellationToken cancellationToken = default)
+        IEditFileSource source, IBigFileScanner scanner, EditFileStat stat, int maxRowChars = EditorLimits.BigFileRowChars, CancellationToken cancellationToken = default)
     {
         var head = await source.ReadAsync(0, (int)Math.Min(64 << 10, stat.Size), cancellationToken).ConfigureAwait(true);
         var text = BigFileText.Detect(head.Content);
@@ -135,7 +135,7 @@ public sealed class BigFileDocument
         {
             if (TryRow(start, out var row)) return row;
             // More than one block can fail to be one row: a row wider than the window.
-            await Blocks.ReadAsync(start - Rows.Step, (int)(3 * Rows.Step + 32), cancellationToken);
+            await Blocks.ReadAsync(start - Rows.Step, 3 * Rows.Step + 32, cancellationToken);
             // The check comes after the read, so the sixth failed read throws. Cancellation comes
             // through ReadAsync's own token.
             if (attempt > 4) throw new EditSourceException("The file could not be read there");
@@ -147,7 +147,7 @@ public sealed class BigFileDocument
         for (var attempt = 0; ; attempt++)
         {
             if (TryRowBefore(start, out var before)) return before;
-            await Blocks.ReadAsync(start - (3 * Rows.Step + 32), (int)(3 * Rows.Step + 64), cancellationToken);
+            await Blocks.ReadAsync(start - (3 * Rows.Step + 32), 3 * Rows.Step + 64, cancellationToken);
             if (attempt > 4) throw new EditSourceException("The file could not be read there");
         }
     }
@@ -160,7 +160,7 @@ public sealed class BigFileDocument
             // The offset is clamped into the text, so a read that begins before the file is not
             // asked for an offset past its end.
             var at = Math.Clamp(offset, TextStart, Math.Max(TextStart, Size - 1));
-            await Blocks.ReadAsync(at - (3 * Rows.Step + 32), (int)(3 * Rows.Step + 64), cancellationToken);
+            await Blocks.ReadAsync(at - (3 * Rows.Step + 32), 3 * Rows.Step + 64, cancellationToken);
             if (attempt > 4) throw new EditSourceException("The file could not be read there");
         }
     }
@@ -177,7 +177,7 @@ public sealed class BigFileDocument
         var got = 0;
         while (got < bytes.Length)
         {
-            var chunk = await _source.ReadAsync(from + got, Math.Min(4 << 20, bytes.Length - got), cancellationToken);
+            var chunk = await _source.ReadAsync(from + got, Math.Min(EditFileSources.RangeBytes, bytes.Length - got), cancellationToken);
             // A read that returns nothing means the file ended early, for example when it was
             // truncated. The text copied is then only what was read.
             if (chunk.Content.Length == 0) break;

@@ -50,7 +50,7 @@ public static class EditFileSources {
 	public static async Task<(byte[] Content, EditFileStat Stat)> ReadWholeAsync(IEditFileSource source, EditFileStat stat, CancellationToken cancellationToken = default) {
 		for (var attempt = 0; ; attempt++) {
 			// Re-checked on each attempt, because a retry uses the size the last chunk reported.
-			if (stat.Size > 26214400L) throw new EditSourceException("Too large to load whole: " + EditorLimits.Size(stat.Size));
+			if (stat.Size > EditorLimits.FullLoadBytes) throw new EditSourceException("Too large to load whole: " + EditorLimits.Size(stat.Size));
 			// A zero-size file skips the read loop and returns an empty array.
 			var content = new byte[stat.Size];
 			var torn = false;

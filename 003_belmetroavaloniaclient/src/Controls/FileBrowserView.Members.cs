@@ -172,7 +172,7 @@ public partial class FileBrowserView
     public event Action<FileBrowserView, DraggedRows, string?>? RowsDropped;
 
     /// <summary>The session's shares were listed: each share's id and name.</summary>
-    public event Action<IReadOnlyList<(string SharePath, string FolderName)>>? SharesListed;
+    public event Action<IReadOnlyList<(string Id, string Name)>>? SharesListed;
 
     /// <summary>Greys the remote pane out with a reason while there is no session.</summary>
     public void SetConnected(bool connected, string? message = null)
@@ -190,7 +190,7 @@ public partial class FileBrowserView
     /// <summary>A name joined to a folder of this browser's side: a local path, or a share path with "\" between its parts.</summary>
     public string Combine(string folder, string name)
     {
-        return _isLocal ? Path.Combine(folder, name) : folder.TrimEnd('\\') + ShareSeparator + name;
+        return _isLocal ? Path.Combine(folder, name) : folder.TrimEnd(ShareSeparator) + ShareSeparator + name;
     }
 
     /// <summary>The share path of the folder holding <paramref name="path" />: "\a" for "\a\b", "\" for "\a", null for the share's root.</summary>

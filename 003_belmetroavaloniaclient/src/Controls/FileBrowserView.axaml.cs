@@ -19,6 +19,7 @@ using belmetro.avalonia.common.Columns;
 using belmetro.avalonia.common.Dialogs;
 using belmetro.client;
 using belmetro.client.Transfers;
+using belmetro.server.FileServer;
 using belmetro.server.FileServer.CommunicationObjects;
 using belmetro.server.FileServer.Controllers;
 using SearchOption = System.IO.SearchOption;
@@ -535,7 +536,7 @@ public partial class FileBrowserView : UserControl, IMessageReceiver, IColumnSco
         Activity?.Command("List what is inside the folders chosen for download");
         lblBusy.Text = "Reading...";
 
-        communicator.Send(stream, 4, RoundtripId);
+        communicator.Send(stream, (uint)Commands.GetRemotePaths, RoundtripId);
     }
 
     private static bool IsPlainRowOf(FileItem row, string folder)
@@ -1149,7 +1150,7 @@ public partial class FileBrowserView : UserControl, IMessageReceiver, IColumnSco
         var stream = new MemoryStream();
         Serializer.Serialize(stream, new RemotePath { Path = path!, ShareId = shareId });
         Activity?.Command("Create directory " + OnServer(null, path));
-        Communicator.Send(stream, 21, RoundtripId);
+        Communicator.Send(stream, (uint)Commands.CmdCreateDir, RoundtripId);
     }
     #endregion
 }

@@ -430,7 +430,7 @@ public sealed partial class RemoteDesktopWindow : Window, IDisposable
         if (offered.Count == 0)
         { chosen = "Lossless tiles"; why = "Lossless tiles: this viewer asks for no video"; }
         else if (gpuCodec is { } taken)
-        { var stub = VideoCodecInfo.NameOf(taken); why = $"{VideoCodecInfo.NameOf(taken)}: the best codec both ends have on the server's graphics card"; chosen = stub; }
+        { chosen = VideoCodecInfo.NameOf(taken); why = $"{chosen}: the best codec both ends have on the server's graphics card"; }
         else if (Both(VideoCodec.Av1, false)) { chosen = "AV1"; why = "AV1 on the server's CPU: its graphics card codes nothing this viewer decodes"; }
         else { chosen = "Lossless tiles"; why = "Lossless tiles: no video codec both ends have"; }
         // The codec in use can differ from the one chosen, when one end gave video up: say so

@@ -609,7 +609,7 @@ public sealed class RemoteEditorWindow : Window, IMessageReceiver
                 // shows the file.
                 _opening = 0;
                 await ShowViewerAsync(source, stat,
-                        $"{EditorLimits.Size(stat.Size)} is more than the editor loads ({EditorLimits.Size(25L * 1024 * 1024)}): " +
+                        $"{EditorLimits.Size(stat.Size)} is more than the editor loads ({EditorLimits.Size(EditorLimits.FullLoadBytes)}): " +
                         $"it is shown read-only, and only the part on screen is read from {Origin}.");
                 return;
             }
@@ -666,7 +666,7 @@ public sealed class RemoteEditorWindow : Window, IMessageReceiver
             // one for the viewer.
             _ = ShowViewerAsync(source ?? new MemoryEditFileSource(bytes, stat),
                 stat, $"A line in it is {longest:N0} characters long - too long to edit: " +
-                $"it is shown read-only, the long line in rows of up to {8000:N0} characters.");
+                $"it is shown read-only, the long line in rows of up to {EditorLimits.BigFileRowChars:N0} characters.");
             return;
         }
         _viewer.Close();
@@ -787,7 +787,7 @@ public sealed class RemoteEditorWindow : Window, IMessageReceiver
         }
         _languageBox.IsEnabled = !reduced;
         // In reduced mode only the last 100 changes are kept for undo.
-        Editor.Document.UndoStack.SizeLimit = reduced ? 100 : int.MaxValue;
+        Editor.Document.UndoStack.SizeLimit = reduced ? EditorLimits.ReducedUndoSteps : int.MaxValue;
         // For a larger file, folds are refreshed 1.5 seconds after typing stops instead of 0.5.
         _foldTimer.Interval = TimeSpan.FromMilliseconds(mode == EditorMode.Larger ? 1500 : 500);
         (_modeText.Text, string? tip) = mode switch
@@ -795,9 +795,9 @@ public sealed class RemoteEditorWindow : Window, IMessageReceiver
             EditorMode.Larger => ("Larger file (" + EditorLimits.Size(size) + ")",
                 "A larger file: everything still works, folding is refreshed less often while typing."),
             EditorMode.Reduced => longest is int lines
-                ? ("Long lines: reduced mode", $"The longest line is {lines:N0} characters: no highlighting, folding or word wrap, and only the last {100} changes can be undone.")
+                ? ("Long lines: reduced mode", $"The longest line is {lines:N0} characters: no highlighting, folding or word wrap, and only the last {EditorLimits.ReducedUndoSteps} changes can be undone.")
                 : ("Large file (" + EditorLimits.Size(size) + "): reduced mode",
-                   $"No highlighting, folding or word wrap, and only the last {100} changes can be undone."),
+                   $"No highlighting, folding or word wrap, and only the last {EditorLimits.ReducedUndoSteps} changes can be undone."),
             EditorMode.Viewer => ("Large file (" + EditorLimits.Size(size) + "): viewer",
                 "Read-only; only the part on screen is held in memory."),
             _ => (string.Empty, (string?)null)
@@ -960,16 +960,16 @@ public sealed class RemoteEditorWindow : Window, IMessageReceiver
         }
         byte[] bytes = _loaded.Encode(text);
         // The same 25 MB limit above which a file opens in the viewer.
-        if (bytes.Length > 25L * 1024 * 1024)
+        if (bytes.Length > EditorLimits.FullLoadBytes)
         {
-            Say($"Not saved: {EditorLimits.Size(bytes.Length)} is more than the editor saves ({EditorLimits.Size(25L * 1024 * 1024)})", error: true);
+            Say($"Not saved: {EditorLimits.Size(bytes.Length)} is more than the editor saves ({EditorLimits.Size(EditorLimits.FullLoadBytes)})", error: true);
             return;
         }
         // A file over 8 MB goes to the server in 4 MB pieces, which servers from version 2 put together
-        bool chunked = !IsLocal && bytes.Length > 8 * 1024 * 1024;
+        bool chunked = !IsLocal && bytes.Length > FileCommandManager.MaxEditBytes;
         if (chunked && _fileServerVersion < 2)
         {
-            Say("Not saved: this server takes saves of up to " + EditorLimits.Size(8L * 1024 * 1024), error: true);
+            Say("Not saved: this server takes saves of up to " + EditorLimits.Size(FileCommandManager.MaxEditBytes), error: true);
             return;
         }
         // The reference is taken only after every check has passed, so a save turned down above
@@ -986,9 +986,9 @@ public sealed class RemoteEditorWindow : Window, IMessageReceiver
             // For example, 10 MB goes as pieces at offsets 0, 4 MB and 8 MB, the last one 2 MB.
             // Every piece carries the same reference, total length and expected version. The
             // answer arrives as CmdEditWriteChunk and is handled like a single save.
-            for (int offset = 0; offset < bytes.Length; offset += 4 * 1024 * 1024)
+            for (int offset = 0; offset < bytes.Length; offset += FileCommandManager.MaxEditRangeBytes)
             {
-                byte[] piece = bytes.AsSpan(offset, Math.Min(4 * 1024 * 1024, bytes.Length - offset)).ToArray();
+                byte[] piece = bytes.AsSpan(offset, Math.Min(FileCommandManager.MaxEditRangeBytes, bytes.Length - offset)).ToArray();
                 communicator.Send(Wire.Encode(new EditFileSaveChunk
                 {
                     RoundtripReference = _pendingSave,

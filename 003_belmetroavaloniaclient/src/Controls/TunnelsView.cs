@@ -11,6 +11,7 @@ using Avalonia.Threading;
 using belmetro.avalonia.common.Threading;
 using belmetro.client.Forwarding;
 using belmetro.server.Forwarding.CommunicationObjects;
+using belmetro.server.Settings.Models;
 
 namespace belmetro.avalonia.client.Controls;
 
@@ -26,7 +27,7 @@ public sealed class TunnelsView : DockPanel
     /// <summary>Asks for a remote desktop tunnel to be shown in a window of its own. <c>(tunnel, kind)</c>.</summary>
     public event Action<string, int>? ViewRequested;
 
-    private const int RemoteDesktopKind = 2;
+    private const int RdpKind = (int)TunnelKind.Rdp;
 
     private static readonly IBrush DimBrush = new SolidColorBrush(Color.Parse("#808080"), 1);
     private static readonly IBrush OpenBrush = new SolidColorBrush(Color.Parse("#2E9E44"), 1);
@@ -138,7 +139,7 @@ public sealed class TunnelsView : DockPanel
         // Disconnect calls.
         var name = tunnel.Name ?? string.Empty;
         _open.TryGetValue(name, out var forward);
-        var isRemoteDesktop = tunnel.Kind == RemoteDesktopKind;
+        var isRemoteDesktop = tunnel.Kind == RdpKind;
 
         var row = new Grid
         {

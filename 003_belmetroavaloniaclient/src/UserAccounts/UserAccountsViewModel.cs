@@ -335,8 +335,7 @@ public class UserAccountsViewModel : ViewModelBase
         string? password = account.ProxyTakesPassword ? account.ProxyPassword : null;
 
         // The result lands on this account even if the selection has moved on while the test ran.
-        UserAccountViewModel owner = account;
-        owner.ProxyTestResult = await Task.Run(() =>
+        account.ProxyTestResult = await Task.Run(() =>
         {
             try
             {
@@ -400,7 +399,7 @@ public class UserAccountsViewModel : ViewModelBase
     {
         FolderViewModel? current = null;
         // empty and blank path segments are skipped
-        foreach (string name in (path ?? string.Empty).Split('/', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (string name in (path ?? string.Empty).Split(Profiles.FolderSeparator, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
         {
             var folder = (current?.Children ?? Roots).OfType<FolderViewModel>()
                 .FirstOrDefault(f => string.Equals(f.Name, name, StringComparison.OrdinalIgnoreCase));

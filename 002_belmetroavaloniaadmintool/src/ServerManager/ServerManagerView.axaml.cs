@@ -6,6 +6,7 @@ using belmetro.avalonia.common.Threading;
 using Avalonia.Threading;
 using belmetro.core.Client;
 using belmetro.core.Common;
+using belmetro.server;
 using belmetro.server.Settings;
 using belmetro.server.Settings.Controllers;
 
@@ -127,9 +128,9 @@ public partial class ServerManagerView : UserControl, IDisposable
             this._hostName, this._port,
             2, this._username, this._password);
 
-        this._clientManager.UseService(2, 1u, 1u, true);
-        this._clientManager.UseService(3, 1u, 1u, true);
-        this._clientManager.UseService(4, 1u, 1u, true);
+        this._clientManager.UseService(Services.Admin, 1u, Services.AdminVersion, true);
+        this._clientManager.UseService(Services.Performance, 1u, Services.PerformanceVersion, true);
+        this._clientManager.UseService(Services.ServerFolders, 1u, Services.ServerFoldersVersion, true);
         this._clientManager.TrustedServerFingerprint = this.TrustedServerFingerprint;
         this._clientManager.ApproveNewServerIdentity = this.ApproveNewServerIdentity;
         this._clientManager.ApproveChangedServerIdentity = this.ApproveChangedServerIdentity;
@@ -146,9 +147,9 @@ public partial class ServerManagerView : UserControl, IDisposable
 
         // The casts hold because Connect only runs in remote mode: the local path returns before
         // connecting and disables Reconnect.
-        this._clientManager.SetDefaultMessageReceiver(2, (RemoteSettingsStore)this._store);
+        this._clientManager.SetDefaultMessageReceiver(Services.Admin, (RemoteSettingsStore)this._store);
 
-        ((RemoteSettingsStore)this._store).FolderChannel = this._clientManager.Channel(4);
+        ((RemoteSettingsStore)this._store).FolderChannel = this._clientManager.Channel(Services.ServerFolders);
 
         // Connect only after every handler and channel is wired, so no early event is missed.
         this._clientManager.Connect();

@@ -12,13 +12,13 @@ using global::Avalonia.Media.Immutable;
 
 partial class MainWindow
 {
-    private partial class XamlClosure_2
+    private partial class JobRowTemplate
     {
         /// <summary>
         /// Builds one job row's visual tree in code; the returned Border is the template root, and
         /// its bindings resolve against whatever job object becomes its DataContext.
         /// </summary>
-        public static object Build_4(System.IServiceProvider serviceProvider)
+        public static object BuildJobRow(System.IServiceProvider serviceProvider)
         {
             // The root object is the window itself, so the expander's click handler is a
             // MainWindow method and every row built here shares that one handler.

@@ -293,10 +293,10 @@ public partial class SettingsView : UserControl
         // the existence check.
         if (_store is LocalSettingsStore)
         {
-            var policy = ShareRootPolicy.Refusal(path);
-            if (policy is not null)
+            var refusal = ShareRootPolicy.Refusal(path);
+            if (refusal is not null)
             {
-                label.Text = "Not served: " + policy + ". Choose another folder.";
+                label.Text = "Not served: " + refusal + ". Choose another folder.";
                 return;
             }
         }
@@ -404,8 +404,8 @@ public partial class SettingsView : UserControl
 
     private async void BtnBrowseSharePath_Click(object? sender, RoutedEventArgs e)
     {
-        var phrase = await PickFolderAsync("Select server file share path");
-        if (phrase is not null) tbSharePath.Text = phrase;
+        var path = await PickFolderAsync("Select server file share path");
+        if (path is not null) tbSharePath.Text = path;
     }
 
     // ========== quota ==========

@@ -10,6 +10,7 @@ using belmetro.core.Common;
 using belmetro.avalonia.common.Columns;
 using Avalonia.Markup.Xaml.Templates;
 using Avalonia.Controls.Templates;
+using belmetro.server;
 using belmetro.server.Settings;
 using belmetro.server.Settings.Controllers;
 using belmetro.avalonia.common.Dialogs;
@@ -67,15 +68,15 @@ namespace belmetro.avalonia.client
 
             // Continuations run asynchronously, so the rest of this method never runs inside the
             // SharesListed handler.
-            var shares = new TaskCompletionSource<IReadOnlyList<(string SharePath, string FolderName)>>(
+            var shares = new TaskCompletionSource<IReadOnlyList<(string Id, string Name)>>(
                 TaskCreationOptions.RunContinuationsAsynchronously);
-            Action<IReadOnlyList<(string SharePath, string FolderName)>> onShares = list => shares.TrySetResult(list);
+            Action<IReadOnlyList<(string Id, string Name)>> onShares = list => shares.TrySetResult(list);
             // Attached before the browser subscribes on the next line, so a share list that
             // arrives right away is not missed.
             if (wasReconnecting)
                 RemoteFileBrowser.SharesListed += onShares;
 
-            _clientManager?.Channel(1).SubscribeMessages(RemoteFileBrowser);
+            _clientManager?.Channel(Services.FileServer).SubscribeMessages(RemoteFileBrowser);
 
             // Waits up to 15 seconds for the share list before moving the shares.
             if (wasReconnecting)
@@ -86,11 +87,11 @@ namespace belmetro.avalonia.client
                 if (shares.Task.IsCompleted) SharesMoved(shares.Task.Result);
             }
 
-            _clientManager?.Channel(1).SubscribeMessages(_transfers);
+            _clientManager?.Channel(Services.FileServer).SubscribeMessages(_transfers);
             if (_clientManager != null)
             {
                 foreach (var editor in _editors.Values)
-                    editor.Reattach(_clientManager.Channel(1));
+                    editor.Reattach(_clientManager.Channel(Services.FileServer));
             }
             await StartTunnelsAsync();
 
@@ -112,9 +113,9 @@ namespace belmetro.avalonia.client
 
                     // Terminals reattach only when channel 5 was granted a version; otherwise they
                     // stay detached.
-                    if (tunnelClient.GrantedVersion(5) is not null)
+                    if (tunnelClient.GrantedVersion(Services.Terminal) is not null)
                         foreach (var w in _terminals)
-                            w.Reattach(tunnelClient.Channel(5));
+                            w.Reattach(tunnelClient.Channel(Services.Terminal));
 
                     foreach (var w in _desktops)
                         w.RetryNow();
