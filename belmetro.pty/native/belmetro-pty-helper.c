@@ -1,5 +1,5 @@
 /*
- * belmetro-pty-helper: the native half of UnixPty (006_belmetropty/src/UnixPty.cs).
+ * belmetro-pty-helper: the native half of UnixPty (belmetro.pty/src/UnixPty.cs).
  *
  * UnixPty keeps the pty master and starts this helper, which makes the slave the controlling
  * terminal of a new session and then becomes the shell, so its pid and exit code are the
