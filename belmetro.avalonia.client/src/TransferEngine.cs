@@ -16,7 +16,7 @@ namespace belmetro.avalonia.client;
 
 /// <summary>
 /// The transfer queue on the file service's channel: it starts the waiting items, at most
-/// <see cref="Parallel"/> at a time, each on 007's wire side (an upload on its own
+/// <see cref="Parallel"/> at a time, each on belmetro.server's wire side (an upload on its own
 /// <see cref="FileSendManager"/>, a download on a <see cref="FileReceiver"/> the server's sender is
 /// pointed at), and keeps the items' status, progress and speed.
 /// <para>

@@ -13,7 +13,7 @@ using Capability = belmetro.core.Utils.VideoCodecInfo.Capability;
 namespace belmetro.client.Desktop;
 
 /// <summary>
-/// A viewer of a BelmeTro server's own desktop, over the desktop channel (007
+/// A viewer of a BelmeTro server's own desktop, over the desktop channel (belmetro.server
 /// <see cref="DesktopProtocol"/>): it asks for the features it wants and the video it decodes, keeps
 /// the picture the server sends (lossless tiles, or video once both ends have a codec), and sends
 /// keys, pointer, clipboard and files back.

@@ -5,7 +5,7 @@ using belmetro.core.Desktop;
 namespace belmetro.server.Desktop;
 
 /// <summary>
-/// The desktop channel between <see cref="DesktopServer"/> and a viewer (004 DesktopClient).
+/// The desktop channel between <see cref="DesktopServer"/> and a viewer (belmetro.client DesktopClient).
 /// <para>Every message is one type byte, a 32-bit little-endian payload length and the payload.
 /// Numbers are little-endian; a string is a 32-bit byte count and UTF-8; a colour is B, G, R.</para>
 /// <para>The viewer opens with <see cref="Hello"/> (version, the features it wants, the video codecs

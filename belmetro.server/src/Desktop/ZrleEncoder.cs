@@ -5,7 +5,7 @@ namespace belmetro.server.Desktop;
 
 /// <summary>
 /// Lossless pictures for the desktop channel: the tiles of a frame that changed since the last one,
-/// ZRLE-coded (the subencodings 004 ZrleTiles draws) and deflated, in bands (core TileBands) that
+/// ZRLE-coded (the subencodings belmetro.client ZrleTiles draws) and deflated, in bands (core TileBands) that
 /// are coded here and drawn there on several cores at once.
 /// </summary>
 internal static class ZrleEncoder
