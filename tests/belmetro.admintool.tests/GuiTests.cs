@@ -84,6 +84,7 @@ public sealed class GuiTests
             await Until(() => refusedStatus.Text?.StartsWith("Connection failed") == true);
             Assert.Contains("wrong", refusedStatus.Text);
             window.Close();
+            return 0;
         }, CancellationToken.None);
     }
 

@@ -84,6 +84,7 @@ public sealed class RemoteBrowseTests : IDisposable
             await TestClients.Until(() => status.Text!.Contains("read-only"));
             Assert.False(Directory.Exists(Path.Combine(_archive, "refused")));
             window.Close();
+            return 0;
         }, CancellationToken.None);
     }
 
@@ -135,6 +136,7 @@ public sealed class LocalBrowseTests
         await TestClients.Until(() => browser.CurrentPath == Path.Combine(root, "sub"));
         window.Close();
         Directory.Delete(root, true);
+        return 0;
     }, CancellationToken.None);
 
     [Fact]

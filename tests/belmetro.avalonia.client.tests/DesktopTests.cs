@@ -62,6 +62,7 @@ public sealed class DesktopTests(ServerFixture fixture)
             using var closed = new TcpClient();
             await Assert.ThrowsAsync<SocketException>(() => closed.ConnectAsync(IPAddress.Loopback, port));
             window.Close();
+            return 0;
         }, CancellationToken.None);
     }
 
@@ -94,6 +95,7 @@ public sealed class DesktopTests(ServerFixture fixture)
                 Assert.Equal("X11 display " + display + " - desktop:Desktop on the server", window.Title);
                 Assert.Equal(640, window.Client!.Width);
                 window.Close();
+                return 0;
             }, CancellationToken.None);
         }
         finally

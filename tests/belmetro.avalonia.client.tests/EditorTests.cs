@@ -56,6 +56,7 @@ public sealed class EditorTests(ServerFixture fixture)
             await TestClients.Until(() => readOnly.IsFileLoaded);
             Assert.True(readOnly.Editor.IsReadOnly);
             readOnly.Close();
+            return 0;
         }, CancellationToken.None);
         Directory.Delete(work, true);
         Directory.Delete(archive, true);
@@ -94,6 +95,7 @@ public sealed class EditorTests(ServerFixture fixture)
             var filter = document.Filter!;
             Assert.Equal([7L, 100_007, 200_007, 300_007], Enumerable.Range(0, filter.Count).Select(row => filter.Row(row).Line));
             window.Close();
+            return 0;
         }, CancellationToken.None);
         Directory.Delete(folder, true);
     }

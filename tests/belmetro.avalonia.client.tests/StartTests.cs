@@ -78,6 +78,7 @@ public sealed class ConnectTests(ServerFixture fixture)
             Assert.Equal("Connect", again.FindControl<Button>("btnConnectDisconnect")!.Content);
             Assert.False(again.Reconnecting);
             again.Close();
+            return 0;
         }, CancellationToken.None);
     }
 

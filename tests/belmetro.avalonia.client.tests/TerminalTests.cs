@@ -150,6 +150,7 @@ public sealed class TerminalTests(ServerFixture fixture)
         await TestClients.Until(() => sent.Count > 0);
         Assert.Equal(["\u001b[200~world\u001b[201~"], sent);
         window.Close();
+        return 0;
     }, CancellationToken.None);
 
     [Fact]
@@ -181,6 +182,7 @@ public sealed class TerminalTests(ServerFixture fixture)
             Assert.Contains("exit code 3", window.Status);
             Assert.False(view.AcceptsInput);
             window.Close();
+            return 0;
         }, CancellationToken.None);
         Directory.Delete(folder, true);
     }
@@ -198,6 +200,7 @@ public sealed class TerminalTests(ServerFixture fixture)
             await TestClients.Until(() => window.Status.Contains("may not open terminals"));
             Assert.True(Shown(window.View, "No terminal"));
             window.Close();
+            return 0;
         }, CancellationToken.None);
         Directory.Delete(folder, true);
     }
