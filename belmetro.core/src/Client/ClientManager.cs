@@ -397,13 +397,13 @@ public class ClientManager : IDisposable, IMessageTransport
         // Disconnected → EndSession → Disconnect again, which changes the
         // dictionary — a foreach enumerating the live dictionary threw
         // "collection was modified" on it instead.
-        List<MessageSocket> ms;
+        List<MessageSocket> sockets;
         lock (_tryConnectLock)
         {
-            ms = _connectedConnections.Values.Select(cc => cc.ServerConnection).ToList();
+            sockets = _connectedConnections.Values.Select(cc => cc.ServerConnection).ToList();
         }
 
-        foreach (MessageSocket conn in ms)
+        foreach (MessageSocket conn in sockets)
         {
             conn.Disconnect("ClientManager disconnecting all");
         }
@@ -689,7 +689,7 @@ public class ClientManager : IDisposable, IMessageTransport
                     // a required service left out means this program cannot work the way it
                     // says, and the server says so with the refusal in a moment — the reason
                     // would otherwise be lost with the close that follows it
-                    ushort[] unmatched = _required.Where(jq => !_granted.ContainsKey(jq)).ToArray();
+                    ushort[] unmatched = _required.Where(serviceId => !_granted.ContainsKey(serviceId)).ToArray();
                     // Even one required service the server left out stops the login before any
                     // credentials are sent.
                     if (unmatched.Length > 0)
@@ -794,7 +794,7 @@ public class ClientManager : IDisposable, IMessageTransport
                     connectionToServer.IsValidated = true;
                     lock (_connectionLock)
                     {
-                        FlowConnection i = new()
+                        FlowConnection flow = new()
                         {
                             Connection = connectionToServer.ServerConnection,
                             RsaKeys = _connectedConnections[id].ClientRsaKeys,
@@ -802,8 +802,8 @@ public class ClientManager : IDisposable, IMessageTransport
                             Confirmed = true
                         };
 
-                        _validatedConnectionsList.Add(i);
-                        _validatedConnections.Add(connectionToServer.ServerConnection.Id, i);
+                        _validatedConnectionsList.Add(flow);
+                        _validatedConnections.Add(connectionToServer.ServerConnection.Id, flow);
                         // Validated fires once per session, on the first validated connection;
                         // later joins do not raise it again.
                         if (_validatedConnections.Count == 1)
@@ -893,15 +893,15 @@ public class ClientManager : IDisposable, IMessageTransport
                     connectionToServer.IsValidated = true;
                     lock (_connectionLock)
                     {
-                        FlowConnection i = new FlowConnection
+                        FlowConnection flow = new FlowConnection
                         {
                             Connection = connectionToServer.ServerConnection,
                             RsaKeys = _connectedConnections[id].ClientRsaKeys,
                             ReceiverPublicRsaKey = _connectedConnections[id].ServerPublicRsaKey,
                             Confirmed = true
                         };
-                        _validatedConnectionsList.Add(i);
-                        _validatedConnections.Add(connectionToServer.ServerConnection.Id, i);
+                        _validatedConnectionsList.Add(flow);
+                        _validatedConnections.Add(connectionToServer.ServerConnection.Id, flow);
                         if (_validatedConnections.Count == 1)
                             OnValidated(id);
                     }

@@ -944,9 +944,9 @@ internal class FramedMessageCreator : IFramedMessageCreator
     }
 
     /// <summary>
-    /// Peaks the next package number.
+    /// Peeks the next package number.
     /// </summary>
-    public uint PeakNextPackageNr()
+    public uint PeekNextPackageNr()
     {
         // Queued read-ahead frames hold the lower numbers, so the oldest queued one gives the next
         // number to go out.

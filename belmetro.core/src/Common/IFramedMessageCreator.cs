@@ -31,5 +31,5 @@ public interface IFramedMessageCreator: IDisposable
     /// <summary>
     /// Reports the next package number without consuming it.
     /// </summary>
-    public uint PeakNextPackageNr();
+    public uint PeekNextPackageNr();
 }

@@ -344,19 +344,19 @@ namespace belmetro.core.Common
             byte one = data[offset++];
             byte two = data[offset++];
 
-            IsMultiPackage = (one & 0b1000_0000) != 0;
-            IsStream = (one & 0b0100_0000) != 0;
-            IsSystemMessage = (one & 0b0010_0000) != 0;
-            HasClientRoundTripId = (one & 0b0001_0000) != 0;
-            HasServerRoundTripId = (one & 0b0000_1000) != 0;
-            HasData = (one & 0b0000_0100) != 0;
+            IsMultiPackage = (one & (byte)MessageHeaderFlags.MultiPackage) != 0;
+            IsStream = (one & (byte)MessageHeaderFlags.Stream) != 0;
+            IsSystemMessage = (one & (byte)MessageHeaderFlags.SystemMessage) != 0;
+            HasClientRoundTripId = (one & (byte)MessageHeaderFlags.HasClientRoundTripId) != 0;
+            HasServerRoundTripId = (one & (byte)MessageHeaderFlags.HasServerRoundTripId) != 0;
+            HasData = (one & (byte)MessageHeaderFlags.HasData) != 0;
 
-            IsFirstMessage = (one & 0b0000_0010) != 0;
-            IsLastMessage = (one & 0b0000_0001) != 0;
-            IsCompressed = (two & 0b1000_0000) != 0;
-            IsEncrypted = (two & 0b0100_0000) != 0;
-            DoConfirmMessage = (two & 0b0010_0000) != 0;
-            DoConfirmChecksum = (two & 0b0001_0000) != 0;
+            IsFirstMessage = (one & (byte)MessageHeaderFlags.FirstPackage) != 0;
+            IsLastMessage = (one & (byte)MessageHeaderFlags.LastMessage) != 0;
+            IsCompressed = (two & (byte)MessageTransportFlags.IsCompressed) != 0;
+            IsEncrypted = (two & (byte)MessageTransportFlags.IsEncrypted) != 0;
+            DoConfirmMessage = (two & (byte)MessageTransportFlags.DoConfirm) != 0;
+            DoConfirmChecksum = (two & (byte)MessageTransportFlags.ConfirmWithChecksum) != 0;
 
             // A frame that is not multi-package is always its own first package, so it always
             // carries CommandId and ServiceId.

@@ -413,18 +413,18 @@ namespace belmetro.core.Partitioning
                         if (messageToMerge.IsLastMessage)
                         {
                             byte[]? messageData = null;
-                            uint? totalDataSize = null;
+                            uint? dataSize = null;
                             if (messageToMerge.HasData)
                             {
                                 messageData = _mergedDataBuffer.GetAllBytes();
-                                totalDataSize = (uint)messageData.Length;
+                                dataSize = (uint)messageData.Length;
                             }
                             var mergedMessage = new Message(_isMultiPackage, false, false,
                                 messageToMerge.HasClientRoundTripId,
                                 messageToMerge.HasServerRoundTripId,
                                 messageToMerge.HasData,
                                 true, false, false, true, messageToMerge.DoConfirmMessage, messageToMerge.DoConfirmChecksum,
-                                _commandId, messageToMerge.MessageId, 0, ClientRoundtripId, ServerRoundtripId, _totalDataSize, totalDataSize,
+                                _commandId, messageToMerge.MessageId, 0, ClientRoundtripId, ServerRoundtripId, _totalDataSize, dataSize,
                                 messageData, messageToMerge.BlockSize);
                             mergedMessage.ServiceId = _serviceId;
                             OnMessageMerged(mergedMessage);

@@ -228,8 +228,7 @@ internal class PartitionSendTracker : IDisposable
 
                 // The tracked copy drops its Data; resends rebuild it from SourceOffset and
                 // Length.
-                var tracked = new Message(msg) { Data = null };
-                entry.Msg = tracked;
+                entry.Msg = new Message(msg) { Data = null };
                 entry.SourceOffset = msg.SourceOffset;
                 entry.Length = (int)msg.DataSize!.Value;
 

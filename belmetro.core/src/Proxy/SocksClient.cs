@@ -206,8 +206,8 @@ public static class SocksClient
         // The greeting is VER, NMETHODS and then the methods themselves: 0x05 0x02 0x00 0x02
         // offers two, "none" and "user/password".
         proxy.Send(hasUser
-            ? new byte[] { 0x05, 0x02, 0x00, 0x02 }  // both: no login only if the proxy says so
-            : new byte[] { 0x05, 0x01, 0x00 });      // none, and only none
+            ? new byte[] { 0x05, 0x02, NoAuthentication, UserPassword }  // both: no login only if the proxy says so
+            : new byte[] { 0x05, 0x01, NoAuthentication });      // none, and only none
 
         byte[] choice = ReadExactly(proxy, 2);       // VER METHOD
         if (choice[0] != 0x05)

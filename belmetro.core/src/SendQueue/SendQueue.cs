@@ -702,7 +702,7 @@ namespace belmetro.core.SendQueue
                         bandWidth = stream.Bandwidth.GetBandwith();
                     }
                     if (bandWidth > stream.SpeedLimit
-                     || (stream.MessageCreator.IsMultiPackage && !_partitionTracker.MaySend(stream.MessageCreator.MessageId, stream.MessageCreator.PeakNextPackageNr())))
+                     || (stream.MessageCreator.IsMultiPackage && !_partitionTracker.MaySend(stream.MessageCreator.MessageId, stream.MessageCreator.PeekNextPackageNr())))
                     {
                         // it wants to send however speedLimit is reached or no free Ids
                         stream = null;

@@ -44,22 +44,22 @@ public sealed class BandwidthCounter
         lock (_syncLock)
         {
             var elapsedTime = nowTime - _lastAddedTime;
-            var goodIndex = nowTime.Second % 2;
-            var badIndex = goodIndex == 0 ? 1 : 0;
+            var currentSlot = nowTime.Second % 2;
+            var previousSlot = currentSlot == 0 ? 1 : 0;
             // No add so far this second: the slot for this second still holds bytes from two
             // seconds back.
             if (elapsedTime.Ticks > nowTime.Ticks % TimeSpan.TicksPerSecond)
-                _seconds[goodIndex] = 0;
+                _seconds[currentSlot] = 0;
             // Nothing added during the previous second either, so both slots are stale.
             if (elapsedTime.Ticks > TimeSpan.TicksPerSecond + nowTime.Ticks % TimeSpan.TicksPerSecond)
             {
-                _seconds[badIndex] = 0;
+                _seconds[previousSlot] = 0;
                 return 0;
             }
 
             // The window is one full second plus the part of this one gone so far; at 250 ms, 1500
             // bytes give 1500 / 1.25 = 1200 bytes per second.
-            return (_seconds[goodIndex] + _seconds[badIndex]) / ((1000.0 + nowTime.Millisecond) / 1000.0);
+            return (_seconds[currentSlot] + _seconds[previousSlot]) / ((1000.0 + nowTime.Millisecond) / 1000.0);
         }
     }
 

@@ -523,7 +523,7 @@ internal sealed class UdpFlow : IDisposable
 
     private void Received(ReadOnlySpan<byte> packet)
     {
-        if (!UdpWire.ReadData(packet, out var offset, out var load))
+        if (!UdpWire.ReadData(packet, out var sequence, out var payload))
             return;
 
         var acknowledgeInTime = false;
@@ -531,19 +531,19 @@ internal sealed class UdpFlow : IDisposable
 
         lock (_gate)
         {
-            if (offset > _highestReceived)
+            if (sequence > _highestReceived)
             {
-                _highestReceived = offset;
+                _highestReceived = sequence;
                 _newestArrivedAt = DateTime.UtcNow;
             }
 
             // A datagram is stored once, only if not yet delivered, and only while the held and
             // undelivered bytes stay below the buffer limit; otherwise it is dropped and the
             // sender repeats it.
-            if (offset >= _expected &&
-                !_reorder.ContainsKey(offset) &&
+            if (sequence >= _expected &&
+                !_reorder.ContainsKey(sequence) &&
                 _readyBytes + _reorder.Count * UdpWire.MaxPayload < ReceiveBufferLimit)
-                _reorder[offset] = load.ToArray();
+                _reorder[sequence] = payload.ToArray();
 
             // Delivers every contiguous datagram from _expected onward; an empty payload still
             // advances the sequence but gives the reader nothing.
@@ -876,17 +876,17 @@ internal sealed class UdpFlow : IDisposable
 
             // Between the cumulative point and windowTop, whatever the receiver did not list as
             // missing has arrived.
-            for (long offset = Math.Max(cumulativeAck, _oldestUnacked); offset < windowTop; offset++)
+            for (long sequence = Math.Max(cumulativeAck, _oldestUnacked); sequence < windowTop; sequence++)
             {
-                if (!_unacked.ContainsKey(offset))
+                if (!_unacked.ContainsKey(sequence))
                     continue;
 
                 var isMissing = false;
                 for (int i = 0; i < missingCount && !isMissing; i++)
-                    isMissing = missing[i] == offset;
+                    isMissing = missing[i] == sequence;
 
                 if (!isMissing)
-                    released.Add(offset);
+                    released.Add(sequence);
             }
 
             // _oldestUnacked only moves forward, so the release scans start at the lowest sequence
@@ -902,13 +902,13 @@ internal sealed class UdpFlow : IDisposable
             var sent = DateTime.MinValue;
             double sample = -1;
 
-            foreach (long offset in released)
+            foreach (long sequence in released)
             {
-                var segment = _unacked[offset];
+                var segment = _unacked[sequence];
                 _inFlightBytes -= segment.Packet.Length;
                 releasedBytes += segment.Packet.Length;
                 releasedCount++;
-                _unacked.Remove(offset);
+                _unacked.Remove(sequence);
 
                 // Of all released segments, the round trip is sampled from the most recently sent
                 // one that went out only once.

@@ -175,7 +175,7 @@ namespace belmetro.core.Utils.Crypto
 				// While fewer than 4 bytes are held, recordLength stays at HeaderSize and only the
 				// header is gathered. The next pass reads the real length.
 				if (pending >= HeaderSize)
-					recordLength = HeaderSize + RecordLength(_pending.AsSpan(_start, HeaderSize)) + TagSize;
+					recordLength = HeaderSize + PayloadLength(_pending.AsSpan(_start, HeaderSize)) + TagSize;
 
 				int grab = Math.Min(recordLength - pending, data.Length);
 				Append(data.Slice(0, grab));
@@ -195,8 +195,8 @@ namespace belmetro.core.Utils.Crypto
 			// buffer.
 			while (data.Length >= HeaderSize)
 			{
-				int recordLength = RecordLength(data.Slice(0, HeaderSize));
-				int totalLength = HeaderSize + recordLength + TagSize;
+				int payloadLength = PayloadLength(data.Slice(0, HeaderSize));
+				int totalLength = HeaderSize + payloadLength + TagSize;
 				if (data.Length < totalLength) break;
 
 				Deliver(data.Slice(0, totalLength), sink);
@@ -240,8 +240,8 @@ namespace belmetro.core.Utils.Crypto
 			sink(_opened, opened, adoptable: false);
 		}
 
-		/// <summary>Length of the encrypted record, rejected before it is read so a corrupt header cannot drive a huge decrypt.</summary>
-		private int RecordLength(ReadOnlySpan<byte> header)
+		/// <summary>Length of the record's payload, rejected before it is read so a corrupt header cannot drive a huge decrypt.</summary>
+		private int PayloadLength(ReadOnlySpan<byte> header)
 		{
 			int length = BinaryPrimitives.ReadInt32LittleEndian(header);
 			if (length < 0 || length > MaxRecordSize)

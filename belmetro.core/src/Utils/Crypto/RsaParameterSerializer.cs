@@ -70,11 +70,9 @@ namespace belmetro.core.Utils.Crypto
 
         public void ImportKeyString(string keyString)
         {
-            RsaParameterSerializer newKeyData;
-            newKeyData = JsonConvert.DeserializeObject<RsaParameterSerializer>(keyString);
             // Replaces every field, including with nulls, so importing a public-only string clears
             // any private parts held before.
-            Copy(newKeyData);
+            Copy(JsonConvert.DeserializeObject<RsaParameterSerializer>(keyString));
         }
 
         public void Copy(RsaParameterSerializer keyData)
