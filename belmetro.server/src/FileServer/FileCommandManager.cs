@@ -427,9 +427,8 @@ namespace belmetro.server.FileServer
                     HasError = true,
                     ErrorText = share is null ? "No such share" : "Destination write protected"
                 };
-                var statusBytes = Wire.Encode(status);
                 session.Channel(Services.FileServer)
-                       .Send(statusBytes, (uint)Commands.FileTransferStatusReply, msg.ClientRoundtripId, null, false, true, true);
+                       .Send(Wire.Encode(status), (uint)Commands.FileTransferStatusReply, msg.ClientRoundtripId, null, false, true, true);
                 return;
             }
 
@@ -446,9 +445,8 @@ namespace belmetro.server.FileServer
                     HasError = true,
                     ErrorText = "Destination is outside the share"
                 };
-                var refusalBytes = Wire.Encode(refusal);
                 session.Channel(Services.FileServer)
-                       .Send(refusalBytes, (uint)Commands.FileTransferStatusReply, msg.ClientRoundtripId, null, false, true, true);
+                       .Send(Wire.Encode(refusal), (uint)Commands.FileTransferStatusReply, msg.ClientRoundtripId, null, false, true, true);
                 return;
             }
 
@@ -1110,10 +1108,8 @@ namespace belmetro.server.FileServer
 
             folderItems.RoundtripReference = rPath.RoundtripReference;
 
-            byte[] data = Wire.Encode(folderItems);
-
             session.Channel(Services.FileServer)
-                .Send(data, msg.CommandId, msg.ClientRoundtripId);
+                .Send(Wire.Encode(folderItems), msg.CommandId, msg.ClientRoundtripId);
         }
 
         private static FileDirectoriesToTransfer GetRecursiveFilePaths(List<RemoteObject> remoteObjects, ServerSessionObject session)

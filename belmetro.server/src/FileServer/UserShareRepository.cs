@@ -12,7 +12,7 @@ public class UserShareRepository
     private readonly object _lock = new();
     private readonly Dictionary<string, List<FileShare>> _shares = new();
 
-    private readonly Dictionary<string, FileShare> _idPathLookup = new();
+    private readonly Dictionary<string, FileShare> _sharesById = new();
 
     public void ClearShares(string sessionId)
     {
@@ -21,7 +21,7 @@ public class UserShareRepository
             if (!_shares.TryGetValue(sessionId, out var shares))
                 return;
             foreach (var fileShare in shares)
-                _idPathLookup.Remove(fileShare.Id);
+                _sharesById.Remove(fileShare.Id);
 
             _ = _shares.Remove(sessionId);
         }
@@ -35,25 +35,25 @@ public class UserShareRepository
     {
         lock (_lock)
         {
-            if (_shares.TryGetValue(sessionId, out var oldShares))
+            if (_shares.TryGetValue(sessionId, out var sessionShares))
             {
-                foreach (var fileShare in oldShares)
-                    _idPathLookup.Remove(fileShare.Id);
+                foreach (var fileShare in sessionShares)
+                    _sharesById.Remove(fileShare.Id);
 
-                oldShares.Clear();
+                sessionShares.Clear();
             }
             else
             {
-                oldShares = new List<FileShare>();
-                _shares.Add(sessionId, oldShares);
+                sessionShares = new List<FileShare>();
+                _shares.Add(sessionId, sessionShares);
             }
 
             foreach (var fileShare in shares)
             {
                 // The passed objects are changed in place: any id they carried is replaced.
                 fileShare.Id = Guid.NewGuid().ToString();
-                _idPathLookup.Add(fileShare.Id, fileShare);
-                oldShares.Add(fileShare);
+                _sharesById.Add(fileShare.Id, fileShare);
+                sessionShares.Add(fileShare);
             }
         }
     }
@@ -91,7 +91,7 @@ public class UserShareRepository
 
         lock (_lock)
         {
-            return _idPathLookup.TryGetValue(shareId, out var share) ? share : null;
+            return _sharesById.TryGetValue(shareId, out var share) ? share : null;
         }
     }
 }

@@ -31,8 +31,8 @@ public static class DesktopAgentProtocol
     public static string SocketPath()
     {
         // A non-empty override wins over every platform rule; an empty value is ignored.
-        var ov = Environment.GetEnvironmentVariable("BELMETRO_DESKTOP_SOCKET");
-        if (ov is { Length: > 0 }) return ov;
+        var overridden = Environment.GetEnvironmentVariable("BELMETRO_DESKTOP_SOCKET");
+        if (overridden is { Length: > 0 }) return overridden;
 
         // On a Mac an unprivileged process without the socket folder falls back to /tmp
         if (OperatingSystem.IsMacOS())

@@ -48,8 +48,7 @@ public static class LinuxDesktopAgent
         // gave.
         if (kind is null) { Console.Error.WriteLine("error: " + why); return 3; } // as the terminal agent
         using var desktop = ThisSession();
-        TextWriter log = Console.Error;
-        log.WriteLine($"Offering this session's desktop ({kind}) to the BelmeTro server at {socketPath ?? DesktopAgentProtocol.SocketPath()}.");
+        Console.Error.WriteLine($"Offering this session's desktop ({kind}) to the BelmeTro server at {socketPath ?? DesktopAgentProtocol.SocketPath()}.");
         // On Linux, this user's headless sessions are locked at the start and again whenever the desktop
         // is let go, unless BELMETRO_DESKTOP_NO_LOCK is 1.
         if (OperatingSystem.IsLinux() &&

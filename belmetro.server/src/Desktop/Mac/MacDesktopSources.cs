@@ -115,11 +115,11 @@ internal sealed class MacDesktopSource : IDesktopSource
             for (var i = 0; i < count; i++)
             {
                 var bounds = MacNative.CGDisplayBounds(ids[i]);
-                var pixels = MacNative.CGDisplayPixelsWide(ids[i]);
+                var pixelsWide = MacNative.CGDisplayPixelsWide(ids[i]);
                 monitors.Add(new DesktopMonitor((int)ids[i], new DesktopRect(
                         (int)((bounds.Origin.X - main.X) * scale), (int)((bounds.Origin.Y - main.Y) * scale),
-                        (int)pixels, (int)MacNative.CGDisplayPixelsHigh(ids[i])),
-                    bounds.Size.Width > 0 ? (int)Math.Round(100 * pixels / bounds.Size.Width) : 100,
+                        (int)pixelsWide, (int)MacNative.CGDisplayPixelsHigh(ids[i])),
+                    bounds.Size.Width > 0 ? (int)Math.Round(100 * pixelsWide / bounds.Size.Width) : 100,
                     ids[i] == _display, $"Display {i + 1}"));
             }
             return monitors;

@@ -316,9 +316,9 @@ public static class FileManager
 
         while (directories.Count > 0)
         {
-            var newDirectory = directories.Pop();
+            var directoryPath = directories.Pop();
 
-            var directory = new DirectoryInfo(newDirectory);
+            var directory = new DirectoryInfo(directoryPath);
             var files = directory.GetFiles();
             foreach (var file in files)
                 // a link is not followed: without this a share reports whatever
@@ -327,7 +327,7 @@ public static class FileManager
                 if (!sharing || !ShareBoundary.IsLink(file))
                 {
                     Count(ref entries, maxEntries, path);
-                    var filePath = Path.Combine(newDirectory, file.Name);
+                    var filePath = Path.Combine(directoryPath, file.Name);
                     // Names are cut to be relative to the root by length; with an empty root they
                     // stay whole.
                     filePath = filePath.Remove(0, rootPath.TrimEnd('\\', '/').Length);

@@ -136,24 +136,22 @@ public static class PerformanceSubscriberController
         var perSession = new List<SessionTransferSpeed>();
         foreach (var session in _adminServerManager.Sessions.Values)
         {
-            var spd = new SessionTransferSpeed
+            perSession.Add(new SessionTransferSpeed
             {
                 SessionId = session.SessionId,
                 UploadSpeed = session.AvgTotalUploadBandwidth,
                 DownloadSpeed = session.AvgTotalDownloadBandwidth
-            };
-            perSession.Add(spd);
+            });
         }
 
         foreach (var session in _fileServerManager.Sessions.Values)
         {
-            var spd = new SessionTransferSpeed
+            perSession.Add(new SessionTransferSpeed
             {
                 SessionId = session.SessionId,
                 UploadSpeed = session.AvgTotalUploadBandwidth,
                 DownloadSpeed = session.AvgTotalDownloadBandwidth
-            };
-            perSession.Add(spd);
+            });
         }
 
         // The lock is taken again rather than held across the speed gathering, so subscription
@@ -272,7 +270,7 @@ public static class PerformanceSubscriberController
         {
             // The session is read back from the manager that raised the event; if it is already
             // gone, the lookup throws inside the event handler.
-            var u = new ServerSession
+            var serverSession = new ServerSession
             {
                 Connections = manager.Sessions[sessionId].ConnectionCount,
                 SessionId = manager.Sessions[sessionId].SessionId,
@@ -286,7 +284,7 @@ public static class PerformanceSubscriberController
                 foreach (var roundtripId in sub.Value)
                 {
                     var session = _adminServerManager.Sessions[sub.Key];
-                    SendMessage(session.Channel(Services.Performance), null, roundtripId, (int)PerformanceCommands.SessionAdded, u);
+                    SendMessage(session.Channel(Services.Performance), null, roundtripId, (int)PerformanceCommands.SessionAdded, serverSession);
                 }
             }
         }
@@ -298,7 +296,7 @@ public static class PerformanceSubscriberController
         {
             // Unlike SessionAdded, IsAdminUser is left at its default here, so update notices do
             // not carry it.
-            var u = new ServerSession
+            var serverSession = new ServerSession
             {
                 Connections = manager.Sessions[sessionId].ConnectionCount,
                 SessionId = manager.Sessions[sessionId].SessionId,
@@ -311,7 +309,7 @@ public static class PerformanceSubscriberController
                 foreach (var roundtripId in sub.Value)
                 {
                     var session = _adminServerManager.Sessions[sub.Key];
-                    SendMessage(session.Channel(Services.Performance), null, roundtripId, (int)PerformanceCommands.SessionUpdate, u);
+                    SendMessage(session.Channel(Services.Performance), null, roundtripId, (int)PerformanceCommands.SessionUpdate, serverSession);
                 }
             }
         }

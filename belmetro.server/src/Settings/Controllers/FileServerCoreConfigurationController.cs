@@ -634,8 +634,7 @@ namespace belmetro.server.Settings.Controllers
                 case Commands.GetDriveList:
                     {
                         MemoryStream stream = new MemoryStream();
-                        List<ShareRootItem> list = GetDriveListAdmin();
-                        Serializer.Serialize(stream, list);
+                        Serializer.Serialize(stream, GetDriveListAdmin());
                         // The stream is left at the end after serializing and is handed over as it
                         // is.
                         channel.Send(stream, msg.CommandId, msg.ClientRoundtripId, null, false, true, true, true, false, null);

@@ -173,7 +173,7 @@ namespace belmetro.server.Settings.Controllers
         {
             DateTime now = DateTime.Now;
 
-            FileShare newGroupCommittedFileShare = new FileShare()
+            FileShare groupShare = new FileShare()
             {
                 ShareId = Guid.NewGuid(),
                 Name = shareName,
@@ -190,7 +190,7 @@ namespace belmetro.server.Settings.Controllers
             List<ShareGroup> groupList = FileDal.LoadGroupsSettings();
             foreach (ShareGroup group in groupList)
             {
-                if (group.GroupId == newGroupCommittedFileShare.GroupId)
+                if (group.GroupId == groupShare.GroupId)
                 {
                     group.UpdateDate = now;
                     if (group.GroupShares is null)
@@ -200,15 +200,15 @@ namespace belmetro.server.Settings.Controllers
 
                     // Zero-based here, unlike UpdateGroupShareDisplayOrder: the first share gets
                     // 0. GetGroups renumbers from 1 when reading.
-                    newGroupCommittedFileShare.DisplayOrder = group.GroupShares.Count;
+                    groupShare.DisplayOrder = group.GroupShares.Count;
 
-                    group.GroupShares.Add(newGroupCommittedFileShare);
+                    group.GroupShares.Add(groupShare);
                 }
             }
 
             FileDal.SaveGroupsSettings(groupList);
 
-            return newGroupCommittedFileShare;
+            return groupShare;
         }
 
         /// <summary>

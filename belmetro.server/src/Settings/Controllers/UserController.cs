@@ -817,8 +817,8 @@ namespace belmetro.server.Settings.Controllers
                         }
                     }
 
-                    for (int i2 = 0; i2 < user.FileShareList.Count; i2++)
-                        user.FileShareList[i2].DisplayOrder = i2 + 1;
+                    for (int j = 0; j < user.FileShareList.Count; j++)
+                        user.FileShareList[j].DisplayOrder = j + 1;
 
                     break;
                 }
@@ -881,9 +881,9 @@ namespace belmetro.server.Settings.Controllers
             FileDal.SaveUserPicture(userId, picture);
         }
 
-        public static void SaveSharePicture(Guid groupShareId, byte[] picture)
+        public static void SaveSharePicture(Guid shareId, byte[] picture)
         {
-            FileDal.SaveSharePicture(groupShareId, picture);
+            FileDal.SaveSharePicture(shareId, picture);
         }
 
         public static byte[] LoadSharePicture(Guid shareId)

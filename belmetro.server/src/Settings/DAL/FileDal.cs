@@ -187,9 +187,7 @@ namespace belmetro.server.Settings.DAL
                 // same as having no users.
                 try
                 {
-                    List<Models.FileServerUser>? loadedUsers = JsonConvert.DeserializeObject<List<Settings.Models.FileServerUser>>(jsonString);
-
-                    return loadedUsers ?? new List<Settings.Models.FileServerUser>();
+                    return JsonConvert.DeserializeObject<List<Settings.Models.FileServerUser>>(jsonString) ?? new List<Settings.Models.FileServerUser>();
                 }
                 catch (Exception)
                 {
