@@ -4,6 +4,7 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Platform.Storage;
 using belmetro.avalonia.common.Dialogs;
+using belmetro.core.Common;
 using belmetro.server.Settings.Controllers;
 using belmetro.server.Settings.Models;
 using belmetro.server.Settings.Models.UserModels;
@@ -27,7 +28,7 @@ public partial class SettingsView : UserControl
                     config.MaxSessionsPerUser = ParseInt(tbMaxSessionsPerUser.Text, config.MaxSessionsPerUser);
                     // Values are held to 0 to 10, so 25 is saved as 10 and -3 as 0. Other numbers
                     // are stored as typed.
-                    config.MaxConnectionsPerSession = Math.Clamp(ParseInt(tbMaxConnectionsPerSession.Text, config.MaxConnectionsPerSession), 0, 10);
+                    config.MaxConnectionsPerSession = Math.Clamp(ParseInt(tbMaxConnectionsPerSession.Text, config.MaxConnectionsPerSession), 0, Globals.MaxConnectionsPerSession);
                     config.LogFolderLimitMb = ParseInt(tbLogFolderLimitMb.Text, config.LogFolderLimitMb);
                     config.TerminalsEnabled = cbTerminalsEnabled.IsChecked == true;
                     config.LoginTerminalsEnabled = cbLoginTerminalsEnabled.IsChecked == true;

@@ -15,7 +15,6 @@ namespace belmetro.avalonia.admintool.ServerManager
         private Guid? _wantedGroupShareId;
         private int _pathCheck;
         private const string CustomTunnel = "Custom: any host and port";
-        private static Action<object> om;
 
         public SettingsView() : this(new LocalSettingsStore()) { }
 

@@ -45,8 +45,7 @@ public sealed partial class VideoToolboxDecoder
             var count = (nuint)sample.Length;
             Check(CMBlockBufferCreateWithMemoryBlock(IntPtr.Zero, IntPtr.Zero, count, IntPtr.Zero, IntPtr.Zero, 0, count, 0, &block), nameof(CMBlockBufferCreateWithMemoryBlock));
             fixed (byte* source = bytes) Check(CMBlockBufferReplaceDataBytes(source, block, 0, count), nameof(CMBlockBufferReplaceDataBytes));
-            var sizes = count;
-            Check(CMSampleBufferCreateReady(IntPtr.Zero, block, _format, 1, 0, null, 1, &sizes, &buffer), nameof(CMSampleBufferCreateReady));
+            Check(CMSampleBufferCreateReady(IntPtr.Zero, block, _format, 1, 0, null, 1, &count, &buffer), nameof(CMSampleBufferCreateReady));
             uint info;
             // Flags 0: decoded before the call returns, into the callback.
             var status = VTDecompressionSessionDecodeFrame(_session, buffer, 0, IntPtr.Zero, &info);

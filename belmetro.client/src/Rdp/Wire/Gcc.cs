@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.Formats.Asn1;
+using belmetro.client.Rdp.Session;
 
 namespace belmetro.client.Rdp.Wire;
 
@@ -92,9 +93,9 @@ static class Gcc
         // 32 bytes holds at most 15 UTF-16 characters, since the last two bytes stay zero as a
         // terminator.
         writer.Utf16Fixed(clientName, 32);
-        writer.U32(4);
-        writer.U32(0);
-        writer.U32(12);
+        writer.U32(Capabilities.KeyboardType);
+        writer.U32(Capabilities.KeyboardSubtype);
+        writer.U32(Capabilities.KeyboardFunctionKeys);
         writer.Zeros(64);
         writer.U16(0xCA01);
         writer.U16(1);
