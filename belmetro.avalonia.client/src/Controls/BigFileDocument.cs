@@ -4,6 +4,7 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
+using belmetro.server.FileServer;
 using belmetro.server.FileServer.CommunicationObjects;
 
 namespace belmetro.avalonia.client.Controls;
@@ -334,7 +335,7 @@ public sealed class BigFileDocument
         var bytes = Text.Encode(pattern);
         if (bytes == null)
             return pattern.Length == 0 ? "Nothing to search for" : $"\"{pattern}\" cannot be in a {Text.Name} file";
-        if (bytes.Length > 1024)
+        if (bytes.Length > BigFileScanner.MaxPatternBytes)
             return "Too long to search for: up to 1024 bytes";
         var search = new BigFileSearch(pattern, matchCase, bytes) { Running = true, ScannedTo = TextStart };
         Search = search;
@@ -384,7 +385,7 @@ public sealed class BigFileDocument
                 var request = Request(BigScanKind.Search, at, Math.Min(ScanBytes, sizeWas - at));
                 request.Patterns.Add(new BigScanPattern { Bytes = search.Bytes });
                 request.IgnoreCase = !search.MatchCase;
-                request.MaxResults = 10_000;
+                request.MaxResults = FileCommandManager.MaxBigScanResults;
                 var result = await _scanner.ScanAsync(request, token);
                 if (token.IsCancellationRequested || generation != _generation || Search != search) return;
                 var next = result.ScannedTo;
@@ -479,7 +480,7 @@ public sealed class BigFileDocument
             if (condition.Text.Length == 0) continue;
             var bytes = Text.Encode(condition.Text);
             if (bytes == null) return $"\"{condition.Text}\" cannot be in a {Text.Name} file";
-            if (bytes.Length > 1024)
+            if (bytes.Length > BigFileScanner.MaxPatternBytes)
                 return "Too long to filter by: up to 1024 bytes";
             patterns.Add(new BigScanPattern { Bytes = bytes, Exclude = condition.Exclude });
         }
@@ -491,7 +492,7 @@ public sealed class BigFileDocument
         }
         // Found patterns come back as bits of a uint. The cap of 16 sits inside that width, and
         // Matches shifts by the pattern's position in this list.
-        if (patterns.Count > 16)
+        if (patterns.Count > BigFileScanner.MaxPatterns)
             return "Up to 16 conditions";
         // The old filter is stopped before the new one is set, so its task sees it was replaced
         // and stops.
@@ -560,7 +561,7 @@ public sealed class BigFileDocument
                 request.Patterns.AddRange(filter.Patterns);
                 // Filter conditions always ignore case, unlike a search.
                 request.IgnoreCase = true;
-                request.MaxResults = 10_000;
+                request.MaxResults = FileCommandManager.MaxBigScanResults;
                 request.Carry = carry;
                 var result = await _scanner.ScanAsync(request, token);
                 if (token.IsCancellationRequested || generation != _generation || Filter != filter) return;

@@ -92,9 +92,9 @@ public sealed class DesktopView : Control, IDisposable
                     (float) Bounds.Right,
                     (float) Bounds.Bottom);
                 // Crisp 1:1 onscreen; fit down through the quality sampler.
-                var fit = Math.Abs(rect.Width * _scaling - image.Width) < 0.5
+                var oneToOne = Math.Abs(rect.Width * _scaling - image.Width) < 0.5
                           && Math.Abs(rect.Height * _scaling - image.Height) < 0.5;
-                var mode = fit ? SKFilterMode.Nearest : SKFilterMode.Linear;
+                var mode = oneToOne ? SKFilterMode.Nearest : SKFilterMode.Linear;
                 var sampling = new SKSamplingOptions(mode, SKMipmapMode.None);
                 canvas.DrawImage(image, rect, sampling, null);
                 _view.DrawHeldPointer(canvas, rect, image.Width, image.Height);

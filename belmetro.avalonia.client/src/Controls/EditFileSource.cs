@@ -1,4 +1,5 @@
 using System.IO;
+using belmetro.server.FileServer;
 using belmetro.server.FileServer.CommunicationObjects;
 
 namespace belmetro.avalonia.client.Controls;
@@ -45,7 +46,7 @@ public sealed class EditSourceException(string message) : IOException(message);
 
 public static class EditFileSources {
 	/// <summary>Chunk size for whole-file reads.</summary>
-	public const int RangeBytes = 4194304;
+	public const int RangeBytes = FileCommandManager.MaxEditRangeBytes;
 
 	public static async Task<(byte[] Content, EditFileStat Stat)> ReadWholeAsync(IEditFileSource source, EditFileStat stat, CancellationToken cancellationToken = default) {
 		for (var attempt = 0; ; attempt++) {

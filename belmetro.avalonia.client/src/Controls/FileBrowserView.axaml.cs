@@ -449,7 +449,7 @@ public partial class FileBrowserView : UserControl, IMessageReceiver, IColumnSco
             {
                 // Folders are flattened into the files they hold, capped at 2,000,000 entries per
                 // folder, so the request carries only files.
-                foreach (FileToDownload file in FileManager.GetFileDirectoryLists(string.Empty, row.FullPath, 2_000_000).Files)
+                foreach (FileToDownload file in FileManager.GetFileDirectoryLists(string.Empty, row.FullPath, FileManager.MaxListedEntries).Files)
                 {
                     rows.Add(FileItem.Inside(file.FileName, file.Size));
                 }

@@ -1006,7 +1006,7 @@ public sealed partial class RemoteDesktopWindow : Window, IDisposable
         {
             var bounds = screen.Bounds;
             // Only the first 16 screens are described.
-            if (monitors.Count >= 16) break; // a request past the protocol's own limit is one the server will not look at
+            if (monitors.Count >= MonitorData.MaxMonitors) break; // a request past the protocol's own limit is one the server will not look at
             // Right and bottom are the left and top plus the size. For example, a 1920 × 1080
             // screen at 0,0 is 0, 0, 1920, 1080.
             monitors.Add(new(bounds.X, bounds.Y, bounds.X + bounds.Width, bounds.Y + bounds.Height, screen.IsPrimary));

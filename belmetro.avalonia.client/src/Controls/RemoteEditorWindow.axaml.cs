@@ -794,8 +794,8 @@ public sealed class RemoteEditorWindow : Window, IMessageReceiver
         {
             EditorMode.Larger => ("Larger file (" + EditorLimits.Size(size) + ")",
                 "A larger file: everything still works, folding is refreshed less often while typing."),
-            EditorMode.Reduced => longest is int lines
-                ? ("Long lines: reduced mode", $"The longest line is {lines:N0} characters: no highlighting, folding or word wrap, and only the last {EditorLimits.ReducedUndoSteps} changes can be undone.")
+            EditorMode.Reduced => longest is int chars
+                ? ("Long lines: reduced mode", $"The longest line is {chars:N0} characters: no highlighting, folding or word wrap, and only the last {EditorLimits.ReducedUndoSteps} changes can be undone.")
                 : ("Large file (" + EditorLimits.Size(size) + "): reduced mode",
                    $"No highlighting, folding or word wrap, and only the last {EditorLimits.ReducedUndoSteps} changes can be undone."),
             EditorMode.Viewer => ("Large file (" + EditorLimits.Size(size) + "): viewer",

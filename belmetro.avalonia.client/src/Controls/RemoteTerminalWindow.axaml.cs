@@ -199,10 +199,10 @@ public sealed class RemoteTerminalWindow : Window, IMessageReceiver
         // It is called off this window's thread, and it writes the command channel.
         Dispatcher.UIThread.Post(() =>
         {
-            var Channel = Communicator;
+            var communicator = Communicator;
             // Only one open is sent per session: not before the channel has subscribed this
             // receiver, not once a session exists, and not after the window ended.
-            if (Channel is null || _session != 0 || _ended)
+            if (communicator is null || _session != 0 || _ended)
             {
                 return;
             }
@@ -210,7 +210,7 @@ public sealed class RemoteTerminalWindow : Window, IMessageReceiver
             // int.MaxValue keeps it non-negative even after TickCount wraps.
             _reference = System.Environment.TickCount & int.MaxValue;
             _log?.Command(LoginUser is null ? "Open a terminal in " + Where : "Open a login terminal in " + Where + ", as " + LoginUser);
-            Channel.Send(Wire.Encode(new TerminalOpen
+            communicator.Send(Wire.Encode(new TerminalOpen
             {
                 Reference = _reference,
                 ShareId = ShareId,
@@ -363,15 +363,15 @@ public sealed class RemoteTerminalWindow : Window, IMessageReceiver
         {
             return;
         }
-        long Written;
+        long delivered;
         lock (_outputLock)
         {
-            Written = _output.Delivered;
+            delivered = _output.Delivered;
         }
         // Exit can arrive before the last output: the window ends only once the buffer has
         // delivered as many sequences as the exit message counts, so the tail of the output is
         // never cut off by the end banner.
-        if (Written < _exit.Sequences)
+        if (delivered < _exit.Sequences)
         {
             return;
         }
@@ -440,12 +440,12 @@ public sealed class RemoteTerminalWindow : Window, IMessageReceiver
     {
         // The communicator is cleared on detach and on a lost connection, so sends after that are
         // dropped silently.
-        var Channel = Communicator;
-        if (Channel is null)
+        var communicator = Communicator;
+        if (communicator is null)
         {
             return;
         }
-        try { Channel.Send(Wire.Encode(message), (uint)command, RoundtripId); }
+        try { communicator.Send(Wire.Encode(message), (uint)command, RoundtripId); }
         catch (System.Exception e) { Say("Could not send to the server: " + e.Message, error: true); }
     }
 

@@ -37,7 +37,7 @@ public sealed class SpeedGraph : Control
 	// so the scale only changes when the range starts shrinking or when the unit
 	// changes, and never at a steady pace. A moving scale makes it look like
 	// there is more going on than there really is.
-	private (double Top, double Step, string Unit, double Ticks)? _scale;
+	private (double Top, double UnitBytes, string Unit, double TickStep)? _scale;
 
 	private static readonly Typeface Face = new(FontFamily.Default, FontStyle.Normal, FontWeight.Normal, FontStretch.Normal);
 	private const double FontSize = 12;
@@ -150,12 +150,12 @@ public sealed class SpeedGraph : Control
 				if (!double.IsNaN(value) && value > highest) highest = value;
 
 		_scale = StableScale(_scale, highest);
-		var (scaleTop, step, unitName, ticks) = _scale.Value;
+		var (scaleTop, unitBytes, unitName, tickStep) = _scale.Value;
 		ScaleTop = scaleTop;
 
 		// Numbers on the left. The plot starts right of the widest one.
 		var labels = Enumerable.Range(0, 5)
-			.Select(i => Text(FormatValue(ticks * i, ticks) + " " + unitName, foreground)).ToArray();
+			.Select(i => Text(FormatValue(tickStep * i, tickStep) + " " + unitName, foreground)).ToArray();
 		double left = labels.Max(l => l.Width) + 8;
 		double width = bounds.Width - left - 1;
 		if (width < 10) return;
@@ -164,7 +164,7 @@ public sealed class SpeedGraph : Control
 		{
 			// Rounding and adding half a pixel puts each 1-pixel line on a pixel centre, so it
 			// stays sharp.
-			double y = Math.Round(Y(step * i * ticks)) + 0.5;
+			double y = Math.Round(Y(unitBytes * i * tickStep)) + 0.5;
 			context.DrawLine(gridPen, new Point(left, y), new Point(left + width, y));
 			context.DrawText(labels[i], new Point(left - 4 - labels[i].Width, Math.Clamp(y - labels[i].Height / 2, 0, bounds.Height - labels[i].Height)));
 		}
@@ -288,8 +288,8 @@ public sealed class SpeedGraph : Control
 	/// to the closest place the ticks allow, so the graph doesn't stay small when everything goes down.
 	/// The unit changes so the numbers stay small.
 	/// </summary>
-	public static (double Top, double Step, string Unit, double Ticks) StableScale(
-		(double Top, double Step, string Unit, double Ticks)? current, double highest)
+	public static (double Top, double UnitBytes, string Unit, double TickStep) StableScale(
+		(double Top, double UnitBytes, string Unit, double TickStep)? current, double highest)
 	{
 		// The current scale is kept while the highest value lies between ShrinkBelow of the top
 		// and the top itself. With a top of 1024, a highest value of 400 keeps it because 400 ≥
@@ -300,7 +300,7 @@ public sealed class SpeedGraph : Control
 		return Scale(highest);
 	}
 
-	public static (double Top, double Step, string Unit, double Ticks) Scale(double highest)
+	public static (double Top, double UnitBytes, string Unit, double TickStep) Scale(double highest)
 	{
 		// The axis starts at KiB/s and never shows B/s. At 5 MiB/s the value is at least 1024², so
 		// the unit moves to MiB/s. At 500 B/s it stays at KiB/s as about 0.49, which gives a step
@@ -321,8 +321,7 @@ public sealed class SpeedGraph : Control
 		// With no data each tick is 0.25, so the top is one unit. The top is never zero, which
 		// matters because Y divides by it.
 		if (value == 0) step = 0.25;
-		// Step holds the bytes per unit and Ticks holds the tick size in that unit, so Step ×
-		// Ticks × i is one tick in bytes per second.
+		// UnitBytes × TickStep × i is one tick in bytes per second.
 		return (step * 4 * divisor, divisor, Units[unit], step);
 	}
 

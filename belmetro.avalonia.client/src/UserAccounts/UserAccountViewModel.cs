@@ -53,7 +53,7 @@ public class UserAccountViewModel : AccountTreeItem
     }
 
     // clamped to 1..10
-    public ushort Connections { get => _connections; set => SetField(ref _connections, (ushort)Math.Clamp((int)value, 1, 10)); }
+    public ushort Connections { get => _connections; set => SetField(ref _connections, (ushort)Math.Clamp((int)value, 1, Globals.MaxConnectionsPerSession)); }
 
     // the stored server fingerprint; ServerIdentityText follows it
     public string? ServerFingerprint { get => _serverFingerprint; set { if (SetField(ref _serverFingerprint, value)) { OnPropertyChanged(nameof(ServerIdentityText)); } } }

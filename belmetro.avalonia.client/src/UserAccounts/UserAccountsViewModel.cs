@@ -116,7 +116,7 @@ public class UserAccountsViewModel : ViewModelBase
         {
             Name = "New account",
             Id = Guid.NewGuid().ToString(),
-            Connections = 3,
+            Connections = Globals.DefaultConnectionsPerSession,
             Port = 8009,
             ProxyType = "SOCKS5"
         };
