@@ -588,10 +588,12 @@ namespace belmetro.core.SendQueue
                 count = _sendStreams.Count;
             }
 
+            var tried = new HashSet<SendStream>();
             for (int i = 0; i < Math.Max(1, count); i++)
             {
-                var stream = GetNextStream();
+                var stream = GetNextStream(tried);
                 if (stream == null) return;
+                tried.Add(stream);
 
                 CreatedMessage message;
                 try
@@ -623,8 +625,10 @@ namespace belmetro.core.SendQueue
                     // The SendId stamp is what MessageSent uses to find the stream for progress
                     // and completion.
                     _message.SendId = stream.SendId;
+                    // Read outside _sendStreamsLock: SetSpeedLimit may switch the flag on before
+                    // it assigns the counter.
                     if (stream.HasSpeedLimit)
-                        stream.Bandwidth.AddByteCount(_message.Length);
+                        stream.Bandwidth?.AddByteCount(_message.Length);
                     return;
                 }
             }
@@ -640,11 +644,12 @@ namespace belmetro.core.SendQueue
         }
 
         /// <summary>
-        /// Control streams are scanned in order and the first eligible one is returned, so a later
-        /// control stream waits until earlier ones are finished, removed or rate-limited. Bulk
-        /// streams are served round-robin. Null means nothing may send now.
+        /// Control streams are scanned in order and the first eligible one not yet tried in this
+        /// pass is returned, so a later control stream waits until earlier ones are finished,
+        /// removed, rate-limited or tried. Bulk streams are served round-robin. Null means nothing
+        /// may send now.
         /// </summary>
-        private SendStream GetNextStream()
+        private SendStream GetNextStream(HashSet<SendStream> tried)
         {
             SendStream stream = null;
             lock (_sendStreamsLock)
@@ -664,6 +669,10 @@ namespace belmetro.core.SendQueue
                     else if (candidate.MessageCreator.IsDone)
                     {
                         // cancelled or finished by Stop: don't resurrect it into the bulk list
+                    }
+                    else if (tried.Contains(candidate))
+                    {
+                        // had no frame ready in this pass; the next control or a bulk stream may go
                     }
                     else if (candidate.MessageCreator.IsMultiPackage)
                     {
