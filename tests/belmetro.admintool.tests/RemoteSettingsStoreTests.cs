@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Reflection;
+using belmetro.core.Common;
 using belmetro.core.Client;
 using belmetro.server;
 using belmetro.server.FileServer.Controllers;
@@ -85,6 +87,33 @@ public sealed class RemoteSettingsStoreTests : IDisposable
 
         // Nothing refused was stored.
         Assert.NotEqual(FileServerCoreConfigurationController.LoadFileServerCoreConfiguration().FileServerPort, config.FileServerPort);
+    }
+
+    [Fact]
+    public async Task ACommandThatIsNeverAnswered_TimesOut_AndTheNextOneGetsItsOwnAnswer()
+    {
+        var (client, store) = await _running.ConnectAsync();
+        using var _ = client;
+        // The first command is lost on its way, so the server never answers it.
+        var lossy = DispatchProxy.Create<IMessageSender, LosesTheFirstSend>();
+        ((LosesTheFirstSend)(object)lossy).Channel = store.Communicator!;
+        store.Communicator = lossy;
+
+        await Assert.ThrowsAsync<TimeoutException>(() => store.CreateGroupAsync("lost"));
+        Assert.Equal("staff", (await store.CreateGroupAsync("staff"))!.GroupName);
+    }
+
+    public class LosesTheFirstSend : DispatchProxy
+    {
+        public IMessageSender Channel = null!;
+        private bool _lost;
+
+        protected override object? Invoke(MethodInfo? method, object?[]? args)
+        {
+            if (method!.Name != nameof(IMessageSender.Send) || _lost) return method.Invoke(Channel, args);
+            _lost = true;
+            return 0u;
+        }
     }
 
     public void Dispose()

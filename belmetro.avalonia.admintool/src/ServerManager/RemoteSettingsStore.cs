@@ -72,8 +72,7 @@ public sealed class RemoteSettingsStore : SettingsStore, IMessageReceiver
         FileServerCoreConfigurationController.SendMessage(Sender, null, null, (uint)command, data);
 
         // Throws TimeoutException after Patience, or the refusal exception set by ReceiveMessage.
-        // A timed-out waiter stays in its queue, so a late reply for the same command id completes
-        // that stale waiter instead of the next caller's.
+        // A timed-out waiter is cancelled, and ReceiveMessage passes over it to the next caller's.
         var payload = await WithPatience(waiter, command);
 
         // The server's answer is the authoritative state, so read it back rather
@@ -114,7 +113,7 @@ public sealed class RemoteSettingsStore : SettingsStore, IMessageReceiver
         // The delay task is not cancelled when the reply wins, so each command leaves a timer
         // running until Patience has passed.
         var first = await Task.WhenAny(waiter.Task, Task.Delay(Patience));
-        if (first != waiter.Task)
+        if (first != waiter.Task && waiter.TrySetCanceled())
             throw new TimeoutException($"The server did not answer {command}.");
 
         // Awaited rather than read through Result, so an exception set by a refusal is rethrown as
@@ -172,24 +171,23 @@ public sealed class RemoteSettingsStore : SettingsStore, IMessageReceiver
             }
             // A refusal completes only the oldest waiter for the command it names. A refusal that
             // names a command with no waiter is dropped without refreshing.
-            if (refusal is not null && _waiting.TryGetValue(refusal.Command, out var refused)
-                && refused.TryDequeue(out var refusedWaiter))
+            if (refusal is not null && _waiting.TryGetValue(refusal.Command, out var refused))
             {
                 // The payload is parsed a second time inside Refused, which gives the waiter the
-                // server's own message or the generic fallback.
-                refusedWaiter.TrySetException(Refused(msg.Data));
+                // server's own message or the generic fallback. Timed-out waiters are passed over.
+                while (refused.TryDequeue(out var refusedWaiter))
+                    if (refusedWaiter.TrySetException(Refused(msg.Data))) break;
             }
 
             return;
         }
 
-        if (_waiting.TryGetValue(msg.CommandId, out var queue)
-            && queue.TryDequeue(out var waiter))
+        if (_waiting.TryGetValue(msg.CommandId, out var queue))
         {
-            // TrySetResult rather than SetResult, because a waiter cancelled by Dispose may still
-            // be in a queue that is being emptied at the same time.
-            waiter.TrySetResult(msg.Data);
-            return;
+            // TrySetResult rather than SetResult, because a waiter cancelled by a timeout or by
+            // Dispose may still be in its queue; such a waiter is passed over.
+            while (queue.TryDequeue(out var waiter))
+                if (waiter.TrySetResult(msg.Data)) return;
         }
 
         // Nobody was waiting, so this is the server announcing a change someone
