@@ -94,6 +94,28 @@ public sealed class AdminTests
         Assert.Equal("", GroupController.GetGroups().Single(g => g.GroupId == group.GroupId).GroupShares.Single().Path);
     }
 
+    [Fact]
+    public async Task AGroupConnectedToTwoUsers_GivesEachItsOwnDefaultAndOrder()
+    {
+        var admin = TestClients.CreateUser("connect", admin: true);
+        using var client = await TestClients.ConnectAsync(_fixture, admin, true, Services.Admin);
+        var broadcasts = new Inbox();
+        client.SetDefaultMessageReceiver(Services.Admin, broadcasts);
+        var group = GroupController.CreateGroup("team" + Guid.NewGuid().ToString("N")[..6]);
+        GroupController.CreateGroupShare(group.GroupId, "Team");
+        // The first user has no share yet, the second one has one.
+        var first = TestClients.CreateUser("first");
+        var second = TestClients.CreateUser("second", false, ("Own", Path.GetTempPath(), false));
+
+        var request = new ConnectGroupsToUsers { UserIds = [UserController.GetUser(first)!.UserId, UserController.GetUser(second)!.UserId], GroupIds = [group.GroupId] };
+        client.Channel(Services.Admin).Send(Wire.Encode(request), (uint)AdminCommands.ConnectGroupsToUsers);
+        Assert.NotNull(broadcasts.Next((uint)AdminCommands.ConnectGroupsToUsers));
+        (bool, int) Team(string user) => Users().Single(u => (string?)u["Username"] == user)["FileShareList"]!
+            .Where(s => (string?)s["Name"] == "Team").Select(s => ((bool)s["IsDefault"]!, (int)s["DisplayOrder"]!)).Single();
+        Assert.Equal((true, 1), Team(first));
+        Assert.Equal((false, 2), Team(second));
+    }
+
     private JArray Users() => (JArray)JToken.Parse(File.ReadAllText(Path.Combine(_fixture.DataFolder, "ServerUserSettings.json")));
 
     private JObject Json(string file) => JObject.Parse(File.ReadAllText(Path.Combine(_fixture.DataFolder, file)));

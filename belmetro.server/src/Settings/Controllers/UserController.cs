@@ -854,8 +854,11 @@ namespace belmetro.server.Settings.Controllers
                     {
                         user.UpdateDate = DateTime.Now;
                         user.ConnectedGroups.Add(group.GroupId);
-                        foreach (var pathShare in group.GroupShares)
+                        foreach (var groupShare in group.GroupShares)
                         {
+                            // Each user gets its own copy, as the default flag and order are per user.
+                            var pathShare = new FileShare { UserId = groupShare.UserId };
+                            pathShare.Copy(groupShare);
                             //first share here and it's the only share. Make it the default
                             if (user.FileShareList.Count == 0)
                                 pathShare.IsDefault = true;
