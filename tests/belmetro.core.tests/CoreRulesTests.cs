@@ -133,4 +133,31 @@ public sealed class CoreRulesTests
         }
         Assert.Equal(UdpWire.MaxMissingPerAck, missing);
     }
+
+    /// <summary>A Fin that overtakes an earlier datagram ends the stream only after that datagram has filled the gap.</summary>
+    [Fact]
+    public async Task Udp_flow_reads_what_fills_a_gap_before_the_end()
+    {
+        using var peer = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+        peer.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+        var flowSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+        flowSocket.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+        const uint id = 4343;
+        using var flow = UdpFlow.Accepted(flowSocket, id, peer.LocalEndPoint!);
+        var packet = new byte[1500];
+        void Send(int length) => peer.SendTo(packet.AsSpan(0, length), flowSocket.LocalEndPoint!);
+
+        // Segment 1 and the Fin arrive; segment 0 comes later.
+        Send(UdpWire.WriteData(packet, id, 1, new byte[] { 2 }));
+        Send(UdpWire.WriteHeader(packet, UdpPacketType.Fin, id));
+        await Task.Delay(200);
+        var buffer = new byte[16];
+        var first = Task.Run(() => flow.Receive(buffer));
+        await Task.Delay(200);
+        Send(UdpWire.WriteData(packet, id, 0, new byte[] { 1 }));
+
+        Assert.Equal((1, (byte)1), (await first, buffer[0]));
+        Assert.Equal((1, (byte)2), (flow.Receive(buffer), buffer[0]));
+        Assert.Equal(0, flow.Receive(buffer));
+    }
 }

@@ -514,7 +514,7 @@ internal sealed class UdpFlow : IDisposable
                 break;
 
             case UdpPacketType.Fin:
-                // The reader gets zero after draining what is already held.
+                // The reader gets zero after draining what is already held and what fills its gaps.
                 _peerFinished = true;
                 _dataReady.Release();
                 break;
@@ -700,9 +700,10 @@ internal sealed class UdpFlow : IDisposable
                     _partialOffset = 0;
                     continue;
                 }
-                else if (_closed || _peerFinished)
+                else if (_closed || (_peerFinished && _reorder.Count == 0))
                 {
-                    // Zero means end of stream, returned only once all held data has been read.
+                    // Zero means end of stream, returned only once all held data has been read and
+                    // no datagram behind a gap still waits for an earlier one.
                     return 0;
                 }
             }
